@@ -1,0 +1,5 @@
+internal class LabelSetting
+{
+    public string Label;
+    public bool IsEnabled = false;
+}

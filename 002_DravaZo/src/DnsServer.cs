@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Security.Principal;
+using System.Security.AccessControl;
+using System.Threading;
+
+internal class PipeServerHost
+{
+    readonly string m_pipeName = "b59336c8-1faf-4868-8725-79c2b8cfe856";
+    static int m_workerCount = 10;
+
+    private Thread m_thread;
+
+    public void Start2()
+    {
+        m_thread = new Thread(WatchWorkers);
+        m_thread.Start();
+    }
+
+    private void WatchWorkers()
+    {
+        Thread[] sa = new Thread[m_workerCount];
+
+        for (int i = 0; i < m_workerCount; i++)
+        {
+            sa[i] = new Thread(ServeClient);
+            sa[i].Start();
+        }
+
+        Thread.Sleep(200);
+
+        while (true)
+        {
+            for (int i = 0; i < m_workerCount; i++)
+            {
+                if (sa[i].Join(50))
+                {
+                    sa[i] = new Thread(ServeClient);
+                    sa[i].Start();
+                }
+            }
+        }
+    }
+
+    private void ServeClient()
+    {
+        try
+        {
+            PipeSecurity ps = new PipeSecurity();
+            ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-5-32-545"), PipeAccessRights.FullControl, AccessControlType.Allow));
+            ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+            using (var pipeServer = new NamedPipeServerStream(m_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.None, 1024, 1024, ps, HandleInheritability.Inheritable))
+            {
+                pipeServer.WaitForConnection();
+                var source = new CommandDispatcher(new CommandChannel(pipeServer));
+                source.Run();
+            }
+        }
+        catch (Exception)
+        {
+        }
+    }
+}

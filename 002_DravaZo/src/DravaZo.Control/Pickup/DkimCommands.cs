@@ -1,0 +1,196 @@
+using System;
+using DravaZo.Cmdlet;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+class DkimCommands
+{
+    public static CommandResponse ListDkimDomains(CommandRequest request)
+    {
+        try
+        {
+            string result = JsonConvert.SerializeObject(DkimConfigProvider.GetAllConfigs());
+            return new CommandResponse
+            {
+                Command = request.Command,
+                Success = true,
+                ResponseBody = result
+            };
+        }
+        catch (Exception xcp)
+        {
+            return new CommandResponse
+            {
+                Command = request.Command,
+                Success = false,
+                ResponseBody = xcp.Message
+            };
+        }
+    }
+
+    public static CommandResponse GetDkimDomain(CommandRequest request)
+    {
+        try
+        {
+            if (request.Parameters.Length == 0)
+            {
+                throw new Exception("No Dkim domain specified!");
+            }
+            string result = JsonConvert.SerializeObject(DkimConfigProvider.GetConfig(request.Parameters[0]));
+            return new CommandResponse
+            {
+                Command = request.Command,
+                Success = true,
+                ResponseBody = result
+            };
+        }
+        catch (Exception xcp)
+        {
+            return new CommandResponse
+            {
+                Command = request.Command,
+                Success = false,
+                ResponseBody = xcp.Message
+            };
+        }
+    }
+
+    public static CommandResponse CreateDkimDomain(CommandRequest request)
+    {
+        SmtpSessionLogger logger = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            logger.LogInformation("Dkim.Create command received.");
+            if (request.Parameters.Length == 0)
+            {
+                throw new Exception("No Dkim configuration specified!");
+            }
+            string setting = request.Parameters[0];
+            bool generateKey = false;
+            if (request.Parameters.Length > 1 && string.Compare(request.Parameters[1], "true", true) == 0)
+            {
+                generateKey = true;
+            }
+            DravaZo.Dkim.DkimConfig config = JsonConvert.DeserializeObject<DravaZo.Dkim.DkimConfig>(setting);
+            DkimConfigProvider.AddConfig(config, generateKey);
+            string result = JsonConvert.SerializeObject(config);
+            logger.LogInformation("Dkim created.");
+            logger.LogCommand(HidePrivateKey(result));
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse
+            {
+                Command = request.Command,
+                Success = true,
+                ResponseBody = result
+            };
+        }
+        catch (Exception xcp)
+        {
+            logger.LogError(xcp.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse
+            {
+                Command = request.Command,
+                Success = false,
+                ResponseBody = xcp.Message
+            };
+        }
+    }
+
+    public static CommandResponse SetDkimDomain(CommandRequest request)
+    {
+        SmtpSessionLogger logger = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            logger.LogInformation("Dkim.Set command received.");
+            if (request.Parameters.Length == 0)
+            {
+                throw new Exception("No Dkim configuration specified!");
+            }
+            string setting = request.Parameters[0];
+            bool generateKey = false;
+            bool keepKey = false;
+            if (request.Parameters.Length > 1 && string.Compare(request.Parameters[1], "true", true) == 0)
+            {
+                generateKey = true;
+            }
+            if (request.Parameters.Length > 2 && string.Compare(request.Parameters[2], "true", true) == 0)
+            {
+                keepKey = true;
+            }
+            DravaZo.Dkim.DkimConfig config = JsonConvert.DeserializeObject<DravaZo.Dkim.DkimConfig>(setting);
+            if (string.IsNullOrEmpty(config.PrivateKey))
+            {
+                generateKey = true;
+            }
+
+            DkimConfigProvider.UpdateConfig(config, generateKey, keepKey);
+            string result = JsonConvert.SerializeObject(config);
+            logger.LogInformation("Dkim updated.");
+            logger.LogCommand(HidePrivateKey(result));
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse
+            {
+                Command = request.Command,
+                Success = true,
+                ResponseBody = result
+            };
+        }
+        catch (Exception xcp)
+        {
+            logger.LogError(xcp.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse
+            {
+                Command = request.Command,
+                Success = false,
+                ResponseBody = xcp.Message
+            };
+        }
+    }
+
+    public static CommandResponse DeleteDkimDomain(CommandRequest request)
+    {
+        SmtpSessionLogger logger = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            logger.LogInformation("Dkim.Delete command received.");
+            if (request.Parameters.Length == 0)
+            {
+                throw new Exception("No Dkim domain specified!");
+            }
+            string domain = request.Parameters[0];
+            logger.LogInformation(string.Format("Delete {0} ...", domain));
+            DkimConfigProvider.RemoveConfig(domain);
+            logger.LogInformation("Dkim domain deleted.");
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse
+            {
+                Command = request.Command,
+                Success = true
+            };
+        }
+        catch (Exception xcp)
+        {
+            logger.LogError(xcp.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse
+            {
+                Command = request.Command,
+                Success = false,
+                ResponseBody = xcp.Message
+            };
+        }
+    }
+
+    private static string HidePrivateKey(string json)
+    {
+        JObject item = JToken.Parse(json) as JObject;
+        if (item == null)
+        {
+            return json;
+        }
+        item.Remove("PrivateKey");
+        return item.ToString(Formatting.None);
+    }
+}

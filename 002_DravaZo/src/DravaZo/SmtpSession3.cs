@@ -1,0 +1,437 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
+using DravaZo.Extension;
+using DravaZo.Inbound;
+using DravaZo.Mime;
+
+internal class SmtpSession3
+{
+    private bool isImplicitTls;
+
+    public bool IsImplicitTls
+    {
+        get { return isImplicitTls; }
+        private set { isImplicitTls = value; }
+    }
+
+    private string certificateThumbprint = string.Empty;
+    private bool tlsEstablished;
+    private TcpConnection connection;
+
+    private bool helloReceived = false;
+
+    private string clientDomain = string.Empty;
+    private string authenticatedUser = string.Empty;
+
+    private bool authenticated = false;
+
+    private string heloDomain = string.Empty;
+
+    private MailItem mailItem = null;
+
+    private InboundConnector connector;
+    private InboundConfig config;
+
+    private DateTime sessionStart = DateTime.UtcNow;
+
+    private long receivedBytes = 0;
+
+    public SmtpSession3(Socket socket, bool implicitTls, InboundConnector inboundConnector)
+    {
+        connector = inboundConnector;
+        config = inboundConnector.Config;
+
+        certificateThumbprint = config.Certificate.Thumbprint;
+
+        heloDomain = config.HeloDomain;
+
+        this.IsImplicitTls = implicitTls;
+
+        connection = TcpConnection.Create(socket, config.ConnectionInactivityTimeout);
+    }
+
+    private void OnSessionEnded()
+    {
+    }
+
+    public async Task RunSessionAsync()
+    {
+        try
+        {
+            try
+            {
+                ColorConsole.WriteSuccess(string.Format("Connection from {0} was accepted on {1}", new object[]
+                {
+                    connection.RemoteEndPoint.ToString(),
+                    connection.LocalEndPoint.ToString()
+                }));
+                mailItem = new MailItem();
+                mailItem.OriginatingEndpoint = connection.RemoteEndPoint;
+                CommandOutbox.ConnectionOpened();
+
+                await StartImplicitTlsAsync();
+                await SendBannerAsync();
+
+                while (await ProcessCommandsAsync()) ;
+            }
+            catch
+            {
+            }
+        }
+        finally
+        {
+            ColorConsole.WriteWarning(string.Format("Connection from {0} was closed on {1}", new object[]
+            {
+                connection.RemoteEndPoint.ToString(),
+                connection.LocalEndPoint.ToString()
+            }));
+            CloseConnection();
+            OnSessionEnded();
+            CommandOutbox.ConnectionClosed();
+        }
+    }
+
+    private void CloseConnection()
+    {
+        connection?.Close();
+
+        DeleteMessageFile();
+    }
+
+    private void DeleteMessageFile()
+    {
+        if (mailItem != null)
+        {
+            string text = mailItem.GetLocalFilePath();
+
+            if (File.Exists(text)) File.Delete(text);
+        }
+    }
+
+    private async Task StartImplicitTlsAsync()
+    {
+        if (IsImplicitTls)
+        {
+            X509Certificate certificate = CertificateRegistry.GetCertificate(this.certificateThumbprint);
+
+            if (certificate == null) throw new Exception("Ssl certificate not found!");
+
+            await connection.StartTlsServerWithDefaultTimeoutAsync(certificate, config.Tls);
+
+            this.tlsEstablished = true;
+        }
+    }
+
+    private async Task<bool> ProcessCommandsAsync()
+    {
+        string line = await ReadCommandLineAsync();
+
+        CommandParser command;
+
+        if (!CommandParser.TryParse(line, out command))
+        {
+            await SendResponseAsync("500 5.3.3 Unrecognized command\r\n");
+            return true;
+        }
+
+        if (DateTime.UtcNow > sessionStart.AddSeconds(config.ConnectionTimeout))
+        {
+            await SendResponseAsync("421 4.5.3 Connection time exceeded the limit\r\n");
+            return false;
+        }
+
+        switch (command.Kind)
+        {
+            case ItemKind.Kind02:
+                await HandleHeloAsync(command.Argument);
+                break;
+            case ItemKind.Kind01:
+                await HandleEhloAsync(command.Argument);
+                break;
+            case ItemKind.Kind03:
+                await HandleStartTlsAsync();
+                break;
+            case ItemKind.Kind04:
+                if (!await HandleAuthLoginAsync())
+                    return false;
+                break;
+            case ItemKind.Kind05:
+                await HandleMailFromAsync(command.Argument);
+                break;
+            case ItemKind.Kind06:
+                await HandleRcptToAsync(command.Argument);
+                break;
+            case ItemKind.Kind08:
+                await HandleResetAsync();
+                break;
+            case ItemKind.Kind07:
+                if (!await HandleDataAsync())
+                    return false;
+                break;
+            default:
+                await HandleQuitAsync();
+                return false;
+        }
+        return true;
+    }
+
+    private async Task<bool> HandleAuthLoginAsync()
+    {
+        await SendResponseAsync("334 VXNlcm5hbWU6\r\n");
+
+        string text = await ReadCommandLineAsync();
+
+        text = text.Trim();
+
+        if (string.IsNullOrEmpty(text))
+        {
+            await SendResponseAsync("535 5.7.3 User required\r\n");
+            return false;
+        }
+
+        string textUser = Encoding.UTF8.GetString(Convert.FromBase64String(text));
+
+        await SendResponseAsync("334 UGFzc3dvcmQ6\r\n");
+
+        string text2 = await ReadCommandLineAsync();
+
+        text2 = text2.Trim();
+
+        if (string.IsNullOrEmpty(text2))
+        {
+            await SendResponseAsync("535 5.7.3 Password required\r\n");
+            return false;
+        }
+
+        string text3 = Encoding.UTF8.GetString(Convert.FromBase64String(text2));
+
+        authenticated = true;
+        authenticatedUser = textUser;
+
+        await SendResponseAsync("235 2.7.0 Authentication successful\r\n");
+
+        return authenticated;
+    }
+
+    private async Task<bool> HandleDataAsync()
+    {
+        if (mailItem.Recipients.Count == 0)
+        {
+            await SendResponseAsync("503 5.5.2 Need Rcpt command\r\n");
+            return true;
+        }
+        await SendResponseAsync("354 Start mail input; end with <CRLF>.<CRLF>\r\n");
+        receivedBytes = 0L;
+        return await ReadMessageBodyAsync();
+    }
+
+    private async Task HandleMailFromAsync(string argument)
+    {
+        if (!helloReceived)
+        {
+            await SendResponseAsync("503 5.5.2 Send hello first\r\n");
+            return;
+        }
+
+        if (mailItem.ReturnPath != RoutingAddress.Empty)
+        {
+            await SendResponseAsync("503 5.5.2 Sender already specified\r\n");
+            return;
+        }
+
+        RoutingAddress returnPath;
+
+        string envelopeId;
+
+        DsnFormatRequested format;
+
+        bool flag = AddressParser.TryParseMailFrom(argument.Trim(), out returnPath, out envelopeId, out format);
+        if (!flag)
+        {
+            await SendResponseAsync("501 5.5.4 Invalid address or additional parameters\r\n");
+            return;
+        }
+        mailItem.ReturnPath = returnPath;
+        mailItem.DsnFormat = format;
+        mailItem.EnvelopeId = envelopeId;
+        await SendResponseAsync("250 2.1.0 Sender ok\r\n");
+    }
+
+    private async Task HandleStartTlsAsync()
+    {
+        if (tlsEstablished)
+        {
+            await SendResponseAsync("503 5.5.2 SSL connection has been established\r\n");
+            return;
+        }
+
+        X509Certificate certificate = CertificateRegistry.GetCertificate(certificateThumbprint);
+
+        if (certificate == null)
+        {
+            await SendResponseAsync("530 5.7.0 Failed to load SSL certificate\r\n");
+            return;
+        }
+
+        await SendResponseAsync("220 2.0.0 Begin TLS negotiation\r\n");
+
+        await connection.StartTlsServerWithDefaultTimeoutAsync(certificate, config.Tls);
+
+        tlsEstablished = true;
+    }
+
+    private async Task HandleHeloAsync(string argument)
+    {
+        this.helloReceived = true;
+        this.clientDomain = ((!string.IsNullOrWhiteSpace(argument)) ? argument.Trim() : string.Empty);
+        mailItem.OriginatingDomain = this.clientDomain;
+        await SendResponseAsync(string.Format("250 {0} Hello [{1}]\r\n", heloDomain, connection.RemoteEndPoint.Address.ToString()));
+    }
+
+    private async Task HandleEhloAsync(string argument)
+    {
+        helloReceived = true;
+        clientDomain = ((!string.IsNullOrWhiteSpace(argument)) ? argument.Trim() : string.Empty);
+        mailItem.OriginatingDomain = this.clientDomain;
+        await SendResponseAsync(this.BuildEhloResponse());
+    }
+
+    private string BuildEhloResponse()
+    {
+        StringBuilder sb = new StringBuilder();
+        sb.Append(string.Format("250-{0} Hello [{1}]\r\n", heloDomain, connection.RemoteEndPoint.Address.ToString()));
+        sb.Append("250-DSN\r\n");
+
+        if (!this.tlsEstablished && config.HasCertificateLocator())
+        {
+            sb.Append("250-STARTTLS\r\n");
+        }
+        sb.Append("250-AUTH LOGIN\r\n250-AUTH=LOGIN\r\n");
+        sb.Append("250 SMTPUTF8\r\n");
+        return sb.ToString();
+    }
+
+    private async Task<bool> ReadMessageBodyAsync()
+    {
+        ByteBuffer line;
+        do
+        {
+            line = await connection.ReadLineAsync();
+
+            receivedBytes += line.Length;
+        }
+        while (!IsEndOfData(line));
+
+        StringBuilder sb = new StringBuilder();
+
+        sb.Append(string.Format("Email from {0} to ", mailItem.ReturnPath.ToString()));
+
+        for (int num = 0; num < mailItem.Recipients.Count; num++)
+        {
+            var recipient = mailItem.Recipients[num];
+            sb.Append(recipient.Address.ToString());
+
+            if (num < mailItem.Recipients.Count - 1) 
+            {
+                sb.Append(", ");
+            }
+                
+        }
+
+        var flag = mailItem.ReturnPath.ToString().IndexOf("reject") != -1;
+        if (flag)
+        {
+            sb.Append(" was rejected in test mode");
+            await SendResponseAsync("550 5.7.1 reject email for test\r\n");
+        }
+        else
+        {
+            sb.Append(" was queued in test mode");
+            await SendResponseAsync("250 2.2.0 Queued email for test\r\n");
+        }
+        long num2 = receivedBytes / 1024L;
+        if (num2 == 0L)
+        {
+            num2 = 1L;
+        }
+        ColorConsole.WriteSuccess(sb.ToString());
+        CommandOutbox.MessageReceived((int)num2);
+
+        mailItem = new MailItem();
+        mailItem.OriginatingDomain = clientDomain;
+        mailItem.OriginatingEndpoint = connection.RemoteEndPoint;
+        return !flag;
+    }
+
+    private bool IsEndOfData(ByteBuffer buffer)
+    {
+        return (buffer.Length == 3 && buffer[0] == 46 && buffer[1] == 13 && buffer[2] == 10) || (buffer.Length == 2 && buffer[0] == 46 && buffer[1] == 10);
+    }
+
+    private async Task HandleResetAsync()
+    {
+        DeleteMessageFile();
+        mailItem = new MailItem();
+        mailItem.OriginatingDomain = clientDomain;
+        mailItem.OriginatingEndpoint = connection.RemoteEndPoint;
+        await SendResponseAsync("250 2.0.0 Resetting\r\n");
+    }
+
+    private async Task HandleRcptToAsync(string argument)
+    {
+        if (mailItem.ReturnPath == RoutingAddress.Empty)
+        {
+            await SendResponseAsync("503 5.5.2 Need Mail From: first\r\n");
+
+        }
+        else
+        {
+            EnvelopeRecipient recipient;
+            bool flag = AddressParser.TryParseRcptTo(argument.Trim(), out recipient);
+            if (!flag)
+            {
+                await SendResponseAsync("501 5.5.4 Invalid address or additional parameters\r\n");
+            }
+            else
+            {
+                mailItem.Recipients.Add(recipient);
+
+                await SendResponseAsync("250 2.1.5 Recipient ok\r\n");
+            }
+        }
+    }
+
+    private async Task<string> ReadCommandLineAsync()
+    {
+        string text = (await connection.ReadLineAsync()).ToString();
+
+        return text;
+    }
+
+    private async Task HandleQuitAsync()
+    {
+        await SendResponseAsync("221 2.0.0 good-bye\r\n");
+    }
+
+    private async Task SendBannerAsync()
+    {
+        string text = config.Banner;
+        text = text.Replace("<ServerName>", heloDomain);
+        text = text.Replace("<Rfc822UtcDateTime>", DateTimeExtenstions.Rfc822UtcNow());
+
+        await SendResponseAsync(text);
+    }
+
+    private async Task SendResponseAsync(string response)
+    {
+        string text = (!response.EndsWith("\r\n")) ? string.Format("{0}\r\n", response) : response;
+
+        await connection.WriteStringAsync(text);
+    }
+
+}

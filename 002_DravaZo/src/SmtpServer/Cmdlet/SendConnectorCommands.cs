@@ -1,0 +1,588 @@
+using System;
+using DravaZo.Cmdlet;
+using Newtonsoft.Json;
+using DravaZo.Outbound;
+
+class SendConnectorCommands
+{
+    public static CommandResponse GetSendConnectors(CommandRequest req)
+    {
+        try
+        {
+            var list = OutboundConnectorManager.GetAllConnectorStatuses();
+
+            string strList = Newtonsoft.Json.JsonConvert.SerializeObject(list);
+            
+            return new CommandResponse() 
+            { 
+                Command = req.Command, 
+                Success = true, 
+                ResponseBody = strList
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+    public static CommandResponse GetSendConnector(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No Send Connector Id specified!");
+            }
+
+            var result = OutboundConnectorManager.GetConnectorStatus(req.Parameters[0]);
+
+            string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+            
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+    public static CommandResponse ResumeSendConnector(CommandRequest req)
+    {
+        SmtpSessionLogger log = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            log.Debug("SendConnector.Resume command received.");
+
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No Send Connector Id specified!");
+            }
+
+            OutboundConnectorStatus status = OutboundConnectorManager.ResumeConnector(req.Parameters[0]);
+            
+            if (status.IsPaused)
+            {
+                throw new Exception(status.Status);
+            }
+
+            string strResult = JsonConvert.SerializeObject(status, Formatting.Indented);
+            
+            log.Info(strResult);
+            
+            log.Debug("SendConnector resumed.");
+
+            ThreadLogManager.RemoveThreadSession();
+           
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            log.Error(ex.Message);
+            ThreadLogManager.RemoveThreadSession();
+            
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+
+    public static CommandResponse DeleteSendConnector(CommandRequest req)
+    {
+        SmtpSessionLogger log = ThreadLogManager.StartDefaultSession();
+        
+        try
+        {
+            log.Debug("SendConnector.Delete command received.");
+
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No Send Connector Id specified!");
+            }
+
+            string id = req.Parameters[0];
+            
+            OutboundConnectorManager.RemoveConnector(id); 
+
+            log.Debug(string.Format("SendConnector {0} deleted.", id));
+
+            ThreadLogManager.RemoveThreadSession();
+            
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true
+            };
+        }
+        catch (Exception ex)
+        {
+            log.Error(ex.Message);
+
+            ThreadLogManager.RemoveThreadSession();
+            
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+    public static CommandResponse PauseSendConnector(CommandRequest req)
+    {
+        SmtpSessionLogger log = ThreadLogManager.StartDefaultSession();
+
+        try
+        {
+            log.Debug("SendConnector.Pause command received.");
+
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No Send Connector Id specified!");
+            }
+
+            OutboundConnectorStatus status = OutboundConnectorManager.PauseConnector(req.Parameters[0]);
+
+            if (!status.IsPaused)
+            {
+                throw new Exception(status.Status);
+            }
+
+            string strResult = JsonConvert.SerializeObject(status, Formatting.Indented);
+            log.Info(strResult);
+
+            log.Debug("SendConnector paused.");
+
+            ThreadLogManager.RemoveThreadSession();
+
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+
+        }
+        catch (Exception ex)
+        {
+            log.Error(ex.Message);
+
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+
+    }
+
+    public static CommandResponse CreateSendConnector(CommandRequest req)
+    {
+        SmtpSessionLogger log = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            log.Debug("SendConnector.Create command received.");
+
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No Send Connector configuration specified!");
+            }
+
+            string param = req.Parameters[0];
+
+            OutboundConfig config = JsonConvert.DeserializeObject<OutboundConfig>(param);
+
+            
+            var result = OutboundConnectorManager.AddConnector(config);
+
+            string strResult = JsonConvert.SerializeObject(result, Formatting.Indented);
+            
+            log.Info(strResult);
+
+            log.Debug("SendConnector created.");
+
+            ThreadLogManager.RemoveThreadSession();
+            
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            log.Error(ex.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+
+    }
+
+    public static CommandResponse UpdateSendConnector(CommandRequest req)
+    {
+        SmtpSessionLogger log = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            log.Debug("SendConnector.Set command received.");
+
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No Send Connector configuration specified!");
+            }
+
+            string param = req.Parameters[0];
+        
+            OutboundConfig config = JsonConvert.DeserializeObject< OutboundConfig>(param);
+
+            var result = OutboundConnectorManager.UpdateConnector(config);
+
+            string strResult = JsonConvert.SerializeObject(result, Formatting.Indented);
+            log.Info(strResult);
+
+            log.Debug("SendConnector updated.");
+
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            log.Error(ex.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+
+
+
+
+
+    public static CommandResponse GetSendConnectorInfo(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            { 
+                throw new Exception("No send connector id specified!");
+            }
+
+            var result = OutboundConnectorManager.GetStatistics(req.Parameters[0]);
+
+            string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+
+    public static CommandResponse TestSendConnector(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No send connector id specified!");
+            }
+
+            OutboundConnectorManager.ResetStatistics(req.Parameters[0]);
+
+            
+
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = string.Empty
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+
+    public static CommandResponse GetSendConnectorRoutes(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No send connector id specified!");
+            }
+
+            var result = OutboundConnectorManager.GetActiveConnections(req.Parameters[0]);
+
+            string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+
+    public static CommandResponse GetSendConnectorAddresses(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No send connector id specified!");
+            }
+
+            var result = OutboundConnectorManager.GetConnectionHistory(req.Parameters[0]);
+
+            string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+
+    public static CommandResponse GetSendConnectorCredentials(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No send connector id specified!");
+            }
+
+            var result = OutboundConnectorManager.GetMessageRateCounters(req.Parameters[0]);
+
+            string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+    public static CommandResponse GetSendConnectorCertificates(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No send connector id specified!");
+            }
+
+            var result = OutboundConnectorManager.GetConnectionRateCounters(req.Parameters[0]);
+
+            string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+    public static CommandResponse GetSendConnectorLimits(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No send connector id specified!");
+            }
+
+            var result = OutboundConnectorManager.GetIdentityRateCounters(req.Parameters[0]);
+
+            string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+    public static CommandResponse GetSendConnectorOptions(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No send connector id specified!");
+            }
+
+            var result = OutboundConnectorManager.GetSessionRateCounters(req.Parameters[0]);
+
+            string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+
+
+    public static CommandResponse GetSendConnectorStatistics(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No send connector id specified!");
+            }
+
+            var result = OutboundConnectorManager.GetAddressSpace(req.Parameters[0]);
+
+            string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
+
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = true,
+                ResponseBody = strResult
+            };
+        }
+        catch (Exception ex)
+        {
+            return new CommandResponse()
+            {
+                Command = req.Command,
+                Success = false,
+                ResponseBody = ex.Message
+            };
+        }
+    }
+
+}

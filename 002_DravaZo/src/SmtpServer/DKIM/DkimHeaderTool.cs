@@ -1,0 +1,488 @@
+using System.IO;
+using System.Security.Cryptography;
+using System;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using DravaZo.Dkim;
+using DravaZo.Mime;
+using DravaZo.Cmdlet;
+using DravaZo.Domain;
+
+internal class DkimSigner2
+{
+    public static async Task SignMailItemAsync(DkimConfig config, MailItem mailItem)
+    {
+        Stream m_MimeStream = mailItem.GetMimeReadStream();
+
+        try
+        {
+
+            LineReader reader = new LineReader(m_MimeStream);
+
+            HeaderCollection headers_body = await ReadHeadersAsync(reader);
+
+            HeaderField dkim_sig = headers_body.vyci((ByteBuffer)"Message-ID"); //automatically added header like this: Message-ID: <123123123123123123123123123123123>.SMTPIN_ADDED_MISSING
+            bool prepend_added_missing = false;
+            if (dkim_sig != null && dkim_sig.ToString().EndsWith(".SMTPIN_ADDED_MISSING>"))
+                prepend_added_missing = true;//"Message-ID" will be automatically added by smtpd if missing
+
+            string body_hash = await DkimSigner.ComputeBodyHashAsync(reader, config.IsSignPartOfMessage, config.RsaHashAlgorithm, config.CanonAlgorithm);
+
+            m_MimeStream.Close();
+
+            var dkim_value = new DkimSignatureHeader
+            {
+                Domain = config.Domain,
+                Selector = config.Selector,
+                Algorithm = config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1 ? "rsa-sha1" : "rsa-sha256",
+                Canonicalization = config.CanonAlgorithm == DkimCanonMethod.Simple ? "simple/simple" : "relaxed/relaxed",
+                BodyHash = body_hash,
+                SignedHeaders = RemoveMessageIdHeader(config.SignedHeaders, prepend_added_missing)
+            };
+
+            ByteBuffer hashHelper = DkimSigner.BuildSignature(dkim_value, headers_body);
+            dkim_value.SignatureValue = SignData(config.RsaHashAlgorithm, config.PrivateKey, hashHelper.kmka, 0, hashHelper.kmjz);
+
+            mailItem.DkimSignature = dkim_value.ToString();
+
+        }
+        finally
+        {
+            if (m_MimeStream != null) m_MimeStream.Dispose();
+        }
+
+    }
+
+    private static string RemoveMessageIdHeader(string signedHeaders, bool removeMessageId)
+    {
+        if (!removeMessageId)
+            return signedHeaders;
+
+        System.Text.StringBuilder sb = new System.Text.StringBuilder();
+        string[] parts = signedHeaders.Split(":".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+        bool has_message_id = false;
+
+        for (int i = 0; i < parts.Length; i++)
+        {
+            string p = parts[i];
+            if (string.Compare(p, "Message-ID", true) == 0)
+            {
+                has_message_id = true;
+                continue;
+            }
+            sb.Append(p);
+            sb.Append(':');
+        }
+
+        if (!has_message_id)
+            return signedHeaders;
+
+        if (sb[sb.Length - 1] == ':')
+            return sb.ToString(0, sb.Length - 1);
+        return sb.ToString();
+    }
+
+    public static async Task SignTestFileAsync(DkimConfig config, string path)
+    {
+
+        using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+        {
+
+                LineReader reader = new LineReader(fs);
+
+                HeaderCollection headers_body = await ReadHeadersAsync(reader);
+
+                string body_hash = await DkimSigner.ComputeBodyHashAsync(reader, config.IsSignPartOfMessage, config.RsaHashAlgorithm, config.CanonAlgorithm);
+
+                var dkim_value = new DkimSignatureHeader { Domain = config.Domain, Selector = config.Selector, Algorithm = config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1 ? "rsa-sha1" : "rsa-sha256", Canonicalization = config.CanonAlgorithm == DkimCanonMethod.Simple ? "simple/simple" : "relaxed/relaxed", BodyHash = body_hash, SignedHeaders = config.SignedHeaders };
+
+                ByteBuffer hashHelper = DkimSigner.BuildSignature(dkim_value, headers_body);
+
+                Console.WriteLine(hashHelper);
+
+                dkim_value.SignatureValue = SignData(config.RsaHashAlgorithm, config.PrivateKey, hashHelper.kmka, 0, hashHelper.kmjz);
+
+                Console.WriteLine(dkim_value.ToString());
+
+
+        }
+
+    }
+
+
+    private static RSAParameters ParsePrivateKey(string privateKey)
+    {
+        RsaKey kp = RsaKeyFormat.ParsePem(privateKey);
+
+        RSAParameters rsap = new RSAParameters
+        {
+            Modulus = kp.Modulus,
+            Exponent = kp.Exponent,
+            D = kp.PrivateExponent,
+            P = kp.Prime1,
+            Q = kp.Prime2,
+            DP = kp.Exponent1,
+            DQ = kp.Exponent2,
+            InverseQ = kp.Coefficient,
+        };
+
+        return rsap;
+    }
+
+    private static string SignData(DkimHashAlgorithm hashAlgorithm, string privateKey, byte[] data, int offset, int count)
+    {
+        RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+        rsa.ImportParameters(ParsePrivateKey(privateKey));
+        return Convert.ToBase64String(hashAlgorithm == DkimHashAlgorithm.Sha256 ? rsa.SignData(data, offset, count, SHA256.Create()) : rsa.SignData(data, offset, count, SHA1.Create()));
+    }
+
+    private static async Task<HeaderCollection> ReadHeadersAsync(LineReader reader)
+    {
+        HeaderCollection bb = new HeaderCollection();
+        ByteBuffer rh = null;
+        HeaderParser sb = new HeaderParser();
+
+        while ((rh = await reader.ReadLineAsync()) != null)
+        {
+            if (ByteBuffer.ineg(rh))
+                break;
+            else if (sb.rugj > 0)//not first header
+            {
+                if (rh[0] == 32 || rh[0] == 9)//continuation header
+                {
+                    sb.uluu(rh);
+                    continue;
+                }
+            }
+
+            if (sb.rugj > 0)//not first header
+            {
+                bb.vycb(new HeaderField(sb.uluy()));
+                sb.ulvc();
+            }
+
+            sb.uluu(rh);
+        }
+
+        if (sb.rugj > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
+            bb.vycb(new HeaderField(sb.uluy()));
+
+        return bb;
+    }
+
+    private static bool ReadHeaders(LineReader reader, out HeaderCollection headers)
+    {
+        headers = new HeaderCollection();
+
+        HeaderParser sb = new HeaderParser();
+
+        ByteBuffer rh;
+
+        while ((rh = reader.ReadLine()) != null)
+        {
+            if (ByteBuffer.ineg(rh))
+                break;
+            else if (sb.rugj > 0)//not first header
+            {
+                if (rh[0] == 32 || rh[0] == 9)//continuation header
+                {
+                    sb.uluu(rh);
+                    continue;
+                }
+            }
+
+            if (sb.rugj > 0)//not first header
+            {
+                headers.vycb(new HeaderField(sb.uluy()));
+                sb.ulvc();
+            }
+
+            sb.uluu(rh);
+        }
+
+        if (sb.rugj > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
+            headers.vycb(new HeaderField(sb.uluy()));
+
+        return true;
+    }
+}
+
+internal class BodyHasher
+{
+    HashAlgorithm m_hash;
+
+    private const int BufferSize = 8192;
+
+    byte[] m_inBuffer = new byte[BufferSize];
+    private int m_inBufferLen = BufferSize;
+
+    private int m_inBufferCount = 0;
+
+    private byte[] m_hashVal;
+
+    bool m_useSHA256 = true;
+
+    /// <SUMMARY>
+    /// Private constructor
+    /// </SUMMARY>
+    private BodyHasher(bool sha256 = true)
+    {
+        m_useSHA256 = sha256;
+
+        if (sha256)
+            m_hash = (HashAlgorithm)SHA256.Create();
+        else
+            m_hash = (HashAlgorithm)SHA1.Create();
+    }
+
+    public static BodyHasher Create(bool sha256 = true)
+    {
+        return new BodyHasher(sha256);
+    }
+
+    public int Write(byte[] data, int offset, int count)
+    {
+        if (data == null || count == 0)
+            return 0;
+
+        if (m_inBufferLen >= count)
+        {
+            Buffer.BlockCopy(data, offset, m_inBuffer, m_inBufferCount, count);
+
+            m_inBufferCount += count;
+            m_inBufferLen -= count;
+
+            return count;
+        }
+
+        if (m_inBufferCount > 0)
+        {
+            byte b_del = m_inBuffer[m_inBufferCount - 1];
+
+            m_hash.TransformBlock(m_inBuffer, 0, m_inBufferCount - 1, null, 0);
+
+            m_inBufferCount = 0;
+
+            m_inBuffer[m_inBufferCount++] = b_del;
+
+            m_inBufferLen = m_inBuffer.Length - m_inBufferCount;
+        }
+
+
+        if (m_inBufferLen < count)
+        {
+            if (m_inBufferCount > 0)
+            {
+                m_hash.TransformBlock(m_inBuffer, 0, m_inBufferCount, null, 0);
+                m_inBufferCount = 0;
+                m_inBufferLen = m_inBuffer.Length - m_inBufferCount;
+            }
+
+            byte b_del = data[offset + count - 1];
+
+            m_hash.TransformBlock(data, offset, count - 1, null, 0);
+
+            m_inBufferCount = 0;
+
+            m_inBuffer[m_inBufferCount++] = b_del;
+
+            m_inBufferLen = m_inBuffer.Length - m_inBufferCount;
+
+            return count;
+        }
+
+        Buffer.BlockCopy(data, offset, m_inBuffer, m_inBufferCount, count);
+
+        m_inBufferCount += count;
+        m_inBufferLen -= count;
+
+        return count;
+    }
+
+    public void Finish()
+    {
+        m_hash.TransformFinalBlock(m_inBuffer, 0, m_inBufferCount);
+
+        m_hashVal = m_hash.Hash;
+
+        m_hash.Dispose();
+
+        m_inBufferCount = 0;
+        m_inBufferLen = m_inBuffer.Length;
+    }
+
+    public void FinishWith(byte[] data, int offset, int count)
+    {
+        if (data == null || count == 0)
+        {
+            Finish();
+            return;
+        }
+
+        if (m_inBufferLen >= count)
+        {
+            Buffer.BlockCopy(data, offset, m_inBuffer, m_inBufferCount, count);
+
+            m_inBufferCount += count;
+            m_inBufferLen -= count;
+
+            m_hash.TransformFinalBlock(m_inBuffer, 0, m_inBufferCount);
+        }
+        else
+        {
+            if (m_inBufferCount > 0)
+                m_hash.TransformBlock(m_inBuffer, 0, m_inBufferCount, null, 0);
+
+            m_hash.TransformFinalBlock(data, offset, count);
+        }
+
+        m_hashVal = m_hash.Hash;
+
+        m_hash.Dispose();
+
+        m_inBufferCount = 0;
+        m_inBufferLen = m_inBuffer.Length;
+    }
+
+    public byte[] ComputeHash2(byte[] data, int offset, int count)
+    {
+        if (m_useSHA256)
+            return SHA256.Create().ComputeHash(data, offset, count);
+        else
+            return SHA1.Create().ComputeHash(data, offset, count);
+    }
+
+    public byte[] Hash
+    {
+        get
+        {
+            return m_hashVal;
+        }
+    }
+}
+
+internal class AcceptedDomainCommands
+{
+    public static CommandResponse ListAcceptedDomains(CommandRequest request)
+    {
+        try
+        {
+            var result = JsonConvert.SerializeObject(AcceptedDomainProvider.GetDomains());
+            return new CommandResponse { Command = request.Command, Success = true, ResponseBody = result };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = request.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+    //AcceptedDomain.Get command
+    public static CommandResponse GetAcceptedDomain(CommandRequest request)
+    {
+        try
+        {
+            if (request.Parameters.Length == 0)
+                throw new Exception("No domain name specified!");
+
+            var result = JsonConvert.SerializeObject(AcceptedDomainProvider.GetDomain(request.Parameters[0]));
+            return new CommandResponse { Command = request.Command, Success = true, ResponseBody = result };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = request.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    //AcceptedDomain.Create command
+    public static CommandResponse CreateAcceptedDomain(CommandRequest request)
+    {
+        var logger = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            logger.lqov("AcceptedDomain.Create command received.");
+            if (request.Parameters.Length == 0)
+                throw new Exception("No domain configuration specified!");
+
+            var domainJson = request.Parameters[0];
+            logger.lqow(domainJson);
+            var domain = JsonConvert.DeserializeObject<AcceptedDomain>(domainJson);
+            AcceptedDomainProvider.AddDomain(domain);
+            logger.lqov("AcceptedDomain created.");
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = request.Command, Success = true };
+        }
+        catch (Exception e)
+        {
+            logger.lqpa(e.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = request.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+    //AcceptedDomain.Set command
+    public static CommandResponse SetAcceptedDomain(CommandRequest request)
+    {
+        var logger = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            logger.lqov("AcceptedDomain.Set command received.");
+            if (request.Parameters.Length == 0)
+                throw new Exception("No domain configuration specified!");
+
+            var domainJson = request.Parameters[0];
+            logger.lqow(domainJson);
+            var domain = JsonConvert.DeserializeObject<AcceptedDomain>(domainJson);
+            AcceptedDomainProvider.UpdateDomain(domain);
+            logger.lqov("AcceptedDomain updated.");
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = request.Command, Success = true };
+        }
+        catch (Exception e)
+        {
+            logger.lqpa(e.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = request.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse GetDefaultDropFolder(CommandRequest request)
+    {
+        var logger = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            logger.lqov("AcceptedDomain.GetDefaultDropFolder command received.");
+
+            var folder = AppPaths.DropFolder;
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = request.Command, Success = true, ResponseBody = folder };
+        }
+        catch (Exception e)
+        {
+            logger.lqpa(e.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = request.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+    //AcceptedDomain.Delete command
+    public static CommandResponse DeleteAcceptedDomain(CommandRequest request)
+    {
+        var logger = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            logger.lqov("AcceptedDomain.Delete command received.");
+            if (request.Parameters.Length == 0)
+                throw new Exception("No domain name specified!");
+
+            var domain = request.Parameters[0];
+            logger.lqov($"Delete {domain} ...");
+            AcceptedDomainProvider.RemoveDomain(domain);
+            logger.lqov("AcceptedDomain deleted.");
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = request.Command, Success = true };
+        }
+        catch (Exception e)
+        {
+            logger.lqpa(e.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = request.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+}

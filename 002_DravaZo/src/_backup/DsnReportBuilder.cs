@@ -1,0 +1,317 @@
+using DravaZo.Extension;
+using DravaZo.Mime;
+using DravaZo.Outbound;
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+
+internal class DsnReportBuilder
+{
+    private DsnContext context;
+
+    private ByteBuffer headers;
+
+    private ByteBuffer textPart;
+
+    private ByteBuffer deliveryStatus;
+
+    private string messageId = string.Empty;
+
+    private string senderAddress = string.Empty;
+
+    private DsnReportBuilder(DsnContext context)
+    {
+        this.context = context;
+    }
+
+    public async static Task SendSuccessReportAsync(DsnContext context)
+    {
+        await new DsnReportBuilder(context).WriteReportAsync(DsnTypeRequested.Success);
+    }
+
+    public async static Task SendDelayReportAsync(DsnContext context)
+    {
+        await new DsnReportBuilder(context).WriteReportAsync(DsnTypeRequested.Delay);
+    }
+
+    public async static Task SendFailureReportAsync(DsnContext context)
+    {
+        await new DsnReportBuilder(context).WriteReportAsync(DsnTypeRequested.Failure);
+    }
+
+    private async Task WriteReportAsync(DsnTypeRequested typeRequested)
+    {
+		MailItem mailItem;
+        BuildHeaders(typeRequested);
+        BuildTextPart(typeRequested);
+        BuildDeliveryStatus(typeRequested);
+        mailItem = new MailItem()
+        {
+			MessageId = messageId,
+            OriginatingEndpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 25),
+            LocalEndPoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 25),
+            Authenticator = "system:report",
+            ReturnPath = RoutingAddress.NullReversePath
+        };
+		mailItem.Recipients.Add(context.OriginalMessage.ReturnPath);
+		if (RoutingAddress.IsValidAddress(senderAddress))
+		{
+			mailItem.Sender = RoutingAddress.Parse(senderAddress);
+		}
+
+		using (Stream mimeWriteStream = mailItem.CreateWriteStream())
+		{
+			await WriteMultipartAsync(mimeWriteStream);
+		}
+		JournalService.JournalMessage(mailItem);
+    }
+
+    private void BuildHeaders(DsnTypeRequested typeRequested)
+    {
+		HeaderParser builder = new HeaderParser();
+		messageId = Guid.NewGuid().ToString();
+		builder.Append((ByteBuffer)string.Format("Message-ID: <{0}>\r\n", messageId));
+		MimeAddress mimeAddress = MimeAddress.Parse(context.SenderAddress);
+		builder.Append((ByteBuffer)string.Format("From: {0}\r\n", mimeAddress.ToString()));
+		senderAddress = string.Format("<{0}>", mimeAddress.Address);
+		builder.Append((ByteBuffer)string.Format("To: {0}\r\n", context.OriginalMessage.ReturnPath.ToString()));
+
+		string recipientAddress = context.RecipientResult.Recipient.Address.ToString();
+		if (typeRequested == DsnTypeRequested.Success)
+		{
+			if (context.RecipientResult.IsServerSupportDsn)
+			{
+				builder.Append((ByteBuffer)string.Format("Subject: Delivery Notification (success) for {0}\r\n", recipientAddress));
+			}
+			else
+			{
+				builder.Append((ByteBuffer)string.Format("Subject: Delivery Notification (relayed) for {0}\r\n", recipientAddress));
+			}
+		}
+		else if (typeRequested == DsnTypeRequested.Delay)
+		{
+			builder.Append((ByteBuffer)string.Format("Subject: Delivery Notification (delay) for {0}\r\n", recipientAddress));
+		}
+		else
+		{
+			builder.Append((ByteBuffer)string.Format("Subject: Delivery Notification (failure) for {0}\r\n", recipientAddress));
+		}
+
+		builder.Append((ByteBuffer)string.Format("Date: {0}\r\n", DateTimeExtenstions.Rfc822UtcNow()));
+		headers = builder.ToBuffer();
+    }
+
+    private void BuildTextPart(DsnTypeRequested typeRequested)
+    {
+		string str;
+		if (typeRequested == DsnTypeRequested.Success)
+		{
+			str = BuildSuccessText();
+		}
+		else if (typeRequested == DsnTypeRequested.Delay)
+		{
+			str = BuildDelayText();
+		}
+		else
+		{
+			str = BuildFailureText();
+		}
+		byte[] bytes = Encoding.UTF8.GetBytes(str);
+		textPart = Base64Encoder.Encode(bytes, 0, bytes.Length, true, 76);
+    }
+
+    private string BuildSuccessText()
+    {
+		StringBuilder stringBuilder = new StringBuilder();
+		if (context.RecipientResult.IsServerSupportDsn)
+		{
+			stringBuilder.Append(string.Format("Your message was successfully delivered to:\r\n\r\n{0}\r\n\r\n", context.RecipientResult.Recipient.Address.ToString()));
+			stringBuilder.Append(string.Format("Remote server: {0}\r\n", context.RecipientResult.Response.Server));
+		}
+		else
+		{
+			stringBuilder.Append(string.Format("Your message (addressed to {0}) was relayed to:\r\n\r\n{1}\r\n\r\n", context.RecipientResult.Recipient.Address.ToString(), context.RecipientResult.Response.Server));
+			stringBuilder.Append("Unfortunately, the remote mail system does not support confirmation of actual delivery.\r\n");
+			stringBuilder.Append("Unless delivery to the user mailbox fails, this will be the only Delivery Status Notification sent.\r\n");
+		}
+		return stringBuilder.ToString();
+    }
+
+    private string BuildFailureText()
+    {
+		StringBuilder stringBuilder = new StringBuilder();
+		stringBuilder.Append(string.Format("Your message could not be delivered to\r\n\r\n{0}\r\n\r\nfor the following reason:\r\n\r\n", context.RecipientResult.Recipient.Address.ToString()));
+		stringBuilder.Append(context.RecipientResult.Response.ToString());
+		stringBuilder.Append(string.Format("Remote server: {0}\r\n", context.RecipientResult.Response.Server));
+		return stringBuilder.ToString();
+    }
+
+    private string BuildDelayText()
+    {
+		StringBuilder stringBuilder = new StringBuilder();
+		stringBuilder.Append(string.Format("Your message to the following recipients has been delayed\r\n\r\n{0}\r\n\r\nfor the following reason:\r\n\r\n", context.RecipientResult.Recipient.Address.ToString()));
+		stringBuilder.Append(context.RecipientResult.Response.ToString());
+		stringBuilder.Append(string.Format("\r\nRemote server: {0}\r\n", context.RecipientResult.Response.Server));
+		stringBuilder.Append("\r\nTHIS IS A WARNING MESSAGE ONLY.\r\nYOU DO NOT NEED TO RESEND YOUR MESSAGE.\r\n");
+		return stringBuilder.ToString();
+    }
+
+    private void BuildDeliveryStatus(DsnTypeRequested typeRequested)
+    {
+		StringBuilder stringBuilder = new StringBuilder();
+		stringBuilder.Append(string.Format("Reporting-MTA: {0}\r\n", context.RecipientResult.Recipient.RemoteServer));
+		if (!string.IsNullOrEmpty(context.OriginalMessage.EnvelopeId))
+		{
+			stringBuilder.Append(string.Format("Original-Envelope-ID: {0}\r\n", context.OriginalMessage.EnvelopeId));
+		}
+		string address = context.RecipientResult.Recipient.Address.ToString();
+		stringBuilder.Append("\r\n");
+		stringBuilder.Append(string.Format("Original-Recipient: rfc822;{0}\r\n", address));
+		stringBuilder.Append(string.Format("Final-Recipient: rfc822;{0}\r\n", address));
+		if (typeRequested == DsnTypeRequested.Failure)
+		{
+			stringBuilder.Append(string.Format("Diagnostic-Code: smtp; {0}\r\n", context.RecipientResult.Response.Message.Trim()));
+			stringBuilder.Append("Action: failed\r\n");
+			stringBuilder.Append(string.Format("Status: {0}\r\n", context.RecipientResult.Response.EnhancedCode));
+		}
+		else if (typeRequested == DsnTypeRequested.Delay) {
+			stringBuilder.Append("Action: delayed\r\n");
+			stringBuilder.Append(string.Format("Status: {0}\r\n", context.RecipientResult.Response.EnhancedCode));
+		}
+		else
+		{
+			stringBuilder.Append("Action: delivered\r\n");
+			stringBuilder.Append(string.Format("Status: {0}\r\n", context.RecipientResult.Response.EnhancedCode));
+		}
+		deliveryStatus = (ByteBuffer)stringBuilder.ToString();
+    }
+
+    private ByteBuffer BuildMultipartHeader(string boundary)
+    {
+		HeaderParser builder = new HeaderParser();
+		builder.Append(headers.Clone());
+		builder.Append((ByteBuffer)"\r\n");
+		builder.Append((ByteBuffer)string.Format("Content-Type: multipart/report; report-type=delivery-status;\r\n    boundary={0}\r\n", boundary));
+		builder.Append((ByteBuffer)"Mime-Version: 1.0\r\n");
+		builder.Append((ByteBuffer)"\r\n");
+		builder.Append((ByteBuffer)string.Format("--{0}\r\n", boundary));
+		builder.Append((ByteBuffer)"Content-Type: text/plain; charset=utf-8;\r\n");
+		builder.Append((ByteBuffer)"Content-Transfer-Encoding: base64\r\n");
+		builder.Append((ByteBuffer)"\r\n");
+		builder.Append(textPart.Clone());
+		builder.Append((ByteBuffer)"\r\n");
+		builder.Append((ByteBuffer)string.Format("--{0}\r\n", boundary));
+		builder.Append((ByteBuffer)"Content-Type: message/delivery-status\r\n");
+		builder.Append((ByteBuffer)"\r\n");
+		builder.Append(deliveryStatus.Clone());
+		builder.Append((ByteBuffer)"\r\n\r\n");
+		builder.Append((ByteBuffer)string.Format("--{0}\r\n", boundary));
+		builder.Append((ByteBuffer)"Content-Type: message/rfc822\r\n\r\n");
+		return builder.ToBuffer();
+    }
+
+    private async Task WriteMultipartAsync(Stream output)
+    {
+		string guidStr;
+		ByteBuffer sb1;
+		Guid guid = Guid.NewGuid();
+		guidStr = guid.ToString();
+		ByteBuffer sb = BuildMultipartHeader(guidStr);
+		output.Write(sb.Buffer, 0, sb.Length);
+		await CopyMessageAsync(output);
+		sb1 = (ByteBuffer)string.Format("--{0}--\r\n", guidStr);
+		output.Write(sb1.Buffer, 0, sb1.Length);
+    }
+
+    private async Task CopyMessageAsync(Stream output)
+    {
+		DsnFormatRequested format = context.Format;
+		if (format == default(DsnFormatRequested))
+		{
+			format = DsnFormatRequested.Headers;
+		}
+		bool headersOnly = format == DsnFormatRequested.Headers;
+		using (Stream annotateStream = context.OriginalMessage.GetMimeReadStream())
+		{
+			LineReader reader = new LineReader(annotateStream);
+			HeaderCollection headerCollection = await ReadHeadersAsync(reader);
+			if (headersOnly)
+			{
+				headerCollection.Remove((ByteBuffer)"Content-Type");
+			}
+			ByteBuffer buffer = headerCollection.ToBuffer(true);
+			await output.WriteAsync(buffer.Buffer, 0, buffer.Length);
+			if (headersOnly)
+			{
+				return;
+			}
+			ByteBuffer line;
+			while ((line = reader.ReadLine()) != null)
+			{
+				await output.WriteAsync(line.ToArray(), 0, line.Length);
+			}
+		}
+    }
+
+    private async static Task<HeaderCollection> ReadHeadersAsync(LineReader reader)
+    {
+		HeaderCollection headerCollection = new HeaderCollection();
+		HeaderParser builder = new HeaderParser();
+		ByteBuffer line;
+		while ((line = await reader.ReadLineAsync()) != null)
+		{
+			if (IsEmptyLine(line))
+			{
+				break;
+			}
+			if (builder.Length > 0 && (line[0] == 32 || line[0] == 9))
+			{
+				builder.Append(line);
+				continue;
+			}
+			if (builder.Length > 0)
+			{
+				headerCollection.Add(new HeaderField(builder.ToBuffer()));
+				builder.Clear();
+			}
+			builder.Append(line);
+		}
+		if (builder.Length > 0)
+		{
+			headerCollection.Add(new HeaderField(builder.ToBuffer()));
+		}
+        return headerCollection;
+    }
+
+    private static void SaveToBadFolder(MailItem mailItem)
+    {
+		string path = string.Format("{0}\\{1}.eml", AppPaths.BadFolder, Guid.NewGuid().ToString());
+		using (FileStream fileStream = File.Create(path))
+		{
+			using (Stream readStream = mailItem.GetMimeReadStream())
+			{
+				byte[] buffer = new byte[4096];
+				while (true)
+				{
+					int count = readStream.Read(buffer, 0, buffer.Length);
+					if (count <= 0)
+					{
+						break;
+					}
+					fileStream.Write(buffer, 0, count);
+				}
+			}
+		}
+    }
+
+    private static bool IsEmptyLine(ByteBuffer line)
+    {
+		if (line.Length != 2 || line[0] != 13 || line[1] != 10)
+		{
+			return line.Length == 1 && line[0] == 10;
+		}
+		return true;
+    }
+}

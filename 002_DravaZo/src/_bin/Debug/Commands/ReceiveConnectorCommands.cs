@@ -1,0 +1,340 @@
+using System;
+using DravaZo.Cmdlet;
+using DravaZo.Inbound;
+using Newtonsoft.Json;
+
+internal class ReceiveConnectorCommands
+{
+    public static CommandResponse GetReceiveConnectors(CommandRequest req)
+    {
+        try
+        {
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetAllConfig());
+
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse GetReceiveConnector(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetConfig(req.Parameters[0]));
+
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse StartReceiveConnector(CommandRequest req)
+    {
+        SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            smtpLog.Write("ReceiveConnector.Start command received.");
+
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            InboundConnectorStatus status = InboundController.Start(req.Parameters[0]);
+            if (!status.IsRunning)
+            {
+                throw new Exception(status.Status);
+            }
+
+            string strResult = JsonConvert.SerializeObject(status, Formatting.Indented);
+            smtpLog.WriteDetail(strResult);
+
+            smtpLog.Write("ReceiveConnector started.");
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strResult };
+        }
+        catch (Exception e)
+        {
+            smtpLog.WriteError(e.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse DeleteReceiveConnector(CommandRequest req)
+    {
+        SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            smtpLog.Write("ReceiveConnector.Delete command received.");
+
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            string strConnectorId = req.Parameters[0];
+            InboundController.Delete(strConnectorId);
+
+            smtpLog.Write(string.Format("ReceiveConnector {0} deleted.", strConnectorId));
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = req.Command, Success = true };
+        }
+        catch (Exception e)
+        {
+            smtpLog.WriteError(e.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse StopReceiveConnector(CommandRequest req)
+    {
+        SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            smtpLog.Write("ReceiveConnector.Stop command received.");
+
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            InboundConnectorStatus status = InboundController.Stop(req.Parameters[0]);
+            if (status.IsRunning)
+            {
+                throw new Exception(status.Status);
+            }
+
+            string strResult = JsonConvert.SerializeObject(status, Formatting.Indented);
+            smtpLog.WriteDetail(strResult);
+
+            smtpLog.Write("ReceiveConnector stopped.");
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strResult };
+        }
+        catch (Exception e)
+        {
+            smtpLog.WriteError(e.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse SetReceiveConnector(CommandRequest req)
+    {
+        SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            smtpLog.Write("ReceiveConnector.Set command received.");
+
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector configuration specified!");
+            }
+
+            string strConfig = JsonConvert.SerializeObject(InboundController.UpdateConfig(JsonConvert.DeserializeObject<InboundConfig>(req.Parameters[0])), Formatting.Indented);
+            smtpLog.WriteDetail(strConfig);
+            smtpLog.Write("ReceiveConnector updated.");
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strConfig };
+        }
+        catch (Exception e)
+        {
+            smtpLog.WriteError(e.Message);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse CreateReceiveConnector(CommandRequest req)
+    {
+        SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
+        try
+        {
+            smtpLog.Write("ReceiveConnector.Create command received.");
+
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector configuration specified!");
+            }
+
+            string strConfig = JsonConvert.SerializeObject(InboundController.CreateConfig(JsonConvert.DeserializeObject<InboundConfig>(req.Parameters[0])), Formatting.Indented);
+            smtpLog.WriteDetail(strConfig);
+            smtpLog.Write("ReceiveConnector created.");
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strConfig };
+        }
+        catch (Exception e)
+        {
+            smtpLog.WriteException(e);
+            ThreadLogManager.RemoveThreadSession();
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse GetConnectorSettings(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetConnections(req.Parameters[0]));
+
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse GetConnectorLimits(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetTotalConnectionCount(req.Parameters[0]));
+
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse GetConnectorBanners(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetStatistics(req.Parameters[0]));
+
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse GetConnectorCertificates(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetCertificates(req.Parameters[0]));
+
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse ResetConnector(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            InboundController.KillConnection(req.Parameters[0]);
+
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = string.Empty };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse AllowRemoteAddress(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length < 2)
+            {
+                throw new Exception("No receive connector id or remote ip specified!");
+            }
+
+            string strConnctorId = req.Parameters[0];
+            string strRemoteIp = req.Parameters[1];
+
+            InboundController.KillAllByIp(strConnctorId, strRemoteIp);
+
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = string.Empty };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse RestartConnector(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            InboundController.KillAllConnection(req.Parameters[0]);
+
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = string.Empty };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+
+    public static CommandResponse GetConnectorRelays(CommandRequest req)
+    {
+        try
+        {
+            if (req.Parameters.Length == 0)
+            {
+                throw new Exception("No receive connector id specified!");
+            }
+
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetConnectioCountnByIp(req.Parameters[0]));
+
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
+        }
+    }
+}

@@ -1,0 +1,238 @@
+using DravaZo.Log;
+using System;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+internal class ServerHost
+{
+    public static bool IsTestMode
+    {
+        get
+        {
+            return isTest;
+        }
+        set
+        {
+            isTest = value;
+        }
+    }
+
+    public static string HostName
+    {
+        get
+        {
+            return hostName;
+        }
+        set
+        {
+            hostName = value;
+        }
+    }
+
+    public static string Version
+    {
+        get
+        {
+            return thisAssemblyVersion;
+        }
+    }
+    public static string ProductName
+    {
+        get
+        {
+            return thisAssemblyProductName;
+        }
+    }
+
+    public static LogConfig LogSettings
+    {
+        get
+        {
+            return logSetting;
+        }
+        set
+        {
+            logSetting = value;
+        }
+    }
+
+    public static string EncodeHostLabel(string text, bool lowerCase)
+    {
+        StringBuilder sb = new StringBuilder();
+        for (int i = 0; i < text.Length; i++)
+        {
+            char c = text[i];
+            if (c == '.' || c == '-' || (c >= '0' && c <= '9') || (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z'))
+            {
+                sb.Append(c);
+            }
+            else
+            {
+                sb.Append(c <= 255 ? Convert.ToByte(c).ToString("x2") : Convert.ToInt16(c).ToString("x4"));
+            }
+        }
+
+        if (!lowerCase)
+        {
+            return sb.ToString().ToUpper();
+        }
+
+        return sb.ToString().ToLower();
+    }
+
+    public static void LogServerStart()
+    {
+        SmtpSessionLogger logger = ThreadLogManager.StartSession(ThreadLogManager.ServerSessionName, LogLevel.FullDebug);
+        logger.enabled = true;
+        logger.logMessageWithNewLine("Start server process ...");
+    }
+
+    #region private helpers
+    private static string getHostName()
+    {
+        string name = Environment.MachineName;
+
+        if (!string.IsNullOrEmpty(name) && name.Length > 64)
+        {
+            name = name.Substring(0, 64);
+        }
+
+        name = EncodeHostLabel(name, true).Trim(".- \t".ToCharArray());
+
+        if (string.IsNullOrEmpty(name))
+        {
+            name = "localhost";
+        }
+
+        if (name.IndexOf('.') == -1)
+        {
+            name += ".local";
+        }
+
+        return name;
+    }
+
+    private static void loadConfig()
+    {
+        SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
+
+        if (!Directory.Exists(AppPaths.ConfigFolder)) // run in main directory
+        {
+            logger.logMessageWithNewLine("Config folder doesn't exist, create it ...");
+            Directory.CreateDirectory(AppPaths.ConfigFolder);
+        }
+
+        if (!Directory.Exists(AppPaths.LogFolder))
+        {
+            logger.logMessageWithNewLine("Log folder doesn't exist, create it ...");
+            Directory.CreateDirectory(AppPaths.LogFolder);
+        }
+
+        if (!Directory.Exists(AppPaths.QueueFolder))
+        {
+            logger.logMessageWithNewLine("Queue folder doesn't exist, create it ...");
+            Directory.CreateDirectory(AppPaths.QueueFolder);
+        }
+
+        if (!Directory.Exists(AppPaths.PickupFolder))
+        {
+            logger.logMessageWithNewLine("Default pickup folder doesn't exist, create it ...");
+            Directory.CreateDirectory(AppPaths.PickupFolder);
+        }
+
+        if (!Directory.Exists(AppPaths.DropFolder))
+        {
+            logger.logMessageWithNewLine("Default drop folder doesn't exist, create it ...");
+            Directory.CreateDirectory(AppPaths.DropFolder);
+        }
+
+        if (!Directory.Exists(AppPaths.BadFolder))
+        {
+            logger.logMessageWithNewLine("Default bad folder doesn't exist, create it ...");
+            Directory.CreateDirectory(AppPaths.BadFolder);
+        }
+    }
+    #endregion
+
+    public static void InitializeServices()
+    {
+        SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
+
+        logger.logMessageWithNewLine("* Initialize config and log folder");
+        loadConfig();
+
+        logger.logMessageWithNewLine("* Initialize user database");
+        UserProvider.TryInitialize();
+
+        logger.logMessageWithNewLine("* Initialize accepted domains");
+        AcceptedDomainProvider.Initialize();
+
+        logger.logMessageWithNewLine("* Initialize dkim provider");
+        DkimConfigProvider.Initialize();
+        JournalService.InitializeProviders();
+
+        logger.logMessageWithNewLine("* Start dkim and inbound queue");
+        DkimDispatcher.StartWorker();
+
+        logger.logMessageWithNewLine("* Starting categorizer");
+        OutboundRouter.Start();
+
+        logger.logMessageWithNewLine("* Starting local delivery conntroller");
+        DropFolderService.Start();
+
+        logger.logMessageWithNewLine("* Starting Non-delivery processor");
+        DeliveryScheduler.Start();
+
+        logger.logMessageWithNewLine("* Starting outbound conntroller");
+        OutboundConnectorManager.InitializeConnectors();
+
+        logger.logMessageWithNewLine("* Starting pickup conntroller");
+        PickupController.Start();
+
+        logger.logMessageWithNewLine("* Starting inbound conntroller");
+        InboundController.Start();
+    }
+
+    public static void RunServer()
+    {
+        SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
+        logger.logMessageWithNewLine("Server process started successfully!");
+
+        // management pipe server started
+        PipeServerHost commander = new PipeServerHost();
+        commander.Start2();
+        logger.logMessageWithNewLine("Server commander listener started successfully!");
+
+        // prepare to process
+
+        logger.logMessageWithNewLine("Start to check uncompleted items ...");
+        JournalService.StartQueueLoad();
+
+        ThreadLogManager.RemoveThreadSession();
+
+        // running
+
+        while (true)
+        {
+            if (CommandOutbox.HasMessages())
+            {
+                Console.Write(CommandOutbox.TakeMessages());
+            }
+
+            if (TrafficStatistics.TryTakeReport())
+            {
+                Console.Write(TrafficStatistics.GetReport());
+            }
+
+            Thread.Sleep(100);
+        }
+    }
+
+    private static bool isTest = false;
+    private static string hostName = getHostName();
+
+    private static readonly string thisAssemblyVersion = typeof(ServerHost).Assembly.GetName().Version.ToString();
+    private static readonly string thisAssemblyProductName = "Relay SMTP Server";
+    private static LogConfig logSetting = new LogConfig();
+}

@@ -1,0 +1,9 @@
+namespace DravaZo.Mime {
+    public enum DsnFormatRequested {
+        NotSpecified=0,
+
+        Full=1,
+
+        Headers=2
+    }
+}

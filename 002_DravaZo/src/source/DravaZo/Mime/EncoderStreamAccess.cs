@@ -1,0 +1,10 @@
+namespace DravaZo.Mime {
+    /// <summary>
+    /// Represents the mode of this stream.
+    /// </summary>
+    public enum EncoderStreamAccess : byte {
+        Read,
+
+        Write
+    }
+}

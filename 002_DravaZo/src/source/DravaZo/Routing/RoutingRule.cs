@@ -1,0 +1,9 @@
+namespace DravaZo.Routing {
+    public enum RoutingAddressCondition {
+        All,
+
+        InList,
+
+        NotInList,
+    }
+}
