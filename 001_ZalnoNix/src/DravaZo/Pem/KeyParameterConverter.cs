@@ -57,7 +57,7 @@ namespace DravaZo.Pem
                     str = str.Substring(0, i);
                 }
                 var buffer = Encoding.UTF8.GetBytes(str);
-                var value = Base64.Decode(buffer, 0, buffer.Length);
+                var value = Base64Encoder.Decode(buffer, 0, buffer.Length);
                 if (string.Compare(type, 0, "PRIVATE KEY", 0, "PRIVATE KEY".Length, true) == 0) {
                     var p = FromPkcs8PrivateKey(value);
                     return p;
@@ -75,7 +75,7 @@ namespace DravaZo.Pem
                 }
             } else {
                 var buffer = Encoding.UTF8.GetBytes(str);
-                var value = Base64.Decode(buffer, 0, buffer.Length);
+                var value = Base64Encoder.Decode(buffer, 0, buffer.Length);
                 var len = value.Length;
                 if (len >= 604 && len <= 611 || len >= 1187 && len <= 1194 || len >= 2344 && len <= 2351) {
                     var p = FromPkcs1PrivateKey(value);

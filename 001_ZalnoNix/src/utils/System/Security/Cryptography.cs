@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 
 using DravaZo.Pem;
+using Asn1Tag = ContentKind;
 
 internal class BerReader
 {

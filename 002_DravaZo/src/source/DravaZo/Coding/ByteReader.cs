@@ -16,15 +16,6 @@ internal enum ItemKind : int {
     Kind10=10,
     Kind11=11,
 }
-internal enum ContentKind : byte {
-    Code2=2,
-    Code3=3,
-
-    Code4=4,
-    Code5=5,
-    Code6=6,
-    Code48=48,
-}
 internal class LineReader {
     private System.IO.Stream stream;
     private int bufferOffset;

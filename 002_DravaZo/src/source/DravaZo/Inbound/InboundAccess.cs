@@ -18,5 +18,20 @@ namespace DravaZo.Inbound {
         /// BasicAuth with StartTls
         /// </summary>
         BasicAuthRequireTLS = 4,
+
+        /// <summary>
+        /// Relay for anonymous clients after authentication
+        /// </summary>
+        RelayToAnonymousAuth = 8,
+
+        /// <summary>
+        /// Relay for external anonymous clients over TLS
+        /// </summary>
+        ExternalRelayToAnonymousTls = 16,
+
+        /// <summary>
+        /// Anonymous and basic authentication
+        /// </summary>
+        Standard = Anonymous | BasicAuth,
     }
 }

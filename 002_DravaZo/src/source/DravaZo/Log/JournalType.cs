@@ -2,6 +2,8 @@ namespace DravaZo.Log {
     public enum JournalType {
         All=0,
 
+        Unknown=All,
+
         Received=1,
 
         Categorized=2,

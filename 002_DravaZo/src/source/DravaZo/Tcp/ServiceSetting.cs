@@ -8,6 +8,18 @@ namespace DravaZo.Tcp {
 
         Tls11=2,
 
-        Tls12=4
+        Tls12=4,
+
+        None=Default,
+
+        StartTls=8,
+
+        ConnectClient=16,
+
+        StartTlsClient=32,
+
+        StartTlsServer=64,
+
+        LookupDomain=128
     }
 }
