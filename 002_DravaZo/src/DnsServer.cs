@@ -47,18 +47,30 @@ internal class PipeServerHost
     {
         try
         {
-            PipeSecurity ps = new PipeSecurity();
-            ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-5-32-545"), PipeAccessRights.FullControl, AccessControlType.Allow));
-            ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-            using (var pipeServer = new NamedPipeServerStream(m_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.None, 1024, 1024, ps, HandleInheritability.Inheritable))
+            NamedPipeServerStream pipeServer;
+            if (OperatingSystem.IsWindows())
+            {
+                PipeSecurity ps = new PipeSecurity();
+                ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-5-32-545"), PipeAccessRights.FullControl, AccessControlType.Allow));
+                ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+                pipeServer = NamedPipeServerStreamAcl.Create(m_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.None, 1024, 1024, ps, HandleInheritability.Inheritable);
+            }
+            else
+            {
+                pipeServer = new NamedPipeServerStream(m_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.None, 1024, 1024);
+            }
+            using (pipeServer)
             {
                 pipeServer.WaitForConnection();
                 var source = new CommandDispatcher(new CommandChannel(pipeServer));
                 source.Run();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            ThreadLogManager.StartDefaultSession().LogError(ex);
+            ThreadLogManager.RemoveThreadSession();
+            Thread.Sleep(1000);
         }
     }
 }

@@ -296,7 +296,7 @@ internal class DropFolderService
     /// <returns></returns>
     Stream CreateDropStream(string folder)
     {
-        var randomFileName = $"{folder}\\{Guid.NewGuid().ToString()}.eml";
+        var randomFileName = Path.Combine(folder, $"{Guid.NewGuid().ToString()}.eml");
         return new FileStream(randomFileName, FileMode.CreateNew, FileAccess.Write, FileShare.None);
     }
 

@@ -11,7 +11,7 @@ namespace ZalnoNix
     public class ServerConnection
     {
         private object _sync = new object();
-        private readonly string _PIPE_NAME = "BELDATEC_PIPE_2";
+        private readonly string _PIPE_NAME = "b59336c8-1faf-4868-8725-79c2b8cfe856";
         private NamedPipeClientStream _pipe;
         private CommandChannel _pipeReader;
         private bool _connected;

@@ -16,7 +16,7 @@ internal class MailQueueDatabase
     private SQLiteConnection _connection;
 
     private long _lastMsgId = -1;
-    private string _dbFile = string.Format("{0}\\InQueue.v1.db", AppPaths.DbFolder);
+    private string _dbFile = Path.Combine(AppPaths.DbFolder, "InQueue.v1.db");
     private string _connectionString = "";
 
     private Dictionary<long, MailItem> _cachedMailDict = new Dictionary<long, MailItem>();

@@ -9,7 +9,7 @@ using DravaZo.Extension;
 using DravaZo.Inbound;
 using DravaZo.Mime;
 
-internal class SmtpSession3
+internal partial class SmtpSession
 {
     private bool isImplicitTls;
 
@@ -41,7 +41,7 @@ internal class SmtpSession3
 
     private long receivedBytes = 0;
 
-    public SmtpSession3(Socket socket, bool implicitTls, InboundConnector inboundConnector)
+    public SmtpSession(Socket socket, bool implicitTls, InboundConnector inboundConnector)
     {
         connector = inboundConnector;
         config = inboundConnector.Config;
@@ -318,6 +318,11 @@ internal class SmtpSession3
 
     private async Task<bool> ReadMessageBodyAsync()
     {
+        if (!ServerHost.IsTestMode)
+        {
+            return await StoreMessageBodyAsync();
+        }
+
         ByteBuffer line;
         do
         {
@@ -409,6 +414,7 @@ internal class SmtpSession3
     private async Task<string> ReadCommandLineAsync()
     {
         string text = (await connection.ReadLineAsync()).ToString();
+        LogDialog(text, false);
 
         return text;
     }
@@ -430,6 +436,7 @@ internal class SmtpSession3
     private async Task SendResponseAsync(string response)
     {
         string text = (!response.EndsWith("\r\n")) ? string.Format("{0}\r\n", response) : response;
+        LogDialog(text, true);
 
         await connection.WriteStringAsync(text);
     }

@@ -164,7 +164,7 @@ internal class LogSessionRegistry
             }
 
             DateTime date = DateTime.Now;
-            string filename = String.Format(@"{0}\{1}.{2:0000}{3:00}{4:00}.txt", AppPaths.LogFolder, string.IsNullOrEmpty(session.Name) ? "Server" : session.Name, date.Year, date.Month, date.Day);
+            string filename = Path.Combine(AppPaths.LogFolder, String.Format("{0}.{1:0000}{2:00}{3:00}.txt", string.IsNullOrEmpty(session.Name) ? "Server" : session.Name, date.Year, date.Month, date.Day));
 
             var now = DateTime.Now;
             StringBuilder builder = new StringBuilder();

@@ -10,6 +10,7 @@ internal class ThreadLogManager
     private static Dictionary<int, SmtpSessionLogger> _sessions = new Dictionary<int, SmtpSessionLogger>();
     private static object _tableLock = new object();
     public static readonly string DefaultSessionName = "Server";
+    public static readonly string ServerSessionName = DefaultSessionName;
     public static bool LoggingEnabled = true;
 
     #endregion
@@ -161,7 +162,7 @@ internal class ThreadLogManager
             }
 
             DateTime date = DateTime.Now;
-            string filename = String.Format(@"{0}\{1}.{2:0000}{3:00}{4:00}.txt", AppPaths.LogFolder, string.IsNullOrEmpty(session.Name) ? "Server" : session.Name, date.Year, date.Month, date.Day);
+            string filename = Path.Combine(AppPaths.LogFolder, String.Format("{0}.{1:0000}{2:00}{3:00}.txt", string.IsNullOrEmpty(session.Name) ? "Server" : session.Name, date.Year, date.Month, date.Day));
 
             var now = DateTime.Now;
             StringBuilder builder = new StringBuilder();

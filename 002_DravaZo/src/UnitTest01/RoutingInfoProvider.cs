@@ -186,7 +186,7 @@ class RoutingRuleStore
         {
             logger.lqov(string.Format("Checking routing rule configuration file: {0}", AppPaths.RulesFile));
 
-            if (!File.Exists(AppPaths.rfke))
+            if (!File.Exists(AppPaths.RulesFile))
             {
                 logger.lqov("File doesn't exist, return");
                 return;
@@ -220,6 +220,7 @@ class RoutingRuleStore
 
         try
         {
+            Directory.CreateDirectory(AppPaths.RoutingConfigFolder);
             using (FileStream stream = new FileStream(AppPaths.RulesFile, FileMode.Create, FileAccess.Write,
                 FileShare.None))
             {

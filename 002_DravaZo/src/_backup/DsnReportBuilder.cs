@@ -287,7 +287,7 @@ internal class DsnReportBuilder
 
     private static void SaveToBadFolder(MailItem mailItem)
     {
-		string path = string.Format("{0}\\{1}.eml", AppPaths.BadFolder, Guid.NewGuid().ToString());
+		string path = Path.Combine(AppPaths.BadFolder, string.Format("{0}.eml", Guid.NewGuid().ToString()));
 		using (FileStream fileStream = File.Create(path))
 		{
 			using (Stream readStream = mailItem.GetMimeReadStream())

@@ -80,8 +80,8 @@ class PickupController {
         }
 
         // 相对于根目录
-        if(pickupFolder.Path.IndexOf(":") == -1 && !pickupFolder.Path.StartsWith("//")) {
-            pickupFolder.Path = string.Format("{0}\\{1}", AppPaths.BaseFolder, pickupFolder.Path);
+        if(!Path.IsPathRooted(pickupFolder.Path)) {
+            pickupFolder.Path = Path.Combine(AppPaths.BaseFolder, pickupFolder.Path);
         }
 
         if (!Directory.Exists(pickupFolder.Path)) {
@@ -182,8 +182,8 @@ class PickupController {
     // 重建
     private void RebuildPickup(PickupFolder pickupFolder) {
         string fullPath = pickupFolder.Path;
-        if(fullPath.IndexOf(':') == -1 && !fullPath.StartsWith("//")) {
-            fullPath = string.Format("{0}\\{1}", AppPaths.BaseFolder, pickupFolder.Path);
+        if(!Path.IsPathRooted(fullPath)) {
+            fullPath = Path.Combine(AppPaths.BaseFolder, pickupFolder.Path);
         }
 
         if(!Directory.Exists(fullPath)) {

@@ -66,13 +66,13 @@ class DkimCommands
                 throw new Exception("No Dkim configuration specified!");
             }
             string setting = request.Parameters[0];
-            bool generateKey = false;
+            bool use2048 = false;
             if (request.Parameters.Length > 1 && string.Compare(request.Parameters[1], "true", true) == 0)
             {
-                generateKey = true;
+                use2048 = true;
             }
             DravaZo.Dkim.DkimConfig config = JsonConvert.DeserializeObject<DravaZo.Dkim.DkimConfig>(setting);
-            DkimConfigProvider.AddConfig(config, generateKey);
+            DkimConfigProvider.AddConfig(config, use2048);
             string result = JsonConvert.SerializeObject(config);
             logger.LogInformation("Dkim created.");
             logger.LogCommand(HidePrivateKey(result));
@@ -109,14 +109,14 @@ class DkimCommands
             }
             string setting = request.Parameters[0];
             bool generateKey = false;
-            bool keepKey = false;
+            bool use2048 = false;
             if (request.Parameters.Length > 1 && string.Compare(request.Parameters[1], "true", true) == 0)
             {
                 generateKey = true;
             }
             if (request.Parameters.Length > 2 && string.Compare(request.Parameters[2], "true", true) == 0)
             {
-                keepKey = true;
+                use2048 = true;
             }
             DravaZo.Dkim.DkimConfig config = JsonConvert.DeserializeObject<DravaZo.Dkim.DkimConfig>(setting);
             if (string.IsNullOrEmpty(config.PrivateKey))
@@ -124,7 +124,7 @@ class DkimCommands
                 generateKey = true;
             }
 
-            DkimConfigProvider.UpdateConfig(config, generateKey, keepKey);
+            DkimConfigProvider.UpdateConfig(config, generateKey, use2048);
             string result = JsonConvert.SerializeObject(config);
             logger.LogInformation("Dkim updated.");
             logger.LogCommand(HidePrivateKey(result));

@@ -312,9 +312,8 @@ internal class AcceptedDomainProvider
 	{
 
 		//Delete the cached file
-		string f = string.Format(@"{0}\d.{1}.json",
-			AppPaths.DomainConfigFolder,
-			domainName);
+		string f = Path.Combine(AppPaths.DomainConfigFolder,
+			string.Format("d.{0}.json", domainName));
 
 		if (File.Exists(f))
 		{
@@ -365,8 +364,8 @@ internal class AcceptedDomainProvider
 	private void ProcSave(AcceptedDomain item)
 	{
 		using (FileStream fs = new FileStream(
-			string.Format(@"{0}\d.{1}.json",
-				AppPaths.DomainConfigFolder, item.Domain),
+			Path.Combine(AppPaths.DomainConfigFolder,
+				string.Format("d.{0}.json", item.Domain)),
 			FileMode.Create, FileAccess.Write, FileShare.None))
 		{
 			string sItem = JsonConvert.SerializeObject(item, Formatting.Indented);

@@ -20,9 +20,9 @@ internal class JournalStore
 
     private JournalConfig __config = new JournalConfig();
 
-    private string __configFile = string.Format(@"{0}\JournalConfig.json", AppPaths.LogFolder);
+    private string __configFile = Path.Combine(AppPaths.LogFolder, "JournalConfig.json");
 
-    private string __dbFile = string.Format(@"{0}\Journal.v1.db", AppPaths.LogFolder);
+    private string __dbFile = Path.Combine(AppPaths.LogFolder, "Journal.v1.db");
 
     private string __connectionString = "";
 

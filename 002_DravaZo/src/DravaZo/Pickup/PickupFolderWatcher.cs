@@ -98,9 +98,9 @@ class PickupFolderWatcher
     private bool ProcessFolder()
     {
         string path = this.PickupFolder.Path;
-        if (path.IndexOf(':') == -1 && !path.StartsWith("//"))
+        if (!Path.IsPathRooted(path))
         {
-            path = string.Format("{0}\\{1}", AppPaths.BaseFolder, this.PickupFolder.Path);
+            path = Path.Combine(AppPaths.BaseFolder, this.PickupFolder.Path);
         }
 
         string[] files = Directory.GetFiles(path, "*.eml");

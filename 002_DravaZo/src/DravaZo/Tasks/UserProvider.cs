@@ -17,7 +17,7 @@ internal class UserProvider
     private readonly Dictionary<string, UserConfig> _users =
         new Dictionary<string, UserConfig>(StringComparer.OrdinalIgnoreCase);
 
-    private readonly string _dbFile = string.Format("{0}\\Users.v1.db", (object)AppPaths.DbFolder);
+    private readonly string _dbFile = Path.Combine(AppPaths.DbFolder, "Users.v1.db");
     private string _dbConnString = "";
 
     private struct TableDefinition

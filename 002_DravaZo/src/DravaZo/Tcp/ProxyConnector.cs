@@ -423,6 +423,15 @@ internal partial class ProxyConnector
 		}
 		return array;
 	}
+	private byte[] BuildSocks5Greeting(bool withAuth)
+	{
+		// version 5; methods: 0 = no authentication, 2 = username/password
+		if (withAuth)
+		{
+			return new byte[] { 5, 2, 0, 2 };
+		}
+		return new byte[] { 5, 1, 0 };
+	}
 	private byte[] BuildHttpConnectRequest(OutboundServer server, string extraHeader = null)
 	{
 		StringBuilder stringBuilder = new StringBuilder();

@@ -235,7 +235,7 @@ class UserCommands
 
             string keyword = req.Parameters[0];
             
-            int count = UserProvider.GetUserCount(keyword);
+            int count = (int)UserProvider.GetUserCount(keyword);
 
             string countStr = string.Format("{0}", count);
 

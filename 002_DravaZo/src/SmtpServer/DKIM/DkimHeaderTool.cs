@@ -59,7 +59,7 @@ internal class DkimSigner2
             return signedHeaders;
 
         System.Text.StringBuilder sb = new System.Text.StringBuilder();
-        string[] parts = signedHeaders.Split(":".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+        string[] parts = signedHeaders.Split(":, ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
         bool has_message_id = false;
 
         for (int i = 0; i < parts.Length; i++)

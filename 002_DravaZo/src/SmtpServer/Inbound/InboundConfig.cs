@@ -1,13 +1,10 @@
 using System;
 using System.Runtime.CompilerServices;
 
-using DravaZo.Utilities.Basic;
 using DravaZo.Tcp;
-using DravaZo.Utilities.Converters;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DravaZo.Utilities;
 using DravaZo.Log;
 
 namespace DravaZo.Inbound

@@ -2,7 +2,6 @@ using System;
 
 using Newtonsoft.Json;
 
-using ZalnoNix;
 using DravaZo.Cmdlet;
 
 

@@ -2,7 +2,6 @@ using System;
 
 using Newtonsoft.Json;
 
-using ZalnoNix;
 using DravaZo.Cmdlet;
 using DravaZo.Domain;
 
@@ -23,6 +22,10 @@ namespace DravaZo.Domain
 		private string[] mstrUsers;
 		private string[] mstrRemoteUsers;
 		private string mstrDropFolder;
+		private string[] mstrAcceptUsers;
+		private string[] mstrRejectUsers;
+		private bool mblnAcceptOthers;
+		private bool mblnRejectAllUsers;
 
 		#endregion
 
@@ -82,6 +85,48 @@ namespace DravaZo.Domain
 		{
 			get { return this.mstrDropFolder; }
 			set { this.mstrDropFolder = value; }
+		}
+
+
+		public string[] AcceptUsers
+		{
+			get { return this.mstrAcceptUsers; }
+			set { this.mstrAcceptUsers = value; }
+		}
+
+
+		public string[] RejectUsers
+		{
+			get { return this.mstrRejectUsers; }
+			set { this.mstrRejectUsers = value; }
+		}
+
+
+		public bool AcceptOthers
+		{
+			get { return this.mblnAcceptOthers; }
+			set { this.mblnAcceptOthers = value; }
+		}
+
+
+		public bool RejectAllUsers
+		{
+			get { return this.mblnRejectAllUsers; }
+			set { this.mblnRejectAllUsers = value; }
+		}
+
+
+		[JsonIgnore]
+		public string[] LocalUsers
+		{
+			get { return this.mstrUsers; }
+		}
+
+
+		[JsonIgnore]
+		public string[] RejectedUsers
+		{
+			get { return this.mstrRemoteUsers; }
 		}
 
 		#endregion

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 internal class AppPaths
 {
@@ -8,36 +9,35 @@ internal class AppPaths
     private static AppPaths app = new AppPaths();
 
     //root folders
-    private static string pathThisFile = System.Reflection.Assembly.GetAssembly(app.GetType()).Location;
-    private static string pathRootFolder = pathThisFile.Substring(0, pathThisFile.LastIndexOf('\\'));
+    private static string pathRootFolder = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
     public static string BaseFolder = pathRootFolder;
-    public static string QueueFolder = string.Format(@"{0}\Queue", pathRootFolder);
-    public static string DbFolder = string.Format(@"{0}\Db", pathRootFolder);
+    public static string QueueFolder = Path.Combine(pathRootFolder, "Queue");
+    public static string DbFolder = Path.Combine(pathRootFolder, "Db");
 
     // config root folder
-    public static string ConfigFolder = string.Format(@"{0}\Config", pathRootFolder);
+    public static string ConfigFolder = Path.Combine(pathRootFolder, "Config");
     // INBOUND CONFIG
-    public static string InboundConfigFolder = string.Format(@"{0}\Config\Inbound", pathRootFolder);
-    public static string ReceiveConnectorsFile = string.Format(@"{0}\Config\Inbound\ReceiveConnectors.json", pathRootFolder);
+    public static string InboundConfigFolder = Path.Combine(pathRootFolder, "Config", "Inbound");
+    public static string ReceiveConnectorsFile = Path.Combine(pathRootFolder, "Config", "Inbound", "ReceiveConnectors.json");
     // DOMAIN
-    public static string DomainConfigFolder = string.Format(@"{0}\Config\Domain", pathRootFolder);
+    public static string DomainConfigFolder = Path.Combine(pathRootFolder, "Config", "Domain");
     // DKIM
-    public static string DkimConfigFolder = string.Format(@"{0}\Config\Dkim", pathRootFolder);
+    public static string DkimConfigFolder = Path.Combine(pathRootFolder, "Config", "Dkim");
     // PICKUP
-    public static string PickupConfigFolder = string.Format(@"{0}\Config\Pickup", pathRootFolder);
-    public static string PickupFoldersFile = string.Format(@"{0}\Config\Pickup\PickupFolders.json", pathRootFolder);
+    public static string PickupConfigFolder = Path.Combine(pathRootFolder, "Config", "Pickup");
+    public static string PickupFoldersFile = Path.Combine(pathRootFolder, "Config", "Pickup", "PickupFolders.json");
     // OUTBOUND
-    public static string OutboundConfigFolder = string.Format(@"{0}\Config\Outbound", pathRootFolder);
-    public static string SendConnectorsFile = string.Format(@"{0}\Config\Outbound\SendConnectors.json", pathRootFolder);
-    public static string DropConnectorsFile = string.Format(@"{0}\Config\Outbound\DropConnectors.json", pathRootFolder);
+    public static string OutboundConfigFolder = Path.Combine(pathRootFolder, "Config", "Outbound");
+    public static string SendConnectorsFile = Path.Combine(pathRootFolder, "Config", "Outbound", "SendConnectors.json");
+    public static string DropConnectorsFile = Path.Combine(pathRootFolder, "Config", "Outbound", "DropConnectors.json");
     // ROUTING
-    public static string RoutingConfigFolder = string.Format(@"{0}\Config\Routing", pathRootFolder);
-    public static string RulesFile = string.Format(@"{0}\Config\Routing\Rules.json", pathRootFolder);
+    public static string RoutingConfigFolder = Path.Combine(pathRootFolder, "Config", "Routing");
+    public static string RulesFile = Path.Combine(pathRootFolder, "Config", "Routing", "Rules.json");
 
-    public static string DropFolder = string.Format(@"{0}\Drop", pathRootFolder);
-    public static string PickupFolder = string.Format(@"{0}\Pickup", pathRootFolder);
-    public static string BadFolder = string.Format(@"{0}\Bad", pathRootFolder);
-    public static string LogFolder = string.Format(@"{0}\Log", pathRootFolder);
+    public static string DropFolder = Path.Combine(pathRootFolder, "Drop");
+    public static string PickupFolder = Path.Combine(pathRootFolder, "Pickup");
+    public static string BadFolder = Path.Combine(pathRootFolder, "Bad");
+    public static string LogFolder = Path.Combine(pathRootFolder, "Log");
 
 
 

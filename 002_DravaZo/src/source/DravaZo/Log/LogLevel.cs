@@ -21,6 +21,8 @@ namespace DravaZo.Log {
         /// <summary>
         /// 记录所有日志
         /// </summary>
-        FullDebug = 3
+        FullDebug = 3,
+
+        NONE = OnlyError
     }
 }

@@ -4,6 +4,10 @@ namespace DravaZo.Mime {
 
         Full=1,
 
-        Headers=2
+        Headers=2,
+
+        None=NotSpecified,
+
+        UseDefault=NotSpecified
     }
 }

@@ -8,6 +8,8 @@ namespace DravaZo.Mime {
 
         Delay=4,
 
-        Never=8
+        Never=8,
+
+        None=NotSpecified
     }
 }

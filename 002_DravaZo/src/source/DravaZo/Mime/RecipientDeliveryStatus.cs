@@ -18,6 +18,10 @@ namespace DravaZo.Mime {
 
         Delivered = 7,
 
-        Aborted = 8
+        Aborted = 8,
+
+        BadFail = PermantFail,
+
+        GoodFail = Expired
     }
 }

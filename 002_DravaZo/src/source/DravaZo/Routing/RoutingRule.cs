@@ -5,5 +5,7 @@ namespace DravaZo.Routing {
         InList,
 
         NotInList,
+
+        None = All,
     }
 }

@@ -272,7 +272,7 @@ class OutboundThrottle
         _DomainThrottles.GlobalThrottle.BeginHold2(domain);
     }
 
-    void CommitConnection(string ip, string domain)
+    void CommitConnectionInternal(string ip, string domain)
     {
         _ServerThrottles.GlobalThrottle.CommitHold2(ip);
         _DomainThrottles.GlobalThrottle.CommitHold2(domain);
@@ -282,11 +282,11 @@ class OutboundThrottle
     void ReleaseAllInternal(string ip, string domain)
     {
         CloseConnection(ip, domain);
-        CancelConnection(ip, domain);
+        CancelConnectionInternal(ip, domain);
         CancelMessages(ip, domain);
     }
 
-    void CancelConnection(string ip, string domain)
+    void CancelConnectionInternal(string ip, string domain)
     {
         if (!_Whitelist.Contains(_useDns ? domain : ip))
         {
@@ -308,7 +308,7 @@ class OutboundThrottle
         _DomainThrottles.ClientThrottle.BeginHold2(domain);
     }
 
-    void CommitMessage(string ip, string domain)
+    void CommitMessageInternal(string ip, string domain)
     {
         _ServerThrottles.ClientThrottle.CommitHold2(ip);
         _DomainThrottles.ClientThrottle.CommitHold2(domain);
@@ -352,7 +352,7 @@ class OutboundThrottle
         lock (_SyncObject)
         {
             LastActivity = DateTime.UtcNow;
-            CommitConnection(ip, domain);
+            CommitConnectionInternal(ip, domain);
             RemoveFromWhitelist(ip, domain);
         }
     }
@@ -363,7 +363,7 @@ class OutboundThrottle
         {
             LastActivity = DateTime.UtcNow;
             CloseConnection(ip, domain);
-            CancelConnection(ip, domain);
+            CancelConnectionInternal(ip, domain);
             AddToWhitelist(ip, domain);
         }
     }
@@ -382,7 +382,7 @@ class OutboundThrottle
         lock (_SyncObject)
         {
             LastActivity = DateTime.UtcNow;
-            CommitMessage(ip, domain);
+            CommitMessageInternal(ip, domain);
             RemoveFromWhitelist(ip, domain);
         }
     }
@@ -395,6 +395,13 @@ class OutboundThrottle
             CancelMessage(ip, domain);
         }
     }
+
+    public bool TryAcquireConnection(string ip, string domain, bool isConnection) => TryAcquire(ip, domain, isConnection);
+    public void ResetConnection(string ip, string domain) => ReleaseAll(ip, domain);
+    public void CommitConnection(string ip, string domain) => ReleaseSession(ip, domain);
+    public void CancelConnection(string ip, string domain) => ReleaseFailed(ip, domain);
+    public void CommitMessage(string ip, string domain) => ReleaseMessage(ip, domain);
+    public void RecordFailure(string ip, string domain) => CountMessage(ip, domain);
 
     #endregion
 

@@ -175,6 +175,7 @@ internal class ServerHost
         logger.logMessageWithNewLine("* Start dkim and inbound queue");
         DkimDispatcher.StartWorker();
 
+        RoutingRuleStore.Start();
         logger.logMessageWithNewLine("* Starting categorizer");
         OutboundRouter.Start();
 
