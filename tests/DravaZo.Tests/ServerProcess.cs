@@ -24,10 +24,11 @@ sealed class ServerProcess : IDisposable
 
     public ServerProcess()
     {
-        string testBin = AppContext.BaseDirectory;
-        string[] parts = testBin.TrimEnd('/').Split('/');
-        string configuration = parts[parts.Length - 2];
-        string serverBin = Path.GetFullPath(Path.Combine(testBin, "../../../../../002_DravaZo/bin", configuration, "net10.0"));
+        string testBin = AppContext.BaseDirectory.TrimEnd('/');
+        // bin/<Configuration>/net10.0 beside the project, or bin/<project>/<configuration> under an artifacts folder
+        string serverBin = Path.GetFileName(testBin) == "net10.0"
+            ? Path.GetFullPath(Path.Combine(testBin, "../../../../../002_DravaZo/bin", Path.GetFileName(Path.GetDirectoryName(testBin)), "net10.0"))
+            : Path.GetFullPath(Path.Combine(testBin, "../../DravaZo", Path.GetFileName(testBin)));
         Folder = Path.Combine(Path.GetTempPath(), "dravazo-" + Guid.NewGuid().ToString("N"));
         CopyFolder(serverBin, Folder);
         foreach (string data in new[] { "Config", "Db", "Queue", "Log", "Pickup", "Drop", "Bad" })
