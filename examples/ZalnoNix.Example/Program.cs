@@ -25,8 +25,16 @@ class Program
         foreach (var d in domains)
             Console.WriteLine("Accepted domain: " + d.Domain);
 
-        domains.Create(new AcceptedDomain { Domain = domain, IsEnabled = true });
-        Console.WriteLine("Created accepted domain: " + domains.Get(domain).Domain);
+        try
+        {
+            domains.Create(new AcceptedDomain { Domain = domain, IsEnabled = true });
+            Console.WriteLine("Created accepted domain: " + domains.Get(domain).Domain);
+        }
+        catch (Exception ex)
+        {
+            // the server's own message, e.g. when the domain exists already
+            Console.WriteLine("Server refused: " + ex.Message);
+        }
 
         var users = new UserCollection(connection);
         users.ExecuteQuery("*", 0, 100);

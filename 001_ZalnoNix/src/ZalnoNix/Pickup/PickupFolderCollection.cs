@@ -90,13 +90,7 @@ namespace DravaZo.Pickup
                               Parameters = new[] {name},
                           };
             m_Connection.Send(req);
-            PickupFolder[] folders = JsonConvert.DeserializeObject<PickupFolder[]>(m_Connection.ReadResponse().ResponseBody);
-            if (folders != null && folders.Length > 0)
-            {
-                return folders[0];
-            }
-
-            return null;
+            return JsonConvert.DeserializeObject<PickupFolder>(m_Connection.ReadResponse().ResponseBody);
         }
 
         /// <summary>
@@ -122,6 +116,22 @@ namespace DravaZo.Pickup
             m_Connection.Send(cr);
             m_Connection.ReadResponse();
             this.RemoveFromList(path);
+        }
+
+        /// <summary>
+        /// Creates the specified folder.
+        /// </summary>
+        /// <param name="folder">The folder.</param>
+        public void Create(PickupFolder folder)
+        {
+            var req = new CommandRequest
+                          {
+                              Command = CommandType.CreatePickupFolder,
+                              Parameters = new[] { JsonConvert.SerializeObject(folder) },
+                          };
+            m_Connection.Send(req);
+            m_Connection.ReadResponse();
+            m_Items.Add(folder);
         }
 
         /// <summary>

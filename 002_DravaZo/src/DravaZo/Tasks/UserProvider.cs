@@ -524,7 +524,7 @@ internal class UserProvider
             throw new Exception("User doesn't exist!");
         }
 
-        if (string.IsNullOrEmpty(userItem.Password))
+        if (string.IsNullOrEmpty(userItem.Password) || userItem.Password == user.Password)
         {
             userItem.Password = user.Password;
         }
@@ -662,6 +662,7 @@ internal class UserProvider
                 }
 
                 lastTime = DateTime.UtcNow;
+                ThreadLogManager.RemoveThreadSession();
             }
 
             Thread.Sleep(100);

@@ -159,7 +159,8 @@ class UserCommands
             return new CommandResponse()
             {
                 Command = req.Command,
-                Success = true
+                Success = true,
+                ResponseBody = JsonConvert.SerializeObject(config)
             };
         }
         catch (Exception ex)
@@ -238,6 +239,7 @@ class UserCommands
             int count = (int)UserProvider.GetUserCount(keyword);
 
             string countStr = string.Format("{0}", count);
+            ThreadLogManager.RemoveThreadSession();
 
 
             return new CommandResponse() 
@@ -249,6 +251,7 @@ class UserCommands
         }
         catch (Exception ex)
         {
+            ThreadLogManager.RemoveThreadSession();
             return new CommandResponse()
             {
                 Command = req.Command,

@@ -63,6 +63,7 @@ internal class JournalCommands
             JournalFilter filter = JsonConvert.DeserializeObject<JournalFilter>(req.Parameters[0]);
 
             string strMessage = string.Format("{0}", JournalStore.CountEntries(filter));
+            ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
         }
         catch (Exception e)
@@ -88,6 +89,7 @@ internal class JournalCommands
             JournalFilter filter = JsonConvert.DeserializeObject<JournalFilter>(req.Parameters[0]);
 
             string strMessage = JsonConvert.SerializeObject(JournalStore.SearchEntries(filter), Formatting.Indented);
+            ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
         }
         catch (Exception e)

@@ -86,7 +86,7 @@ internal class PickupFolderCommands
             PickupController.AddFolder(folder);
             smtpLog.Write("PickupFolder updated.");
             ThreadLogManager.RemoveThreadSession();
-            return new CommandResponse { Command = req.Command, Success = true };
+            return new CommandResponse { Command = req.Command, Success = true, ResponseBody = JsonConvert.SerializeObject(folder) };
         }
         catch (Exception e)
         {

@@ -113,6 +113,7 @@ class QueueViewerCommands
             QueueDatabase.RemoveRecipients(list.ToArray());
 
             smtpLog.Write("Messages were aborted.");
+            ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
@@ -138,6 +139,7 @@ class QueueViewerCommands
             QueueDatabase.RemoveAddressSpace(req.Parameters[0]);
 
             smtpLog.Write("Queue were cleared.");
+            ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
