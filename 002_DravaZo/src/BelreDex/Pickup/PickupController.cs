@@ -160,6 +160,7 @@ class PickupController {
 
     // 停止监控
     private void StaticDeletePickup(string folder) {
+        folder = Path.IsPathRooted(folder) ? folder : Path.Combine(AppPaths.BaseFolder, folder);
         if(m_pickupFolders.ContainsKey(folder)) {
             m_pickupFolders[folder].Stop();
 
@@ -171,6 +172,7 @@ class PickupController {
 
     // 获取投递任务
     private PickupFolder StaticGetPickup(string name) {
+        name = Path.IsPathRooted(name) ? name : Path.Combine(AppPaths.BaseFolder, name);
         if(m_pickupFolders.ContainsKey(name)) {
             return m_pickupFolders[name].PickupFolder;
         }

@@ -78,6 +78,7 @@ class PickupFolderWatcher
                     Thread.Sleep(100);
                 }
 
+                ThreadLogManager.RemoveThreadSession();
                 errorReported = false;
             }
             catch (Exception exp)
@@ -147,8 +148,15 @@ class PickupFolderWatcher
 
             return true;
         }
-        catch (Exception)
+        catch (IOException)
         {
+            return false;
+        }
+        catch (Exception e)
+        {
+            File.Move(file, Path.Combine(AppPaths.BadFolder, Path.GetFileName(file)), true);
+            ThreadLogManager.StartDefaultSession().LogError(string.Format("Pickup file {0} moved to {1}: {2}", file, AppPaths.BadFolder, e.Message));
+            ThreadLogManager.RemoveThreadSession();
             return false;
         }
     }
@@ -350,6 +358,11 @@ class PickupFolderWatcher
             if (ByteBuffer.IsBlankLine(line))
             {
                 break;
+            }
+
+            if (!ByteBuffer.EndsWithCrLf(line))
+            {
+                line = line.TrimEnd(ByteBuffer.NewLineChars) + (ByteBuffer)"\r\n";
             }
 
             //Folded header line
