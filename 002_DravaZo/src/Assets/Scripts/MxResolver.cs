@@ -15,6 +15,8 @@ class MxResolver
     public static MxRecord[] QueryMx(string domainName, string dnsAddr)
     {
         string strName = ExtractDomain(domainName);
+        if (!OperatingSystem.IsWindows())
+            return DnsMxLookup.QueryMx(strName, dnsAddr);
         IntPtr pExtra = CreateDnsServerList(dnsAddr);
 
         IntPtr pQueryResultsSet = IntPtr.Zero;

@@ -49,6 +49,8 @@ namespace DravaZo.Outbound
             this._Message = ex.Message;
             if (code == DNS_ERROR_INVALID_NAME)
             { this._Message = "Invalid domain name"; }
+            else if (code == DNS_ERROR_RCODE_NAME_ERROR)
+                this._Message = "DNS name does not exist";
             else if (code == ERROR_TIMEOUT)
                 this._Message = "Dns timeout";
             else if (code == WSAECONNRESET)

@@ -914,7 +914,7 @@ internal partial class ProxyConnector
 	private async Task ConnectSocks5Async(OutboundServer server)
 	{
 		await this.ConnectToHostAsync(server.Proxy.Server, server.Proxy.Port);
-		byte[] array = this.BuildSocks5Greeting(server.Proxy.User.Length > 0 && server.Proxy.Password.Length > 0);
+		byte[] array = this.BuildSocks5Greeting(!string.IsNullOrEmpty(server.Proxy.User) && !string.IsNullOrEmpty(server.Proxy.Password));
 		await this.connection.WriteAsync(array, 0, array.Length);
 		byte[] array2 = new byte[2];
 		await this.connection.ReadFullyAsync(array2, 0, array2.Length);
@@ -924,7 +924,7 @@ internal partial class ProxyConnector
 		}
 		if (array2[1] == 2)
 		{
-			if (server.Proxy.User.Length == 0 || server.Proxy.Password.Length == 0)
+			if (string.IsNullOrEmpty(server.Proxy.User) || string.IsNullOrEmpty(server.Proxy.Password))
 			{
 				throw new ProxyServerException(2, "User authentication is required by socks5 proxy server", this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
@@ -961,7 +961,7 @@ internal partial class ProxyConnector
 		{
 			throw new ProxyServerException(num, text.Trim(",.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 		}
-		if (server.Proxy.User.Length == 0 || server.Proxy.Password.Length == 0)
+		if (string.IsNullOrEmpty(server.Proxy.User) || string.IsNullOrEmpty(server.Proxy.Password))
 		{
 			throw new ProxyServerException(num, text.Trim(",.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 		}
