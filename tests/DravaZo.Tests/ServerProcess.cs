@@ -22,6 +22,9 @@ sealed class ServerProcess : IDisposable
 
     public string Folder { get; }
 
+    /// <summary>Extra environment variables for the server process.</summary>
+    public System.Collections.Generic.Dictionary<string, string> Environment { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
     public ServerProcess()
     {
         string testBin = AppContext.BaseDirectory.TrimEnd('/');
@@ -44,7 +47,7 @@ sealed class ServerProcess : IDisposable
     /// </summary>
     public void WriteReceiveConnectors(params object[] connectors)
     {
-        File.WriteAllText(Path.Combine(Folder, "Config", "Inbound", "ReceiveConnectors.json"), JsonConvert.SerializeObject(connectors));
+        File.WriteAllText(Path.Combine(Folder, "Config", "Inbound", "ReceiveConnectors.json"), JsonConvert.SerializeObject(connectors, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
     }
 
     /// <summary>
@@ -81,6 +84,8 @@ sealed class ServerProcess : IDisposable
             RedirectStandardError = true,
             UseShellExecute = false,
         };
+        foreach (var variable in Environment)
+            info.Environment[variable.Key] = variable.Value;
         _process = Process.Start(info);
         _process.OutputDataReceived += (s, e) => { };
         _process.ErrorDataReceived += (s, e) => { };

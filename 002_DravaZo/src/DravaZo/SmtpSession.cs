@@ -1,5 +1,8 @@
+using System;
 using System.Text;
 using System.Threading.Tasks;
+using DravaZo.Extension;
+using DravaZo.Inbound;
 using DravaZo.Mime;
 
 /// <summary>
@@ -52,19 +55,142 @@ internal partial class SmtpSession
 
     private async Task<bool> StoreMessageBodyAsync()
     {
-        ByteBuffer line;
-        do
+        BufferedWriter writer = new BufferedWriter(mailItem.CreateWriteStream(), true);
+        try
         {
-            line = await connection.ReadLineAsync();
-            receivedBytes += line.Length;
+            writer.WriteSegment((ByteBuffer)BuildReceivedHeader());
+            ByteBuffer line;
+            while (!IsEndOfData(line = await connection.ReadLineAsync()))
+            {
+                receivedBytes += line.Length;
+                if (line.Length > 0 && line[0] == '.')
+                {
+                    line = line.Skip(1);
+                }
+                if (!ByteBuffer.EndsWithCrLf(line))
+                {
+                    line = line.TrimEnd(ByteBuffer.NewLineChars);
+                    line += (ByteBuffer)"\r\n";
+                }
+                writer.WriteSegment(line);
+            }
+            writer.FlushBuffer();
         }
-        while (!IsEndOfData(line));
+        finally
+        {
+            writer.CloseStream();
+        }
 
-        await SendResponseAsync("451 4.3.0 Message store is not available\r\n");
+        mailItem.LocalEndPoint = connection.LocalEndPoint;
+        mailItem.Authenticator = authenticated ? authenticatedUser : "ip:" + connection.RemoteEndPoint.Address;
+        bool stored = true;
+        try
+        {
+            JournalService.JournalMessage(mailItem);
+        }
+        catch (Exception ex)
+        {
+            stored = false;
+            ThreadLogManager.CurrentSession.LogError(ex);
+            ThreadLogManager.RemoveThreadSession();
+            DeleteMessageFile();
+        }
+        await SendResponseAsync(stored ? "250 2.6.0 Queued mail for delivery\r\n" : "451 4.3.0 Failed to store the message\r\n");
+        if (stored)
+        {
+            connector.Statistic.OnMessageReceived(receivedBytes, mailItem.Recipients.Count);
+            CommandOutbox.MessageReceived((int)Math.Max(1L, receivedBytes / 1024L));
+        }
+        ReleaseMessageHold(stored);
 
         mailItem = new MailItem();
         mailItem.OriginatingDomain = clientDomain;
         mailItem.OriginatingEndpoint = connection.RemoteEndPoint;
         return true;
+    }
+
+    private string BuildReceivedHeader()
+    {
+        return string.Format("Received: from {0} ([{1}])\r\n by {2} ([{3}]) with {4};\r\n {5}\r\n", clientDomain, connection.RemoteEndPoint.Address, heloDomain, connection.LocalEndPoint.Address, tlsEstablished ? "ESMTPS" : "ESMTP", DateTimeExtenstions.Rfc822UtcNow());
+    }
+
+    private bool connectionHeld;
+    private bool messageHeld;
+    private bool userHeld;
+
+    private async Task<bool> AcceptConnectionAsync()
+    {
+        if (!IsAllowed(config.ConnectionIPAddress))
+        {
+            await SendResponseAsync("554 5.7.1 Connection refused\r\n");
+            return false;
+        }
+        connectionHeld = connector.Gate.TryAcquireConnection(connection.RemoteEndPoint);
+        if (!connectionHeld)
+        {
+            await SendResponseAsync("421 4.7.0 Too many connections, try again later\r\n");
+        }
+        return connectionHeld;
+    }
+
+    private bool IsAllowed(AcceptedIPAddresses addresses)
+    {
+        bool listed = new AddressFilter(addresses.IPAddressList).Matches(connection.RemoteEndPoint.Address.ToString());
+        return addresses.Control == IPAddressControl.DenyAllExceptInList ? listed : !listed;
+    }
+
+    private bool CanRelayTo(RoutingAddress address)
+    {
+        return AcceptedDomainProvider.ContainsDomain(address.DomainPart) || authenticated || IsAllowed(config.RelayIPAddress);
+    }
+
+    private async Task<bool> AcquireMessageHoldAsync()
+    {
+        string ip = connection.RemoteEndPoint.Address.ToString();
+        if (!connector.Gate.TryAcquireMessage(ip))
+        {
+            await SendResponseAsync("450 4.7.0 Message rate limit exceeded, try again later\r\n");
+            return false;
+        }
+        if (authenticated && !connector.Gate.TryBeginUserHold(authenticatedUser))
+        {
+            connector.Gate.CountMessage(ip);
+            await SendResponseAsync("450 4.7.0 User message rate limit exceeded, try again later\r\n");
+            return false;
+        }
+        messageHeld = true;
+        userHeld = authenticated;
+        return true;
+    }
+
+    private void ReleaseMessageHold(bool stored)
+    {
+        if (!messageHeld)
+        {
+            return;
+        }
+        string ip = connection.RemoteEndPoint.Address.ToString();
+        if (stored)
+        {
+            connector.Gate.ReleaseMessage(ip);
+            if (userHeld) connector.Gate.CommitUserHold(authenticatedUser);
+        }
+        else
+        {
+            connector.Gate.CountMessage(ip);
+            if (userHeld) connector.Gate.CancelUserHold(authenticatedUser);
+        }
+        messageHeld = userHeld = false;
+    }
+
+    private void ResetAfterTls()
+    {
+        DeleteMessageFile();
+        ReleaseMessageHold(false);
+        helloReceived = false;
+        authenticated = false;
+        authenticatedUser = string.Empty;
+        mailItem = new MailItem();
+        mailItem.OriginatingEndpoint = connection.RemoteEndPoint;
     }
 }

@@ -46,9 +46,9 @@ internal partial class SmtpSession
         connector = inboundConnector;
         config = inboundConnector.Config;
 
-        certificateThumbprint = config.Certificate.Thumbprint;
+        certificateThumbprint = config.Certificate?.Thumbprint ?? string.Empty;
 
-        heloDomain = config.HeloDomain;
+        heloDomain = config.HeloDomain ?? ServerHost.HostName;
 
         this.IsImplicitTls = implicitTls;
 
@@ -73,8 +73,10 @@ internal partial class SmtpSession
                 mailItem = new MailItem();
                 mailItem.OriginatingEndpoint = connection.RemoteEndPoint;
                 CommandOutbox.ConnectionOpened();
+                connector.Statistic.OnConnected(connection.RemoteEndPoint);
 
                 await StartImplicitTlsAsync();
+                if (!await AcceptConnectionAsync()) return;
                 await SendBannerAsync();
 
                 while (await ProcessCommandsAsync()) ;
@@ -90,9 +92,12 @@ internal partial class SmtpSession
                 connection.RemoteEndPoint.ToString(),
                 connection.LocalEndPoint.ToString()
             }));
+            ReleaseMessageHold(false);
             CloseConnection();
             OnSessionEnded();
             CommandOutbox.ConnectionClosed();
+            connector.Statistic.OnDisconnected(connection.RemoteEndPoint);
+            if (connectionHeld) connector.Gate.ReleaseConnection(connection.RemoteEndPoint);
         }
     }
 
@@ -210,6 +215,12 @@ internal partial class SmtpSession
 
         string text3 = Encoding.UTF8.GetString(Convert.FromBase64String(text2));
 
+        if (!ServerHost.IsTestMode && !UserProvider.ValidateLogin(textUser, text3))
+        {
+            await SendResponseAsync("535 5.7.8 Authentication credentials invalid\r\n");
+            return true;
+        }
+
         authenticated = true;
         authenticatedUser = textUser;
 
@@ -256,6 +267,7 @@ internal partial class SmtpSession
             await SendResponseAsync("501 5.5.4 Invalid address or additional parameters\r\n");
             return;
         }
+        if (!await AcquireMessageHoldAsync()) return;
         mailItem.ReturnPath = returnPath;
         mailItem.DsnFormat = format;
         mailItem.EnvelopeId = envelopeId;
@@ -283,6 +295,7 @@ internal partial class SmtpSession
         await connection.StartTlsServerWithDefaultTimeoutAsync(certificate, config.Tls);
 
         tlsEstablished = true;
+        ResetAfterTls();
     }
 
     private async Task HandleHeloAsync(string argument)
@@ -366,6 +379,7 @@ internal partial class SmtpSession
         }
         ColorConsole.WriteSuccess(sb.ToString());
         CommandOutbox.MessageReceived((int)num2);
+        ReleaseMessageHold(!flag);
 
         mailItem = new MailItem();
         mailItem.OriginatingDomain = clientDomain;
@@ -381,6 +395,7 @@ internal partial class SmtpSession
     private async Task HandleResetAsync()
     {
         DeleteMessageFile();
+        ReleaseMessageHold(false);
         mailItem = new MailItem();
         mailItem.OriginatingDomain = clientDomain;
         mailItem.OriginatingEndpoint = connection.RemoteEndPoint;
@@ -401,6 +416,10 @@ internal partial class SmtpSession
             if (!flag)
             {
                 await SendResponseAsync("501 5.5.4 Invalid address or additional parameters\r\n");
+            }
+            else if (!ServerHost.IsTestMode && !CanRelayTo(recipient.Address))
+            {
+                await SendResponseAsync("550 5.7.1 Unable to relay\r\n");
             }
             else
             {
@@ -429,6 +448,7 @@ internal partial class SmtpSession
         string text = config.Banner;
         text = text.Replace("<ServerName>", heloDomain);
         text = text.Replace("<Rfc822UtcDateTime>", DateTimeExtenstions.Rfc822UtcNow());
+        text = text.Replace("<Version>", ServerHost.Version);
 
         await SendResponseAsync(text);
     }

@@ -147,6 +147,7 @@ internal class TcpConnection
         if ((tlsOption & TlsOption.Tls) == TlsOption.Tls) protocols = protocols | SslProtocols.Tls;
         if ((tlsOption & TlsOption.Tls11) == TlsOption.Tls11) protocols = protocols | SslProtocols.Tls11;
         if ((tlsOption & TlsOption.Tls12) == TlsOption.Tls12) protocols = protocols | SslProtocols.Tls12;
+        if (protocols != SslProtocols.None) protocols = (protocols & ~SslProtocols.Tls) | SslProtocols.Tls12 | SslProtocols.Tls13;
         return protocols;
     }
 
@@ -179,6 +180,7 @@ internal class TcpConnection
             stream = sslStream;
             TlsProtocol = sslStream.SslProtocol.ToString();
             IsSecure = true;
+            lineBuffer = new ByteBuffer();
         }
         else throw authTask.Exception.InnerException;
     }

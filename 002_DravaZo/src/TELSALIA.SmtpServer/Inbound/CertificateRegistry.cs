@@ -80,7 +80,7 @@ class CertificateRegistry
 			X509Certificate2Collection certs = null;
 			if (!storeCache.ContainsKey(storeName))
 			{
-				X509Store store = new X509Store(storeName, StoreLocation.LocalMachine);
+				X509Store store = new X509Store(storeName, OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
 				store.Open(OpenFlags.ReadOnly);
 				storeCache[storeName] = store;
 			}

@@ -37,7 +37,7 @@ internal class AddressFilter
 		foreach (string pattern in m_Patterns)
 		{
 			if (string.IsNullOrEmpty(pattern))
-				return false;
+				continue;
 			if (pattern.IndexOfAny("*?".ToCharArray()) != -1)
 			{
 				if (WildcardMatcher.IsMatchIgnoreCase(address, pattern))

@@ -61,6 +61,19 @@ class InboundThrottle
     {
         UnlimitedCounters = new RateLimiter(0, 0);
         MessageRate = new RateLimiter(_config.Limit.MessageRate, _config.Limit.MessageRatePerIPAddress);
+
+        if (_config.LimitRules == null || _config.LimitRules.Length == 0)
+        {
+            return;
+        }
+
+        List<LimitSetting> list = new List<LimitSetting>();
+        foreach (var item in _config.LimitRules)
+        {
+            list.Add(new LimitSetting(item.Identity, item.MessageRateLimit));
+        }
+
+        MessageRate.SetLimits(list.ToArray());
     }
 
     /// <summary>

@@ -1,0 +1,148 @@
+extern alias ZalnoNix;
+
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+using AcceptedDomain = ZalnoNix::DravaZo.Domain.AcceptedDomain;
+using AcceptedDomainCollection = ZalnoNix::DravaZo.Domain.AcceptedDomainCollection;
+using InboundConfig = ZalnoNix::DravaZo.Inbound.InboundConfig;
+using InboundEndPoint = ZalnoNix::DravaZo.Inbound.InboundEndPoint;
+using ReceiveConnectorCollection = ZalnoNix::DravaZo.Inbound.ReceiveConnectorCollection;
+using UserCollection = ZalnoNix::DravaZo.User.UserCollection;
+using UserConfig = ZalnoNix::DravaZo.User.UserConfig;
+
+public class InboundTests
+{
+    [Fact]
+    public void StoresMailForAcceptedDomainChecksAuthAndRelayAndShowsStatistics()
+    {
+        using var server = new ServerProcess();
+        int port = ServerProcess.FreePort();
+        int listedPort = ServerProcess.FreePort();
+        server.WriteReceiveConnectors(new { Id = "main", Addresses = new[] { new { Address = "127.0.0.1", Port = port } } }, new
+        {
+            Id = "listed",
+            Addresses = new[] { new { Address = "127.0.0.1", Port = listedPort } },
+            ConnectionIPAddress = new { Control = 1, IPAddressList = new[] { "", "127.0.0.0/8" } },
+            RelayIPAddress = new { Control = 0, IPAddressList = new[] { "10.0.0.0/8" } },
+        });
+        server.Start();
+        var admin = server.Connect();
+        new AcceptedDomainCollection(admin).Create(new AcceptedDomain { Domain = "example.com", IsEnabled = true, AcceptOthers = true });
+        new UserCollection(admin).Create(new UserConfig { User = "alice", Password = "secret", IsEnabled = true });
+
+        using (var smtp = new SmtpTestClient(port))
+        {
+            Assert.StartsWith("220", smtp.Banner);
+            Assert.DoesNotContain("<Version>", smtp.Banner);
+            smtp.Send("EHLO client.test");
+            Assert.StartsWith("250", smtp.Send("MAIL FROM:<sender@remote.test>"));
+            Assert.StartsWith("550 5.7.1", smtp.Send("RCPT TO:<someone@other.test>"));
+            Assert.StartsWith("250", smtp.Send("RCPT TO:<bob@example.com>"));
+            Assert.StartsWith("354", smtp.Send("DATA"));
+            Assert.StartsWith("250", smtp.Send("Subject: inbound\r\n\r\n..dotted line\r\n."));
+
+            Assert.StartsWith("334", smtp.Send("AUTH LOGIN"));
+            smtp.Send(SmtpTestClient.Base64("alice"));
+            Assert.StartsWith("535", smtp.Send(SmtpTestClient.Base64("wrong")));
+            smtp.Send("AUTH LOGIN");
+            smtp.Send(SmtpTestClient.Base64("alice"));
+            Assert.StartsWith("235", smtp.Send(SmtpTestClient.Base64("secret")));
+            smtp.Send("MAIL FROM:<alice@example.com>");
+            Assert.StartsWith("250", smtp.Send("RCPT TO:<someone@other.test>"));
+            smtp.Send("QUIT");
+        }
+
+        using (var smtp = new SmtpTestClient(listedPort))
+        {
+            smtp.Send("EHLO client.test");
+            smtp.Send("MAIL FROM:<sender@remote.test>");
+            Assert.StartsWith("250", smtp.Send("RCPT TO:<someone@other.test>"));
+        }
+
+        string dropFolder = Path.Combine(server.Folder, "Drop");
+        ServerProcess.WaitFor(() => Directory.Exists(dropFolder) && Directory.GetFiles(dropFolder, "*.eml").Length == 1);
+        string stored = File.ReadAllText(Directory.GetFiles(dropFolder, "*.eml")[0]);
+        Assert.Contains("Received: from client.test ([127.0.0.1])", stored);
+        Assert.Contains("\r\n.dotted line\r\n", stored);
+
+        var connectors = new ReceiveConnectorCollection(admin);
+        ServerProcess.WaitFor(() => connectors.GetStatistic("main").ConConnections == 0);
+        var statistic = connectors.GetStatistic("main");
+        Assert.Equal(1, statistic.TotalConnections);
+        Assert.Equal(1, statistic.MessageReceived);
+        Assert.Contains(connectors.GetConversation("main"), line => line.Contains("RCPT TO:<bob@example.com>"));
+        Assert.Contains(connectors.GetIPMessageRate("main"), rate => rate.Identifier == "127.0.0.1" && rate.Rate == 1);
+    }
+
+    [Fact]
+    public void StartTlsAndImplicitTlsWithCertificateNamedByThumbprint()
+    {
+        using var certificate = SmtpSink.CreateCertificate();
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
+        try
+        {
+            using var server = new ServerProcess();
+            server.Start();
+            int port = ServerProcess.FreePort(), sslPort = ServerProcess.FreePort();
+            var config = new InboundConfig
+            {
+                Name = "Tls",
+                Banner = "220 <ServerName> ready",
+                Addresses = new[] { new InboundEndPoint { Address = "127.0.0.1", Port = port } },
+                SslAddresses = new[] { new InboundEndPoint { Address = "127.0.0.1", Port = sslPort } },
+            };
+            config.Certificate.Thumbprint = certificate.Thumbprint;
+            Assert.True(new ReceiveConnectorCollection(server.Connect()).Create(config).IsRunning);
+
+            using (var smtp = new SmtpTestClient(port))
+            {
+                Assert.Contains("STARTTLS", smtp.Send("EHLO client.test"));
+                Assert.StartsWith("220", smtp.StartTls());
+                Assert.StartsWith("503", smtp.Send("MAIL FROM:<a@remote.test>"));
+                Assert.DoesNotContain("STARTTLS", smtp.Send("EHLO client.test"));
+            }
+            using (var smtp = new SmtpTestClient(sslPort, implicitTls: true))
+            {
+                Assert.StartsWith("220", smtp.Banner);
+                Assert.StartsWith("250", smtp.Send("EHLO client.test"));
+            }
+        }
+        finally
+        {
+            store.Remove(certificate);
+        }
+    }
+
+    [Fact]
+    public void TestModeQueuesForTestAndConnectionAndMessageLimitsHoldUntilAborted()
+    {
+        using var server = new ServerProcess();
+        int port = ServerProcess.FreePort();
+        server.WriteReceiveConnectors(new
+        {
+            Id = "main",
+            Addresses = new[] { new { Address = "127.0.0.1", Port = port } },
+            Limit = new { MaxConnectionPerIPAddress = 1 },
+            LimitRules = new[] { new { Identity = "127.0.0.1", MaxConnection = 1, MessageRateLimit = 1 } },
+        });
+        server.Start("/t");
+        var connectors = new ReceiveConnectorCollection(server.Connect());
+
+        using var first = new SmtpTestClient(port);
+        using (var second = new SmtpTestClient(port))
+            Assert.StartsWith("421", second.Banner);
+        Assert.StartsWith("250 2.2.0 Queued email for test", first.SendMail("a@remote.test", new[] { "b@other.test" }, "Subject: t"));
+        Assert.StartsWith("500", first.Send(""));
+        Assert.StartsWith("450", first.Send("MAIL FROM:<a@remote.test>"));
+        Assert.Contains(connectors.GetConnections("main"), c => c.Identifier == "127.0.0.1" && c.Connections == 1);
+
+        connectors.AbortConnection("main", "127.0.0.1");
+        Assert.Null(first.ReadReply());
+        ServerProcess.WaitFor(() => connectors.GetStatistic("main").ConConnections == 0);
+        using (var third = new SmtpTestClient(port))
+            Assert.StartsWith("220", third.Banner);
+    }
+}
