@@ -130,6 +130,7 @@ internal class DropFolderService
                 continue;
             }
             DropMessage(item);
+            ThreadLogManager.RemoveThreadSession();
         }
     }
 

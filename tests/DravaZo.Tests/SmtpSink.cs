@@ -54,6 +54,10 @@ sealed class SmtpSink : IDisposable
     {
         using var rsa = RSA.Create(2048);
         var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("localhost");
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
         using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
         return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
     }
@@ -151,6 +155,8 @@ sealed class SmtpSink : IDisposable
                     var data = new StringBuilder();
                     while ((line = reader.ReadLine()) != null && line != ".")
                         data.Append(line.StartsWith(".") ? line.Substring(1) : line).Append("\r\n");
+                    if (line == null)
+                        return;
                     current.Data = data.ToString();
                     Messages.Enqueue(current);
                     Write(stream, "250 OK queued");

@@ -361,7 +361,7 @@ internal class SmtpSession2
 	private void HandleSocketException(SocketException exception, EnvelopeRecipientCollection recipients)
 	{
 		sentResults.Clear();
-		string text = ((exception.ErrorCode == 11001) ? $"550 5.1.10 {exception.Message}" : $"451 4.4.316 {exception.Message}");
+		string text = ((exception.SocketErrorCode == SocketError.HostNotFound) ? $"550 5.1.10 {exception.Message}" : $"451 4.4.316 {exception.Message}");
 		logger.LogError(text);
 		foreach (EnvelopeRecipient item in recipients)
 		{
@@ -425,6 +425,7 @@ internal class SmtpSession2
 				connectionReleased = false;
 				connector.RateLimiter.CommitConnection(rateServer, rateDomain);
 				connector.Statistics.Connected(rateServer);
+				TrafficStatistics.RecordConnectionOpened();
 				break;
 			}
 			catch (SmtpServerException ex)
@@ -462,6 +463,7 @@ internal class SmtpSession2
 			upgradingTls = false;
 			server = outboundServer;
 			connection = await ProxyConnector.ConnectAsync(outboundServer);
+			await ReadGreetingAsync();
 			await EhloOrHeloAsync();
 			await AuthenticateAsync();
 			return true;
@@ -737,6 +739,7 @@ internal class SmtpSession2
 				response.ThrowException();
 			}
 			connector.Statistics.OnMessageSent(num, sentResults.Count);
+			TrafficStatistics.RecordMessage((int)Math.Max(1L, num / 1024L));
 		}
 	}
 
@@ -797,6 +800,7 @@ internal class SmtpSession2
 			connectionReleased = true;
 			connector.RateLimiter.ReleaseConnection(rateServer, rateDomain);
 			connector.Statistics.Disconnected(rateServer);
+			TrafficStatistics.RecordConnectionClosed();
 		}
 	}
 
@@ -1085,7 +1089,7 @@ internal class SmtpSession2
 				return new OutboundServer[1] { outboundServer.Clone() as OutboundServer };
 			}
 			logger.LogInfo("Lookup MX record ...");
-			MxRecord[] records = MxResolver.QueryMx(mail.Recipients[0].Address.ToString());
+			MxRecord[] records = MxResolver.QueryMx(mail.Recipients[0].Address.ToString(), outboundServer.UseExternalDns ? outboundServer.ExternalDns : null);
 			int num = ((records.Length > 1 && records[records.Length - 1].IsAlias) ? (records.Length - 1) : records.Length);
 			OutboundServer[] servers = new OutboundServer[num];
 			for (int i = 0; i < num; i++)

@@ -141,14 +141,14 @@ namespace DravaZo.Outbound
             var fullMessage = _messageList[_messageList.Length - 1];
 
             this.Message = fullMessage;
-            int firstWhiteSpace = fullMessage.IndexOfAny(" \t\n".ToCharArray());
+            int firstWhiteSpace = fullMessage.IndexOfAny(" \t\r\n".ToCharArray());
 
             this.Code = (firstWhiteSpace == -1) ? fullMessage : fullMessage.Substring(0, firstWhiteSpace);
 
             if (IsLegalCode(this.Code))
             {
                 fullMessage = (firstWhiteSpace == -1) ? string.Empty : fullMessage.Substring(firstWhiteSpace + 1).Trim();
-                firstWhiteSpace = fullMessage.IndexOfAny(" \t\n".ToCharArray());
+                firstWhiteSpace = fullMessage.IndexOfAny(" \t\r\n".ToCharArray());
 
                 var statusCode = ((firstWhiteSpace == -1) ? fullMessage : fullMessage.Substring(0, firstWhiteSpace)).Trim();
 

@@ -119,6 +119,7 @@ internal class DeliveryScheduler
 
         if (rcm.NotifyType != DravaZo.Mime.DsnTypeRequested.Delay)
             JournalService.JournalRecipient(rcm.RecipientResult.Recipient);
+        ThreadLogManager.RemoveThreadSession();
     }
 
     private async Task NotifySuccessAsync(DsnContext rcm) { await DsnReportBuilder.SendSuccessReportAsync(rcm); }

@@ -109,6 +109,7 @@ internal class OutboundConnector
         }
         Status = "Running";
         IsRunning = true;
+        IsSigToStop = IsStopped = false;
         IsPaused = Config.IsPaused;
         if (IsPaused)
         {
@@ -181,9 +182,9 @@ internal class OutboundConnector
         }
         else
         {
-            foreach (EnvelopeRecipientCollection sub in item.Recipients.Skip(maxRecipientCountPerMessage))
+            foreach (EnvelopeRecipient[] sub in item.Recipients.Chunk(maxRecipientCountPerMessage))
             {
-                MailItem forked = item.Fork(sub);
+                MailItem forked = item.Fork(new EnvelopeRecipientCollection(sub));
                 OutboundQueue.Enqueue(forked);
             }
         }
@@ -415,8 +416,8 @@ internal class OutboundConnector
             EnvelopeRecipient rcpt = res.Recipient;
             rcpt.DeliveryAttempts++;
             rcpt.LastAttemptTime = DateTime.UtcNow;
-            int nextIncrementMinute = rcpt.DeliveryAttempts < retryInterval.Length ?
-                retryInterval[rcpt.DeliveryAttempts] :
+            int nextIncrementMinute = rcpt.DeliveryAttempts <= retryInterval.Length ?
+                retryInterval[rcpt.DeliveryAttempts - 1] :
                 retryInterval[retryInterval.Length - 1];
             rcpt.NextAttemptTime = DateTime.UtcNow.AddMinutes(nextIncrementMinute);
 

@@ -143,6 +143,7 @@ class OutboundRouter
             }
 
             Categorize(mailItem);
+            ThreadLogManager.RemoveThreadSession();
         }
     }
 
@@ -429,6 +430,7 @@ class OutboundRouter
         //Queue the DSN request
         SharedQueue.Enqueue(new DsnContext
         {
+            SenderAddress = new OutboundDeliveryConfig().PostMaster,
             RecipientResult = remoteSmtpResult,
             OriginalMessage = mailItem,
             NotifyType = dsnType,
@@ -465,13 +467,8 @@ class OutboundRouter
                 continue;
             }
 
-            if (rule.SenderCondition == RoutingAddressCondition.None)
-            {
-                continue;
-            }
-
-            bool senderInList = IsAddressInList(mailItem.ReturnPath.ToString(), rule.SenderList)
-                || IsAddressInList(mailItem.Sender.ToString(), rule.SenderList);
+            bool senderInList = rule.SenderCondition != RoutingAddressCondition.None && (IsAddressInList(mailItem.ReturnPath.ToString(), rule.SenderList)
+                || IsAddressInList(mailItem.Sender.ToString(), rule.SenderList));
             if (rule.SenderCondition == RoutingAddressCondition.InList && !senderInList)
             {
                 continue;
@@ -506,7 +503,7 @@ class OutboundRouter
     {
         foreach (string pattern in patterns)
         {
-            if (WildcardMatcher.IsMatch(address, pattern))
+            if (WildcardMatcher.IsMatchIgnoreCase(address, pattern))
             {
                 return true;
             }
