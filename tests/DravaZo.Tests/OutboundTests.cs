@@ -135,6 +135,27 @@ public class OutboundTests
     }
 
     [Fact]
+    public void SuccessAndDelayNoticesAreSentOnlyWhenRequested()
+    {
+        int slowReplies = 0;
+        using var sink = new SmtpSink { RcptReply = address => address.StartsWith("slow@") && slowReplies++ == 0 ? "451 4.7.1 try again later" : "250 OK" };
+        using var server = NewServer(Connector("main", sink.Port, new[] { "*" }, delivery: new { RetryIntervalMinutes = new[] { 0 }, DelayNotificationMinutes = 0 }));
+        server.Start();
+
+        // the sink does not offer DSN, so the server itself reports success ("relayed")
+        PickupTests.Drop(Path.Combine(server.Folder, "Pickup"), "notify", "X-Sender: <alice@src.test>\r\nX-Receiver: <ok@dest.test> NOTIFY=SUCCESS\r\n"
+            + "X-Receiver: <slow@dest.test> NOTIFY=DELAY\r\nX-Receiver: <plain@dest.test>\r\nSubject: notify\r\n\r\nbody\r\n");
+
+        ServerProcess.WaitFor(() => sink.Messages.Count(m => m.From == "") == 2 && sink.Messages.Any(m => m.To.Contains("slow@dest.test")));
+        Assert.Equal(MessageStatus.Delivered, WaitForJournal(server, "slow@dest.test").Status.Status);
+        var reports = sink.Messages.Where(m => m.From == "" && m.To.SequenceEqual(new[] { "alice@src.test" })).Select(m => m.Data.Split("\r\n\r\n")).ToArray();
+        Assert.Equal(2, reports.Length);
+        Assert.Contains(reports, r => r[0].Contains("Subject: Delivery Notification (relayed) for ok@dest.test") && r[0].Contains("Content-Type: multipart/report")
+            && string.Join("", r).Contains("Action: delivered"));
+        Assert.Contains(reports, r => r[0].Contains("Subject: Delivery Notification (delay) for slow@dest.test") && string.Join("", r).Contains("Action: delayed\r\nStatus: 4.7.1"));
+    }
+
+    [Fact]
     public void QueueViewerListsWaitingMailAndAbortAndClearRemoveIt()
     {
         using var server = NewServer(Connector("down", ServerProcess.FreePort(), new[] { "*" }));

@@ -192,7 +192,6 @@ internal class DsnReportBuilder
     {
 		HeaderParser builder = new HeaderParser();
 		builder.Append(headers.Clone());
-		builder.Append((ByteBuffer)"\r\n");
 		builder.Append((ByteBuffer)string.Format("Content-Type: multipart/report; report-type=delivery-status;\r\n    boundary={0}\r\n", boundary));
 		builder.Append((ByteBuffer)"Mime-Version: 1.0\r\n");
 		builder.Append((ByteBuffer)"\r\n");
