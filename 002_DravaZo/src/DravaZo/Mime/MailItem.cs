@@ -81,33 +81,12 @@ namespace DravaZo.Mime
         /// <summary>Reads the header block of the message file into Headers and takes Size from the file.</summary>
         public void LoadHeaders()
         {
-            Headers = new HeaderCollection();
             using (Stream stream = GetMimeReadStream())
             {
                 Size = stream.Length;
-                LineReader reader = new LineReader(stream);
-                ByteBuffer field = null;
-                ByteBuffer line;
-                while ((line = reader.ReadLine()) != null && !ByteBuffer.IsLineBreak(line))
-                {
-                    if (field != null && (line[0] == ' ' || line[0] == '\t'))
-                    {
-                        field += line;
-                        continue;
-                    }
-
-                    if (field != null)
-                    {
-                        Headers.Add(new HeaderField(field));
-                    }
-
-                    field = line;
-                }
-
-                if (field != null)
-                {
-                    Headers.Add(new HeaderField(field));
-                }
+                HeaderCollection headers;
+                DkimSigner2.ReadHeaders(new LineReader(stream), out headers);
+                Headers = headers;
             }
         }
 

@@ -170,7 +170,7 @@ internal class DkimSigner2
         return bb;
     }
 
-    private static bool ReadHeaders(LineReader reader, out HeaderCollection headers)
+    internal static bool ReadHeaders(LineReader reader, out HeaderCollection headers)
     {
         headers = new HeaderCollection();
 
