@@ -27,20 +27,23 @@ public class OutboundTests
         using var sink = new SmtpSink { Certificate = certificate, User = "relay", Password = "secret", RcptReply = address => "250" };
         // SslOption Auto (the default) with a certificate nobody trusts: TLS fails and the connector falls back to plain SMTP
         using var untrusted = new SmtpSink { Certificate = SmtpSink.CreateCertificate() };
+        using var implicitTls = new SmtpSink { Certificate = certificate, ImplicitTls = true };
         using var server = NewServer(
             Connector("smart", sink.Port, new[] { "*" }, server: new { RequireAuth = true, User = "relay", Password = "secret", SslOption = 1 }),
-            Connector("auto", untrusted.Port, new[] { "auto.test" }));
+            Connector("auto", untrusted.Port, new[] { "auto.test" }),
+            Connector("implicit", implicitTls.Port, new[] { "implicit.test" }, server: new { SslOption = 2 }));
         // the server checks the sink's certificate against the trusted roots: trust it for this process only
         string trusted = Path.Combine(server.Folder, "sink.pem");
         File.WriteAllText(trusted, certificate.ExportCertificatePem());
         server.Environment["SSL_CERT_FILE"] = trusted;
         server.Start();
 
-        Inject(server, "alice@src.test", "bob@dest.test", "carol@auto.test");
+        Inject(server, "alice@src.test", "bob@dest.test", "carol@auto.test", "dave@implicit.test");
 
-        ServerProcess.WaitFor(() => sink.Messages.Count == 1 && untrusted.Messages.Count == 1);
+        ServerProcess.WaitFor(() => sink.Messages.Count == 1 && untrusted.Messages.Count == 1 && implicitTls.Messages.Count == 1);
+        Assert.True(implicitTls.Messages.Single().Tls);
         Assert.False(untrusted.Messages.Single().Tls);
-        Assert.Contains("Subject: to bob@dest.test, carol@auto.test", untrusted.Messages.Single().Data);
+        Assert.Contains("Subject: to bob@dest.test, carol@auto.test, dave@implicit.test", untrusted.Messages.Single().Data);
         var message = sink.Messages.Single();
         Assert.True(message.Tls);
         Assert.Equal("relay", message.User);

@@ -35,6 +35,9 @@ sealed class SmtpSink : IDisposable
     /// <summary>When set, STARTTLS is offered with this certificate.</summary>
     public X509Certificate2 Certificate { get; set; }
 
+    /// <summary>With a certificate: TLS from the first byte (implicit TLS) instead of STARTTLS.</summary>
+    public bool ImplicitTls { get; set; }
+
     /// <summary>When set, AUTH LOGIN/PLAIN is offered and required for MAIL.</summary>
     public string User { get; set; }
     public string Password { get; set; }
@@ -84,8 +87,10 @@ sealed class SmtpSink : IDisposable
 
     private void Converse(Stream stream)
     {
-        var reader = new StreamReader(stream, Encoding.ASCII);
         bool tls = false;
+        if (ImplicitTls)
+            stream = Secure(stream, out tls);
+        var reader = new StreamReader(stream, Encoding.ASCII);
         string user = null;
         Message current = null;
         Write(stream, "220 sink.test ESMTP");
@@ -105,11 +110,8 @@ sealed class SmtpSink : IDisposable
                     break;
                 case "STARTTLS":
                     Write(stream, "220 ready");
-                    var ssl = new SslStream(stream, false);
-                    ssl.AuthenticateAsServer(Certificate);
-                    stream = ssl;
+                    stream = Secure(stream, out tls);
                     reader = new StreamReader(stream, Encoding.ASCII);
-                    tls = true;
                     break;
                 case "AUTH":
                     string[] parts = line.Split(' ');
@@ -169,6 +171,14 @@ sealed class SmtpSink : IDisposable
                     break;
             }
         }
+    }
+
+    private Stream Secure(Stream stream, out bool tls)
+    {
+        var ssl = new SslStream(stream, false);
+        ssl.AuthenticateAsServer(Certificate);
+        tls = true;
+        return ssl;
     }
 
     private static string Ask(Stream stream, StreamReader reader, string prompt)

@@ -483,6 +483,8 @@ internal class SmtpSession2
 		if (server.SslOption == SslOptionType.ImplicitSsl || (server.SslOption == SslOptionType.Auto && server.Port == 465))
 		{
 			await UpgradeTlsAsync();
+			await ReadGreetingAsync();
+			await EhloOrHeloAsync();
 			await AuthenticateAsync();
 		}
 		else
