@@ -1,6 +1,7 @@
 extern alias ZalnoNix;
 
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
 using AcceptedDomain = ZalnoNix::DravaZo.Domain.AcceptedDomain;
@@ -144,5 +145,50 @@ public class InboundTests
         ServerProcess.WaitFor(() => connectors.GetStatistic("main").ConConnections == 0);
         using (var third = new SmtpTestClient(port))
             Assert.StartsWith("220", third.Banner);
+    }
+
+    [Fact]
+    public void DisabledDomainIsRefusedAtRcptAndConnectorLimitsAreAnswered()
+    {
+        using var server = new ServerProcess();
+        server.Start();
+        var admin = server.Connect();
+        var domains = new AcceptedDomainCollection(admin);
+        domains.Create(new AcceptedDomain { Domain = "example.com", IsEnabled = false, AcceptOthers = true });
+        int port = ServerProcess.FreePort();
+        var config = new InboundConfig { Name = "Limited", ConnectionRequireSsl = true, Addresses = new[] { new InboundEndPoint { Address = "127.0.0.1", Port = port } } };
+        config.Limit.MaxRecipientsPerMessage = 1;
+        config.Limit.MaxMessageSize = 1;
+        config.Limit.MaxMessagesPerConnection = 1;
+        var connectors = new ReceiveConnectorCollection(admin);
+        config = connectors.Create(config).Config;
+
+        using (var smtp = new SmtpTestClient(port))
+        {
+            Assert.Contains("250-SIZE 1048576", smtp.Send("EHLO client.test"));
+            Assert.StartsWith("530 5.7.0", smtp.Send("MAIL FROM:<a@remote.test>"));
+            Assert.StartsWith("530 5.7.0", smtp.Send("AUTH LOGIN"));
+        }
+        config.ConnectionRequireSsl = false;
+        connectors.Set(config);
+        using (var smtp = new SmtpTestClient(port))
+        {
+            smtp.Send("EHLO client.test");
+            smtp.Send("MAIL FROM:<a@remote.test>");
+            Assert.StartsWith("550 5.7.1", smtp.Send("RCPT TO:<bob@example.com>"));
+            domains.Set(new AcceptedDomain { Domain = "example.com", IsEnabled = true, AcceptOthers = true });
+            Assert.StartsWith("250", smtp.Send("RCPT TO:<bob@example.com>"));
+            Assert.StartsWith("452 4.5.3", smtp.Send("RCPT TO:<carol@example.com>"));
+            smtp.Send("DATA");
+            string body = string.Join("\r\n", Enumerable.Repeat(new string('x', 998), 1100));
+            Assert.StartsWith("552 5.3.4", smtp.Send("Subject: big\r\n\r\n" + body + "\r\n."));
+            Assert.StartsWith("250", smtp.SendMail("a@remote.test", new[] { "bob@example.com" }, "Subject: small"));
+            Assert.StartsWith("421 4.7.0", smtp.Send("MAIL FROM:<a@remote.test>"));
+            Assert.Null(smtp.ReadReply());
+        }
+
+        string dropFolder = Path.Combine(server.Folder, "Drop");
+        ServerProcess.WaitFor(() => Directory.Exists(dropFolder) && Directory.GetFiles(dropFolder, "*.eml").Length == 1);
+        Assert.Contains("Subject: small", File.ReadAllText(Directory.GetFiles(dropFolder, "*.eml").Single()));
     }
 }

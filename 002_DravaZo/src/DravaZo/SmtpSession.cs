@@ -83,21 +83,30 @@ internal partial class SmtpSession
 
         mailItem.LocalEndPoint = connection.LocalEndPoint;
         mailItem.Authenticator = authenticated ? authenticatedUser : "ip:" + connection.RemoteEndPoint.Address;
-        bool stored = true;
-        try
+        bool stored = receivedBytes <= config.Limit.MaxMessageSize * 1048576L;
+        if (!stored)
         {
-            JournalService.JournalMessage(mailItem);
-        }
-        catch (Exception ex)
-        {
-            stored = false;
-            ThreadLogManager.CurrentSession.LogError(ex);
-            ThreadLogManager.RemoveThreadSession();
             DeleteMessageFile();
+            await SendResponseAsync("552 5.3.4 Message size exceeds fixed maximum message size\r\n");
         }
-        await SendResponseAsync(stored ? "250 2.6.0 Queued mail for delivery\r\n" : "451 4.3.0 Failed to store the message\r\n");
+        else
+        {
+            try
+            {
+                JournalService.JournalMessage(mailItem);
+            }
+            catch (Exception ex)
+            {
+                stored = false;
+                ThreadLogManager.CurrentSession.LogError(ex);
+                ThreadLogManager.RemoveThreadSession();
+                DeleteMessageFile();
+            }
+            await SendResponseAsync(stored ? "250 2.6.0 Queued mail for delivery\r\n" : "451 4.3.0 Failed to store the message\r\n");
+        }
         if (stored)
         {
+            storedMessages++;
             connector.Statistic.OnMessageReceived(receivedBytes, mailItem.Recipients.Count);
             CommandOutbox.MessageReceived((int)Math.Max(1L, receivedBytes / 1024L));
         }
@@ -115,6 +124,7 @@ internal partial class SmtpSession
     }
 
     private bool connectionHeld;
+    private int storedMessages;
     private bool messageHeld;
     private bool userHeld;
 
@@ -141,11 +151,28 @@ internal partial class SmtpSession
 
     private bool CanRelayTo(RoutingAddress address)
     {
-        return AcceptedDomainProvider.ContainsDomain(address.DomainPart) || authenticated || IsAllowed(config.RelayIPAddress);
+        return AcceptedDomainProvider.IsAcceptedRecipient(address.LocalPart, address.DomainPart) || authenticated || IsAllowed(config.RelayIPAddress);
+    }
+
+    private async Task<bool> RequireTlsAsync()
+    {
+        if (ServerHost.IsTestMode || !config.ConnectionRequireSsl || tlsEstablished)
+        {
+            return true;
+        }
+        await SendResponseAsync("530 5.7.0 Must issue a STARTTLS command first\r\n");
+        return false;
     }
 
     private async Task<bool> AcquireMessageHoldAsync()
     {
+        if (!await RequireTlsAsync()) return false;
+        if (storedMessages >= config.Limit.MaxMessagesPerConnection)
+        {
+            await SendResponseAsync("421 4.7.0 Too many messages for this connection\r\n");
+            connection.Close();
+            return false;
+        }
         string ip = connection.RemoteEndPoint.Address.ToString();
         if (!connector.Gate.TryAcquireMessage(ip))
         {

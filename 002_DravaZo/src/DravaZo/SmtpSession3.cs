@@ -187,6 +187,7 @@ internal partial class SmtpSession
 
     private async Task<bool> HandleAuthLoginAsync()
     {
+        if (!await RequireTlsAsync()) return true;
         await SendResponseAsync("334 VXNlcm5hbWU6\r\n");
 
         string text = await ReadCommandLineAsync();
@@ -319,6 +320,7 @@ internal partial class SmtpSession
         StringBuilder sb = new StringBuilder();
         sb.Append(string.Format("250-{0} Hello [{1}]\r\n", heloDomain, connection.RemoteEndPoint.Address.ToString()));
         sb.Append("250-DSN\r\n");
+        sb.Append(string.Format("250-SIZE {0}\r\n", config.Limit.MaxMessageSize * 1048576L));
 
         if (!this.tlsEstablished && config.HasCertificateLocator())
         {
@@ -420,6 +422,10 @@ internal partial class SmtpSession
             else if (!ServerHost.IsTestMode && !CanRelayTo(recipient.Address))
             {
                 await SendResponseAsync("550 5.7.1 Unable to relay\r\n");
+            }
+            else if (!ServerHost.IsTestMode && mailItem.Recipients.Count >= config.Limit.MaxRecipientsPerMessage)
+            {
+                await SendResponseAsync("452 4.5.3 Too many recipients\r\n");
             }
             else
             {
