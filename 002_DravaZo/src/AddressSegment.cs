@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 
-/// <summary>List of text fragments making up a parsed address part (Exchange MimeStringList).</summary>
+/// <summary>List of text fragments making up a parsed address part.</summary>
 internal struct AddressSegment
 {
 	private List<TextFragment> fragments;

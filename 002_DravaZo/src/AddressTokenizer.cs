@@ -1,6 +1,6 @@
 using System;
 
-/// <summary>Character reader over an address list used by AddressListParser (Exchange ValueParser).</summary>
+/// <summary>Character reader over an address list used by AddressListParser.</summary>
 internal class AddressTokenizer
 {
 	private readonly string text;

@@ -1,4 +1,4 @@
-/// <summary>A piece of address text with mask flags; quotes carry QuoteMask (Exchange MimeString).</summary>
+/// <summary>A piece of address text with mask flags; quotes carry QuoteMask.</summary>
 internal struct TextFragment
 {
 	public const uint DefaultMask = 0xF0000000u;

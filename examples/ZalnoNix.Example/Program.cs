@@ -37,7 +37,7 @@ class Program
         }
 
         var users = new UserCollection(connection);
-        users.ExecuteQuery("*", 0, 100);
+        users.ExecuteQuery("", 0, 100);
         foreach (var u in users)
             Console.WriteLine("User: " + u.User);
 

@@ -7,9 +7,6 @@ using AcceptedDomain = ZalnoNix::DravaZo.Domain.AcceptedDomain;
 using AcceptedDomainCollection = ZalnoNix::DravaZo.Domain.AcceptedDomainCollection;
 using JournalCollection = ZalnoNix::DravaZo.Log.JournalCollection;
 using JournalFilter = ZalnoNix::DravaZo.Log.JournalFilter;
-using QueueFilter = ZalnoNix::DravaZo.Log.QueueFilter;
-using QueueItemCollection = ZalnoNix::ZalnoNix.Log.QueueItemCollection;
-using QueueStatusCollection = ZalnoNix::ZalnoNix.Log.QueueStatusCollection;
 using RoutingRule = ZalnoNix::DravaZo.Routing.RoutingRule;
 using RoutingRuleCollection = ZalnoNix::ZalnoNix.Routing.RoutingRuleCollection;
 using ServerConnection = ZalnoNix::ZalnoNix.ServerConnection;
@@ -112,9 +109,13 @@ public class ClientTests
     }
 
     [Fact]
-    public void JournalConfigGetSetAndCountList()
+    public void JournalConfigGetSetAndCountListOfOneMessage()
     {
-        using var server = StartServer(out var connection);
+        using var server = new ServerProcess();
+        int port = ServerProcess.FreePort();
+        server.WriteReceiveConnectors(ServerProcess.LocalConnector(port));
+        server.Start();
+        var connection = server.Connect();
         var journal = new JournalCollection(connection);
         var config = journal.GetConfig();
         config.ExpirationHours = 5;
@@ -124,26 +125,13 @@ public class ClientTests
         Assert.Equal(5, config.ExpirationHours);
         Assert.Equal("X-Client-Test", config.Header1);
 
+        new AcceptedDomainCollection(connection).Create(new AcceptedDomain { Domain = "client.test", IsEnabled = true, AcceptOthers = true });
+        using (var smtp = new SmtpTestClient(port))
+            Assert.StartsWith("250", smtp.SendMail("a@remote.test", new[] { "bob@client.test" }, "X-Client-Test: tagged\r\nSubject: journal"));
         var filter = new JournalFilter { Count = 10, OrderBy = "" };
-        Assert.Equal(0, journal.GetCount(filter));
+        ServerProcess.WaitFor(() => journal.GetCount(filter) == 1);
         journal.ExecuteQuery(filter);
-        Assert.Equal(0, journal.Count);
-    }
-
-    [Fact]
-    public void QueueStatusAndItemCountsOnEmptyQueue()
-    {
-        using var server = StartServer(out var connection);
-        var filter = new QueueFilter { Count = 10 };
-        var statuses = new QueueStatusCollection(connection);
-        Assert.Equal(0, statuses.GetCount(filter));
-        statuses.ExecuteQuery(filter);
-        Assert.Equal(0, statuses.Count);
-
-        var items = new QueueItemCollection(connection);
-        Assert.Equal(0, items.GetCount(filter));
-        items.ExecuteQuery(filter);
-        Assert.Equal(0, items.Count);
-        items.ClearQueue(null);
+        Assert.Equal("bob@client.test", journal.Single().Message.Recipient);
+        Assert.Equal("tagged", journal.Single().Message.Header1);
     }
 }

@@ -170,6 +170,7 @@ public class OutboundTests
         var items = new ClientQueueItems(connection);
         var all = new ClientQueueFilter { Count = 10 };
         ServerProcess.WaitFor(() => { items.ExecuteQuery(all); return items.Count == 3 && items.All(i => i.Status.DeliveryAttempts == 1); });
+        Assert.Equal(3, items.GetCount(all));
         Assert.All(items, i => Assert.Contains("451", i.Status.ServerResponse));
         var statuses = new ClientQueueStatuses(connection);
         statuses.ExecuteQuery(all);

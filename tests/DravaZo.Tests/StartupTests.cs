@@ -2,6 +2,7 @@ extern alias ZalnoNix;
 
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 public class StartupTests
@@ -15,6 +16,9 @@ public class StartupTests
 
         foreach (string folder in new[] { "Config", "Db", "Queue", "Log", "Pickup", "Drop", "Bad" })
             Assert.True(Directory.Exists(Path.Combine(server.Folder, folder)), folder);
+
+        string log = Path.Combine(server.Folder, "Log");
+        ServerProcess.WaitFor(() => Directory.GetFiles(log).Any(file => File.ReadAllText(file).Contains("Current version has been expired")));
 
         var connection = server.Connect();
         Assert.True(connection.Ping());

@@ -90,7 +90,13 @@ namespace DravaZo.Pickup
                               Parameters = new[] {name},
                           };
             m_Connection.Send(req);
-            return JsonConvert.DeserializeObject<PickupFolder>(m_Connection.ReadResponse().ResponseBody);
+            PickupFolder[] folders = JsonConvert.DeserializeObject<PickupFolder[]>(m_Connection.ReadResponse().ResponseBody);
+            if (folders != null && folders.Length > 0)
+            {
+                return folders[0];
+            }
+
+            return null;
         }
 
         /// <summary>

@@ -182,9 +182,9 @@ internal class OutboundConnector
         }
         else
         {
-            foreach (EnvelopeRecipient[] sub in item.Recipients.Chunk(maxRecipientCountPerMessage))
+            foreach (EnvelopeRecipientCollection sub in item.Recipients.Skip(maxRecipientCountPerMessage))
             {
-                MailItem forked = item.Fork(new EnvelopeRecipientCollection(sub));
+                MailItem forked = item.Fork(sub);
                 OutboundQueue.Enqueue(forked);
             }
         }

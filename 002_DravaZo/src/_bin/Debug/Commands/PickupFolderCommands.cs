@@ -28,7 +28,7 @@ internal class PickupFolderCommands
                 throw new Exception("No pick folder specified!");
             }
 
-            string strMessage = JsonConvert.SerializeObject(PickupController.GetFolder(req.Parameters[0]));
+            string strMessage = JsonConvert.SerializeObject(new[] { PickupController.GetFolder(req.Parameters[0]) });
 
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
         }
