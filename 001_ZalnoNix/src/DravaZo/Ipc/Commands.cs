@@ -208,7 +208,7 @@ class BufferedStreamWriter
 
     public void Close2()
     {
-        if(_leaveOpen)
+        if(!_leaveOpen)
         {
             _stream?.Close();
         }
@@ -382,6 +382,6 @@ class BufferedLineReader
         {
             return false;
         }
-        return this._eof ? true : _stream.Position >= _readLine.Length;
+        return this._eof ? true : _stream.Position >= _stream.Length;
     }
 }

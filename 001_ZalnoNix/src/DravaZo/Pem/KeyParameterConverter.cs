@@ -196,7 +196,7 @@ namespace DravaZo.Pem
                         throw new InvalidDataException();
                     }
 
-                    var sizeOfBody = (int)(key->BitLength / 16 * 9);
+                    var sizeOfBody = (long)(key->BitLength / 8) * 2 + (long)(key->BitLength / 16) * 5;
                     var neededSpaceLen =
                         sizeOfBody +
                         Marshal.SizeOf(typeof(KeyBlobHeader)) + Marshal.SizeOf(typeof(RsaKeyBlobInfo));
@@ -356,7 +356,7 @@ namespace DravaZo.Pem
 
         public static byte[] ToPkcs1PublicKey(KeyParameters parameters)
         {
-            return RsaKeyEncoder.ExportPublicKeyInfo(parameters);
+            return RsaKeyEncoder.ExportPkcs1Public(parameters);
         }
 
         public static byte[] ToPrivateKeyBlob(KeyParameters parameter)
