@@ -248,7 +248,7 @@ internal class RsaKeyFormat
                 throw new InvalidDataException();
             }
 
-            if ((key->BitLength/16*9) + Marshal.SizeOf(typeof(CapiBlobHeader)) + 
+            if ((long)(key->BitLength/8)*2 + (long)(key->BitLength/16)*5 + Marshal.SizeOf(typeof(CapiBlobHeader)) + 
                 Marshal.SizeOf(typeof(CapiRsaPubKey)) > x.Length)
             {
                 throw new InvalidDataException();
@@ -403,7 +403,7 @@ internal class RsaKeyFormat
 
     public static byte[] EncodeRsaPublic(RsaKey key)
     {
-        return AsnWriter.EncodeSubjectPublicKeyInfo(key);
+        return AsnWriter.EncodePkcs1PublicKey(key);
     }
 
     public static byte[] EncodePkcs1Private(RsaKey key)

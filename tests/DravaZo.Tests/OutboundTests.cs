@@ -90,6 +90,8 @@ public class OutboundTests
             Connector("C", sinkC.Port, new[] { "c.test" }));
         WriteConfig(server, "Routing/Rules.json", new object[]
         {
+            // a recipient condition without a list matches no recipient
+            new { Id = "r0", Name = "0 no list", SenderCondition = 0, RecipientCondition = 1, RecipientList = (string[])null, ConnectorId = "C" },
             // any sender (All = 0), listed recipient (InList = 1)
             new { Id = "r1", Name = "1 vip", SenderCondition = 0, RecipientCondition = 1, RecipientList = new[] { "vip@*" }, ConnectorId = "C" },
             // listed sender, any recipient

@@ -617,6 +617,8 @@ internal class QueueDatabase
                         cmdUpdate.Parameters.Add(new SQLiteParameter("@RecipientId", recipientId));
                         if (cmdUpdate.ExecuteNonQuery() > 0)
                             dequeued = true;
+                        if (dequeued)
+                            this._enqueueCount--;
                     }
                     // delete address space counter
                     if (dequeued)
@@ -664,7 +666,7 @@ internal class QueueDatabase
                     cmdUpdate.CommandType = System.Data.CommandType.Text;
                     if (string.Compare(sAddressSpace, "*") != 0)
                         cmdUpdate.Parameters.Add(new SQLiteParameter("@AddressSpace", sAddressSpace));
-                    cmdUpdate.ExecuteNonQuery();
+                    this._enqueueCount -= cmdUpdate.ExecuteNonQuery();
                 }
                 using (SQLiteCommand cmdUpdate = new SQLiteCommand(sql_queue, this._conn))
                 {

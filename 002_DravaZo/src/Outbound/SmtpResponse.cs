@@ -224,6 +224,7 @@ namespace DravaZo.Outbound
             this.Code = "500";
             this.EnhancedCode = "5.0.0";
             this.Message = "500 failed to parse response message";
+            this.HasPermanentError = true;
             _messageList = new string[] { this.Message };
         }
 

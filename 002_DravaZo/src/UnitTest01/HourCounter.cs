@@ -56,7 +56,6 @@ class HourlyCounter
 		{
 			Shift();
 			_hundredMillisecondsCounter[0] += count;
-			_lastTimeStamp = DateTime.Now;
 		}
 	}
 

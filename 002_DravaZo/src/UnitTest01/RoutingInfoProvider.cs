@@ -233,6 +233,7 @@ class RoutingRuleStore
         catch (Exception ex)
         {
             Console.WriteLine(ex.Message);
+            throw;
         }
     }
 }

@@ -48,13 +48,13 @@ class PickupController {
 
     public static void AddFolder(PickupFolder pickup) {
         lock (m_syncObject) {
-            Instance.StaticUpdatePickup(pickup);
+            Instance.StaticCreatePickup(pickup);
         }
     }
 
     public static void UpdateFolder(PickupFolder pickup) {
         lock (m_syncObject) {
-            Instance.StaticCreatePickup(pickup);
+            Instance.StaticUpdatePickup(pickup);
         }
     }
 

@@ -208,7 +208,14 @@ internal class JournalStore
 
                 lock (LockObject)
                 {
-                    __ClearExpired();
+                    try
+                    {
+                        __ClearExpired();
+                    }
+                    catch (Exception e)
+                    {
+                        ThreadLogManager.CurrentSession.LogException(e);
+                    }
                 }
             }
         }

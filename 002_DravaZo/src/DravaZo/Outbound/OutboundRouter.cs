@@ -142,7 +142,14 @@ class OutboundRouter
                 continue;
             }
 
-            Categorize(mailItem);
+            try
+            {
+                Categorize(mailItem);
+            }
+            catch (Exception ex)
+            {
+                ThreadLogManager.CurrentSession.LogError(ex);
+            }
             ThreadLogManager.RemoveThreadSession();
         }
     }
@@ -501,6 +508,11 @@ class OutboundRouter
 
     private bool IsAddressInList(string address, string[] patterns)
     {
+        if (patterns == null)
+        {
+            return false;
+        }
+
         foreach (string pattern in patterns)
         {
             if (WildcardMatcher.IsMatchIgnoreCase(address, pattern))

@@ -274,7 +274,7 @@ internal class UserProvider
             dbCmd.Parameters.Add(new SQLiteParameter("@MaxConnections", userItem.MaxConnections));
             dbCmd.Parameters.Add(new SQLiteParameter("@MessageRate", userItem.MaxMessagesPerMinute));
             dbCmd.Parameters.Add(new SQLiteParameter("@MessageRatePerDay", userItem.MaxMessagesPerDay));
-            dbCmd.Parameters.Add(new SQLiteParameter("@MessageSent", System.Data.DbType.AnsiString));
+            dbCmd.Parameters.Add(new SQLiteParameter("@MessageSent", userItem.MessageSent));
             dbCmd.Parameters.Add(new SQLiteParameter("@FirstMessageSent", DateTime.UtcNow));
             dbCmd.Parameters.Add(new SQLiteParameter("@LastMessageSent", DateTime.UtcNow));
             if (dbCmd.ExecuteNonQuery() > 0)

@@ -20,6 +20,7 @@ internal partial class ProxyConnector
 	{
 		if (this.connection != null)
 		{
+			this.connection.Close();
 			this.connection = null;
 		}
 		if (this.socket != null)

@@ -122,6 +122,7 @@ internal class InboundLimiter
         // Backup settings
         _limitSettings = config.Limit;
         _serverRuleSettings = config.LimitRules;
+        _clientRuleSettings = config.LimitRules;
 
         // Read Rules
         ReadRounteRules();

@@ -219,11 +219,11 @@ internal class OutboundLimiter
             return false;
 
         // Determine whether we exceed the connection rate for specified domain
-        if (_rate.MaxPerDomainConnectionRatePerMinute > 0 && _domainConnectionRate.GetCount(domainName) >= _rate.MaxPerDomainConnectionRatePerMinute)
+        if (maxPerDomainConnectionRatePerMinute > 0 && _domainConnectionRate.GetCount(domainName) >= maxPerDomainConnectionRatePerMinute)
             return false;
 
         // Determine whether we exceed the connection rate per minute
-        if (maxPerDomainConnectionRatePerMinute > 0 && _domainConnectionRate.GetTotalCount() >= maxPerDomainConnectionRatePerMinute)
+        if (_rate.MaxConnectionRatePerMinute > 0 && _domainConnectionRate.GetTotalCount() >= _rate.MaxConnectionRatePerMinute)
             return false;
 
         // Determine whether we exceed the message rate for srever

@@ -13,7 +13,7 @@ internal class MinuteHistogram
     int[] _rateArray;
 
     /// <summary>
-    /// time of last call
+    /// time of last shift
     /// </summary>
     DateTime _lastCallTime = DateTime.MinValue;
     object _syncRoot = new object();
@@ -71,9 +71,6 @@ internal class MinuteHistogram
 
             // increment 
             _rateArray[0] += amount;
-
-            // set time
-            _lastCallTime = DateTime.Now;
         }
 
     }
@@ -83,7 +80,7 @@ internal class MinuteHistogram
         // get current time
         DateTime currTime = DateTime.Now;
 
-        // calculate minutes between now and this last call (or 0 if last call < 1 minute)
+        // calculate minutes between now and the last shift (or 0 if last shift < 1 minute)
         int minutesElapsed = (int)currTime.Subtract(_lastCallTime).TotalMinutes;
 
         // don't do anything if time not passed
@@ -102,7 +99,7 @@ internal class MinuteHistogram
         // replace private array
         _rateArray = tempArray;
 
-        // store last call time
+        // store last shift time
         _lastCallTime = currTime;
     }
 }

@@ -3,6 +3,7 @@ namespace DravaZo.Outbound
     using System;
     using DravaZo.Mime;
     using DravaZo.Tcp;
+    using Newtonsoft.Json;
 
     /// <summary>
     /// Config for outbound delivery.
@@ -70,7 +71,7 @@ namespace DravaZo.Outbound
 
         public object Clone()
         {
-            return this.MemberwiseClone();
+            return JsonConvert.DeserializeObject<OutboundConfig>(JsonConvert.SerializeObject(this));
         }
     }
 }

@@ -71,7 +71,7 @@ internal class SspiNative
 	public static readonly uint ContinueNeededCode = 590610u;
 	public static readonly uint CompleteAndContinueCode = 590612u;
 	public static readonly uint CompleteNeededCode = 590611u;
-	public static readonly uint NoCredentialsCode = 2148074264u;
+	public static readonly uint NoCredentialsCode = 2148074254u;
 	public static readonly uint ExtendedContinueCode = 590624u;
 	public static readonly uint ExtendedCompleteCode = 590625u;
 
@@ -92,7 +92,7 @@ internal class SspiNative
 	public static readonly uint TokenBufferType = 2u;
 	public static readonly uint ExtraBufferType = 5u;
 	public static readonly uint StreamTrailerBufferType = 6u;
-	public static readonly uint MissingBufferType = 7u;
+	public static readonly uint MissingBufferType = 4u;
 
 	public static readonly uint SchannelProtocolFlags = 89u;
 	public static readonly int IdentityUnicodeFlag = 2;
@@ -146,11 +146,11 @@ internal class SspiNative
 	[StructLayout(LayoutKind.Sequential)]
 	public struct ContextSizes
 	{
-		public uint MaxMessageSize;
 		public uint HeaderSize;
 		public uint TrailerSize;
-		public uint BlockSize;
+		public uint MaxMessageSize;
 		public uint Reserved;
+		public uint BlockSize;
 	}
 
 	[StructLayout(LayoutKind.Sequential)]

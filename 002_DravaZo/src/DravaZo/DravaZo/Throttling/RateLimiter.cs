@@ -47,6 +47,7 @@ internal class RateLimiter
 	{
 		GlobalLimit = globalLimit;
 		DefaultLimit = defaultLimit;
+		TotalCounter = new RateCounter("Total", globalLimit);
 		UpdateLimitsInternal(limitSettings);
 	}
 	/// <summary>

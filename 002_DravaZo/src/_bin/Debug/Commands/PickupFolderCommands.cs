@@ -54,7 +54,7 @@ internal class PickupFolderCommands
             smtpLog.WriteDetail(strParameter);
 
             PickupFolder folder = JsonConvert.DeserializeObject<PickupFolder>(strParameter);
-            PickupController.UpdateFolder(folder);
+            PickupController.AddFolder(folder);
             smtpLog.Write("PickupFolder created.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
@@ -83,7 +83,7 @@ internal class PickupFolderCommands
             smtpLog.WriteDetail(strParameter);
 
             PickupFolder folder = JsonConvert.DeserializeObject<PickupFolder>(strParameter);
-            PickupController.AddFolder(folder);
+            PickupController.UpdateFolder(folder);
             smtpLog.Write("PickupFolder updated.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = JsonConvert.SerializeObject(folder) };

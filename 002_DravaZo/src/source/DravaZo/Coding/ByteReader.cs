@@ -119,7 +119,7 @@ internal class LineReader {
             return false;
         if (streamEnd == true)
             return true;
-        return stream.Position >= buffer.kmjz;
+        return stream.Position >= stream.Length;
     }
     public async Task<ByteBuffer> ReadLineAsync() {
         if (bufferOffset >= stream.Length && streamEnd)
