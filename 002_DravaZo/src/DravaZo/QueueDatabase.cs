@@ -617,12 +617,11 @@ internal class QueueDatabase
                         cmdUpdate.Parameters.Add(new SQLiteParameter("@RecipientId", recipientId));
                         if (cmdUpdate.ExecuteNonQuery() > 0)
                             dequeued = true;
-                        if (dequeued)
-                            this._enqueueCount--;
                     }
                     // delete address space counter
                     if (dequeued)
                     {
+                        this._enqueueCount--;
                         DeleteAddressSpaceCounter(addressSpace);
                     }
                 }
