@@ -46,7 +46,7 @@ internal class DropFolderService
         }
         catch (Exception e1)
         {
-            ThreadLogManager.CurrentSession.lqoz(e1);
+            ThreadLogManager.CurrentSession.LogError(e1);
         }
     }
 
@@ -81,14 +81,14 @@ internal class DropFolderService
                 Directory.CreateDirectory(AppPaths.OutboundConfigFolder);
             }
 
-            log.lqov($"Checking drop configuration file: {AppPaths.DropConnectorsFile}");
+            log.LogInfo($"Checking drop configuration file: {AppPaths.DropConnectorsFile}");
             if (!File.Exists(AppPaths.DropConnectorsFile))
             {
-                log.lqov($"File doesn't exist, create a default Send Connector ...");
+                log.LogInfo($"File doesn't exist, create a default Send Connector ...");
                 SaveDefaultConfiguration();
             }
 
-            log.lqov($"Read configuration from file ...");
+            log.LogInfo($"Read configuration from file ...");
             using (StreamReader r = File.OpenText(AppPaths.DropConnectorsFile))
             {
                 dropConfig = JsonConvert.DeserializeObject<DropConfig>(r.ReadToEnd());
@@ -98,7 +98,7 @@ internal class DropFolderService
         }
         catch (Exception exception)
         {
-            log.lqpa(exception.Message);
+            log.LogError(exception.Message);
         }
     }
 

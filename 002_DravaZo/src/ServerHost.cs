@@ -83,9 +83,9 @@ internal class ServerHost
 
     public static void LogServerStart()
     {
-        SmtpSessionLogger logger = ThreadLogManager.StartSession(ThreadLogManager.ServerSessionName, LogLevel.FullDebug);
+        SmtpSessionLogger logger = ThreadLogManager.StartSession(ThreadLogManager.DefaultSessionName, LogLevel.FullDebug);
         logger.enabled = true;
-        logger.logMessageWithNewLine("Start server process ...");
+        logger.LogInfo("Start server process ...");
     }
 
     #region private helpers
@@ -119,37 +119,37 @@ internal class ServerHost
 
         if (!Directory.Exists(AppPaths.ConfigFolder)) // run in main directory
         {
-            logger.logMessageWithNewLine("Config folder doesn't exist, create it ...");
+            logger.LogInfo("Config folder doesn't exist, create it ...");
             Directory.CreateDirectory(AppPaths.ConfigFolder);
         }
 
         if (!Directory.Exists(AppPaths.LogFolder))
         {
-            logger.logMessageWithNewLine("Log folder doesn't exist, create it ...");
+            logger.LogInfo("Log folder doesn't exist, create it ...");
             Directory.CreateDirectory(AppPaths.LogFolder);
         }
 
         if (!Directory.Exists(AppPaths.QueueFolder))
         {
-            logger.logMessageWithNewLine("Queue folder doesn't exist, create it ...");
+            logger.LogInfo("Queue folder doesn't exist, create it ...");
             Directory.CreateDirectory(AppPaths.QueueFolder);
         }
 
         if (!Directory.Exists(AppPaths.PickupFolder))
         {
-            logger.logMessageWithNewLine("Default pickup folder doesn't exist, create it ...");
+            logger.LogInfo("Default pickup folder doesn't exist, create it ...");
             Directory.CreateDirectory(AppPaths.PickupFolder);
         }
 
         if (!Directory.Exists(AppPaths.DropFolder))
         {
-            logger.logMessageWithNewLine("Default drop folder doesn't exist, create it ...");
+            logger.LogInfo("Default drop folder doesn't exist, create it ...");
             Directory.CreateDirectory(AppPaths.DropFolder);
         }
 
         if (!Directory.Exists(AppPaths.BadFolder))
         {
-            logger.logMessageWithNewLine("Default bad folder doesn't exist, create it ...");
+            logger.LogInfo("Default bad folder doesn't exist, create it ...");
             Directory.CreateDirectory(AppPaths.BadFolder);
         }
     }
@@ -159,55 +159,55 @@ internal class ServerHost
     {
         SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
 
-        logger.logMessageWithNewLine("* Initialize config and log folder");
+        logger.LogInfo("* Initialize config and log folder");
         loadConfig();
 
-        logger.logMessageWithNewLine("* Initialize user database");
+        logger.LogInfo("* Initialize user database");
         UserProvider.TryInitialize();
 
-        logger.logMessageWithNewLine("* Initialize accepted domains");
+        logger.LogInfo("* Initialize accepted domains");
         AcceptedDomainProvider.Initialize();
 
-        logger.logMessageWithNewLine("* Initialize dkim provider");
+        logger.LogInfo("* Initialize dkim provider");
         DkimConfigProvider.Initialize();
         JournalService.InitializeProviders();
 
-        logger.logMessageWithNewLine("* Start dkim and inbound queue");
+        logger.LogInfo("* Start dkim and inbound queue");
         DkimDispatcher.StartWorker();
 
         RoutingRuleStore.Start();
-        logger.logMessageWithNewLine("* Starting categorizer");
+        logger.LogInfo("* Starting categorizer");
         OutboundRouter.Start();
 
-        logger.logMessageWithNewLine("* Starting local delivery conntroller");
+        logger.LogInfo("* Starting local delivery conntroller");
         DropFolderService.Start();
 
-        logger.logMessageWithNewLine("* Starting Non-delivery processor");
+        logger.LogInfo("* Starting Non-delivery processor");
         DeliveryScheduler.Start();
 
-        logger.logMessageWithNewLine("* Starting outbound conntroller");
+        logger.LogInfo("* Starting outbound conntroller");
         OutboundConnectorManager.InitializeConnectors();
 
-        logger.logMessageWithNewLine("* Starting pickup conntroller");
+        logger.LogInfo("* Starting pickup conntroller");
         PickupController.Start();
 
-        logger.logMessageWithNewLine("* Starting inbound conntroller");
+        logger.LogInfo("* Starting inbound conntroller");
         InboundController.Start();
     }
 
     public static void RunServer()
     {
         SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
-        logger.logMessageWithNewLine("Server process started successfully!");
+        logger.LogInfo("Server process started successfully!");
 
         // management pipe server started
         PipeServerHost commander = new PipeServerHost();
         commander.Start2();
-        logger.logMessageWithNewLine("Server commander listener started successfully!");
+        logger.LogInfo("Server commander listener started successfully!");
 
         // prepare to process
 
-        logger.logMessageWithNewLine("Start to check uncompleted items ...");
+        logger.LogInfo("Start to check uncompleted items ...");
         JournalService.StartQueueLoad();
 
         ThreadLogManager.RemoveThreadSession();

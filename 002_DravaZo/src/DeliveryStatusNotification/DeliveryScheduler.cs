@@ -34,7 +34,7 @@ internal class DeliveryScheduler
         lock (lockObj)
         {
             try { Instance.StartThread(); }
-            catch (System.Exception ex) { logger.lqoz(ex); return; }
+            catch (System.Exception ex) { logger.LogError(ex); return; }
         }
     }
 

@@ -56,7 +56,7 @@ internal class MailQueueDatabase
         }
         catch (Exception exp)
         {
-            ThreadLogManager.CurrentSession.Error(exp);
+            ThreadLogManager.CurrentSession.LogError(exp);
         }
     }
     public static void Shutdown()
@@ -80,29 +80,29 @@ internal class MailQueueDatabase
     {
         SmtpSessionLogger log = ThreadLogManager.CurrentSession;
 
-        log.INFO(string.Format("Check db folder: {0} ...", AppPaths.DbFolder));
+        log.LogInfo(string.Format("Check db folder: {0} ...", AppPaths.DbFolder));
         if (!Directory.Exists(AppPaths.DbFolder))
         {
-            log.INFO("DB folder doesn't exist, create it ...");
+            log.LogInfo("DB folder doesn't exist, create it ...");
             Directory.CreateDirectory(AppPaths.DbFolder);
         }
 
-        log.INFO(string.Format("Check queue db file: {0} ...", _dbFile));
+        log.LogInfo(string.Format("Check queue db file: {0} ...", _dbFile));
         if (!File.Exists(_dbFile))
         {
-            log.INFO("Queue db file doesn't exist, create queue db file");
+            log.LogInfo("Queue db file doesn't exist, create queue db file");
             SQLiteConnection.CreateFile(_dbFile);
         }
 
-        log.INFO("Open db connection ...");
+        log.LogInfo("Open db connection ...");
         _connectionString = string.Format("Data Source={0}; Version=3;", _dbFile);
         _connection = new SQLiteConnection(_connectionString);
         _connection.Open();
 
-        log.INFO("Initializing queue tables ...");
+        log.LogInfo("Initializing queue tables ...");
         EnsureDBCreated();
 
-        log.INFO("Queue DB is initialized.");
+        log.LogInfo("Queue DB is initialized.");
     }
 
     private void EnsureDBCreated()

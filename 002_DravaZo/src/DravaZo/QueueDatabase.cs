@@ -45,7 +45,7 @@ internal class QueueDatabase
             }
             catch (Exception ex)
             {
-                ThreadLogManager.CurrentSession.Error(ex);
+                ThreadLogManager.CurrentSession.LogError(ex);
             }
         }
         public static int GetMessageCount()
@@ -55,13 +55,13 @@ internal class QueueDatabase
         private void InitDatabase()
         {
             SmtpSessionLogger facade = ThreadLogManager.CurrentSession;
-            facade.Info("Create db queue viewer in memory ...");
+            facade.LogInfo("Create db queue viewer in memory ...");
             ConnectionString = string.Format("Data Source=:memory:; Version=3;");
             _conn = new SQLiteConnection(ConnectionString);
             _conn.Open();
-            facade.Info("Initializing message tables ...");
+            facade.LogInfo("Initializing message tables ...");
             CreateTable();
-            facade.Info("DB Queue Viewer is initialized.");
+            facade.LogInfo("DB Queue Viewer is initialized.");
         }
 
         private struct TableDefinition

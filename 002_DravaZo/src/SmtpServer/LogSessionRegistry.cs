@@ -18,8 +18,8 @@ internal class LogSessionRegistry
         {
             int id = AllocateId();
             SmtpSessionLogger logger = new SmtpSessionLogger(id);
-            logger.Name = string.IsNullOrEmpty(name) ? "Server" : name;
-            logger.LogLevel = level;
+            logger.ApplicationName = string.IsNullOrEmpty(name) ? "Server" : name;
+            logger.MinLogLevel = level;
             _sessions[id] = logger;
             return logger;
         }
@@ -37,7 +37,7 @@ internal class LogSessionRegistry
 
     public static void CloseSession(SmtpSessionLogger session)
     {
-        CloseSessionById(session.Id);
+        CloseSessionById(session.Index);
     }
 
     public static void CloseSessionById(int id)
@@ -50,7 +50,7 @@ internal class LogSessionRegistry
             }
 
             SmtpSessionLogger logger = _sessions[id];
-            if (logger.LogLevel != LogLevel.NONE || logger.IsChanged == true)
+            if (logger.MinLogLevel != LogLevel.NONE || logger.IsChanged == true)
             {
                 SaveSession(logger);
             }
@@ -60,7 +60,7 @@ internal class LogSessionRegistry
 
     public static void DisposeSession(SmtpSessionLogger session)
     {
-        DisposeSessionById(session.Id);
+        DisposeSessionById(session.Index);
     }
 
     public static void DisposeSessionById(int id)
@@ -72,14 +72,14 @@ internal class LogSessionRegistry
                 return;
             }
 
-            _sessions[id].Dispose();
+            _sessions[id].Close();
             RemoveEntry(id);
         }
     }
 
     public static void RemoveSession(SmtpSessionLogger session)
     {
-        RemoveSessionById(session.Id);
+        RemoveSessionById(session.Index);
     }
 
     public static void RemoveSessionById(int id)
@@ -92,11 +92,11 @@ internal class LogSessionRegistry
             }
 
             SmtpSessionLogger logger = _sessions[id];
-            if (logger.LogLevel != LogLevel.NONE || logger.IsChanged == true)
+            if (logger.MinLogLevel != LogLevel.NONE || logger.IsChanged == true)
             {
                 SaveSession(logger);
             }
-            logger.Dispose();
+            logger.Close();
 
             RemoveEntry(id);
         }
@@ -152,7 +152,7 @@ internal class LogSessionRegistry
     {
         try
         {
-            byte[] buffer = session.Buffer;
+            byte[] buffer = session.Result;
             if (buffer == null || buffer.Length == 0)
             {
                 return;
@@ -164,11 +164,11 @@ internal class LogSessionRegistry
             }
 
             DateTime date = DateTime.Now;
-            string filename = Path.Combine(AppPaths.LogFolder, String.Format("{0}.{1:0000}{2:00}{3:00}.txt", string.IsNullOrEmpty(session.Name) ? "Server" : session.Name, date.Year, date.Month, date.Day));
+            string filename = Path.Combine(AppPaths.LogFolder, String.Format("{0}.{1:0000}{2:00}{3:00}.txt", string.IsNullOrEmpty(session.ApplicationName) ? "Server" : session.ApplicationName, date.Year, date.Month, date.Day));
 
             var now = DateTime.Now;
             StringBuilder builder = new StringBuilder();
-            builder.Append(String.Format("\r\n#Log for id={0} updated\r\n", session.Id));
+            builder.Append(String.Format("\r\n#Log for id={0} updated\r\n", session.Index));
             string text1 = String.Format("#Date: {0:0000}-{1:00}-{2:00} {3:00}:{4:00}:{5:00}.{6:000}\r\n\r\n", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond);
             builder.Append(text1);
             string text = new string('=', 76);

@@ -10,7 +10,6 @@ internal class ThreadLogManager
     private static Dictionary<int, SmtpSessionLogger> _sessions = new Dictionary<int, SmtpSessionLogger>();
     private static object _tableLock = new object();
     public static readonly string DefaultSessionName = "Server";
-    public static readonly string ServerSessionName = DefaultSessionName;
     public static bool LoggingEnabled = true;
 
     #endregion
@@ -26,8 +25,8 @@ internal class ThreadLogManager
     public static SmtpSessionLogger StartSession(string name, DravaZo.Log.LogLevel level)
     {
         SmtpSessionLogger logger = GetSession(System.Threading.Thread.CurrentThread.ManagedThreadId);
-        logger.Name = string.IsNullOrEmpty(name) ? DefaultSessionName : name;
-        logger.LogLevel = level;
+        logger.ApplicationName = string.IsNullOrEmpty(name) ? DefaultSessionName : name;
+        logger.MinLogLevel = level;
         return logger;
     }
 
@@ -48,7 +47,7 @@ internal class ThreadLogManager
 
     public static void CloseSessionObject(SmtpSessionLogger session)
     {
-        CloseSessionById(session.Id);
+        CloseSessionById(session.Index);
     }
 
     public static void CloseSessionById(int id)
@@ -61,7 +60,7 @@ internal class ThreadLogManager
             }
 
             SmtpSessionLogger logger = _sessions[id];
-            if (logger.LogLevel != DravaZo.Log.LogLevel.NONE || logger.IsChanged == true)
+            if (logger.MinLogLevel != DravaZo.Log.LogLevel.NONE || logger.IsChanged == true)
             {
                 SaveSession(logger);
             }
@@ -76,7 +75,7 @@ internal class ThreadLogManager
 
     public static void DisposeSessionObject(SmtpSessionLogger session)
     {
-        DisposeSessionById(session.Id);
+        DisposeSessionById(session.Index);
     }
 
     public static void DisposeSessionById(int id)
@@ -88,7 +87,7 @@ internal class ThreadLogManager
                 return;
             }
 
-            _sessions[id].Dispose();
+            _sessions[id].Close();
             RemoveEntry(id);
         }
     }
@@ -100,7 +99,7 @@ internal class ThreadLogManager
 
     public static void RemoveSessionObject(SmtpSessionLogger session)
     {
-        RemoveSessionById(session.Id);
+        RemoveSessionById(session.Index);
     }
 
     public static void RemoveSessionById(int id)
@@ -113,11 +112,11 @@ internal class ThreadLogManager
             }
 
             SmtpSessionLogger logger = _sessions[id];
-            if (logger.LogLevel != DravaZo.Log.LogLevel.NONE || logger.IsChanged == true)
+            if (logger.MinLogLevel != DravaZo.Log.LogLevel.NONE || logger.IsChanged == true)
             {
                 SaveSession(logger);
             }
-            logger.Dispose();
+            logger.Close();
 
             RemoveEntry(id);
         }
@@ -150,7 +149,7 @@ internal class ThreadLogManager
     {
         try
         {
-            byte[] buffer = session.Buffer;
+            byte[] buffer = session.Result;
             if (buffer == null || buffer.Length == 0)
             {
                 return;
@@ -162,11 +161,11 @@ internal class ThreadLogManager
             }
 
             DateTime date = DateTime.Now;
-            string filename = Path.Combine(AppPaths.LogFolder, String.Format("{0}.{1:0000}{2:00}{3:00}.txt", string.IsNullOrEmpty(session.Name) ? "Server" : session.Name, date.Year, date.Month, date.Day));
+            string filename = Path.Combine(AppPaths.LogFolder, String.Format("{0}.{1:0000}{2:00}{3:00}.txt", string.IsNullOrEmpty(session.ApplicationName) ? "Server" : session.ApplicationName, date.Year, date.Month, date.Day));
 
             var now = DateTime.Now;
             StringBuilder builder = new StringBuilder();
-            builder.Append(String.Format("\r\n#Log for id={0} updated\r\n", session.Id));
+            builder.Append(String.Format("\r\n#Log for id={0} updated\r\n", session.Index));
             string text1 = String.Format("#Date: {0:0000}-{1:00}-{2:00} {3:00}:{4:00}:{5:00}.{6:000}\r\n\r\n", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond);
             builder.Append(text1);
             string text = new string('=', 76);

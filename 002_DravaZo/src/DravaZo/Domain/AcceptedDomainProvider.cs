@@ -38,7 +38,7 @@ internal class AcceptedDomainProvider
 		}
 		catch (Exception e)
 		{
-			ThreadLogManager.CurrentSession.AppendException(e);
+			ThreadLogManager.CurrentSession.LogError(e);
 		}
 	}
 
@@ -48,7 +48,7 @@ internal class AcceptedDomainProvider
 	private void ProcInit()
 	{
 		this.ProcCheck();
-		ThreadLogManager.CurrentSession.AppendInfo("AcceptedDomainProvider is initialized.");
+		ThreadLogManager.CurrentSession.LogInfo("AcceptedDomainProvider is initialized.");
 	}
 
 	/// <summary>
@@ -57,11 +57,11 @@ internal class AcceptedDomainProvider
 	private void ProcCheck()
 	{
 		SmtpSessionLogger l = ThreadLogManager.CurrentSession;
-		l.AppendInfo(string.Format("Checking accepted domain folder: {0}", AppPaths.DomainConfigFolder));
+		l.LogInfo(string.Format("Checking accepted domain folder: {0}", AppPaths.DomainConfigFolder));
 
 		if (!Directory.Exists(AppPaths.DomainConfigFolder))
 		{
-			l.AppendInfo("Folder doesn't exist, create it ...");
+			l.LogInfo("Folder doesn't exist, create it ...");
 			Directory.CreateDirectory(AppPaths.DomainConfigFolder);
 		}
 
@@ -71,15 +71,15 @@ internal class AcceptedDomainProvider
 		{
 			try
 			{
-				l.AppendInfo(string.Format("Loading {0} ...", f));
+				l.LogInfo(string.Format("Loading {0} ...", f));
 				AcceptedDomain item = this.ProcLoad(f);
-				l.AppendDebug(JsonConvert.SerializeObject(item, Formatting.Indented));
+				l.LogDebug(JsonConvert.SerializeObject(item, Formatting.Indented));
 				ProcValidate(item);
 				m_AcceptedDomains.Add(item.Domain, item);
 			}
 			catch (Exception e)
 			{
-				l.AppendException(e);
+				l.LogError(e);
 			}
 		}
 	}

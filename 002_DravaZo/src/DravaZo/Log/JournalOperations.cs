@@ -93,7 +93,7 @@ internal class JournalStore
         }
         catch (Exception e)
         {
-            ThreadLogManager.CurrentSession.LogException(e);
+            ThreadLogManager.CurrentSession.LogError(e);
         }
 
         // Open DB connection and initialize database for message journal
@@ -103,7 +103,7 @@ internal class JournalStore
         }
         catch (Exception e)
         {
-            ThreadLogManager.CurrentSession.LogException(e);
+            ThreadLogManager.CurrentSession.LogError(e);
         }
 
         // Launch expiration thread to periodly clean up the expired journal
@@ -214,7 +214,7 @@ internal class JournalStore
                     }
                     catch (Exception e)
                     {
-                        ThreadLogManager.CurrentSession.LogException(e);
+                        ThreadLogManager.CurrentSession.LogError(e);
                     }
                 }
             }
@@ -431,25 +431,25 @@ internal class JournalStore
     private void __OpenDatabase()
     {
         var logger = ThreadLogManager.CurrentSession;
-        logger.Debug(String.Format("Check queue db file: {0} ...", __dbFile));
+        logger.LogDebug(String.Format("Check queue db file: {0} ...", __dbFile));
         if (!File.Exists(__dbFile))
         {
-            logger.Debug(@"Db message file doesn't exist, create queue db file");
+            logger.LogDebug(@"Db message file doesn't exist, create queue db file");
             SQLiteConnection.CreateFile(__dbFile);
         }
 
         // Open connection and create tables
-        logger.Debug("Open db connection ...");
+        logger.LogDebug("Open db connection ...");
         __connectionString = string.Format(@"Data Source={0}; Version=3;", __dbFile);
         __dbConnection = new SQLiteConnection(__connectionString);
         __dbConnection.Open();
 
         // Initialize
-        logger.Debug("Initializing message tables ...");
+        logger.LogDebug("Initializing message tables ...");
 
         __InitializeTables();
 
-        logger.Debug(@"DB message is initialized.");
+        logger.LogDebug(@"DB message is initialized.");
     }
 
     private void __InitializeTables()

@@ -16,11 +16,11 @@ internal class JournalService
     public static void InitializeProviders()
     {
         SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
-        logger.WriteLine("* Initialize Journal Provider");
+        logger.LogInfo("* Initialize Journal Provider");
         JournalStore.Initialize();
-        logger.WriteLine("* Initialize QueueViewer");
+        logger.LogInfo("* Initialize QueueViewer");
         QueueDatabase.Initialize();
-        logger.WriteLine("* Initialize QueueDB");
+        logger.LogInfo("* Initialize QueueDB");
         MailQueueDatabase.Initialize();
     }
 
@@ -91,11 +91,11 @@ internal class JournalService
     private static void LoadQueue()
     {
         SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
-        logger.ShowConsole = true;
-        logger.WriteLine("* Loading uncompleted messages from queue ...");
+        logger.ConsoleLogEnabled = true;
+        logger.LogInfo("* Loading uncompleted messages from queue ...");
 
         MailItem[] mailItems = MailQueueDatabase.LoadMailItems();
-        logger.WriteLine(string.Format("* Checking {0} items ...", mailItems.Length));
+        logger.LogInfo(string.Format("* Checking {0} items ...", mailItems.Length));
 
         int validCount = 0;
         foreach (MailItem mailItem in mailItems)
@@ -123,7 +123,7 @@ internal class JournalService
             }
         }
 
-        logger.WriteLine(string.Format("* Total valid {0} items loaded.", validCount));
+        logger.LogInfo(string.Format("* Total valid {0} items loaded.", validCount));
         ThreadLogManager.RemoveThreadSession();
     }
 

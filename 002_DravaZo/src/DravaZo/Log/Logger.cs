@@ -263,39 +263,6 @@ class SmtpSessionLogger
         }
     }
 
-    public void logMessageWithNewLine( string s ) => LogInfo( s );
-    public void Write( string s ) => LogInfo( s );
-    public void Info( string s ) => LogInfo( s );
-    public void INFO( string s ) => LogInfo( s );
-    public void lqov( string s ) => LogInfo( s );
-    public void Log( string s ) => LogInfo( s );
-    public void LogInformation( string s ) => LogInfo( s );
-    public void WriteLine( string s ) => LogInfo( s );
-    public void AppendInfo( string s ) => LogInfo( s );
-    public void LogCommand( string s ) => LogSend( s );
-    public void Debug( string s ) => LogDebug( s );
-    public void WriteDebug( string s ) => LogDebug( s );
-    public void WriteDetail( string s ) => LogDebug( s );
-    public void lqow( string s ) => LogDebug( s );
-    public void AppendDebug( string s ) => LogDebug( s );
-    public void LogVerbose( string s ) => LogDebug( s );
-    public void WriteError( string s ) => LogError( s );
-    public void Error( string s ) => LogError( s );
-    public void lqpa( string s ) => LogError( s );
-    public void Error( Exception e ) => LogError( e );
-    public void LogException( Exception e ) => LogError( e );
-    public void lqoz( Exception e ) => LogError( e );
-    public void WriteException( Exception e ) => LogError( e );
-    public void AppendException( Exception e ) => LogError( e );
-    public void ErrorTrace( Exception e ) => LogError( e );
-    public void recordException( Exception e ) => LogError( e );
-    public void Dispose() => Close();
-    public string Name { get => ApplicationName; set => ApplicationName = value; }
-    public int Id => Index;
-    public LogLevel LogLevel { get => MinLogLevel; set => MinLogLevel = value; }
-    public bool ShowConsole { get => ConsoleLogEnabled; set => ConsoleLogEnabled = value; }
-    public byte[] Buffer => Result;
-    public byte[] LogData => Result;
     public bool NeedSession { get; set; }
     public bool IsChanged => HasError || NeedSession;
     public bool WriteToFile { get; set; } = true;

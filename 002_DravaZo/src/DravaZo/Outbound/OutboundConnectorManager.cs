@@ -47,13 +47,13 @@ internal class OutboundConnectorManager
         try
         {
             OutboundConfig[] configs = vOutboundGlue.LoadAndStart();
-            logger.Log("Loading address space ...");
+            logger.LogInfo("Loading address space ...");
             OutboundRouter.Configure(configs);
-            logger.Log("Outbound Controller is initialized.");
+            logger.LogInfo("Outbound Controller is initialized.");
         }
         catch (Exception ex)
         {
-            logger.LogException(ex);
+            logger.LogError(ex);
         }
     }
     public static void ShutdownConnectors()
@@ -103,7 +103,7 @@ internal class OutboundConnectorManager
 
         OutboundConfig[] configsToLoad = LoadOutboundConfigsFromFile();
 
-        logger.Log(string.Format("Loading {0} configuration ...", configsToLoad.Length));
+        logger.LogInfo(string.Format("Loading {0} configuration ...", configsToLoad.Length));
 
         for (int i = 0; i < configsToLoad.Length; i++)
         {
@@ -112,8 +112,8 @@ internal class OutboundConnectorManager
 
             if (!m_dictOutboundControllers.ContainsKey(config.Id))
             {
-                logger.Log(string.Format("Loading {0}  ...", config.Id));
-                logger.LogVerbose(JsonConvert.SerializeObject(config, Formatting.Indented));
+                logger.LogInfo(string.Format("Loading {0}  ...", config.Id));
+                logger.LogDebug(JsonConvert.SerializeObject(config, Formatting.Indented));
 
                 try
                 {
@@ -125,7 +125,7 @@ internal class OutboundConnectorManager
                 }
                 catch (Exception ex)
                 {
-                    logger.LogException(ex);
+                    logger.LogError(ex);
                 }
             }
 
@@ -136,7 +136,7 @@ internal class OutboundConnectorManager
         foreach (OutboundConnector controller in m_dictOutboundControllers.Values)
         {
 
-            logger.Log(string.Format("Starting {0}  ...", controller.Config.Id));
+            logger.LogInfo(string.Format("Starting {0}  ...", controller.Config.Id));
             controller.Start();
 
         }
@@ -210,21 +210,21 @@ internal class OutboundConnectorManager
         try
         {
 
-            logger.Log(string.Format("Checking outbound configuration folder: {0}", AppPaths.OutboundConfigFolder));
+            logger.LogInfo(string.Format("Checking outbound configuration folder: {0}", AppPaths.OutboundConfigFolder));
             if (!Directory.Exists(AppPaths.OutboundConfigFolder))
             {
-                logger.Log("Folder doesn't exist, create it ...");
+                logger.LogInfo("Folder doesn't exist, create it ...");
                 Directory.CreateDirectory(AppPaths.OutboundConfigFolder);
             }
 
-            logger.Log(string.Format("Checking outbound configuration file: {0}", AppPaths.SendConnectorsFile));
+            logger.LogInfo(string.Format("Checking outbound configuration file: {0}", AppPaths.SendConnectorsFile));
             if (!File.Exists(AppPaths.SendConnectorsFile))
             {
-                logger.Log("File doesn't exist, create a default Send Connector ...");
+                logger.LogInfo("File doesn't exist, create a default Send Connector ...");
                 CreateDefaultFileConfig();
             }
 
-            logger.Log("Read configuration from file ...");
+            logger.LogInfo("Read configuration from file ...");
             using (StreamReader sr = File.OpenText(AppPaths.SendConnectorsFile))
             {
                 
@@ -236,7 +236,7 @@ internal class OutboundConnectorManager
         }
         catch (Exception ex)
         {
-            logger.LogException(ex);
+            logger.LogError(ex);
 
             return new OutboundConfig[0];
         }

@@ -90,7 +90,7 @@ class OutboundRouter
             }
             catch (Exception exp)
             {
-                log.ErrorTrace(exp);
+                log.LogError(exp);
             }
         }
     }
@@ -185,14 +185,14 @@ class OutboundRouter
         SmtpSessionLogger log = ThreadLogManager.CurrentSession;
         foreach (ConnectorEntry connectorItem in DefaultItems)
         {
-            log.WriteDebug(string.Format("AddressSpace: *, ConnectorId: {0}, Cost: {1}", connectorItem.ConnectorId, connectorItem.Cost));
+            log.LogDebug(string.Format("AddressSpace: *, ConnectorId: {0}, Cost: {1}", connectorItem.ConnectorId, connectorItem.Cost));
         }
 
         foreach (string addressSpace in TryMatchItems.Keys)
         {
             foreach (ConnectorEntry connectorItem in TryMatchItems[addressSpace])
             {
-                log.WriteDebug(string.Format("AddressSpace: {0}, ConnectorId: {1}, Cost: {2}", addressSpace, connectorItem.ConnectorId, connectorItem.Cost));
+                log.LogDebug(string.Format("AddressSpace: {0}, ConnectorId: {1}, Cost: {2}", addressSpace, connectorItem.ConnectorId, connectorItem.Cost));
             }
         }
 
@@ -335,7 +335,7 @@ class OutboundRouter
     void CategorizeSendConnectorDeliver(string sendConnectorId, MailItem mailItem)
     {
         SmtpSessionLogger log = ThreadLogManager.CurrentSession;
-        log.WriteDebug(string.Format("Submit current MailItem to Send Connector {0} ...", sendConnectorId));
+        log.LogDebug(string.Format("Submit current MailItem to Send Connector {0} ...", sendConnectorId));
 
         //Set the Recipient SendConnector property
         foreach (EnvelopeRecipient recipient in mailItem.Recipients)
@@ -369,7 +369,7 @@ class OutboundRouter
         string sendConnectorId = this.FindSendConnectorIdByAddressSpace(addressSpace);
         if (sendConnectorId == null)
         {
-            log.WriteDebug("Failed to find Send Connector, return ...");
+            log.LogDebug("Failed to find Send Connector, return ...");
 
             //Bad message, return back immedately
             this.FailNoSendConnector(mailItem);
@@ -532,7 +532,7 @@ class OutboundRouter
 
         SmtpSessionLogger log = ThreadLogManager.CurrentSession;
         log.NeedSession = true;
-        log.WriteDebug(string.Format("Start to categorize {0} recipients ...", mailItem.Recipients.Count));
+        log.LogDebug(string.Format("Start to categorize {0} recipients ...", mailItem.Recipients.Count));
 
         this.sortedRoutingRules = RoutingRuleStore.GetAllRules();
 
@@ -607,7 +607,7 @@ class OutboundRouter
 
         foreach (string domain in recipientGroups.Keys)
         {
-            log.WriteDebug(string.Format("Start to categorize local recipients in {0} ...", domain));
+            log.LogDebug(string.Format("Start to categorize local recipients in {0} ...", domain));
 
             EnvelopeRecipientCollection targetRecipients = recipientGroups[domain];
 
@@ -618,14 +618,14 @@ class OutboundRouter
 
             for (int idx = 0; idx < targetRecipients.Count; idx++)
             {
-                log.WriteDebug(string.Format("{0} categorized", targetRecipients[idx].Address.ToString()));
+                log.LogDebug(string.Format("{0} categorized", targetRecipients[idx].Address.ToString()));
 
                 recipients2.Add(targetRecipients[idx]);
                 recipientCount++;
 
                 if (recipientCount >= dropPerMessage)
                 {
-                    log.WriteDebug(string.Format("Recipient reaches {0}, fork a new MailItem and submit existed to local ...", dropPerMessage));
+                    log.LogDebug(string.Format("Recipient reaches {0}, fork a new MailItem and submit existed to local ...", dropPerMessage));
 
                     MailItem newMailItem = mailItem.Fork(recipients2);
 
@@ -638,7 +638,7 @@ class OutboundRouter
 
             if (recipients2.Count > 0)
             {
-                log.WriteDebug(string.Format("Total {0} recipients, fork a new MailItem and submit to local ...", recipients2.Count));
+                log.LogDebug(string.Format("Total {0} recipients, fork a new MailItem and submit to local ...", recipients2.Count));
 
                 MailItem newMailItem = mailItem.Fork(recipients2);
 
@@ -674,11 +674,11 @@ class OutboundRouter
 
         foreach (string domain in recipientGroups.Keys)
         {
-            log.WriteDebug(string.Format("Start to categorize remote recipients in {0} ...", domain));
+            log.LogDebug(string.Format("Start to categorize remote recipients in {0} ...", domain));
 
             EnvelopeRecipientCollection targetRecipients = recipientGroups[domain];
 
-            log.WriteDebug(string.Format("Total {0} recipients, fork a new MailItem and submit to remote ...", targetRecipients.Count));
+            log.LogDebug(string.Format("Total {0} recipients, fork a new MailItem and submit to remote ...", targetRecipients.Count));
 
             MailItem newMailItem = mailItem.Fork(targetRecipients);
 

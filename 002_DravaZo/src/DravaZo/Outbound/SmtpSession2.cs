@@ -189,7 +189,7 @@ internal class SmtpSession2
 		{
 			if (logger != null)
 			{
-				return Encoding.UTF8.GetString(logger.LogData);
+				return Encoding.UTF8.GetString(logger.Result);
 			}
 			return string.Empty;
 		}
@@ -239,8 +239,8 @@ internal class SmtpSession2
 			connector.RateLimiter.RecordFailure(rateServer, rateDomain);
 		}
 		CanReuseConnection = CanReuse();
-		sessionLog = Encoding.UTF8.GetString(logger.LogData);
-		Console.WriteLine(Encoding.UTF8.GetString(logger.LogData));
+		sessionLog = Encoding.UTF8.GetString(logger.Result);
+		Console.WriteLine(Encoding.UTF8.GetString(logger.Result));
 		lock (logLock)
 		{
 			LogSessionRegistry.DisposeSession(logger);
@@ -272,8 +272,8 @@ internal class SmtpSession2
 			connector.RateLimiter.RecordFailure(rateServer, rateDomain);
 		}
 		CanReuseConnection = CanReuse();
-		sessionLog = Encoding.UTF8.GetString(logger.LogData);
-		Console.WriteLine(Encoding.UTF8.GetString(logger.LogData));
+		sessionLog = Encoding.UTF8.GetString(logger.Result);
+		Console.WriteLine(Encoding.UTF8.GetString(logger.Result));
 		lock (logLock)
 		{
 			LogSessionRegistry.DisposeSession(logger);
@@ -646,7 +646,7 @@ internal class SmtpSession2
 	private async Task FlushCommandAsync(bool sensitive = false)
 	{
 		string text = (command.EndsWith("\r\n") ? command : $"{command}\r\n");
-		logger?.LogCommand(sensitive ? "******\r\n" : text);
+		logger?.LogSend(sensitive ? "******\r\n" : text);
 		await connection.WriteStringAsync(text);
 	}
 

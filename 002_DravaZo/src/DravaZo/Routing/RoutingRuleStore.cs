@@ -44,7 +44,7 @@ class RoutingRuleStore
         }
         catch (Exception ex)
         {
-            ThreadLogManager.CurrentSession.lqoz(ex);
+            ThreadLogManager.CurrentSession.LogError(ex);
         }
     }
 
@@ -173,7 +173,7 @@ class RoutingRuleStore
         void Initialize()
     {
         LoadRules();
-        ThreadLogManager.CurrentSession.lqov("AcceptedDomainProvider is initialized.");
+        ThreadLogManager.CurrentSession.LogInfo("AcceptedDomainProvider is initialized.");
     }
 
 
@@ -184,16 +184,16 @@ class RoutingRuleStore
 
         try
         {
-            logger.lqov(string.Format("Checking routing rule configuration file: {0}", AppPaths.RulesFile));
+            logger.LogInfo(string.Format("Checking routing rule configuration file: {0}", AppPaths.RulesFile));
 
             if (!File.Exists(AppPaths.RulesFile))
             {
-                logger.lqov("File doesn't exist, return");
+                logger.LogInfo("File doesn't exist, return");
                 return;
             }
 
             // 打开配置文件并加载
-            logger.lqov("Read configuration from file ...");
+            logger.LogInfo("Read configuration from file ...");
             using (StreamReader reader = File.OpenText(AppPaths.RulesFile))
             {
                 RoutingRule[] rules = JsonConvert.DeserializeObject<RoutingRule[]>(reader.ReadToEnd());
@@ -209,7 +209,7 @@ class RoutingRuleStore
         }
         catch (Exception ex)
         {
-            logger.lqoz(ex);
+            logger.LogError(ex);
         }
     }
 

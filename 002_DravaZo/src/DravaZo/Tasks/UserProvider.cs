@@ -54,7 +54,7 @@ internal class UserProvider
         }
         catch (Exception ex)
         {
-            ThreadLogManager.CurrentSession.Error(ex);
+            ThreadLogManager.CurrentSession.LogError(ex);
         }
     }
 
@@ -75,34 +75,34 @@ internal class UserProvider
     private void Initialize0()
     {
         var logger = ThreadLogManager.CurrentSession;
-        logger.Info(string.Format("Check user db folder: {0} ...", AppPaths.DbFolder));
+        logger.LogInfo(string.Format("Check user db folder: {0} ...", AppPaths.DbFolder));
         if (!Directory.Exists(AppPaths.DbFolder))
         {
-            logger.Info("User db folder doesn't exist, create it ...");
+            logger.LogInfo("User db folder doesn't exist, create it ...");
             Directory.CreateDirectory(AppPaths.DbFolder);
         }
 
-        logger.Info(string.Format("Check user db file: {0} ...", _dbFile));
+        logger.LogInfo(string.Format("Check user db file: {0} ...", _dbFile));
         if (!File.Exists(_dbFile))
         {
-            logger.Info("User db file doesn't exist, create user db file");
+            logger.LogInfo("User db file doesn't exist, create user db file");
             SQLiteConnection.CreateFile(_dbFile);
         }
 
-        logger.Info("Open db connection ...");
+        logger.LogInfo("Open db connection ...");
         _dbConnString = string.Format("Data Source={0}; Version=3;", _dbFile);
         _dbConnection = new SQLiteConnection(_dbConnString);
         _dbConnection.Open();
 
 
-        logger.Info("Initializing user tables ...");
+        logger.LogInfo("Initializing user tables ...");
         Initialize1();
 
 
         var threadSaveRate = new Thread(SaveRateTask);
         threadSaveRate.Start();
 
-        logger.Info("User provider is initialized.");
+        logger.LogInfo("User provider is initialized.");
     }
 
     private void Initialize1()

@@ -60,7 +60,7 @@ class DkimCommands
         SmtpSessionLogger logger = ThreadLogManager.StartDefaultSession();
         try
         {
-            logger.LogInformation("Dkim.Create command received.");
+            logger.LogInfo("Dkim.Create command received.");
             if (request.Parameters.Length == 0)
             {
                 throw new Exception("No Dkim configuration specified!");
@@ -74,8 +74,8 @@ class DkimCommands
             DravaZo.Dkim.DkimConfig config = JsonConvert.DeserializeObject<DravaZo.Dkim.DkimConfig>(setting);
             DkimConfigProvider.AddConfig(config, use2048);
             string result = JsonConvert.SerializeObject(config);
-            logger.LogInformation("Dkim created.");
-            logger.LogCommand(HidePrivateKey(result));
+            logger.LogInfo("Dkim created.");
+            logger.LogSend(HidePrivateKey(result));
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse
             {
@@ -102,7 +102,7 @@ class DkimCommands
         SmtpSessionLogger logger = ThreadLogManager.StartDefaultSession();
         try
         {
-            logger.LogInformation("Dkim.Set command received.");
+            logger.LogInfo("Dkim.Set command received.");
             if (request.Parameters.Length == 0)
             {
                 throw new Exception("No Dkim configuration specified!");
@@ -126,8 +126,8 @@ class DkimCommands
 
             DkimConfigProvider.UpdateConfig(config, generateKey, use2048);
             string result = JsonConvert.SerializeObject(config);
-            logger.LogInformation("Dkim updated.");
-            logger.LogCommand(HidePrivateKey(result));
+            logger.LogInfo("Dkim updated.");
+            logger.LogSend(HidePrivateKey(result));
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse
             {
@@ -154,15 +154,15 @@ class DkimCommands
         SmtpSessionLogger logger = ThreadLogManager.StartDefaultSession();
         try
         {
-            logger.LogInformation("Dkim.Delete command received.");
+            logger.LogInfo("Dkim.Delete command received.");
             if (request.Parameters.Length == 0)
             {
                 throw new Exception("No Dkim domain specified!");
             }
             string domain = request.Parameters[0];
-            logger.LogInformation(string.Format("Delete {0} ...", domain));
+            logger.LogInfo(string.Format("Delete {0} ...", domain));
             DkimConfigProvider.RemoveConfig(domain);
-            logger.LogInformation("Dkim domain deleted.");
+            logger.LogInfo("Dkim domain deleted.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse
             {

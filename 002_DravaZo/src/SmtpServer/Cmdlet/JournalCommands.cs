@@ -24,7 +24,7 @@ internal class JournalCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("Journal.SetConfig command received.");
+            smtpLog.LogInfo("Journal.SetConfig command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -32,17 +32,17 @@ internal class JournalCommands
             }
 
             string strParameter = req.Parameters[0];
-            smtpLog.WriteDetail(strParameter);
+            smtpLog.LogDebug(strParameter);
 
             JournalConfig config = JsonConvert.DeserializeObject<JournalConfig>(strParameter);
             JournalStore.SetConfig(config);
-            smtpLog.Write("Journal config updated.");
+            smtpLog.LogInfo("Journal config updated.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -53,7 +53,7 @@ internal class JournalCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("Journal.GetCount command received.");
+            smtpLog.LogInfo("Journal.GetCount command received.");
 
             if (req.Parameters.Length < 1)
             {
@@ -68,7 +68,7 @@ internal class JournalCommands
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -79,7 +79,7 @@ internal class JournalCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("Journal.GetList command received.");
+            smtpLog.LogInfo("Journal.GetList command received.");
 
             if (req.Parameters.Length < 1)
             {
@@ -94,7 +94,7 @@ internal class JournalCommands
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }

@@ -43,7 +43,7 @@ internal class PickupFolderCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("PickupFolder.Create command received.");
+            smtpLog.LogInfo("PickupFolder.Create command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -51,17 +51,17 @@ internal class PickupFolderCommands
             }
 
             string strParameter = req.Parameters[0];
-            smtpLog.WriteDetail(strParameter);
+            smtpLog.LogDebug(strParameter);
 
             PickupFolder folder = JsonConvert.DeserializeObject<PickupFolder>(strParameter);
             PickupController.AddFolder(folder);
-            smtpLog.Write("PickupFolder created.");
+            smtpLog.LogInfo("PickupFolder created.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -72,7 +72,7 @@ internal class PickupFolderCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("PickupFolder.Set command received.");
+            smtpLog.LogInfo("PickupFolder.Set command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -80,17 +80,17 @@ internal class PickupFolderCommands
             }
 
             string strParameter = req.Parameters[0];
-            smtpLog.WriteDetail(strParameter);
+            smtpLog.LogDebug(strParameter);
 
             PickupFolder folder = JsonConvert.DeserializeObject<PickupFolder>(strParameter);
             PickupController.UpdateFolder(folder);
-            smtpLog.Write("PickupFolder updated.");
+            smtpLog.LogInfo("PickupFolder updated.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = JsonConvert.SerializeObject(folder) };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -101,7 +101,7 @@ internal class PickupFolderCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("PickupFolder.Delete command received.");
+            smtpLog.LogInfo("PickupFolder.Delete command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -109,16 +109,16 @@ internal class PickupFolderCommands
             }
 
             string strFolder = req.Parameters[0];
-            smtpLog.Write(string.Format("Delete {0} ...", strFolder));
+            smtpLog.LogInfo(string.Format("Delete {0} ...", strFolder));
 
             PickupController.RemoveFolder(strFolder);
-            smtpLog.Write("PickupFolder deleted.");
+            smtpLog.LogInfo("PickupFolder deleted.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }

@@ -91,7 +91,7 @@ class QueueViewerCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("QueueViewer.AbortMessage command received.");
+            smtpLog.LogInfo("QueueViewer.AbortMessage command received.");
 
             if (req.Parameters.Length == 0 || string.IsNullOrEmpty(req.Parameters[0]))
             {
@@ -112,13 +112,13 @@ class QueueViewerCommands
 
             QueueDatabase.RemoveRecipients(list.ToArray());
 
-            smtpLog.Write("Messages were aborted.");
+            smtpLog.LogInfo("Messages were aborted.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
         {
-            smtpLog.WriteException(e);
+            smtpLog.LogError(e);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -129,7 +129,7 @@ class QueueViewerCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("QueueViewer.ClearQueue command received.");
+            smtpLog.LogInfo("QueueViewer.ClearQueue command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -138,13 +138,13 @@ class QueueViewerCommands
 
             QueueDatabase.RemoveAddressSpace(req.Parameters[0]);
 
-            smtpLog.Write("Queue were cleared.");
+            smtpLog.LogInfo("Queue were cleared.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
         {
-            smtpLog.WriteException(e);
+            smtpLog.LogError(e);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }

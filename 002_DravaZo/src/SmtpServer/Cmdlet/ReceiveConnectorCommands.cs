@@ -43,7 +43,7 @@ internal class ReceiveConnectorCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("ReceiveConnector.Start command received.");
+            smtpLog.LogInfo("ReceiveConnector.Start command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -57,15 +57,15 @@ internal class ReceiveConnectorCommands
             }
 
             string strResult = JsonConvert.SerializeObject(status, Formatting.Indented);
-            smtpLog.WriteDetail(strResult);
+            smtpLog.LogDebug(strResult);
 
-            smtpLog.Write("ReceiveConnector started.");
+            smtpLog.LogInfo("ReceiveConnector started.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strResult };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -76,7 +76,7 @@ internal class ReceiveConnectorCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("ReceiveConnector.Delete command received.");
+            smtpLog.LogInfo("ReceiveConnector.Delete command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -86,13 +86,13 @@ internal class ReceiveConnectorCommands
             string strConnectorId = req.Parameters[0];
             InboundController.Delete(strConnectorId);
 
-            smtpLog.Write(string.Format("ReceiveConnector {0} deleted.", strConnectorId));
+            smtpLog.LogInfo(string.Format("ReceiveConnector {0} deleted.", strConnectorId));
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -103,7 +103,7 @@ internal class ReceiveConnectorCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("ReceiveConnector.Stop command received.");
+            smtpLog.LogInfo("ReceiveConnector.Stop command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -117,15 +117,15 @@ internal class ReceiveConnectorCommands
             }
 
             string strResult = JsonConvert.SerializeObject(status, Formatting.Indented);
-            smtpLog.WriteDetail(strResult);
+            smtpLog.LogDebug(strResult);
 
-            smtpLog.Write("ReceiveConnector stopped.");
+            smtpLog.LogInfo("ReceiveConnector stopped.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strResult };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -136,7 +136,7 @@ internal class ReceiveConnectorCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("ReceiveConnector.Set command received.");
+            smtpLog.LogInfo("ReceiveConnector.Set command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -144,14 +144,14 @@ internal class ReceiveConnectorCommands
             }
 
             string strConfig = JsonConvert.SerializeObject(InboundController.UpdateConfig(JsonConvert.DeserializeObject<InboundConfig>(req.Parameters[0])), Formatting.Indented);
-            smtpLog.WriteDetail(strConfig);
-            smtpLog.Write("ReceiveConnector updated.");
+            smtpLog.LogDebug(strConfig);
+            smtpLog.LogInfo("ReceiveConnector updated.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strConfig };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -162,7 +162,7 @@ internal class ReceiveConnectorCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("ReceiveConnector.Create command received.");
+            smtpLog.LogInfo("ReceiveConnector.Create command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -170,14 +170,14 @@ internal class ReceiveConnectorCommands
             }
 
             string strConfig = JsonConvert.SerializeObject(InboundController.CreateConfig(JsonConvert.DeserializeObject<InboundConfig>(req.Parameters[0])), Formatting.Indented);
-            smtpLog.WriteDetail(strConfig);
-            smtpLog.Write("ReceiveConnector created.");
+            smtpLog.LogDebug(strConfig);
+            smtpLog.LogInfo("ReceiveConnector created.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strConfig };
         }
         catch (Exception e)
         {
-            smtpLog.WriteException(e);
+            smtpLog.LogError(e);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }

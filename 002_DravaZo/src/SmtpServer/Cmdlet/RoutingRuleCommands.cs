@@ -43,7 +43,7 @@ internal class RoutingRuleCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("RoutingRule.Create command received.");
+            smtpLog.LogInfo("RoutingRule.Create command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -51,17 +51,17 @@ internal class RoutingRuleCommands
             }
 
             string strParameter = req.Parameters[0];
-            smtpLog.WriteDetail(strParameter);
+            smtpLog.LogDebug(strParameter);
 
             RoutingRule rule = JsonConvert.DeserializeObject<RoutingRule>(strParameter);
             RoutingRuleStore.AddRule(rule);
-            smtpLog.Write("Routing rule created.");
+            smtpLog.LogInfo("Routing rule created.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -72,7 +72,7 @@ internal class RoutingRuleCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("RoutingRule.Set command received.");
+            smtpLog.LogInfo("RoutingRule.Set command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -80,17 +80,17 @@ internal class RoutingRuleCommands
             }
 
             string strParameter = req.Parameters[0];
-            smtpLog.WriteDetail(strParameter);
+            smtpLog.LogDebug(strParameter);
 
             RoutingRule rule = JsonConvert.DeserializeObject<RoutingRule>(strParameter);
             RoutingRuleStore.UpdateRule(rule);
-            smtpLog.Write("Routing rule updated.");
+            smtpLog.LogInfo("Routing rule updated.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }
@@ -101,7 +101,7 @@ internal class RoutingRuleCommands
         SmtpSessionLogger smtpLog = ThreadLogManager.StartDefaultSession();
         try
         {
-            smtpLog.Write("RoutingRule.Delete command received.");
+            smtpLog.LogInfo("RoutingRule.Delete command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -109,16 +109,16 @@ internal class RoutingRuleCommands
             }
 
             string strRuleId = req.Parameters[0];
-            smtpLog.Write(string.Format("Delete {0} ...", strRuleId));
+            smtpLog.LogInfo(string.Format("Delete {0} ...", strRuleId));
 
             RoutingRuleStore.RemoveRule(strRuleId);
-            smtpLog.Write("Rule deleted.");
+            smtpLog.LogInfo("Rule deleted.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = true };
         }
         catch (Exception e)
         {
-            smtpLog.WriteError(e.Message);
+            smtpLog.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = req.Command, Success = false, ResponseBody = e.Message };
         }

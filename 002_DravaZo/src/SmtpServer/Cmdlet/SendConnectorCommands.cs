@@ -67,7 +67,7 @@ class SendConnectorCommands
         SmtpSessionLogger log = ThreadLogManager.StartDefaultSession();
         try
         {
-            log.Debug("SendConnector.Resume command received.");
+            log.LogDebug("SendConnector.Resume command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -83,9 +83,9 @@ class SendConnectorCommands
 
             string strResult = JsonConvert.SerializeObject(status, Formatting.Indented);
             
-            log.Info(strResult);
+            log.LogInfo(strResult);
             
-            log.Debug("SendConnector resumed.");
+            log.LogDebug("SendConnector resumed.");
 
             ThreadLogManager.RemoveThreadSession();
            
@@ -98,7 +98,7 @@ class SendConnectorCommands
         }
         catch (Exception ex)
         {
-            log.Error(ex.Message);
+            log.LogError(ex.Message);
             ThreadLogManager.RemoveThreadSession();
             
             return new CommandResponse()
@@ -117,7 +117,7 @@ class SendConnectorCommands
         
         try
         {
-            log.Debug("SendConnector.Delete command received.");
+            log.LogDebug("SendConnector.Delete command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -128,7 +128,7 @@ class SendConnectorCommands
             
             OutboundConnectorManager.RemoveConnector(id); 
 
-            log.Debug(string.Format("SendConnector {0} deleted.", id));
+            log.LogDebug(string.Format("SendConnector {0} deleted.", id));
 
             ThreadLogManager.RemoveThreadSession();
             
@@ -140,7 +140,7 @@ class SendConnectorCommands
         }
         catch (Exception ex)
         {
-            log.Error(ex.Message);
+            log.LogError(ex.Message);
 
             ThreadLogManager.RemoveThreadSession();
             
@@ -159,7 +159,7 @@ class SendConnectorCommands
 
         try
         {
-            log.Debug("SendConnector.Pause command received.");
+            log.LogDebug("SendConnector.Pause command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -174,9 +174,9 @@ class SendConnectorCommands
             }
 
             string strResult = JsonConvert.SerializeObject(status, Formatting.Indented);
-            log.Info(strResult);
+            log.LogInfo(strResult);
 
-            log.Debug("SendConnector paused.");
+            log.LogDebug("SendConnector paused.");
 
             ThreadLogManager.RemoveThreadSession();
 
@@ -190,7 +190,7 @@ class SendConnectorCommands
         }
         catch (Exception ex)
         {
-            log.Error(ex.Message);
+            log.LogError(ex.Message);
 
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse()
@@ -208,7 +208,7 @@ class SendConnectorCommands
         SmtpSessionLogger log = ThreadLogManager.StartDefaultSession();
         try
         {
-            log.Debug("SendConnector.Create command received.");
+            log.LogDebug("SendConnector.Create command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -224,9 +224,9 @@ class SendConnectorCommands
 
             string strResult = JsonConvert.SerializeObject(result, Formatting.Indented);
             
-            log.Info(strResult);
+            log.LogInfo(strResult);
 
-            log.Debug("SendConnector created.");
+            log.LogDebug("SendConnector created.");
 
             ThreadLogManager.RemoveThreadSession();
             
@@ -239,7 +239,7 @@ class SendConnectorCommands
         }
         catch (Exception ex)
         {
-            log.Error(ex.Message);
+            log.LogError(ex.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse()
             {
@@ -256,7 +256,7 @@ class SendConnectorCommands
         SmtpSessionLogger log = ThreadLogManager.StartDefaultSession();
         try
         {
-            log.Debug("SendConnector.Set command received.");
+            log.LogDebug("SendConnector.Set command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -270,9 +270,9 @@ class SendConnectorCommands
             var result = OutboundConnectorManager.UpdateConnector(config);
 
             string strResult = JsonConvert.SerializeObject(result, Formatting.Indented);
-            log.Info(strResult);
+            log.LogInfo(strResult);
 
-            log.Debug("SendConnector updated.");
+            log.LogDebug("SendConnector updated.");
 
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse()
@@ -284,7 +284,7 @@ class SendConnectorCommands
         }
         catch (Exception ex)
         {
-            log.Error(ex.Message);
+            log.LogError(ex.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse()
             {

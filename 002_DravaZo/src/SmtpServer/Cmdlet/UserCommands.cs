@@ -48,7 +48,7 @@ class UserCommands
         SmtpSessionLogger log = ThreadLogManager.StartDefaultSession();
         try
         {
-            log.Debug("User.Create command received.");
+            log.LogDebug("User.Create command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -68,8 +68,8 @@ class UserCommands
 
             String userJsonStr = Newtonsoft.Json.JsonConvert.SerializeObject(result, Formatting.Indented);
             
-            log.Debug("User created.");
-            log.Info(userConfig.User);
+            log.LogDebug("User created.");
+            log.LogInfo(userConfig.User);
             ThreadLogManager.RemoveThreadSession();
 
             return new CommandResponse()
@@ -81,7 +81,7 @@ class UserCommands
         }
         catch (Exception ex)
         {
-            log.Error(ex);
+            log.LogError(ex);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse()
             {
@@ -139,7 +139,7 @@ class UserCommands
         SmtpSessionLogger log = ThreadLogManager.StartDefaultSession();
         try
         {
-            log.Debug("User.Set command received.");
+            log.LogDebug("User.Set command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -152,7 +152,7 @@ class UserCommands
 
             UserProvider.UpdateUser(config);
 
-            log.Debug("User updated.");
+            log.LogDebug("User updated.");
 
             ThreadLogManager.RemoveThreadSession();
             
@@ -165,7 +165,7 @@ class UserCommands
         }
         catch (Exception ex)
         {
-            log.Error(ex);
+            log.LogError(ex);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse()
             {
@@ -183,7 +183,7 @@ class UserCommands
 
         try
         {
-            log.Debug("User.Delete command received.");
+            log.LogDebug("User.Delete command received.");
 
             if (req.Parameters.Length == 0)
             {
@@ -192,10 +192,10 @@ class UserCommands
 
             string id = req.Parameters[0];
 
-            log.Debug(string.Format("Deleting {0} ...", id));
+            log.LogDebug(string.Format("Deleting {0} ...", id));
             UserProvider.RemoveUser(id);
 
-            log.Debug("User deleted.");
+            log.LogDebug("User deleted.");
 
             ThreadLogManager.RemoveThreadSession();
 
@@ -207,7 +207,7 @@ class UserCommands
         }
         catch (Exception ex)
         {
-            log.Error(ex);
+            log.LogError(ex);
 
             ThreadLogManager.RemoveThreadSession();
 
@@ -227,7 +227,7 @@ class UserCommands
 
         try
         {
-            log.Debug("Users.GetCount command received.");
+            log.LogDebug("Users.GetCount command received.");
 
             if (req.Parameters.Length < 1)
             {
@@ -268,7 +268,7 @@ class UserCommands
 
         try
         {
-            log.Debug("User.ChangePassword command received.");
+            log.LogDebug("User.ChangePassword command received.");
             if (req.Parameters.Length < 2)
             {
                 throw new Exception("Invalid parameter for User.ChangePasssword");
@@ -283,7 +283,7 @@ class UserCommands
                 throw new Exception(String.Format("Failed to change password of user: {0}", user));
             }
 
-            log.Debug(String.Format("The password of user: {0} has been changed.", user));
+            log.LogDebug(String.Format("The password of user: {0} has been changed.", user));
             
             ThreadLogManager.RemoveThreadSession();
             
@@ -295,7 +295,7 @@ class UserCommands
         }
         catch (Exception ex)
         {
-            log.Error(ex);
+            log.LogError(ex);
             ThreadLogManager.RemoveThreadSession();
 
             return new CommandResponse()

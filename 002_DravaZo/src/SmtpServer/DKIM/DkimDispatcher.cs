@@ -40,7 +40,7 @@ internal class DkimDispatcher
         }
         catch (System.Exception e)
         {
-            ThreadLogManager.CurrentSession.recordException(e);
+            ThreadLogManager.CurrentSession.LogError(e);
         }
     }
 

@@ -398,21 +398,21 @@ internal class AcceptedDomainCommands
         var logger = ThreadLogManager.StartDefaultSession();
         try
         {
-            logger.lqov("AcceptedDomain.Create command received.");
+            logger.LogInfo("AcceptedDomain.Create command received.");
             if (request.Parameters.Length == 0)
                 throw new Exception("No domain configuration specified!");
 
             var domainJson = request.Parameters[0];
-            logger.lqow(domainJson);
+            logger.LogDebug(domainJson);
             var domain = JsonConvert.DeserializeObject<AcceptedDomain>(domainJson);
             AcceptedDomainProvider.AddDomain(domain);
-            logger.lqov("AcceptedDomain created.");
+            logger.LogInfo("AcceptedDomain created.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = request.Command, Success = true };
         }
         catch (Exception e)
         {
-            logger.lqpa(e.Message);
+            logger.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = request.Command, Success = false, ResponseBody = e.Message };
         }
@@ -423,21 +423,21 @@ internal class AcceptedDomainCommands
         var logger = ThreadLogManager.StartDefaultSession();
         try
         {
-            logger.lqov("AcceptedDomain.Set command received.");
+            logger.LogInfo("AcceptedDomain.Set command received.");
             if (request.Parameters.Length == 0)
                 throw new Exception("No domain configuration specified!");
 
             var domainJson = request.Parameters[0];
-            logger.lqow(domainJson);
+            logger.LogDebug(domainJson);
             var domain = JsonConvert.DeserializeObject<AcceptedDomain>(domainJson);
             AcceptedDomainProvider.UpdateDomain(domain);
-            logger.lqov("AcceptedDomain updated.");
+            logger.LogInfo("AcceptedDomain updated.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = request.Command, Success = true };
         }
         catch (Exception e)
         {
-            logger.lqpa(e.Message);
+            logger.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = request.Command, Success = false, ResponseBody = e.Message };
         }
@@ -448,7 +448,7 @@ internal class AcceptedDomainCommands
         var logger = ThreadLogManager.StartDefaultSession();
         try
         {
-            logger.lqov("AcceptedDomain.GetDefaultDropFolder command received.");
+            logger.LogInfo("AcceptedDomain.GetDefaultDropFolder command received.");
 
             var folder = AppPaths.DropFolder;
             ThreadLogManager.RemoveThreadSession();
@@ -456,7 +456,7 @@ internal class AcceptedDomainCommands
         }
         catch (Exception e)
         {
-            logger.lqpa(e.Message);
+            logger.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = request.Command, Success = false, ResponseBody = e.Message };
         }
@@ -467,20 +467,20 @@ internal class AcceptedDomainCommands
         var logger = ThreadLogManager.StartDefaultSession();
         try
         {
-            logger.lqov("AcceptedDomain.Delete command received.");
+            logger.LogInfo("AcceptedDomain.Delete command received.");
             if (request.Parameters.Length == 0)
                 throw new Exception("No domain name specified!");
 
             var domain = request.Parameters[0];
-            logger.lqov($"Delete {domain} ...");
+            logger.LogInfo($"Delete {domain} ...");
             AcceptedDomainProvider.RemoveDomain(domain);
-            logger.lqov("AcceptedDomain deleted.");
+            logger.LogInfo("AcceptedDomain deleted.");
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = request.Command, Success = true };
         }
         catch (Exception e)
         {
-            logger.lqpa(e.Message);
+            logger.LogError(e.Message);
             ThreadLogManager.RemoveThreadSession();
             return new CommandResponse { Command = request.Command, Success = false, ResponseBody = e.Message };
         }

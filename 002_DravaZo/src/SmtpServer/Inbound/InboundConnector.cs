@@ -177,20 +177,20 @@ internal class InboundConnector
             }
             try
             {
-                logger.Debug(string.Format("* Start listener at {0} - {1}", listener._Listener.LocalEndpoint.ToString(), Config.Id));
+                logger.LogDebug(string.Format("* Start listener at {0} - {1}", listener._Listener.LocalEndpoint.ToString(), Config.Id));
                 listener._Listener.Start(5);
             }
             catch (Exception ex)
             {
                 Status = string.Format("Stopped - Failed to listen at {0}; {1}", listener._Listener.LocalEndpoint.ToString(), ex.Message);
-                logger.Error(Status);
+                logger.LogError(Status);
                 error = true;
                 break;
             }
         }
         if (error)
         {
-            logger.Debug("Stop all listeners due to error occurred.");
+            logger.LogDebug("Stop all listeners due to error occurred.");
             foreach (ListenerEntry listener in Listeners)
             {
                 listener._Listener.Stop();
@@ -204,7 +204,7 @@ internal class InboundConnector
         t.Start();
         IsRunning = true;
         Status = "Running";
-        logger.Debug("All listeners are running.");
+        logger.LogDebug("All listeners are running.");
     }
     /// <summary>
     /// Stop listening for inbound connections.
@@ -244,12 +244,12 @@ internal class InboundConnector
         SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
         try
         {
-            logger.Debug(string.Format("* Loading SSL certificate {0}", cert.Thumbprint));
+            logger.LogDebug(string.Format("* Loading SSL certificate {0}", cert.Thumbprint));
             CertificateRegistry.Register(cert);
         }
         catch (Exception ex)
         {
-            logger.Error(string.Format("Failed to load certificate - {0}", ex.Message));
+            logger.LogError(string.Format("Failed to load certificate - {0}", ex.Message));
         }
     }
     /// <summary>
@@ -292,7 +292,7 @@ internal class InboundConnector
             catch(Exception ex)
             {
                 Status = string.Format("Stopped - Failed to create at {0}:{1}; {2}", endpoint.Address, endpoint.Port, ex.Message);
-                logger.Error(Status);
+                logger.LogError(Status);
                 return false;
             }
         }
