@@ -48,7 +48,7 @@ public int Add(int value)
 {
     if (count == items.Length) {
         int[] grown = new int[count * 2];
-        System.Array.Copy(items, 0, grown, 0, count);
+        Array.Copy(items, 0, grown, 0, count);
         items = grown;
     }
     items[count] = value;
@@ -61,7 +61,7 @@ public int Add(int value)
 public int[] ToArray()
 {
     int[] result = new int[count];
-    System.Array.Copy(items, 0, result, 0, count);
+    Array.Copy(items, 0, result, 0, count);
     return result;
 }
 }
