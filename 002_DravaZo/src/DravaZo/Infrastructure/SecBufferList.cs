@@ -14,10 +14,10 @@ internal class SecBufferList
 		m_Buffers.Clear();
 	}
 
-	public IntPtr ToDescriptorPointer(uint bufferType)
+	public IntPtr ToDescriptorPointer(uint version)
 	{
-		int entryCount = Marshal.SizeOf(typeof(SspiNative.SecBuffer));
-		IntPtr entryPointer = Marshal.AllocHGlobal(entryCount * m_Buffers.Count + 1);
+		int entrySize = Marshal.SizeOf(typeof(SspiNative.SecBuffer));
+		IntPtr entryPointer = Marshal.AllocHGlobal(entrySize * m_Buffers.Count + 1);
 
 		// descriptor
 		SspiNative.SecBufferDescriptor descriptor = default(SspiNative.SecBufferDescriptor);
@@ -26,7 +26,7 @@ internal class SecBufferList
 		descriptor.Version = SspiNative.DescriptorVersion;
 
 		for (int i = 0; i < m_Buffers.Count; i++) {
-			Marshal.StructureToPtr(m_Buffers[i], new IntPtr(entryPointer.ToInt64() + entryCount * i), false);
+			Marshal.StructureToPtr(m_Buffers[i], new IntPtr(entryPointer.ToInt64() + entrySize * i), false);
 		}
 
 		IntPtr descriptorPointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecBufferDescriptor)));
@@ -34,19 +34,19 @@ internal class SecBufferList
 		return descriptorPointer;
 	}
 
-	public SspiNative.SecBufferDescriptor ToDescriptor(uint bufferType)
+	public SspiNative.SecBufferDescriptor ToDescriptor(uint version)
 	{
-		int entryCount = Marshal.SizeOf(typeof(SspiNative.SecBuffer));
-		IntPtr entryPointer = Marshal.AllocHGlobal(entryCount * m_Buffers.Count + 1);
+		int entrySize = Marshal.SizeOf(typeof(SspiNative.SecBuffer));
+		IntPtr entryPointer = Marshal.AllocHGlobal(entrySize * m_Buffers.Count + 1);
 
 		// descriptor
 		SspiNative.SecBufferDescriptor descriptor = new SspiNative.SecBufferDescriptor();
 		descriptor.Count = (uint)m_Buffers.Count; // number of buffers
 		descriptor.Buffers = entryPointer; // pointer to array of SecBuffer
-		descriptor.Version = bufferType;
+		descriptor.Version = version;
 
 		for (int i = 0; i < m_Buffers.Count; i++) {
-			Marshal.StructureToPtr(m_Buffers[i], new IntPtr(entryPointer.ToInt64() + entryCount * i), false);
+			Marshal.StructureToPtr(m_Buffers[i], new IntPtr(entryPointer.ToInt64() + entrySize * i), false);
 		}
 		return descriptor;
 	}
@@ -61,33 +61,33 @@ internal class SecBufferList
 		descriptor.Count = 0;
 	}
 
-	public static void FreeDescriptorPointer(ref IntPtr intPtr)
+	public static void FreeDescriptorPointer(ref IntPtr descriptorPointer)
 	{
-		if (intPtr == IntPtr.Zero)
+		if (descriptorPointer == IntPtr.Zero)
 			return;
-		SspiNative.SecBufferDescriptor descriptor = (SspiNative.SecBufferDescriptor)Marshal.PtrToStructure(intPtr, typeof(SspiNative.SecBufferDescriptor));
+		SspiNative.SecBufferDescriptor descriptor = (SspiNative.SecBufferDescriptor)Marshal.PtrToStructure(descriptorPointer, typeof(SspiNative.SecBufferDescriptor));
 		if (descriptor.Buffers != IntPtr.Zero)
 		{
 			Marshal.FreeHGlobal(descriptor.Buffers);
 			descriptor.Buffers = IntPtr.Zero;
 		}
-		Marshal.FreeHGlobal(intPtr);
-		intPtr = IntPtr.Zero;
+		Marshal.FreeHGlobal(descriptorPointer);
+		descriptorPointer = IntPtr.Zero;
 	}
 
-	public static SspiNative.SecBuffer[] ReadBuffers(IntPtr intPtr)
+	public static SspiNative.SecBuffer[] ReadBuffers(IntPtr descriptorPointer)
 	{
 		List<SspiNative.SecBuffer> sbuffers = new List<SspiNative.SecBuffer>();
 
 		// size of one entry
-		int entryCount = Marshal.SizeOf(typeof(SspiNative.SecBuffer));
+		int entrySize = Marshal.SizeOf(typeof(SspiNative.SecBuffer));
 
 		// descriptor holding the number of buffers
-		SspiNative.SecBufferDescriptor descriptor = (SspiNative.SecBufferDescriptor)Marshal.PtrToStructure(intPtr, typeof(SspiNative.SecBufferDescriptor));
+		SspiNative.SecBufferDescriptor descriptor = (SspiNative.SecBufferDescriptor)Marshal.PtrToStructure(descriptorPointer, typeof(SspiNative.SecBufferDescriptor));
 
 		for (int i = 0; i < descriptor.Count; ++i) {
-			SspiNative.SecBuffer s1 = (SspiNative.SecBuffer)Marshal.PtrToStructure(new IntPtr(descriptor.Buffers.ToInt64() + entryCount * i), typeof(SspiNative.SecBuffer));
-			sbuffers.Add(s1);
+			SspiNative.SecBuffer entry = (SspiNative.SecBuffer)Marshal.PtrToStructure(new IntPtr(descriptor.Buffers.ToInt64() + entrySize * i), typeof(SspiNative.SecBuffer));
+			sbuffers.Add(entry);
 		}
 		return sbuffers.ToArray();
 	}

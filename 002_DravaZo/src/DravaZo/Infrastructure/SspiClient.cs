@@ -6,16 +6,16 @@ using System.Net.Sockets;
 internal sealed class SspiClient
 {
 	private bool m_DidKeyExchange;
-	private bool m_DidContextInit;
+	private bool m_DidAcquireCredentials;
 	private bool m_DidHandshake;
-	private SspiNative.SecHandle m_Handle;
+	private SspiNative.SecHandle m_CredentialHandle;
 	private SspiNative.SecHandle m_ContextHandle;
 	private uint m_maxTokenSize;
 	private SspiNative.AuthIdentity m_identity;
 	private IntPtr m_outputBuffer = IntPtr.Zero;
-	private string m_targetName = "";
-	private IntPtr m_initialOutputBuffer = IntPtr.Zero;
-	private IntPtr m_pCompletionToken = IntPtr.Zero;
+	private string m_packageName = "";
+	private IntPtr m_expiry = IntPtr.Zero;
+	private IntPtr m_pAuthIdentity = IntPtr.Zero;
 
 	public SspiClient()
 	{
@@ -23,19 +23,19 @@ internal sealed class SspiClient
 
 	public void Initialize(string securityPackageName, string domainUser, string domainPass)
 	{
-		m_targetName = securityPackageName;
+		m_packageName = securityPackageName;
 
 		// query package info
-		IntPtr moduleIntPtr = IntPtr.Zero;
-		int num = SspiNative.QuerySecurityPackageInfo(securityPackageName, ref moduleIntPtr);
+		IntPtr packageInfoPointer = IntPtr.Zero;
+		int status = SspiNative.QuerySecurityPackageInfo(securityPackageName, ref packageInfoPointer);
 
-		if (num != SspiNative.SuccessCode) {
-			throw new Win32Exception(num);
+		if (status != SspiNative.SuccessCode) {
+			throw new Win32Exception(status);
 		}
 
 		// fill package
-		SspiNative.PackageInfo securityPackage = (SspiNative.PackageInfo)Marshal.PtrToStructure(moduleIntPtr, typeof(SspiNative.PackageInfo));
-		SspiNative.FreeContextBuffer(moduleIntPtr);
+		SspiNative.PackageInfo securityPackage = (SspiNative.PackageInfo)Marshal.PtrToStructure(packageInfoPointer, typeof(SspiNative.PackageInfo));
+		SspiNative.FreeContextBuffer(packageInfoPointer);
 
 		// copy token size for handshakes
 		m_maxTokenSize = securityPackage.MaxTokenSize;
@@ -86,21 +86,21 @@ internal sealed class SspiClient
 		m_identity.Password = Marshal.StringToBSTR(pass);
 		m_identity.PasswordLength = (uint)pass.Length;
 
-		m_pCompletionToken = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.AuthIdentity)));
-		Marshal.StructureToPtr(m_identity, m_pCompletionToken, false);
+		m_pAuthIdentity = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.AuthIdentity)));
+		Marshal.StructureToPtr(m_identity, m_pAuthIdentity, false);
 	}
 
 	private void PrepareContext()
 	{
 		if (m_DidKeyExchange)
 			return;
-		m_initialOutputBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.AuthIdentityBuffer)) * 2);
-		int num = SspiNative.AcquireCredentialsHandle(null, m_targetName, SspiNative.CredentialUseOutbound, IntPtr.Zero, m_pCompletionToken, IntPtr.Zero, IntPtr.Zero, ref m_Handle, m_initialOutputBuffer);
-		if (num < 0)
+		m_expiry = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.AuthIdentityBuffer)) * 2);
+		int status = SspiNative.AcquireCredentialsHandle(null, m_packageName, SspiNative.CredentialUseOutbound, IntPtr.Zero, m_pAuthIdentity, IntPtr.Zero, IntPtr.Zero, ref m_CredentialHandle, m_expiry);
+		if (status < 0)
 		{
-			throw new Win32Exception(num);
+			throw new Win32Exception(status);
 		}
-		m_DidContextInit = true;
+		m_DidAcquireCredentials = true;
 	}
 
 	/// <summary>
@@ -121,8 +121,8 @@ internal sealed class SspiClient
 		PrepareContext();
 
 		uint attributes = 0;
-		uint targetDataBuffer = 0;
-		int num = 0;
+		uint contextRequest = 0;
+		int status = 0;
 
 		IntPtr inSecurityBufferDescriptorPointer = IntPtr.Zero;
 		IntPtr outSecurityBufferDescriptorPointer = IntPtr.Zero;
@@ -135,19 +135,19 @@ internal sealed class SspiClient
 				payloadPointer = Marshal.AllocHGlobal(payload.Length + 1);
 				Marshal.Copy(payload, 0, payloadPointer, payload.Length);
 
-				SecBufferList outgoingSecurityBufferDescriptor = new SecBufferList();
-				outgoingSecurityBufferDescriptor.AddBuffer(new SspiNative.SecBuffer
+				SecBufferList inputBuffers = new SecBufferList();
+				inputBuffers.AddBuffer(new SspiNative.SecBuffer
 				{
 					Size = (uint)payload.Length,
 					Type = SspiNative.TokenBufferType,
 					Buffer = payloadPointer
 				});
 
-				inSecurityBufferDescriptorPointer = outgoingSecurityBufferDescriptor.ToDescriptorPointer(0);
+				inSecurityBufferDescriptorPointer = inputBuffers.ToDescriptorPointer(0);
 			}
 
 			// Prepare outgoing data
-			SecBufferList incomingSecurityBufferDescriptor = new SecBufferList();
+			SecBufferList outputBuffers = new SecBufferList();
 			SspiNative.SecBuffer securityBuffer = new SspiNative.SecBuffer
 			{
 				Size = m_maxTokenSize,
@@ -155,32 +155,32 @@ internal sealed class SspiClient
 				Buffer = m_outputBuffer
 			};
 
-			incomingSecurityBufferDescriptor.AddBuffer(securityBuffer);
-			outSecurityBufferDescriptorPointer = incomingSecurityBufferDescriptor.ToDescriptorPointer(0);
+			outputBuffers.AddBuffer(securityBuffer);
+			outSecurityBufferDescriptorPointer = outputBuffers.ToDescriptorPointer(0);
 
 			if (m_DidKeyExchange)
 			{
-				num = SspiNative.InitializeSecurityContext(ref m_Handle, ref m_ContextHandle, IntPtr.Zero, targetDataBuffer, 0, SspiNative.ContextRequestFlags, inSecurityBufferDescriptorPointer, 0, ref m_ContextHandle, outSecurityBufferDescriptorPointer, ref attributes, m_initialOutputBuffer);
+				status = SspiNative.InitializeSecurityContext(ref m_CredentialHandle, ref m_ContextHandle, IntPtr.Zero, contextRequest, 0, SspiNative.NativeDataRepresentation, inSecurityBufferDescriptorPointer, 0, ref m_ContextHandle, outSecurityBufferDescriptorPointer, ref attributes, m_expiry);
 			}
 			else
 			{
-				num = SspiNative.InitializeSecurityContext(ref m_Handle, IntPtr.Zero, IntPtr.Zero, targetDataBuffer, 0, SspiNative.ContextRequestFlags, IntPtr.Zero, 0, ref m_ContextHandle, outSecurityBufferDescriptorPointer, ref attributes, m_initialOutputBuffer);
+				status = SspiNative.InitializeSecurityContext(ref m_CredentialHandle, IntPtr.Zero, IntPtr.Zero, contextRequest, 0, SspiNative.NativeDataRepresentation, IntPtr.Zero, 0, ref m_ContextHandle, outSecurityBufferDescriptorPointer, ref attributes, m_expiry);
 			}
 
-			if (num < 0)
+			if (status < 0)
 			{
-				throw new Win32Exception(num);
+				throw new Win32Exception(status);
 			}
 
 			m_DidHandshake = true;
 
 			// check for completion
-			if (num == (int)SspiNative.CompleteNeededCode || num == (int)SspiNative.CompleteAndContinueCode)
+			if (status == (int)SspiNative.CompleteNeededCode || status == (int)SspiNative.CompleteAndContinueCode)
 			{
-				num = SspiNative.CompleteAuthToken(ref m_ContextHandle, outSecurityBufferDescriptorPointer);
-				if (num < 0)
+				status = SspiNative.CompleteAuthToken(ref m_ContextHandle, outSecurityBufferDescriptorPointer);
+				if (status < 0)
 				{
-					throw new Win32Exception(num);
+					throw new Win32Exception(status);
 				}
 			}
 
@@ -192,7 +192,7 @@ internal sealed class SspiClient
 				m_DidKeyExchange = true;
 			}
 
-			IsComplete = num != (int)SspiNative.ContinueNeededCode && num != (int)SspiNative.CompleteAndContinueCode;
+			IsComplete = status != (int)SspiNative.ContinueNeededCode && status != (int)SspiNative.CompleteAndContinueCode;
 
 			byte[] response = new byte[(int)securityBuffer.Size];
 			Marshal.Copy(m_outputBuffer, response, 0, response.Length);
@@ -224,16 +224,16 @@ internal sealed class SspiClient
 			m_outputBuffer = IntPtr.Zero;
 		}
 
-		if (m_pCompletionToken != IntPtr.Zero)
+		if (m_pAuthIdentity != IntPtr.Zero)
 		{
-			Marshal.FreeHGlobal(m_pCompletionToken);
-			m_pCompletionToken = IntPtr.Zero;
+			Marshal.FreeHGlobal(m_pAuthIdentity);
+			m_pAuthIdentity = IntPtr.Zero;
 		}
 
-		if (m_initialOutputBuffer != IntPtr.Zero)
+		if (m_expiry != IntPtr.Zero)
 		{
-			Marshal.FreeHGlobal(m_initialOutputBuffer);
-			m_initialOutputBuffer = IntPtr.Zero;
+			Marshal.FreeHGlobal(m_expiry);
+			m_expiry = IntPtr.Zero;
 		}
 
 		if (m_DidHandshake)
@@ -242,10 +242,10 @@ internal sealed class SspiClient
 			m_DidHandshake = false;
 		}
 
-		if (m_DidContextInit)
+		if (m_DidAcquireCredentials)
 		{
-			SspiNative.FreeCredentialsHandle(ref m_Handle);
-			m_DidContextInit = false;
+			SspiNative.FreeCredentialsHandle(ref m_CredentialHandle);
+			m_DidAcquireCredentials = false;
 		}
 
 		if (m_identity.User != IntPtr.Zero)

@@ -83,7 +83,7 @@ internal class SspiNative
 	public static readonly uint ContextFlagChannelBindings = 256u;
 	public static readonly uint CredentialFlagSecureUse = 16384u;
 	public static readonly uint CredentialFlagAutoCreds = 32768u;
-	public static readonly uint ContextRequestFlags = 16u;
+	public static readonly uint NativeDataRepresentation = 16u;
 
 	// buffer descriptor version and buffer types
 	public static readonly uint DescriptorVersion = 0u;
