@@ -213,30 +213,30 @@ internal partial class ProxyConnector
 	}
 	private unsafe byte[] BuildSocks4Request(IPAddress address, int port, string user)
 	{
-		byte[] bytes = Encoding.ASCII.GetBytes(user);
-		byte[] array = new byte[9 + bytes.Length];
-		fixed (byte* ptr = array)
+		byte[] userBytes = Encoding.ASCII.GetBytes(user);
+		byte[] request = new byte[9 + userBytes.Length];
+		fixed (byte* ptr = request)
 		{
-			byte* ptr2 = ptr;
-			*(ptr2++) = 4;
-			*(ptr2++) = 1;
-			byte[] bytes2 = BitConverter.GetBytes((ushort)port);
-			for (int i = bytes2.Length - 1; i >= 0; i--)
+			byte* cursor = ptr;
+			*(cursor++) = 4;
+			*(cursor++) = 1;
+			byte[] portBytes = BitConverter.GetBytes((ushort)port);
+			for (int i = portBytes.Length - 1; i >= 0; i--)
 			{
-				*(ptr2++) = bytes2[i];
+				*(cursor++) = portBytes[i];
 			}
 			byte[] addressBytes = address.GetAddressBytes();
 			for (int i = 0; i < addressBytes.Length; i++)
 			{
-				*(ptr2++) = addressBytes[i];
+				*(cursor++) = addressBytes[i];
 			}
-			for (int i = 0; i < bytes.Length; i++)
+			for (int i = 0; i < userBytes.Length; i++)
 			{
-				*(ptr2++) = bytes[i];
+				*(cursor++) = userBytes[i];
 			}
-			*(ptr2++) = 0;
+			*(cursor++) = 0;
 		}
-		return array;
+		return request;
 	}
 	private void CheckSocks4Reply(byte[] reply)
 	{
@@ -258,45 +258,45 @@ internal partial class ProxyConnector
 	}
 	private void SendSocks4Request(IPAddress address, int port, string user)
 	{
-		byte[] array = this.BuildSocks4Request(address, port, user);
-		this.connection.Write(array, 0, array.Length);
-		byte[] array2 = new byte[8];
-		this.connection.ReadFully(array2, 0, array2.Length);
-		this.CheckSocks4Reply(array2);
+		byte[] request = this.BuildSocks4Request(address, port, user);
+		this.connection.Write(request, 0, request.Length);
+		byte[] reply = new byte[8];
+		this.connection.ReadFully(reply, 0, reply.Length);
+		this.CheckSocks4Reply(reply);
 	}
 	private void ConnectSocks5(OutboundServer server)
 	{
 		this.ConnectToHost(server.Proxy.Server, server.Proxy.Port);
-		byte[] array = this.BuildSocks5Greeting(server.Proxy.User.Length > 0 && server.Proxy.Password.Length > 0);
-		this.connection.Write(array, 0, array.Length);
-		byte[] array2 = new byte[2];
-		this.connection.ReadFully(array2, 0, array2.Length);
-		if (array2[1] == 255)
+		byte[] greeting = this.BuildSocks5Greeting(server.Proxy.User.Length > 0 && server.Proxy.Password.Length > 0);
+		this.connection.Write(greeting, 0, greeting.Length);
+		byte[] methodReply = new byte[2];
+		this.connection.ReadFully(methodReply, 0, methodReply.Length);
+		if (methodReply[1] == 255)
 		{
 			throw new ProxyServerException(255, "None of the authentication method was accepted by socks5 proxy server", this.outboundServer.Proxy.Server, this.outboundServer.Server);
 		}
-		if (array2[1] == 2)
+		if (methodReply[1] == 2)
 		{
 			if (server.Proxy.User.Length == 0 || server.Proxy.Password.Length == 0)
 			{
 				throw new ProxyServerException(2, "User authentication is required by socks5 proxy server", this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
-			byte[] array3 = this.BuildSocks5AuthRequest(server);
-			this.connection.Write(array3, 0, array3.Length);
-			byte[] array4 = new byte[2];
-			this.connection.ReadFully(array4, 0, array4.Length);
-			if (array4[1] != 0)
+			byte[] authRequest = this.BuildSocks5AuthRequest(server);
+			this.connection.Write(authRequest, 0, authRequest.Length);
+			byte[] authReply = new byte[2];
+			this.connection.ReadFully(authReply, 0, authReply.Length);
+			if (authReply[1] != 0)
 			{
-				throw new ProxyServerException(array4[1], "Socks5 Proxy Bad Username/Password", this.outboundServer.Proxy.Server, this.outboundServer.Server);
+				throw new ProxyServerException(authReply[1], "Socks5 Proxy Bad Username/Password", this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
 		}
-		byte[] array5 = this.BuildSocks5ConnectRequest(server);
-		this.connection.Write(array5, 0, array5.Length);
-		byte[] array6 = new byte[5];
-		this.connection.ReadFully(array6, 0, array6.Length);
-		this.CheckSocks5Reply(array6);
-		byte[] array7 = new byte[this.GetSocks5ReplyRemainder(array6)];
-		this.connection.ReadFully(array7, 0, array7.Length);
+		byte[] connectRequest = this.BuildSocks5ConnectRequest(server);
+		this.connection.Write(connectRequest, 0, connectRequest.Length);
+		byte[] connectReply = new byte[5];
+		this.connection.ReadFully(connectReply, 0, connectReply.Length);
+		this.CheckSocks5Reply(connectReply);
+		byte[] replyRemainder = new byte[this.GetSocks5ReplyRemainder(connectReply)];
+		this.connection.ReadFully(replyRemainder, 0, replyRemainder.Length);
 	}
 	private int GetSocks5ReplyRemainder(byte[] reply)
 	{
@@ -348,7 +348,7 @@ internal partial class ProxyConnector
 	}
 	private unsafe byte[] BuildSocks5ConnectRequest(OutboundServer server)
 	{
-		byte[] array = BitConverter.GetBytes((ushort)server.Port);
+		byte[] portBytes = BitConverter.GetBytes((ushort)server.Port);
 		IPAddress ipaddress;
 		byte[] result;
 		if (IPAddress.TryParse(server.Server, out ipaddress))
@@ -358,71 +358,71 @@ internal partial class ProxyConnector
 				throw new ProxyServerException(8, "Unknown dest AddressFamily", this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
 			byte[] addressBytes = ipaddress.GetAddressBytes();
-			byte[] array2 = new byte[6 + addressBytes.Length];
-			fixed (byte* ptr = array2)
+			byte[] request = new byte[6 + addressBytes.Length];
+			fixed (byte* ptr = request)
 			{
-				byte* ptr2 = ptr;
-				*(ptr2++) = 5;
-				*(ptr2++) = 1;
-				*(ptr2++) = 0;
-				*(ptr2++) = (byte)((ipaddress.AddressFamily == AddressFamily.InterNetwork) ? 1 : 4);
+				byte* cursor = ptr;
+				*(cursor++) = 5;
+				*(cursor++) = 1;
+				*(cursor++) = 0;
+				*(cursor++) = (byte)((ipaddress.AddressFamily == AddressFamily.InterNetwork) ? 1 : 4);
 				for (int i = 0; i < addressBytes.Length; i++)
 				{
-					*(ptr2++) = addressBytes[i];
+					*(cursor++) = addressBytes[i];
 				}
-				for (int j = array.Length - 1; j >= 0; j--)
+				for (int j = portBytes.Length - 1; j >= 0; j--)
 				{
-					*(ptr2++) = array[j];
+					*(cursor++) = portBytes[j];
 				}
 			}
-			result = array2;
+			result = request;
 		}
 		else
 		{
-			byte[] bytes = Encoding.ASCII.GetBytes(server.Server);
-			byte[] array3 = new byte[7 + bytes.Length];
-			fixed (byte* ptr3 = array3)
+			byte[] hostBytes = Encoding.ASCII.GetBytes(server.Server);
+			byte[] request = new byte[7 + hostBytes.Length];
+			fixed (byte* ptr = request)
 			{
-				byte* ptr4 = ptr3;
-				*(ptr4++) = 5;
-				*(ptr4++) = 1;
-				*(ptr4++) = 0;
-				*(ptr4++) = 3;
-				*(ptr4++) = (byte)bytes.Length;
-				for (int k = 0; k < bytes.Length; k++)
+				byte* cursor = ptr;
+				*(cursor++) = 5;
+				*(cursor++) = 1;
+				*(cursor++) = 0;
+				*(cursor++) = 3;
+				*(cursor++) = (byte)hostBytes.Length;
+				for (int k = 0; k < hostBytes.Length; k++)
 				{
-					*(ptr4++) = bytes[k];
+					*(cursor++) = hostBytes[k];
 				}
-				for (int l = array.Length - 1; l >= 0; l--)
+				for (int l = portBytes.Length - 1; l >= 0; l--)
 				{
-					*(ptr4++) = array[l];
+					*(cursor++) = portBytes[l];
 				}
 			}
-			result = array3;
+			result = request;
 		}
 		return result;
 	}
 	private unsafe byte[] BuildSocks5AuthRequest(OutboundServer server)
 	{
-		byte[] bytes = Encoding.ASCII.GetBytes(server.Proxy.User);
-		byte[] bytes2 = Encoding.ASCII.GetBytes(server.Proxy.Password);
-		byte[] array = new byte[bytes.Length + bytes2.Length + 3];
-		fixed (byte* ptr = array)
+		byte[] userBytes = Encoding.ASCII.GetBytes(server.Proxy.User);
+		byte[] passwordBytes = Encoding.ASCII.GetBytes(server.Proxy.Password);
+		byte[] request = new byte[userBytes.Length + passwordBytes.Length + 3];
+		fixed (byte* ptr = request)
 		{
-			byte* ptr2 = ptr;
-			*(ptr2++) = 1;
-			*(ptr2++) = (byte)bytes.Length;
-			for (int i = 0; i < bytes.Length; i++)
+			byte* cursor = ptr;
+			*(cursor++) = 1;
+			*(cursor++) = (byte)userBytes.Length;
+			for (int i = 0; i < userBytes.Length; i++)
 			{
-				*(ptr2++) = bytes[i];
+				*(cursor++) = userBytes[i];
 			}
-			*(ptr2++) = (byte)bytes2.Length;
-			for (int i = 0; i < bytes2.Length; i++)
+			*(cursor++) = (byte)passwordBytes.Length;
+			for (int i = 0; i < passwordBytes.Length; i++)
 			{
-				*(ptr2++) = bytes2[i];
+				*(cursor++) = passwordBytes[i];
 			}
 		}
-		return array;
+		return request;
 	}
 	private byte[] BuildSocks5Greeting(bool withAuth)
 	{
@@ -451,33 +451,33 @@ internal partial class ProxyConnector
 	private void ConnectHttpProxy(OutboundServer server)
 	{
 		this.ConnectToHost(server.Proxy.Server, server.Proxy.Port);
-		byte[] array = this.BuildHttpConnectRequest(server, this.GetBasicAuthorizationHeader(server));
-		this.connection.Write(array, 0, array.Length);
-		List<ByteBuffer> value = this.ReadHeaders();
-		string text = value[0].ToString();
-		int num = ProxyConnector.ParseStatusCode(value[0].infj());
-		if (num == 200)
+		byte[] request = this.BuildHttpConnectRequest(server, this.GetBasicAuthorizationHeader(server));
+		this.connection.Write(request, 0, request.Length);
+		List<ByteBuffer> headers = this.ReadHeaders();
+		string statusLine = headers[0].ToString();
+		int statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+		if (statusCode == 200)
 		{
 			return;
 		}
-		if (num < 400 || num >= 500)
+		if (statusCode < 400 || statusCode >= 500)
 		{
-			throw new ProxyServerException(num, text.Trim(",.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+			throw new ProxyServerException(statusCode, statusLine.Trim(",.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 		}
 		if (server.Proxy.User.Length == 0 || server.Proxy.Password.Length == 0)
 		{
-			throw new ProxyServerException(num, text.Trim(",.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+			throw new ProxyServerException(statusCode, statusLine.Trim(",.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 		}
-		if (ProxyConnector.GetAuthenticateSchemes(value).IndexOf("NTLM ") != -1)
+		if (ProxyConnector.GetAuthenticateSchemes(headers).IndexOf("NTLM ") != -1)
 		{
-			if (this.IsConnectionClosed(value))
+			if (this.IsConnectionClosed(headers))
 			{
 				this.ConnectToHost(server.Proxy.Server, server.Proxy.Port);
 			}
 			this.AuthenticateNtlm(server);
 			return;
 		}
-		throw new ProxyServerException(num, text.Trim(";,.!\r\n \t".ToCharArray()) + "; No authentication mechanism found", this.outboundServer.Proxy.Server, this.outboundServer.Server);
+		throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()) + "; No authentication mechanism found", this.outboundServer.Proxy.Server, this.outboundServer.Server);
 	}
 	private bool IsConnectionClosed(IEnumerable<ByteBuffer> headers)
 	{
@@ -512,27 +512,27 @@ internal partial class ProxyConnector
 		}
 		else
 		{
-			byte[] bytes = Encoding.ASCII.GetBytes(server.Proxy.User);
-			byte[] bytes2 = Encoding.ASCII.GetBytes(server.Proxy.Password);
-			byte[] array = new byte[bytes.Length + 1 + bytes2.Length];
-			Buffer.BlockCopy(bytes, 0, array, 0, bytes.Length);
-			array[bytes.Length] = 58;
-			Buffer.BlockCopy(bytes2, 0, array, bytes.Length + 1, bytes2.Length);
-			result = string.Format("Proxy-Authorization: Basic {0}\r\n", Base64Encoder.iicu(array, 0, array.Length, false, 76).ToString());
+			byte[] userBytes = Encoding.ASCII.GetBytes(server.Proxy.User);
+			byte[] passwordBytes = Encoding.ASCII.GetBytes(server.Proxy.Password);
+			byte[] credentials = new byte[userBytes.Length + 1 + passwordBytes.Length];
+			Buffer.BlockCopy(userBytes, 0, credentials, 0, userBytes.Length);
+			credentials[userBytes.Length] = 58;
+			Buffer.BlockCopy(passwordBytes, 0, credentials, userBytes.Length + 1, passwordBytes.Length);
+			result = string.Format("Proxy-Authorization: Basic {0}\r\n", Base64Encoder.iicu(credentials, 0, credentials.Length, false, 76).ToString());
 		}
 		return result;
 	}
 	private void SendBasicConnectRequest(OutboundServer server)
 	{
 		string header = this.GetBasicAuthorizationHeader(server);
-		byte[] array = this.BuildHttpConnectRequest(server, header);
-		this.connection.Write(array, 0, array.Length);
-		List<ByteBuffer> value = this.ReadHeaders();
-		string text = value[0].ToString();
-		int num = ProxyConnector.ParseStatusCode(value[0].infj());
-		if (num != 200)
+		byte[] request = this.BuildHttpConnectRequest(server, header);
+		this.connection.Write(request, 0, request.Length);
+		List<ByteBuffer> headers = this.ReadHeaders();
+		string statusLine = headers[0].ToString();
+		int statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+		if (statusCode != 200)
 		{
-			throw new ProxyServerException(num, text.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+			throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 		}
 	}
 	private ByteBuffer GetNtlmChallenge(IEnumerable<ByteBuffer> headers)
@@ -543,10 +543,10 @@ internal partial class ProxyConnector
 			if (ByteBuffer.inff(current, 0, authenticateName, 0, authenticateName.kmjz, true) == 0)
 			{
 				ByteBuffer challenge = current.infh(authenticateName.kmjz).ineb();
-				int num = challenge.inew(32);
-				if (num != -1)
+				int separator = challenge.inew(32);
+				if (separator != -1)
 				{
-					challenge = challenge.infh(num + 1);
+					challenge = challenge.infh(separator + 1);
 				}
 				return challenge;
 			}
@@ -559,36 +559,36 @@ internal partial class ProxyConnector
 		try
 		{
 			sspi.Initialize("NTLM", server.Proxy.User, server.Proxy.Password);
-			byte[] array = sspi.Authenticate(null);
-			string header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(array, 0, array.Length, false, 76).ToString());
-			byte[] array2 = this.BuildHttpConnectRequest(server, header);
-			this.connection.Write(array2, 0, array2.Length);
-			List<ByteBuffer> value = this.ReadHeaders();
-			string text = value[0].ToString();
-			int num = ProxyConnector.ParseStatusCode(value[0].infj());
-			if (num == 200)
+			byte[] token = sspi.Authenticate(null);
+			string header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(token, 0, token.Length, false, 76).ToString());
+			byte[] request = this.BuildHttpConnectRequest(server, header);
+			this.connection.Write(request, 0, request.Length);
+			List<ByteBuffer> headers = this.ReadHeaders();
+			string statusLine = headers[0].ToString();
+			int statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+			if (statusCode == 200)
 			{
 				return;
 			}
-			if (num < 400 || num >= 500)
+			if (statusCode < 400 || statusCode >= 500)
 			{
-				throw new ProxyServerException(num, text.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
-			ByteBuffer challenge = this.GetNtlmChallenge(value);
+			ByteBuffer challenge = this.GetNtlmChallenge(headers);
 			if (ByteBuffer.inee(challenge))
 			{
-				throw new ProxyServerException(num, text.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
-			array = sspi.Authenticate(Base64Encoder.iide(challenge.infj(), 0, challenge.kmjz));
-			header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(array, 0, array.Length, false, 76).ToString());
-			array2 = this.BuildHttpConnectRequest(server, header);
-			this.connection.Write(array2, 0, array2.Length);
-			value = this.ReadHeaders();
-			text = value[0].ToString();
-			num = ProxyConnector.ParseStatusCode(value[0].infj());
-			if (num != 200)
+			token = sspi.Authenticate(Base64Encoder.iide(challenge.infj(), 0, challenge.kmjz));
+			header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(token, 0, token.Length, false, 76).ToString());
+			request = this.BuildHttpConnectRequest(server, header);
+			this.connection.Write(request, 0, request.Length);
+			headers = this.ReadHeaders();
+			statusLine = headers[0].ToString();
+			statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+			if (statusCode != 200)
 			{
-				throw new ProxyServerException(num, text.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
 		}
 		finally
@@ -601,41 +601,41 @@ internal partial class ProxyConnector
 	}
 	private static string GetAuthenticateSchemes(IEnumerable<ByteBuffer> headers)
 	{
-		string text = "";
+		string schemes = "";
 		ByteBuffer authenticateName = new ByteBuffer("Proxy-Authenticate:", Encoding.UTF8);
 		foreach (ByteBuffer current in headers)
 		{
 			if (ByteBuffer.inff(current, 0, authenticateName, 0, authenticateName.kmjz, true) == 0)
 			{
-				text += current.infh(authenticateName.kmjz).ineb().ToString().ToUpper();
-				text += " ";
+				schemes += current.infh(authenticateName.kmjz).ineb().ToString().ToUpper();
+				schemes += " ";
 			}
 		}
-		return text;
+		return schemes;
 	}
 	private static int ParseStatusCode(byte[] statusLine)
 	{
 		int result = 500;
 		ByteBuffer buffer = (ByteBuffer)statusLine;
-		int num = buffer.inen(new byte[]
+		int separator = buffer.inen(new byte[]
 		{
 			32,
 			9
 		});
-		if (num == -1)
+		if (separator == -1)
 		{
 			result = 500;
 		}
 		else
 		{
-			buffer = buffer.infh(num + 1).ineb();
-			num = buffer.inen(new byte[]
+			buffer = buffer.infh(separator + 1).ineb();
+			separator = buffer.inen(new byte[]
 			{
 				32,
 				9
 			});
-			string text = (num != -1) ? buffer.infi(0, num).ToString() : buffer.ToString();
-			if (!int.TryParse(text, out result))
+			string codeText = (separator != -1) ? buffer.infi(0, separator).ToString() : buffer.ToString();
+			if (!int.TryParse(codeText, out result))
 			{
 				result = 500;
 			}
@@ -645,7 +645,7 @@ internal partial class ProxyConnector
 	private List<ByteBuffer> ReadHeaders()
 	{
 		List<ByteBuffer> list = new List<ByteBuffer>();
-		int num = 0;
+		int contentLength = 0;
 		ByteBuffer contentLengthName = new ByteBuffer("Content-Length:", Encoding.UTF8);
 		while (true)
 		{
@@ -654,18 +654,18 @@ internal partial class ProxyConnector
 			{
 				break;
 			}
-			if (ByteBuffer.inff(line, 0, contentLengthName, 0, contentLengthName.kmjz, true) == 0 && !int.TryParse(line.infh(contentLengthName.kmjz).ineb().ToString(), out num))
+			if (ByteBuffer.inff(line, 0, contentLengthName, 0, contentLengthName.kmjz, true) == 0 && !int.TryParse(line.infh(contentLengthName.kmjz).ineb().ToString(), out contentLength))
 			{
-				num = 0;
+				contentLength = 0;
 			}
 			list.Add(line);
 		}
 		this.connection.FlushReadBuffer();
-		int num2;
-		for (int i = num; i > 0; i -= num2)
+		int readCount;
+		for (int i = contentLength; i > 0; i -= readCount)
 		{
-			byte[] array = new byte[4097];
-			num2 = this.connection.Read(array, 0, ((i > 4096) ? 4096 : i));
+			byte[] buffer = new byte[4097];
+			readCount = this.connection.Read(buffer, 0, ((i > 4096) ? 4096 : i));
 		}
 		return list;
 	}
@@ -906,81 +906,81 @@ internal partial class ProxyConnector
 	}
 	private async Task SendSocks4RequestAsync(IPAddress address, int port, string user)
 	{
-		byte[] array = this.BuildSocks4Request(address, port, user);
-		await this.connection.WriteAsync(array, 0, array.Length);
-		byte[] array2 = new byte[8];
-		await this.connection.ReadFullyAsync(array2, 0, array2.Length);
-		this.CheckSocks4Reply(array2);
+		byte[] request = this.BuildSocks4Request(address, port, user);
+		await this.connection.WriteAsync(request, 0, request.Length);
+		byte[] reply = new byte[8];
+		await this.connection.ReadFullyAsync(reply, 0, reply.Length);
+		this.CheckSocks4Reply(reply);
 	}
 	private async Task ConnectSocks5Async(OutboundServer server)
 	{
 		await this.ConnectToHostAsync(server.Proxy.Server, server.Proxy.Port);
-		byte[] array = this.BuildSocks5Greeting(!string.IsNullOrEmpty(server.Proxy.User) && !string.IsNullOrEmpty(server.Proxy.Password));
-		await this.connection.WriteAsync(array, 0, array.Length);
-		byte[] array2 = new byte[2];
-		await this.connection.ReadFullyAsync(array2, 0, array2.Length);
-		if (array2[1] == 255)
+		byte[] greeting = this.BuildSocks5Greeting(!string.IsNullOrEmpty(server.Proxy.User) && !string.IsNullOrEmpty(server.Proxy.Password));
+		await this.connection.WriteAsync(greeting, 0, greeting.Length);
+		byte[] methodReply = new byte[2];
+		await this.connection.ReadFullyAsync(methodReply, 0, methodReply.Length);
+		if (methodReply[1] == 255)
 		{
 			throw new ProxyServerException(255, "None of the authentication method was accepted by socks5 proxy server", this.outboundServer.Proxy.Server, this.outboundServer.Server);
 		}
-		if (array2[1] == 2)
+		if (methodReply[1] == 2)
 		{
 			if (string.IsNullOrEmpty(server.Proxy.User) || string.IsNullOrEmpty(server.Proxy.Password))
 			{
 				throw new ProxyServerException(2, "User authentication is required by socks5 proxy server", this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
-			byte[] array3 = this.BuildSocks5AuthRequest(server);
-			await this.connection.WriteAsync(array3, 0, array3.Length);
-			byte[] array4 = new byte[2];
-			await this.connection.ReadFullyAsync(array4, 0, array4.Length);
-			if (array4[1] != 0)
+			byte[] authRequest = this.BuildSocks5AuthRequest(server);
+			await this.connection.WriteAsync(authRequest, 0, authRequest.Length);
+			byte[] authReply = new byte[2];
+			await this.connection.ReadFullyAsync(authReply, 0, authReply.Length);
+			if (authReply[1] != 0)
 			{
-				throw new ProxyServerException(array4[1], "Socks5 Proxy Bad Username/Password", this.outboundServer.Proxy.Server, this.outboundServer.Server);
+				throw new ProxyServerException(authReply[1], "Socks5 Proxy Bad Username/Password", this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
 		}
-		byte[] array5 = this.BuildSocks5ConnectRequest(server);
-		await this.connection.WriteAsync(array5, 0, array5.Length);
-		byte[] array6 = new byte[5];
-		await this.connection.ReadFullyAsync(array6, 0, array6.Length);
-		this.CheckSocks5Reply(array6);
-		byte[] array7 = new byte[this.GetSocks5ReplyRemainder(array6)];
-		await this.connection.ReadFullyAsync(array7, 0, array7.Length);
+		byte[] connectRequest = this.BuildSocks5ConnectRequest(server);
+		await this.connection.WriteAsync(connectRequest, 0, connectRequest.Length);
+		byte[] connectReply = new byte[5];
+		await this.connection.ReadFullyAsync(connectReply, 0, connectReply.Length);
+		this.CheckSocks5Reply(connectReply);
+		byte[] replyRemainder = new byte[this.GetSocks5ReplyRemainder(connectReply)];
+		await this.connection.ReadFullyAsync(replyRemainder, 0, replyRemainder.Length);
 	}
 	private async Task ConnectHttpProxyAsync(OutboundServer server)
 	{
 		await this.ConnectToHostAsync(server.Proxy.Server, server.Proxy.Port);
-		byte[] array = this.BuildHttpConnectRequest(server, this.GetBasicAuthorizationHeader(server));
-		await this.connection.WriteAsync(array, 0, array.Length);
-		List<ByteBuffer> value = await this.ReadHeadersAsync();
-		string text = value[0].ToString();
-		int num = ProxyConnector.ParseStatusCode(value[0].infj());
-		if (num == 200)
+		byte[] request = this.BuildHttpConnectRequest(server, this.GetBasicAuthorizationHeader(server));
+		await this.connection.WriteAsync(request, 0, request.Length);
+		List<ByteBuffer> headers = await this.ReadHeadersAsync();
+		string statusLine = headers[0].ToString();
+		int statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+		if (statusCode == 200)
 		{
 			return;
 		}
-		if (num < 400 || num >= 500)
+		if (statusCode < 400 || statusCode >= 500)
 		{
-			throw new ProxyServerException(num, text.Trim(",.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+			throw new ProxyServerException(statusCode, statusLine.Trim(",.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 		}
 		if (string.IsNullOrEmpty(server.Proxy.User) || string.IsNullOrEmpty(server.Proxy.Password))
 		{
-			throw new ProxyServerException(num, text.Trim(",.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+			throw new ProxyServerException(statusCode, statusLine.Trim(",.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 		}
-		if (ProxyConnector.GetAuthenticateSchemes(value).IndexOf("NTLM ") != -1)
+		if (ProxyConnector.GetAuthenticateSchemes(headers).IndexOf("NTLM ") != -1)
 		{
-			if (this.IsConnectionClosed(value))
+			if (this.IsConnectionClosed(headers))
 			{
 				await this.ConnectToHostAsync(server.Proxy.Server, server.Proxy.Port);
 			}
 			await this.AuthenticateNtlmAsync(server);
 			return;
 		}
-		throw new ProxyServerException(num, text.Trim(";,.!\r\n \t".ToCharArray()) + "; No authentication mechanism found", this.outboundServer.Proxy.Server, this.outboundServer.Server);
+		throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()) + "; No authentication mechanism found", this.outboundServer.Proxy.Server, this.outboundServer.Server);
 	}
 	private async Task<List<ByteBuffer>> ReadHeadersAsync()
 	{
 		List<ByteBuffer> list = new List<ByteBuffer>();
-		int num = 0;
+		int contentLength = 0;
 		ByteBuffer contentLengthName = new ByteBuffer("Content-Length:", Encoding.UTF8);
 		while (true)
 		{
@@ -989,18 +989,18 @@ internal partial class ProxyConnector
 			{
 				break;
 			}
-			if (ByteBuffer.inff(line, 0, contentLengthName, 0, contentLengthName.kmjz, true) == 0 && !int.TryParse(line.infh(contentLengthName.kmjz).ineb().ToString(), out num))
+			if (ByteBuffer.inff(line, 0, contentLengthName, 0, contentLengthName.kmjz, true) == 0 && !int.TryParse(line.infh(contentLengthName.kmjz).ineb().ToString(), out contentLength))
 			{
-				num = 0;
+				contentLength = 0;
 			}
 			list.Add(line);
 		}
 		this.connection.FlushReadBuffer();
-		int remaining = num;
+		int remaining = contentLength;
 		while (remaining > 0)
 		{
-			byte[] array = new byte[4097];
-			int read = await this.connection.ReadAsync(array, 0, (4096 > remaining) ? remaining : 4096);
+			byte[] buffer = new byte[4097];
+			int read = await this.connection.ReadAsync(buffer, 0, (4096 > remaining) ? remaining : 4096);
 			remaining -= read;
 		}
 		return list;
@@ -1011,36 +1011,36 @@ internal partial class ProxyConnector
 		try
 		{
 			sspi.Initialize("NTLM", server.Proxy.User, server.Proxy.Password);
-			byte[] array = sspi.Authenticate(null);
-			string header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(array, 0, array.Length, false, 76).ToString());
-			byte[] array2 = this.BuildHttpConnectRequest(server, header);
-			await this.connection.WriteAsync(array2, 0, array2.Length);
-			List<ByteBuffer> value = await this.ReadHeadersAsync();
-			string text = value[0].ToString();
-			int num = ProxyConnector.ParseStatusCode(value[0].infj());
-			if (num == 200)
+			byte[] token = sspi.Authenticate(null);
+			string header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(token, 0, token.Length, false, 76).ToString());
+			byte[] request = this.BuildHttpConnectRequest(server, header);
+			await this.connection.WriteAsync(request, 0, request.Length);
+			List<ByteBuffer> headers = await this.ReadHeadersAsync();
+			string statusLine = headers[0].ToString();
+			int statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+			if (statusCode == 200)
 			{
 				return;
 			}
-			if (num < 400 || num >= 500)
+			if (statusCode < 400 || statusCode >= 500)
 			{
-				throw new ProxyServerException(num, text.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
-			ByteBuffer challenge = this.GetNtlmChallenge(value);
+			ByteBuffer challenge = this.GetNtlmChallenge(headers);
 			if (ByteBuffer.inee(challenge))
 			{
-				throw new ProxyServerException(num, text.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
-			array = sspi.Authenticate(Base64Encoder.iide(challenge.infj(), 0, challenge.kmjz));
-			header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(array, 0, array.Length, false, 76).ToString());
-			array2 = this.BuildHttpConnectRequest(server, header);
-			await this.connection.WriteAsync(array2, 0, array2.Length);
-			value = await this.ReadHeadersAsync();
-			text = value[0].ToString();
-			num = ProxyConnector.ParseStatusCode(value[0].infj());
-			if (num != 200)
+			token = sspi.Authenticate(Base64Encoder.iide(challenge.infj(), 0, challenge.kmjz));
+			header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(token, 0, token.Length, false, 76).ToString());
+			request = this.BuildHttpConnectRequest(server, header);
+			await this.connection.WriteAsync(request, 0, request.Length);
+			headers = await this.ReadHeadersAsync();
+			statusLine = headers[0].ToString();
+			statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+			if (statusCode != 200)
 			{
-				throw new ProxyServerException(num, text.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
+				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
 		}
 		finally
