@@ -58,7 +58,7 @@ internal partial class ProxyConnector
 	{
 		if (this.connection == null)
 		{
-			throw new SocketException(10057);
+			throw new SocketException((int)SocketError.NotConnected);
 		}
 		TcpConnection result = this.connection;
 		this.connection = null;
@@ -68,7 +68,7 @@ internal partial class ProxyConnector
 	{
 		if (hosts == null || hosts.Length == 0)
 		{
-			throw new SocketException(11001);
+			throw new SocketException((int)SocketError.HostNotFound);
 		}
 		for (int i = 0; i < hosts.Length; i++)
 		{
@@ -98,7 +98,7 @@ internal partial class ProxyConnector
 		IPAddress[] addresses = Dns.GetHostEntry(host).AddressList;
 		if (addresses == null || addresses.Length == 0)
 		{
-			throw new SocketException(11001);
+			throw new SocketException((int)SocketError.HostNotFound);
 		}
 		this.ConnectToAddresses(addresses, port);
 	}
@@ -106,7 +106,7 @@ internal partial class ProxyConnector
 	{
 		if (addresses == null || addresses.Length == 0)
 		{
-			throw new SocketException(11001);
+			throw new SocketException((int)SocketError.HostNotFound);
 		}
 		for (int i = 0; i < addresses.Length; i++)
 		{
@@ -306,7 +306,7 @@ internal partial class ProxyConnector
 		{
 			if (b != 4)
 			{
-				result = (int)reply[4] + 2;
+				result = reply[4] + 2;
 			}
 			else
 			{
@@ -483,25 +483,21 @@ internal partial class ProxyConnector
 	{
 		ByteBuffer proxyConnectionName = new ByteBuffer("Proxy-Connection:", Encoding.UTF8);
 		ByteBuffer connectionName = new ByteBuffer("Connection:", Encoding.UTF8);
-		bool result;
 		foreach (ByteBuffer current in headers)
 		{
 			if (ByteBuffer.inff(current, 0, proxyConnectionName, 0, proxyConnectionName.kmjz, true) == 0)
 			{
 				if (ByteBuffer.infd(current.infh(proxyConnectionName.kmjz).ineb(), (ByteBuffer)"Close", true) == 0)
 				{
-					result = true;
-					return result;
+					return true;
 				}
 			}
 			else if (ByteBuffer.inff(current, 0, connectionName, 0, connectionName.kmjz, true) == 0 && ByteBuffer.infd(current.infh(connectionName.kmjz).ineb(), (ByteBuffer)"Close", true) == 0)
 			{
-				result = true;
-				return result;
+				return true;
 			}
 		}
-		result = false;
-		return result;
+		return false;
 	}
 	private string GetBasicAuthorizationHeader(OutboundServer server)
 	{
@@ -703,7 +699,7 @@ internal partial class ProxyConnector
 	{
 		if (hosts == null || hosts.Length == 0)
 		{
-			throw new SocketException(11001);
+			throw new SocketException((int)SocketError.HostNotFound);
 		}
 		for (int i = 0; i < hosts.Length; i++)
 		{
@@ -732,7 +728,7 @@ internal partial class ProxyConnector
 		IPAddress[] addresses = (await Dns.GetHostEntryAsync(host)).AddressList;
 		if (addresses == null || addresses.Length == 0)
 		{
-			throw new SocketException(11001);
+			throw new SocketException((int)SocketError.HostNotFound);
 		}
 		await this.ConnectToAddressesAsync(addresses, port);
 	}
@@ -792,7 +788,7 @@ internal partial class ProxyConnector
 	{
 		if (addresses == null || addresses.Length == 0)
 		{
-			throw new SocketException(11001);
+			throw new SocketException((int)SocketError.HostNotFound);
 		}
 		if (!string.IsNullOrEmpty(this.outboundServer.LocalAddress))
 		{
