@@ -44,9 +44,9 @@ internal class DropFolderService
             instance.LoadConfiguration();
             instance.StartEngine();
         }
-        catch (Exception e1)
+        catch (Exception exception)
         {
-            ThreadLogManager.CurrentSession.LogError(e1);
+            ThreadLogManager.CurrentSession.LogError(exception);
         }
     }
 
@@ -212,12 +212,12 @@ internal class DropFolderService
     /// Should send DSN of this type?
     /// </summary>
     /// <param name="recipientDsn"></param>
-    /// <param name="thisRecipientOnly"></param>
+    /// <param name="reportType"></param>
     /// <returns></returns>
-    bool IsReportTypePresent(DsnTypeRequested recipientDsn, DsnTypeRequested thisRecipientOnly)
+    bool IsReportTypePresent(DsnTypeRequested recipientDsn, DsnTypeRequested reportType)
     {
         var rec = recipientDsn == default(DsnTypeRequested) ? DsnTypeRequested.Failure : recipientDsn;
-        return (rec & thisRecipientOnly) == thisRecipientOnly;
+        return (rec & reportType) == reportType;
     }
 
     /// <summary>
@@ -225,11 +225,11 @@ internal class DropFolderService
     /// </summary>
     /// <param name="recipientResult"></param>
     /// <param name="message"></param>
-    /// <param name="thisRecipientOnly"></param>
-    void ReportRecipient(RecipientSmtpResult recipientResult, MailItem message, DsnTypeRequested thisRecipientOnly)
+    /// <param name="reportType"></param>
+    void ReportRecipient(RecipientSmtpResult recipientResult, MailItem message, DsnTypeRequested reportType)
     {
-        var dsn = thisRecipientOnly;
-        if (message.ReturnPath == RoutingAddress.NullReversePath || !IsReportTypePresent(recipientResult.Recipient.RequestedDsn, thisRecipientOnly))
+        var dsn = reportType;
+        if (message.ReturnPath == RoutingAddress.NullReversePath || !IsReportTypePresent(recipientResult.Recipient.RequestedDsn, reportType))
         {
             dsn = DsnTypeRequested.Never;
         }

@@ -13,7 +13,7 @@ namespace DravaZo.Outbound
         private bool _hasTemporalError;
         private bool _hasPermanentError;
         private string _server;
-        private string _temp = string.Empty;
+        private string _text = string.Empty;
         private string[] _messageList;
 
         public string Message { get { return _message; } private set { _message = value; } }
@@ -21,7 +21,7 @@ namespace DravaZo.Outbound
 
         public override string ToString()
         {
-            if (string.IsNullOrEmpty(_temp))
+            if (string.IsNullOrEmpty(_text))
             {
                 var sb = new StringBuilder();
 
@@ -31,10 +31,10 @@ namespace DravaZo.Outbound
                     sb.Append("\r\n");
                 }
 
-                _temp = sb.ToString();
+                _text = sb.ToString();
             }
 
-            return _temp;
+            return _text;
         }
 
         public string ToMax512String()
@@ -171,9 +171,8 @@ namespace DravaZo.Outbound
         {
             char[] target = new char[6];
             int pos = 0;
-            var codes = this.Code;
 
-            foreach (char c in codes)
+            foreach (char c in this.Code)
             {
                 target[pos++] = c;
                 target[pos++] = '.';

@@ -13,8 +13,7 @@ namespace DravaZo.Outbound
 
         public SmtpServerException(string message, string serverAndPort)
         {
-            var r = new SmtpResponse(message, serverAndPort);
-            _response = r;
+            _response = new SmtpResponse(message, serverAndPort);
         }
 
         public string RemoteServer { get { return Response.Server; } }

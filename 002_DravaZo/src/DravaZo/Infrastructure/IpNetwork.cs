@@ -152,8 +152,8 @@ internal class IpNetwork
 
 		foreach (string network in localNetworks)
 		{
-			IpNetwork f = new IpNetwork(network);
-			if (f.ContainsAddressBytes(ipBytes))
+			IpNetwork block = new IpNetwork(network);
+			if (block.ContainsAddressBytes(ipBytes))
 			{
 				return true;
 			}
