@@ -111,7 +111,7 @@ internal class AddressListParser
 			switch (state)
 			{
 			case SpecState.Start:
-				if (c < '\u0080' && AddressTokenizer.sdcu((byte)c))
+				if (c < '\u0080' && AddressTokenizer.IsAtomChar((byte)c))
 				{
 					state = SpecState.Atom;
 					continue;
@@ -142,7 +142,7 @@ internal class AddressListParser
 						continue;
 					}
 				}
-				if (c < '\u0080' && AddressTokenizer.sdcu((byte)c))
+				if (c < '\u0080' && AddressTokenizer.IsAtomChar((byte)c))
 				{
 					state = SpecState.Atom;
 					continue;
@@ -233,7 +233,7 @@ internal class AddressListParser
 					state = SpecState.LiteralStart;
 					continue;
 				}
-				if ((c < '\u0080' && AddressTokenizer.sdcw((byte)c)) || c == '-' || c == '_')
+				if ((c < '\u0080' && AddressTokenizer.IsLetterOrDigit((byte)c)) || c == '-' || c == '_')
 				{
 					labelStart = index;
 					state = SpecState.DomainAtom;
@@ -250,14 +250,14 @@ internal class AddressListParser
 					state = SpecState.DomainDot;
 					continue;
 				}
-				if ((c < '\u0080' && AddressTokenizer.sdcw((byte)c)) || c == '-' || c == '_')
+				if ((c < '\u0080' && AddressTokenizer.IsLetterOrDigit((byte)c)) || c == '-' || c == '_')
 				{
 					state = SpecState.DomainAtom;
 					continue;
 				}
 				break;
 			case SpecState.DomainDot:
-				if ((c < '\u0080' && AddressTokenizer.sdcw((byte)c)) || c == '-' || c == '_')
+				if ((c < '\u0080' && AddressTokenizer.IsLetterOrDigit((byte)c)) || c == '-' || c == '_')
 				{
 					labelStart = index;
 					state = SpecState.DomainAtom;
@@ -265,7 +265,7 @@ internal class AddressListParser
 				}
 				break;
 			case SpecState.LiteralStart:
-				if (c < '\u0080' && AddressTokenizer.sdcv((byte)c))
+				if (c < '\u0080' && AddressTokenizer.IsDigit((byte)c))
 				{
 					state = SpecState.LiteralDigits;
 					groups = 1;
@@ -280,7 +280,7 @@ internal class AddressListParser
 				}
 				break;
 			case SpecState.LiteralDigits:
-				if (c < '\u0080' && AddressTokenizer.sdcv((byte)c) && digits < 3)
+				if (c < '\u0080' && AddressTokenizer.IsDigit((byte)c) && digits < 3)
 				{
 					digits++;
 					octet = octet * 10 + (c - 48);
@@ -306,7 +306,7 @@ internal class AddressListParser
 				}
 				break;
 			case SpecState.LiteralDot:
-				if (c < '\u0080' && AddressTokenizer.sdcv((byte)c) && groups < 4)
+				if (c < '\u0080' && AddressTokenizer.IsDigit((byte)c) && groups < 4)
 				{
 					groups++;
 					digits = 1;
@@ -344,7 +344,7 @@ internal class AddressListParser
 				}
 				break;
 			case SpecState.Ipv6Colon:
-				if (c < '\u0080' && AddressTokenizer.sdcx((byte)c))
+				if (c < '\u0080' && AddressTokenizer.IsHexDigit((byte)c))
 				{
 					doubleColon = false;
 					groups = 1;
@@ -368,7 +368,7 @@ internal class AddressListParser
 				}
 				break;
 			case SpecState.Ipv6Hex:
-				if (c < '\u0080' && AddressTokenizer.sdcx((byte)c) && digits < 4)
+				if (c < '\u0080' && AddressTokenizer.IsHexDigit((byte)c) && digits < 4)
 				{
 					digits++;
 					state = SpecState.Ipv6Hex;
@@ -389,14 +389,14 @@ internal class AddressListParser
 				}
 				break;
 			case SpecState.Ipv6Mixed:
-				if (c < '\u0080' && AddressTokenizer.sdcv((byte)c) && digits < 3)
+				if (c < '\u0080' && AddressTokenizer.IsDigit((byte)c) && digits < 3)
 				{
 					digits++;
 					octet = octet * 10 + (c - 48);
 					state = ((octet > MaxLiteralLength) ? SpecState.Ipv6Hex : SpecState.Ipv6Mixed);
 					continue;
 				}
-				if (c < '\u0080' && AddressTokenizer.sdcx((byte)c) && digits < 4)
+				if (c < '\u0080' && AddressTokenizer.IsHexDigit((byte)c) && digits < 4)
 				{
 					digits++;
 					state = SpecState.Ipv6Hex;
@@ -421,7 +421,7 @@ internal class AddressListParser
 				}
 				break;
 			case SpecState.Ipv6Group:
-				if (c < '\u0080' && AddressTokenizer.sdcv((byte)c) && ((!doubleColon && groups == 6) || (doubleColon && groups <= 4)))
+				if (c < '\u0080' && AddressTokenizer.IsDigit((byte)c) && ((!doubleColon && groups == 6) || (doubleColon && groups <= 4)))
 				{
 					groups++;
 					digits = 1;
@@ -429,7 +429,7 @@ internal class AddressListParser
 					state = SpecState.Ipv6Mixed;
 					continue;
 				}
-				if (c < '\u0080' && AddressTokenizer.sdcx((byte)c) && ((!doubleColon && groups < 8) || (doubleColon && groups < 6)))
+				if (c < '\u0080' && AddressTokenizer.IsHexDigit((byte)c) && ((!doubleColon && groups < 8) || (doubleColon && groups < 6)))
 				{
 					groups++;
 					digits = 1;
@@ -444,7 +444,7 @@ internal class AddressListParser
 				}
 				break;
 			case SpecState.Ipv6Tail:
-				if (c < '\u0080' && AddressTokenizer.sdcx((byte)c) && groups < 6)
+				if (c < '\u0080' && AddressTokenizer.IsHexDigit((byte)c) && groups < 6)
 				{
 					groups++;
 					digits = 1;
@@ -503,57 +503,57 @@ internal class AddressListParser
 		}
 		while (!finished)
 		{
-			if (tokenizer.sdcz(pendingText, !atStart && pendingSpace, ref text))
+			if (tokenizer.ReadAtom(pendingText, !atStart && pendingSpace, ref text))
 			{
 				pendingSpace = false;
 				pendingText = false;
 				atStart = false;
 			}
-			byte token = tokenizer.sdda();
+			byte token = tokenizer.ReadByte();
 			switch (token)
 			{
 			case 34:
-				tokenizer.sddb();
-				if (text.vvat != 0 && !atStart)
+				tokenizer.UnreadByte();
+				if (text.Length != 0 && !atStart)
 				{
-					tokenizer.sddp(ref text);
+					tokenizer.AppendSpace(ref text);
 				}
 				else
 				{
 					atStart = false;
 				}
-				tokenizer.sddc(true, ref text, true);
+				tokenizer.ReadQuotedString(true, ref text, true);
 				pendingSpace = true;
 				continue;
 			case 46:
-				tokenizer.sddo(ref text);
+				tokenizer.AppendLastChar(ref text);
 				atStart = true;
 				continue;
 			case 9:
 			case 10:
 			case 13:
 			case 32:
-				tokenizer.sddg(false, ref whiteSpace);
+				tokenizer.ReadWhiteSpace(false, ref whiteSpace);
 				pendingSpace = true;
 				continue;
 			case 40:
-				if (comment.vvat != 0)
+				if (comment.Length != 0)
 				{
-					comment.lknq();
+					comment.Clear();
 				}
-				tokenizer.sddb();
+				tokenizer.UnreadByte();
 				if (keepComments)
 				{
-					tokenizer.sddd(true, ref comment, false, true);
+					tokenizer.ReadComment(true, ref comment, false, true);
 					if (pendingSpace)
 					{
-						text.lknk(new TextFragment(" "));
+						text.Append(new TextFragment(" "));
 					}
-					text.lkni(ref comment);
+					text.AppendFrom(ref comment);
 				}
 				else
 				{
-					tokenizer.sddd(true, ref comment, true, true);
+					tokenizer.ReadComment(true, ref comment, true, true);
 				}
 				pendingSpace = true;
 				continue;
@@ -568,7 +568,7 @@ internal class AddressListParser
 			case 93:
 				break;
 			default:
-				tokenizer.sddb();
+				tokenizer.UnreadByte();
 				pendingText = true;
 				continue;
 			}
@@ -584,47 +584,47 @@ internal class AddressListParser
 						groupInProgress = false;
 						result = ChoiceKind.Option0;
 					}
-					if (text.lknl(4026531839u) != 0)
+					if (text.GetLength(4026531839u) != 0)
 					{
-						displayName.lkng(ref text);
+						displayName.MoveFrom(ref text);
 						finished = true;
 						break;
 					}
-					text.lknq();
+					text.Clear();
 					continue;
 				case 58:
-					if (text.lknl(4026531839u) == 0)
+					if (text.GetLength(4026531839u) == 0)
 					{
 						continue;
 					}
-					displayName.lkng(ref text);
+					displayName.MoveFrom(ref text);
 					groupInProgress = true;
 					return ChoiceKind.Option1;
 				case 64:
-					tokenizer.sddo(ref text);
-					address.lkng(ref text);
+					tokenizer.AppendLastChar(ref text);
+					address.MoveFrom(ref text);
 					state = ListState.InRoute;
 					continue;
 				case 60:
 				case 91:
 					if (token == 91 && !allowSquareBrackets)
 					{
-						tokenizer.sddb();
+						tokenizer.UnreadByte();
 						pendingText = true;
 						continue;
 					}
-					displayName.lkng(ref text);
+					displayName.MoveFrom(ref text);
 					state = ListState.InAngle;
 					continue;
 				case 62:
-					text.lknq();
+					text.Clear();
 					continue;
 				case 0:
-					displayName.lkng(ref text);
+					displayName.MoveFrom(ref text);
 					finished = true;
 					break;
 				default:
-					tokenizer.sddb();
+					tokenizer.UnreadByte();
 					pendingText = true;
 					continue;
 				}
@@ -633,49 +633,49 @@ internal class AddressListParser
 				switch (token)
 				{
 				case 64:
-					if (text.vvat == 0)
+					if (text.Length == 0)
 					{
 						state = ListState.Pending;
 						continue;
 					}
-					tokenizer.sddo(ref text);
-					address.lkng(ref text);
+					tokenizer.AppendLastChar(ref text);
+					address.MoveFrom(ref text);
 					state = ListState.InRoute;
 					continue;
 				case 60:
 				case 91:
-					if ((token == 60 || allowSquareBrackets) && text.vvat == 0)
+					if ((token == 60 || allowSquareBrackets) && text.Length == 0)
 					{
 						continue;
 					}
-					tokenizer.sddb();
+					tokenizer.UnreadByte();
 					pendingText = true;
 					continue;
 				case 62:
 				case 93:
 					if (token == 93 && !allowSquareBrackets)
 					{
-						tokenizer.sddb();
+						tokenizer.UnreadByte();
 						pendingText = true;
 						continue;
 					}
-					address.lkng(ref text);
-					state = ((address.vvat != 0 || displayName.vvat != 0) ? ListState.Finish : ListState.Start);
+					address.MoveFrom(ref text);
+					state = ((address.Length != 0 || displayName.Length != 0) ? ListState.Finish : ListState.Start);
 					continue;
 				case 58:
-					text.lknq();
+					text.Clear();
 					continue;
 				case 0:
 				case 44:
-					if (token == 44 && displayName.vvat == 0 && text.vvat == 0)
+					if (token == 44 && displayName.Length == 0 && text.Length == 0)
 					{
 						continue;
 					}
-					address.lkng(ref text);
+					address.MoveFrom(ref text);
 					finished = true;
 					break;
 				default:
-					tokenizer.sddb();
+					tokenizer.UnreadByte();
 					pendingText = true;
 					continue;
 				}
@@ -684,36 +684,36 @@ internal class AddressListParser
 				switch (token)
 				{
 				case 91:
-					if (text.vvat == 0)
+					if (text.Length == 0)
 					{
-						tokenizer.sddb();
-						tokenizer.sddm(true, ref text);
-						address.lkni(ref text);
+						tokenizer.UnreadByte();
+						tokenizer.ReadDomainLiteral(true, ref text);
+						address.AppendFrom(ref text);
 						state = ListState.Finish;
 						continue;
 					}
-					tokenizer.sddb();
+					tokenizer.UnreadByte();
 					pendingText = true;
 					continue;
 				case 62:
 				case 93:
 					if (token == 93 && !allowSquareBrackets)
 					{
-						tokenizer.sddb();
+						tokenizer.UnreadByte();
 						pendingText = true;
 						continue;
 					}
-					address.lkni(ref text);
+					address.AppendFrom(ref text);
 					state = ListState.Finish;
 					continue;
 				case 60:
-					if (displayName.vvat == 0)
+					if (displayName.Length == 0)
 					{
-						displayName.lkni(ref address);
+						displayName.AppendFrom(ref address);
 						state = ListState.InAngle;
 						continue;
 					}
-					tokenizer.sddb();
+					tokenizer.UnreadByte();
 					pendingText = true;
 					continue;
 				case 0:
@@ -723,15 +723,15 @@ internal class AddressListParser
 					{
 						groupInProgress = false;
 					}
-					address.lkni(ref text);
-					if (address.vvat != 0 || displayName.vvat != 0 || token == 0)
+					address.AppendFrom(ref text);
+					if (address.Length != 0 || displayName.Length != 0 || token == 0)
 					{
 						finished = true;
 						break;
 					}
 					continue;
 				default:
-					tokenizer.sddb();
+					tokenizer.UnreadByte();
 					pendingText = true;
 					continue;
 				}
@@ -744,33 +744,33 @@ internal class AddressListParser
 					break;
 				case 44:
 				case 58:
-					text.lknq();
+					text.Clear();
 					state = ListState.InAngle;
 					continue;
 				case 91:
-					text.lknq();
-					tokenizer.sddb();
-					tokenizer.sddm(false, ref whiteSpace);
+					text.Clear();
+					tokenizer.UnreadByte();
+					tokenizer.ReadDomainLiteral(false, ref whiteSpace);
 					continue;
 				case 62:
 				case 93:
 					if (token == 93 && !allowSquareBrackets)
 					{
-						tokenizer.sddb();
+						tokenizer.UnreadByte();
 						pendingText = true;
 						continue;
 					}
-					text.lknq();
+					text.Clear();
 					state = ListState.Finish;
 					continue;
 				default:
-					tokenizer.sddb();
+					tokenizer.UnreadByte();
 					pendingText = true;
 					continue;
 				}
 				break;
 			case ListState.Finish:
-				text.lknq();
+				text.Clear();
 				if (token == 59)
 				{
 					groupInProgress = false;
@@ -779,7 +779,7 @@ internal class AddressListParser
 				{
 					continue;
 				}
-				if (address.vvat != 0 || displayName.vvat != 0 || token == 0)
+				if (address.Length != 0 || displayName.Length != 0 || token == 0)
 				{
 					finished = true;
 					break;
@@ -791,11 +791,11 @@ internal class AddressListParser
 				break;
 			}
 		}
-		if (displayName.vvat == 0 && comment.vvat != 0 && address.vvat != 0)
+		if (displayName.Length == 0 && comment.Length != 0 && address.Length != 0)
 		{
-			displayName.lkng(ref comment);
+			displayName.MoveFrom(ref comment);
 		}
-		if (address.vvat == 0 && displayName.vvat == 0)
+		if (address.Length == 0 && displayName.Length == 0)
 		{
 			result = ChoiceKind.Option3;
 		}

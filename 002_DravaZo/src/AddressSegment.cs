@@ -6,26 +6,26 @@ internal struct AddressSegment
 {
 	private List<TextFragment> fragments;
 
-	public int vvat
+	public int Length
 	{
 		get
 		{
-			return lknl(0xFFFFFFFFu);
+			return GetLength(0xFFFFFFFFu);
 		}
 	}
 
-	public void lknk(TextFragment fragment)
+	public void Append(TextFragment fragment)
 	{
 		(fragments ??= new List<TextFragment>()).Add(fragment);
 	}
 
-	public void lkng(ref AddressSegment other)
+	public void MoveFrom(ref AddressSegment other)
 	{
 		fragments = other.fragments;
 		other.fragments = null;
 	}
 
-	public void lkni(ref AddressSegment other)
+	public void AppendFrom(ref AddressSegment other)
 	{
 		if (fragments == null)
 		{
@@ -38,12 +38,12 @@ internal struct AddressSegment
 		other.fragments = null;
 	}
 
-	public void lknq()
+	public void Clear()
 	{
 		fragments = null;
 	}
 
-	public int lknl(uint mask)
+	public int GetLength(uint mask)
 	{
 		return ToString(mask).Length;
 	}

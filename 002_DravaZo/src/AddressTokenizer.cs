@@ -17,30 +17,30 @@ internal class AddressTokenizer
 	{
 	}
 
-	public static bool sdcu(byte b)
+	public static bool IsAtomChar(byte b)
 	{
-		return sdcw(b) || (b > 32 && b < 127 && "!#$%&'*+-/=?^_`{|}~".IndexOf((char)b) >= 0);
+		return IsLetterOrDigit(b) || (b > 32 && b < 127 && "!#$%&'*+-/=?^_`{|}~".IndexOf((char)b) >= 0);
 	}
 
-	public static bool sdcw(byte b)
+	public static bool IsLetterOrDigit(byte b)
 	{
-		return sdcv(b) || ((b | 0x20) >= 'a' && (b | 0x20) <= 'z');
+		return IsDigit(b) || ((b | 0x20) >= 'a' && (b | 0x20) <= 'z');
 	}
 
-	public static bool sdcv(byte b)
+	public static bool IsDigit(byte b)
 	{
 		return b >= '0' && b <= '9';
 	}
 
-	public static bool sdcx(byte b)
+	public static bool IsHexDigit(byte b)
 	{
-		return sdcv(b) || ((b | 0x20) >= 'a' && (b | 0x20) <= 'f');
+		return IsDigit(b) || ((b | 0x20) >= 'a' && (b | 0x20) <= 'f');
 	}
 
-	public bool sdcz(bool ignoreNextByte, bool separateWithWhitespace, ref AddressSegment phrase)
+	public bool ReadAtom(bool ignoreNextByte, bool separateWithWhitespace, ref AddressSegment phrase)
 	{
 		int end = Math.Min(position + (ignoreNextByte ? 1 : 0), text.Length);
-		while (end < text.Length && (text[end] >= '\u0080' || sdcu((byte)text[end])))
+		while (end < text.Length && (text[end] >= '\u0080' || IsAtomChar((byte)text[end])))
 		{
 			end++;
 		}
@@ -50,14 +50,14 @@ internal class AddressTokenizer
 		}
 		if (separateWithWhitespace)
 		{
-			sddp(ref phrase);
+			AppendSpace(ref phrase);
 		}
-		phrase.lknk(new TextFragment(text.Substring(position, end - position)));
+		phrase.Append(new TextFragment(text.Substring(position, end - position)));
 		position = end;
 		return true;
 	}
 
-	public byte sdda()
+	public byte ReadByte()
 	{
 		if (position == text.Length)
 		{
@@ -67,22 +67,22 @@ internal class AddressTokenizer
 		return (c < '\u0080') ? ((byte)c) : ((byte)0x80);
 	}
 
-	public void sddb()
+	public void UnreadByte()
 	{
 		position--;
 	}
 
-	public void sddp(ref AddressSegment phrase)
+	public void AppendSpace(ref AddressSegment phrase)
 	{
-		phrase.lknk(new TextFragment(" "));
+		phrase.Append(new TextFragment(" "));
 	}
 
-	public void sddo(ref AddressSegment phrase)
+	public void AppendLastChar(ref AddressSegment phrase)
 	{
-		phrase.lknk(new TextFragment(text.Substring(position - 1, 1)));
+		phrase.Append(new TextFragment(text.Substring(position - 1, 1)));
 	}
 
-	public void sddg(bool save, ref AddressSegment phrase)
+	public void ReadWhiteSpace(bool save, ref AddressSegment phrase)
 	{
 		int start = position;
 		while (position < text.Length && (text[position] == ' ' || text[position] == '\t' || text[position] == '\r' || text[position] == '\n'))
@@ -91,11 +91,11 @@ internal class AddressTokenizer
 		}
 		if (save && position != start)
 		{
-			phrase.lknk(new TextFragment(text.Substring(start, position - start)));
+			phrase.Append(new TextFragment(text.Substring(start, position - start)));
 		}
 	}
 
-	public void sddc(bool save, ref AddressSegment phrase, bool handleIso2022)
+	public void ReadQuotedString(bool save, ref AddressSegment phrase, bool handleIso2022)
 	{
 		int start = ++position;
 		while (position < text.Length && text[position] != '"')
@@ -105,14 +105,14 @@ internal class AddressTokenizer
 		position = Math.Min(position, text.Length);
 		if (save)
 		{
-			phrase.lknk(new TextFragment("\"", TextFragment.QuoteMask));
-			phrase.lknk(new TextFragment(text.Substring(start, position - start)));
-			phrase.lknk(new TextFragment("\"", TextFragment.QuoteMask));
+			phrase.Append(new TextFragment("\"", TextFragment.QuoteMask));
+			phrase.Append(new TextFragment(text.Substring(start, position - start)));
+			phrase.Append(new TextFragment("\"", TextFragment.QuoteMask));
 		}
 		position = Math.Min(position + 1, text.Length);
 	}
 
-	public void sddd(bool save, ref AddressSegment comment, bool saveInnerOnly, bool handleIso2022)
+	public void ReadComment(bool save, ref AddressSegment comment, bool saveInnerOnly, bool handleIso2022)
 	{
 		int start = position;
 		int level = 0;
@@ -133,11 +133,11 @@ internal class AddressTokenizer
 		if (save)
 		{
 			int innerEnd = (level == 0) ? (position - 1) : position;
-			comment.lknk(new TextFragment(saveInnerOnly ? text.Substring(start + 1, innerEnd - start - 1) : text.Substring(start, position - start)));
+			comment.Append(new TextFragment(saveInnerOnly ? text.Substring(start + 1, innerEnd - start - 1) : text.Substring(start, position - start)));
 		}
 	}
 
-	public void sddm(bool save, ref AddressSegment domain)
+	public void ReadDomainLiteral(bool save, ref AddressSegment domain)
 	{
 		int start = position;
 		while (position < text.Length && text[position++] != ']')
@@ -150,7 +150,7 @@ internal class AddressTokenizer
 		position = Math.Min(position, text.Length);
 		if (save)
 		{
-			domain.lknk(new TextFragment(text.Substring(start, position - start)));
+			domain.Append(new TextFragment(text.Substring(start, position - start)));
 		}
 	}
 }

@@ -12,7 +12,7 @@ namespace DravaZo.Mime
         public static MimeAddress Parse(string value)
         {
             AddressSegment source = default(AddressSegment);
-            source.lknk(new TextFragment(value ?? string.Empty));
+            source.Append(new TextFragment(value ?? string.Empty));
             AddressListParser parser = new AddressListParser();
             parser.Load(source, false, false);
             AddressSegment displayName = default(AddressSegment);
@@ -20,11 +20,11 @@ namespace DravaZo.Mime
             ChoiceKind kind;
             do
             {
-                displayName.lknq();
-                address.lknq();
+                displayName.Clear();
+                address.Clear();
                 kind = parser.ParseAddressList(ref displayName, ref address);
             }
-            while (kind != ChoiceKind.Option3 && address.vvat == 0);
+            while (kind != ChoiceKind.Option3 && address.Length == 0);
             return new MimeAddress { DisplayName = displayName.ToString(~TextFragment.QuoteMask).Trim(), Address = address.ToString().Trim() };
         }
 
@@ -34,7 +34,7 @@ namespace DravaZo.Mime
             {
                 return Address;
             }
-            bool plain = DisplayName.All(c => c == ' ' || c >= '\u0080' || AddressTokenizer.sdcu((byte)c));
+            bool plain = DisplayName.All(c => c == ' ' || c >= '\u0080' || AddressTokenizer.IsAtomChar((byte)c));
             return string.Format(plain ? "{0} <{1}>" : "\"{0}\" <{1}>", DisplayName, Address);
         }
     }
