@@ -584,7 +584,7 @@ internal class AddressListParser
 						groupInProgress = false;
 						result = ChoiceKind.Option0;
 					}
-					if (text.GetLength(4026531839u) != 0)
+					if (text.GetLength(~TextFragment.QuoteMask) != 0)
 					{
 						displayName.MoveFrom(ref text);
 						finished = true;
@@ -593,7 +593,7 @@ internal class AddressListParser
 					text.Clear();
 					continue;
 				case 58:
-					if (text.GetLength(4026531839u) == 0)
+					if (text.GetLength(~TextFragment.QuoteMask) == 0)
 					{
 						continue;
 					}
