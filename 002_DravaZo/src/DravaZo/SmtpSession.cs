@@ -17,7 +17,7 @@ internal partial class SmtpSession
         return RunSessionAsync();
     }
 
-    public string GetId()
+    public string GetDialog()
     {
         lock (dialog)
         {
@@ -25,7 +25,7 @@ internal partial class SmtpSession
         }
     }
 
-    public void GetStat(string[] arguments)
+    public void AbortByIp(string[] arguments)
     {
         if (connection.RemoteEndPoint.Address.ToString() == arguments[0])
         {
@@ -33,7 +33,7 @@ internal partial class SmtpSession
         }
     }
 
-    public void ResetStat()
+    public void Abort()
     {
         connection.Close();
     }

@@ -324,7 +324,7 @@ internal class InboundConnector
         {
             foreach (SmtpSession inbound in Inbounds)
             {
-                inbound.GetStat(arguments);
+                inbound.AbortByIp(arguments);
             }
         }
     }
@@ -337,7 +337,7 @@ internal class InboundConnector
         {
             foreach (SmtpSession inbound in Inbounds)
             {
-                inbound.ResetStat();
+                inbound.Abort();
             }
         }
     }
@@ -352,7 +352,7 @@ internal class InboundConnector
             Registry.ClearCompletedDialogs();
             foreach (SmtpSession inbound in Inbounds)
             {
-                Registry.AddCompletedDialog(inbound.GetId());
+                Registry.AddCompletedDialog(inbound.GetDialog());
             }
         }
         return Registry.GetLines();
@@ -376,7 +376,7 @@ internal class InboundConnector
     {
         lock (lock_inbounds)
         {
-            Registry.AddEntry(inbound.GetId());
+            Registry.AddEntry(inbound.GetDialog());
             Inbounds.Remove(inbound);
         }
     }
