@@ -19,7 +19,7 @@ internal class InboundConnector
     private bool _isRunning;
     private InStatistic _statistic;
     private InboundThrottle _gate;
-    private SessionTranscript _registry;
+    private SessionTranscript _transcript;
     /// <summary>
     /// Set when the accept loop is asked to stop
     /// </summary>
@@ -103,15 +103,15 @@ internal class InboundConnector
         }
     }
     
-    public SessionTranscript Registry
+    public SessionTranscript Transcript
     {
         get
         {
-            return _registry;
+            return _transcript;
         }
         set
         {
-            _registry = value;
+            _transcript = value;
         }
     }
     
@@ -142,7 +142,7 @@ internal class InboundConnector
         this.Id = config.Id;
         Statistic = new InStatistic();
         Gate = new InboundThrottle(config);
-        Registry = new SessionTranscript();
+        Transcript = new SessionTranscript();
         this.Config = config;
     }
     /// <summary>
@@ -318,7 +318,7 @@ internal class InboundConnector
     /// <summary>
     /// Pass the arguments to all active sessions.
     /// </summary>
-    public void Broadcast(string[] arguments)
+    public void AbortSessionsByIp(string[] arguments)
     {
         lock (lock_inbounds)
         {
@@ -331,7 +331,7 @@ internal class InboundConnector
     /// <summary>
     /// Notify all active sessions.
     /// </summary>
-    public void NotifyAll()
+    public void AbortAllSessions()
     {
         lock (lock_inbounds)
         {
@@ -345,17 +345,17 @@ internal class InboundConnector
     /// Get the ids of all active sessions together with the completed ones.
     /// </summary>
     /// <returns></returns>
-    public string[] GetSessionIds()
+    public string[] GetDialogs()
     {
         lock (lock_inbounds)
         {
-            Registry.ClearCompletedDialogs();
+            Transcript.ClearCompletedDialogs();
             foreach (SmtpSession inbound in Inbounds)
             {
-                Registry.AddCompletedDialog(inbound.GetDialog());
+                Transcript.AddCompletedDialog(inbound.GetDialog());
             }
         }
-        return Registry.GetLines();
+        return Transcript.GetLines();
     }
     /// <summary>
     /// Keep track of future connection usage
@@ -376,7 +376,7 @@ internal class InboundConnector
     {
         lock (lock_inbounds)
         {
-            Registry.AddEntry(inbound.GetDialog());
+            Transcript.AddEntry(inbound.GetDialog());
             Inbounds.Remove(inbound);
         }
     }

@@ -177,7 +177,7 @@ internal class InboundController
     {
         lock (_sync)
         {
-            Find(id).Broadcast(new[] { ip });
+            Find(id).AbortSessionsByIp(new[] { ip });
         }
     }
 
@@ -185,7 +185,7 @@ internal class InboundController
     {
         lock (_sync)
         {
-            Find(id).NotifyAll();
+            Find(id).AbortAllSessions();
         }
     }
 
@@ -209,7 +209,7 @@ internal class InboundController
     {
         lock (_sync)
         {
-            return Find(id).GetSessionIds();
+            return Find(id).GetDialogs();
         }
     }
 
