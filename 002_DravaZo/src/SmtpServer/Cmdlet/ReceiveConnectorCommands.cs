@@ -192,7 +192,7 @@ internal class ReceiveConnectorCommands
                 throw new Exception("No receive connector id specified!");
             }
 
-            string strMessage = JsonConvert.SerializeObject(InboundController.GetConnections(req.Parameters[0]));
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetStatistic(req.Parameters[0]));
 
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
         }
@@ -211,7 +211,7 @@ internal class ReceiveConnectorCommands
                 throw new Exception("No receive connector id specified!");
             }
 
-            string strMessage = JsonConvert.SerializeObject(InboundController.GetTotalConnectionCount(req.Parameters[0]));
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetConnections(req.Parameters[0]));
 
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
         }
@@ -230,7 +230,7 @@ internal class ReceiveConnectorCommands
                 throw new Exception("No receive connector id specified!");
             }
 
-            string strMessage = JsonConvert.SerializeObject(InboundController.GetStatistics(req.Parameters[0]));
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetMessageRates(req.Parameters[0]));
 
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
         }
@@ -249,7 +249,7 @@ internal class ReceiveConnectorCommands
                 throw new Exception("No receive connector id specified!");
             }
 
-            string strMessage = JsonConvert.SerializeObject(InboundController.GetCertificates(req.Parameters[0]));
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetUserRates(req.Parameters[0]));
 
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
         }
@@ -268,7 +268,7 @@ internal class ReceiveConnectorCommands
                 throw new Exception("No receive connector id specified!");
             }
 
-            InboundController.KillConnection(req.Parameters[0]);
+            InboundController.ResetStatistic(req.Parameters[0]);
 
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = string.Empty };
         }
@@ -328,7 +328,7 @@ internal class ReceiveConnectorCommands
                 throw new Exception("No receive connector id specified!");
             }
 
-            string strMessage = JsonConvert.SerializeObject(InboundController.GetConnectioCountnByIp(req.Parameters[0]));
+            string strMessage = JsonConvert.SerializeObject(InboundController.GetDialogs(req.Parameters[0]));
 
             return new CommandResponse { Command = req.Command, Success = true, ResponseBody = strMessage };
         }

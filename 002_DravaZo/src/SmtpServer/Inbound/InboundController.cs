@@ -149,7 +149,7 @@ internal class InboundController
         }
     }
 
-    public static InStatistic GetConnections(string id)
+    public static InStatistic GetStatistic(string id)
     {
         lock (_sync)
         {
@@ -157,7 +157,7 @@ internal class InboundController
         }
     }
 
-    public static CoConnection[] GetTotalConnectionCount(string id)
+    public static CoConnection[] GetConnections(string id)
     {
         lock (_sync)
         {
@@ -165,7 +165,7 @@ internal class InboundController
         }
     }
 
-    public static void KillConnection(string id)
+    public static void ResetStatistic(string id)
     {
         lock (_sync)
         {
@@ -189,7 +189,7 @@ internal class InboundController
         }
     }
 
-    public static RateCounter[] GetStatistics(string id)
+    public static RateCounter[] GetMessageRates(string id)
     {
         lock (_sync)
         {
@@ -197,7 +197,7 @@ internal class InboundController
         }
     }
 
-    public static RateCounter[] GetCertificates(string id)
+    public static RateCounter[] GetUserRates(string id)
     {
         lock (_sync)
         {
@@ -205,7 +205,7 @@ internal class InboundController
         }
     }
 
-    public static string[] GetConnectioCountnByIp(string id)
+    public static string[] GetDialogs(string id)
     {
         lock (_sync)
         {
