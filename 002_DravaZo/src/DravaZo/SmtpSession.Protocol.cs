@@ -112,9 +112,9 @@ internal partial class SmtpSession
     {
         if (mailItem != null)
         {
-            string text = mailItem.GetLocalFilePath();
+            string path = mailItem.GetLocalFilePath();
 
-            if (File.Exists(text)) File.Delete(text);
+            if (File.Exists(path)) File.Delete(path);
         }
     }
 
@@ -190,40 +190,40 @@ internal partial class SmtpSession
         if (!await RequireTlsAsync()) return true;
         await SendResponseAsync("334 VXNlcm5hbWU6\r\n");
 
-        string text = await ReadCommandLineAsync();
+        string encodedUser = await ReadCommandLineAsync();
 
-        text = text.Trim();
+        encodedUser = encodedUser.Trim();
 
-        if (string.IsNullOrEmpty(text))
+        if (string.IsNullOrEmpty(encodedUser))
         {
             await SendResponseAsync("535 5.7.3 User required\r\n");
             return false;
         }
 
-        string textUser = Encoding.UTF8.GetString(Convert.FromBase64String(text));
+        string user = Encoding.UTF8.GetString(Convert.FromBase64String(encodedUser));
 
         await SendResponseAsync("334 UGFzc3dvcmQ6\r\n");
 
-        string text2 = await ReadCommandLineAsync();
+        string encodedPassword = await ReadCommandLineAsync();
 
-        text2 = text2.Trim();
+        encodedPassword = encodedPassword.Trim();
 
-        if (string.IsNullOrEmpty(text2))
+        if (string.IsNullOrEmpty(encodedPassword))
         {
             await SendResponseAsync("535 5.7.3 Password required\r\n");
             return false;
         }
 
-        string text3 = Encoding.UTF8.GetString(Convert.FromBase64String(text2));
+        string password = Encoding.UTF8.GetString(Convert.FromBase64String(encodedPassword));
 
-        if (!ServerHost.IsTestMode && !UserProvider.ValidateLogin(textUser, text3))
+        if (!ServerHost.IsTestMode && !UserProvider.ValidateLogin(user, password))
         {
             await SendResponseAsync("535 5.7.8 Authentication credentials invalid\r\n");
             return true;
         }
 
         authenticated = true;
-        authenticatedUser = textUser;
+        authenticatedUser = user;
 
         await SendResponseAsync("235 2.7.0 Authentication successful\r\n");
 
@@ -262,8 +262,7 @@ internal partial class SmtpSession
 
         DsnFormatRequested format;
 
-        bool flag = AddressParser.TryParseMailFrom(argument.Trim(), out returnPath, out envelopeId, out format);
-        if (!flag)
+        if (!AddressParser.TryParseMailFrom(argument.Trim(), out returnPath, out envelopeId, out format))
         {
             await SendResponseAsync("501 5.5.4 Invalid address or additional parameters\r\n");
             return;
@@ -351,20 +350,20 @@ internal partial class SmtpSession
 
         sb.Append(string.Format("Email from {0} to ", mailItem.ReturnPath.ToString()));
 
-        for (int num = 0; num < mailItem.Recipients.Count; num++)
+        for (int i = 0; i < mailItem.Recipients.Count; i++)
         {
-            var recipient = mailItem.Recipients[num];
+            var recipient = mailItem.Recipients[i];
             sb.Append(recipient.Address.ToString());
 
-            if (num < mailItem.Recipients.Count - 1) 
+            if (i < mailItem.Recipients.Count - 1) 
             {
                 sb.Append(", ");
             }
                 
         }
 
-        var flag = mailItem.ReturnPath.ToString().IndexOf("reject") != -1;
-        if (flag)
+        var rejected = mailItem.ReturnPath.ToString().IndexOf("reject") != -1;
+        if (rejected)
         {
             sb.Append(" was rejected in test mode");
             await SendResponseAsync("550 5.7.1 reject email for test\r\n");
@@ -374,19 +373,19 @@ internal partial class SmtpSession
             sb.Append(" was queued in test mode");
             await SendResponseAsync("250 2.2.0 Queued email for test\r\n");
         }
-        long num2 = receivedBytes / 1024L;
-        if (num2 == 0L)
+        long kilobytes = receivedBytes / 1024L;
+        if (kilobytes == 0L)
         {
-            num2 = 1L;
+            kilobytes = 1L;
         }
         ColorConsole.WriteSuccess(sb.ToString());
-        CommandOutbox.MessageReceived((int)num2);
-        ReleaseMessageHold(!flag);
+        CommandOutbox.MessageReceived((int)kilobytes);
+        ReleaseMessageHold(!rejected);
 
         mailItem = new MailItem();
         mailItem.OriginatingDomain = clientDomain;
         mailItem.OriginatingEndpoint = connection.RemoteEndPoint;
-        return !flag;
+        return !rejected;
     }
 
     private bool IsEndOfData(ByteBuffer buffer)
@@ -414,8 +413,7 @@ internal partial class SmtpSession
         else
         {
             EnvelopeRecipient recipient;
-            bool flag = AddressParser.TryParseRcptTo(argument.Trim(), out recipient);
-            if (!flag)
+            if (!AddressParser.TryParseRcptTo(argument.Trim(), out recipient))
             {
                 await SendResponseAsync("501 5.5.4 Invalid address or additional parameters\r\n");
             }
