@@ -21,7 +21,7 @@ internal class DkimSigner2
 
             HeaderCollection headers_body = await ReadHeadersAsync(reader);
 
-            HeaderField dkim_sig = headers_body.vyci((ByteBuffer)"Message-ID"); //automatically added header like this: Message-ID: <123123123123123123123123123123123>.SMTPIN_ADDED_MISSING
+            HeaderField dkim_sig = headers_body.GetField((ByteBuffer)"Message-ID"); //automatically added header like this: Message-ID: <123123123123123123123123123123123>.SMTPIN_ADDED_MISSING
             bool prepend_added_missing = false;
             if (dkim_sig != null && dkim_sig.ToString().EndsWith(".SMTPIN_ADDED_MISSING>"))
                 prepend_added_missing = true;//"Message-ID" will be automatically added by smtpd if missing
@@ -157,7 +157,7 @@ internal class DkimSigner2
 
             if (sb.rugj > 0)//not first header
             {
-                bb.vycb(new HeaderField(sb.uluy()));
+                bb.Add(new HeaderField(sb.uluy()));
                 sb.ulvc();
             }
 
@@ -165,7 +165,7 @@ internal class DkimSigner2
         }
 
         if (sb.rugj > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
-            bb.vycb(new HeaderField(sb.uluy()));
+            bb.Add(new HeaderField(sb.uluy()));
 
         return bb;
     }
@@ -193,7 +193,7 @@ internal class DkimSigner2
 
             if (sb.rugj > 0)//not first header
             {
-                headers.vycb(new HeaderField(sb.uluy()));
+                headers.Add(new HeaderField(sb.uluy()));
                 sb.ulvc();
             }
 
@@ -201,7 +201,7 @@ internal class DkimSigner2
         }
 
         if (sb.rugj > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
-            headers.vycb(new HeaderField(sb.uluy()));
+            headers.Add(new HeaderField(sb.uluy()));
 
         return true;
     }

@@ -5,10 +5,6 @@ namespace DravaZo.Mime {
     /// Ordered list of header fields; names compare case-insensitively.
     /// </summary>
     internal class HeaderCollection : List<HeaderField> {
-        public void vycb(HeaderField field) => Add(field);
-
-        public HeaderField vyci(ByteBuffer name) => GetField(name);
-
         public int IndexOf(ByteBuffer name) {
             return FindIndex(f => ByteBuffer.Compare(f.Name, name, true) == 0);
         }
