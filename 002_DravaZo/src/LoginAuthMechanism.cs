@@ -7,7 +7,7 @@ internal class LoginAuthMechanism : ITextProcessor
     private bool passwordSent = false;
     private string storedUsername = "";
     private string storedPassword = "";
-    public string Replace(string username, string password)
+    public string GetAuthCommand(string username, string password)
     {
         storedUsername = username;
         storedPassword = password;

@@ -8,7 +8,7 @@ internal class PlainAuthMechanism: ITextProcessor
     private string storedPassword = "";
     private string encodedCredentials = "";
     
-    public string Replace(string username, string password)
+    public string GetAuthCommand(string username, string password)
     {
         storedUsername = username;
         storedPassword = password;

@@ -1017,7 +1017,7 @@ internal class SmtpSession2
 			string password = server.Password;
 			try
 			{
-				command = mechanism.Replace(user, password);
+				command = mechanism.GetAuthCommand(user, password);
 				await FlushCommandAsync(sensitive: true);
 				SmtpResponse smtpResponse;
 				do

@@ -152,8 +152,8 @@ internal interface ICloneableStream {
     System.IO.Stream Clone();
 }
 internal interface ITextProcessor {
-    string Replace(string t, string v);
-    string Encode(string t);
+    string GetAuthCommand(string username, string password);
+    string Encode(string text);
     void Reset();
 }
 internal enum ChoiceKind : int {
