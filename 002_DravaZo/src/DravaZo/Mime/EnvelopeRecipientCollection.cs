@@ -16,7 +16,7 @@ namespace DravaZo.Mime
         }
 
         /// <summary>Splits the recipients into batches of at most batchSize.</summary>
-        public IEnumerable<EnvelopeRecipientCollection> Skip(int batchSize)
+        public IEnumerable<EnvelopeRecipientCollection> SplitIntoBatches(int batchSize)
         {
             return this.Chunk(batchSize).Select(batch => new EnvelopeRecipientCollection(batch));
         }

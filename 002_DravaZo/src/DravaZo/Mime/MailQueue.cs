@@ -53,7 +53,7 @@ class MailQueue
         items.Clear();
     }
 
-    public MailItem Dequeue()
+    public MailItem PeekFirstItem()
     {
         while (true)
         {

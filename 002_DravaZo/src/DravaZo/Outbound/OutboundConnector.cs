@@ -182,7 +182,7 @@ internal class OutboundConnector
         }
         else
         {
-            foreach (EnvelopeRecipientCollection sub in item.Recipients.Skip(maxRecipientCountPerMessage))
+            foreach (EnvelopeRecipientCollection sub in item.Recipients.SplitIntoBatches(maxRecipientCountPerMessage))
             {
                 MailItem forked = item.Fork(sub);
                 OutboundQueue.Enqueue(forked);

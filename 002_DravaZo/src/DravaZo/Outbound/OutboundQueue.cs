@@ -66,7 +66,7 @@ internal class OutboundQueue
         }
 
         MailQueue queue = _domainQueues[domain];
-        if (queue.Dequeue() == null || !_throttle.TryAcquire(_serverName, domain, isNewConnection))
+        if (queue.PeekFirstItem() == null || !_throttle.TryAcquire(_serverName, domain, isNewConnection))
         {
             return null;
         }
@@ -94,7 +94,7 @@ internal class OutboundQueue
                 _domainRing.AddLast(queue);
             }
 
-            item = queue.Dequeue();
+            item = queue.PeekFirstItem();
             if (item != null)
             {
                 if (!_throttle.TryAcquire(_serverName, item.FirstRecipientDomain, isNewConnection))
