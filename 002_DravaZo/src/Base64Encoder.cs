@@ -31,8 +31,4 @@ internal static class Base64Encoder
         }
         return new ByteBuffer(text, Encoding.ASCII);
     }
-
-    public static byte[] iide(byte[] data, int offset, int count) => Decode(data, offset, count);
-
-    public static ByteBuffer iicu(byte[] data, int offset, int count, bool lineBreaks, int lineLength) => Encode(data, offset, count, lineBreaks, lineLength);
 }

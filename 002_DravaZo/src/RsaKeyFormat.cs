@@ -83,7 +83,7 @@ internal class RsaKeyFormat
             }
 
             var tmp = Encoding.UTF8.GetBytes(pem);
-            var base64 = Base64Encoder.iide(tmp, 0, tmp.Length);
+            var base64 = Base64Encoder.Decode(tmp, 0, tmp.Length);
 
             if (String.Compare(header, 0, "PRIVATE KEY", 0, "PRIVATE KEY".Length, true) == 0)
             {
@@ -105,7 +105,7 @@ internal class RsaKeyFormat
         }
 
         var tmpPem = Encoding.UTF8.GetBytes(pem);
-        var der = Base64Encoder.iide(tmpPem, 0, tmpPem.Length);
+        var der = Base64Encoder.Decode(tmpPem, 0, tmpPem.Length);
         var length = der.Length;
 
         if ((length >= 604 && length <= 611) ||

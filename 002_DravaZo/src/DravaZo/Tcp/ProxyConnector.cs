@@ -514,7 +514,7 @@ internal partial class ProxyConnector
 			Buffer.BlockCopy(userBytes, 0, credentials, 0, userBytes.Length);
 			credentials[userBytes.Length] = 58;
 			Buffer.BlockCopy(passwordBytes, 0, credentials, userBytes.Length + 1, passwordBytes.Length);
-			result = string.Format("Proxy-Authorization: Basic {0}\r\n", Base64Encoder.iicu(credentials, 0, credentials.Length, false, 76).ToString());
+			result = string.Format("Proxy-Authorization: Basic {0}\r\n", Base64Encoder.Encode(credentials, 0, credentials.Length, false, 76).ToString());
 		}
 		return result;
 	}
@@ -556,7 +556,7 @@ internal partial class ProxyConnector
 		{
 			sspi.Initialize("NTLM", server.Proxy.User, server.Proxy.Password);
 			byte[] token = sspi.Authenticate(null);
-			string header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(token, 0, token.Length, false, 76).ToString());
+			string header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.Encode(token, 0, token.Length, false, 76).ToString());
 			byte[] request = this.BuildHttpConnectRequest(server, header);
 			this.connection.Write(request, 0, request.Length);
 			List<ByteBuffer> headers = this.ReadHeaders();
@@ -575,8 +575,8 @@ internal partial class ProxyConnector
 			{
 				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
-			token = sspi.Authenticate(Base64Encoder.iide(challenge.infj(), 0, challenge.kmjz));
-			header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(token, 0, token.Length, false, 76).ToString());
+			token = sspi.Authenticate(Base64Encoder.Decode(challenge.infj(), 0, challenge.kmjz));
+			header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.Encode(token, 0, token.Length, false, 76).ToString());
 			request = this.BuildHttpConnectRequest(server, header);
 			this.connection.Write(request, 0, request.Length);
 			headers = this.ReadHeaders();
@@ -1008,7 +1008,7 @@ internal partial class ProxyConnector
 		{
 			sspi.Initialize("NTLM", server.Proxy.User, server.Proxy.Password);
 			byte[] token = sspi.Authenticate(null);
-			string header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(token, 0, token.Length, false, 76).ToString());
+			string header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.Encode(token, 0, token.Length, false, 76).ToString());
 			byte[] request = this.BuildHttpConnectRequest(server, header);
 			await this.connection.WriteAsync(request, 0, request.Length);
 			List<ByteBuffer> headers = await this.ReadHeadersAsync();
@@ -1027,8 +1027,8 @@ internal partial class ProxyConnector
 			{
 				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
-			token = sspi.Authenticate(Base64Encoder.iide(challenge.infj(), 0, challenge.kmjz));
-			header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.iicu(token, 0, token.Length, false, 76).ToString());
+			token = sspi.Authenticate(Base64Encoder.Decode(challenge.infj(), 0, challenge.kmjz));
+			header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.Encode(token, 0, token.Length, false, 76).ToString());
 			request = this.BuildHttpConnectRequest(server, header);
 			await this.connection.WriteAsync(request, 0, request.Length);
 			headers = await this.ReadHeadersAsync();
