@@ -38,7 +38,7 @@ internal class DkimSigner2
             };
 
             ByteBuffer hashHelper = DkimSigner.BuildSignature(dkim_value, headers_body);
-            dkim_value.SignatureValue = SignData(config.RsaHashAlgorithm, config.PrivateKey, hashHelper.kmka, 0, hashHelper.kmjz);
+            dkim_value.SignatureValue = SignData(config.RsaHashAlgorithm, config.PrivateKey, hashHelper.Bytes, 0, hashHelper.Length);
 
             mailItem.DkimSignature = dkim_value.ToString();
 
@@ -97,7 +97,7 @@ internal class DkimSigner2
 
                 Console.WriteLine(hashHelper);
 
-                dkim_value.SignatureValue = SignData(config.RsaHashAlgorithm, config.PrivateKey, hashHelper.kmka, 0, hashHelper.kmjz);
+                dkim_value.SignatureValue = SignData(config.RsaHashAlgorithm, config.PrivateKey, hashHelper.Bytes, 0, hashHelper.Length);
 
                 Console.WriteLine(dkim_value.ToString());
 
@@ -141,28 +141,28 @@ internal class DkimSigner2
 
         while ((rh = await reader.ReadLineAsync()) != null)
         {
-            if (ByteBuffer.ineg(rh))
+            if (ByteBuffer.IsLineBreak(rh))
                 break;
-            else if (sb.rugj > 0)//not first header
+            else if (sb.Length > 0)//not first header
             {
                 if (rh[0] == 32 || rh[0] == 9)//continuation header
                 {
-                    sb.uluu(rh);
+                    sb.Write(rh);
                     continue;
                 }
             }
 
-            if (sb.rugj > 0)//not first header
+            if (sb.Length > 0)//not first header
             {
-                bb.Add(new HeaderField(sb.uluy()));
-                sb.ulvc();
+                bb.Add(new HeaderField(sb.ToByteString()));
+                sb.Reset();
             }
 
-            sb.uluu(rh);
+            sb.Write(rh);
         }
 
-        if (sb.rugj > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
-            bb.Add(new HeaderField(sb.uluy()));
+        if (sb.Length > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
+            bb.Add(new HeaderField(sb.ToByteString()));
 
         return bb;
     }
@@ -177,28 +177,28 @@ internal class DkimSigner2
 
         while ((rh = reader.ReadLine()) != null)
         {
-            if (ByteBuffer.ineg(rh))
+            if (ByteBuffer.IsLineBreak(rh))
                 break;
-            else if (sb.rugj > 0)//not first header
+            else if (sb.Length > 0)//not first header
             {
                 if (rh[0] == 32 || rh[0] == 9)//continuation header
                 {
-                    sb.uluu(rh);
+                    sb.Write(rh);
                     continue;
                 }
             }
 
-            if (sb.rugj > 0)//not first header
+            if (sb.Length > 0)//not first header
             {
-                headers.Add(new HeaderField(sb.uluy()));
-                sb.ulvc();
+                headers.Add(new HeaderField(sb.ToByteString()));
+                sb.Reset();
             }
 
-            sb.uluu(rh);
+            sb.Write(rh);
         }
 
-        if (sb.rugj > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
-            headers.Add(new HeaderField(sb.uluy()));
+        if (sb.Length > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
+            headers.Add(new HeaderField(sb.ToByteString()));
 
         return true;
     }
