@@ -9,23 +9,23 @@ internal class DkimSigner2
 {
     public static async Task SignMailItemAsync(DkimConfig config, MailItem mailItem)
     {
-        Stream m_MimeStream = mailItem.GetMimeReadStream();
+        Stream mimeStream = mailItem.GetMimeReadStream();
 
         try
         {
 
-            LineReader reader = new LineReader(m_MimeStream);
+            LineReader reader = new LineReader(mimeStream);
 
-            HeaderCollection headers_body = await ReadHeadersAsync(reader);
+            HeaderCollection headers = await ReadHeadersAsync(reader);
 
-            HeaderField dkim_sig = headers_body.GetField((ByteBuffer)"Message-ID"); //automatically added header like this: Message-ID: <123123123123123123123123123123123>.SMTPIN_ADDED_MISSING
+            HeaderField message_id = headers.GetField((ByteBuffer)"Message-ID"); //automatically added header like this: Message-ID: <123123123123123123123123123123123>.SMTPIN_ADDED_MISSING
             bool prepend_added_missing = false;
-            if (dkim_sig != null && dkim_sig.ToString().EndsWith(".SMTPIN_ADDED_MISSING>"))
+            if (message_id != null && message_id.ToString().EndsWith(".SMTPIN_ADDED_MISSING>"))
                 prepend_added_missing = true;//"Message-ID" will be automatically added by smtpd if missing
 
             string body_hash = await DkimSigner.ComputeBodyHashAsync(reader, config.IsSignPartOfMessage, config.RsaHashAlgorithm, config.CanonAlgorithm);
 
-            m_MimeStream.Close();
+            mimeStream.Close();
 
             var dkim_value = new DkimSignatureHeader
             {
@@ -37,15 +37,15 @@ internal class DkimSigner2
                 SignedHeaders = RemoveMessageIdHeader(config.SignedHeaders, prepend_added_missing)
             };
 
-            ByteBuffer hashHelper = DkimSigner.BuildSignature(dkim_value, headers_body);
-            dkim_value.SignatureValue = SignData(config.RsaHashAlgorithm, config.PrivateKey, hashHelper.Bytes, 0, hashHelper.Length);
+            ByteBuffer signing_input = DkimSigner.BuildSignature(dkim_value, headers);
+            dkim_value.SignatureValue = SignData(config.RsaHashAlgorithm, config.PrivateKey, signing_input.Bytes, 0, signing_input.Length);
 
             mailItem.DkimSignature = dkim_value.ToString();
 
         }
         finally
         {
-            if (m_MimeStream != null) m_MimeStream.Dispose();
+            if (mimeStream != null) mimeStream.Dispose();
         }
 
     }
@@ -87,17 +87,17 @@ internal class DkimSigner2
 
                 LineReader reader = new LineReader(fs);
 
-                HeaderCollection headers_body = await ReadHeadersAsync(reader);
+                HeaderCollection headers = await ReadHeadersAsync(reader);
 
                 string body_hash = await DkimSigner.ComputeBodyHashAsync(reader, config.IsSignPartOfMessage, config.RsaHashAlgorithm, config.CanonAlgorithm);
 
                 var dkim_value = new DkimSignatureHeader { Domain = config.Domain, Selector = config.Selector, Algorithm = config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1 ? "rsa-sha1" : "rsa-sha256", Canonicalization = config.CanonAlgorithm == DkimCanonMethod.Simple ? "simple/simple" : "relaxed/relaxed", BodyHash = body_hash, SignedHeaders = config.SignedHeaders };
 
-                ByteBuffer hashHelper = DkimSigner.BuildSignature(dkim_value, headers_body);
+                ByteBuffer signing_input = DkimSigner.BuildSignature(dkim_value, headers);
 
-                Console.WriteLine(hashHelper);
+                Console.WriteLine(signing_input);
 
-                dkim_value.SignatureValue = SignData(config.RsaHashAlgorithm, config.PrivateKey, hashHelper.Bytes, 0, hashHelper.Length);
+                dkim_value.SignatureValue = SignData(config.RsaHashAlgorithm, config.PrivateKey, signing_input.Bytes, 0, signing_input.Length);
 
                 Console.WriteLine(dkim_value.ToString());
 
@@ -109,21 +109,19 @@ internal class DkimSigner2
 
     private static RSAParameters ParsePrivateKey(string privateKey)
     {
-        RsaKey kp = RsaKeyFormat.ParsePem(privateKey);
+        RsaKey key = RsaKeyFormat.ParsePem(privateKey);
 
-        RSAParameters rsap = new RSAParameters
+        return new RSAParameters
         {
-            Modulus = kp.Modulus,
-            Exponent = kp.Exponent,
-            D = kp.PrivateExponent,
-            P = kp.Prime1,
-            Q = kp.Prime2,
-            DP = kp.Exponent1,
-            DQ = kp.Exponent2,
-            InverseQ = kp.Coefficient,
+            Modulus = key.Modulus,
+            Exponent = key.Exponent,
+            D = key.PrivateExponent,
+            P = key.Prime1,
+            Q = key.Prime2,
+            DP = key.Exponent1,
+            DQ = key.Exponent2,
+            InverseQ = key.Coefficient,
         };
-
-        return rsap;
     }
 
     private static string SignData(DkimHashAlgorithm hashAlgorithm, string privateKey, byte[] data, int offset, int count)
@@ -135,70 +133,70 @@ internal class DkimSigner2
 
     private static async Task<HeaderCollection> ReadHeadersAsync(LineReader reader)
     {
-        HeaderCollection bb = new HeaderCollection();
-        ByteBuffer rh = null;
-        HeaderParser sb = new HeaderParser();
+        HeaderCollection headers = new HeaderCollection();
+        ByteBuffer line = null;
+        HeaderParser parser = new HeaderParser();
 
-        while ((rh = await reader.ReadLineAsync()) != null)
+        while ((line = await reader.ReadLineAsync()) != null)
         {
-            if (ByteBuffer.IsLineBreak(rh))
+            if (ByteBuffer.IsLineBreak(line))
                 break;
-            else if (sb.Length > 0)//not first header
+            else if (parser.Length > 0)//not first header
             {
-                if (rh[0] == 32 || rh[0] == 9)//continuation header
+                if (line[0] == 32 || line[0] == 9)//continuation header
                 {
-                    sb.Write(rh);
+                    parser.Write(line);
                     continue;
                 }
             }
 
-            if (sb.Length > 0)//not first header
+            if (parser.Length > 0)//not first header
             {
-                bb.Add(new HeaderField(sb.ToByteString()));
-                sb.Reset();
+                headers.Add(new HeaderField(parser.ToByteString()));
+                parser.Reset();
             }
 
-            sb.Write(rh);
+            parser.Write(line);
         }
 
-        if (sb.Length > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
-            bb.Add(new HeaderField(sb.ToByteString()));
+        if (parser.Length > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
+            headers.Add(new HeaderField(parser.ToByteString()));
 
-        return bb;
+        return headers;
     }
 
     internal static bool ReadHeaders(LineReader reader, out HeaderCollection headers)
     {
         headers = new HeaderCollection();
 
-        HeaderParser sb = new HeaderParser();
+        HeaderParser parser = new HeaderParser();
 
-        ByteBuffer rh;
+        ByteBuffer line;
 
-        while ((rh = reader.ReadLine()) != null)
+        while ((line = reader.ReadLine()) != null)
         {
-            if (ByteBuffer.IsLineBreak(rh))
+            if (ByteBuffer.IsLineBreak(line))
                 break;
-            else if (sb.Length > 0)//not first header
+            else if (parser.Length > 0)//not first header
             {
-                if (rh[0] == 32 || rh[0] == 9)//continuation header
+                if (line[0] == 32 || line[0] == 9)//continuation header
                 {
-                    sb.Write(rh);
+                    parser.Write(line);
                     continue;
                 }
             }
 
-            if (sb.Length > 0)//not first header
+            if (parser.Length > 0)//not first header
             {
-                headers.Add(new HeaderField(sb.ToByteString()));
-                sb.Reset();
+                headers.Add(new HeaderField(parser.ToByteString()));
+                parser.Reset();
             }
 
-            sb.Write(rh);
+            parser.Write(line);
         }
 
-        if (sb.Length > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
-            headers.Add(new HeaderField(sb.ToByteString()));
+        if (parser.Length > 0)//last header, is same mimeheader ending as before, not dependent if there are more data in stream or not.
+            headers.Add(new HeaderField(parser.ToByteString()));
 
         return true;
     }
@@ -211,7 +209,7 @@ internal class BodyHasher
     private const int BufferSize = 8192;
 
     byte[] m_inBuffer = new byte[BufferSize];
-    private int m_inBufferLen = BufferSize;
+    private int m_inBufferFree = BufferSize;
 
     private int m_inBufferCount = 0;
 
@@ -227,9 +225,9 @@ internal class BodyHasher
         m_useSHA256 = sha256;
 
         if (sha256)
-            m_hash = (HashAlgorithm)SHA256.Create();
+            m_hash = SHA256.Create();
         else
-            m_hash = (HashAlgorithm)SHA1.Create();
+            m_hash = SHA1.Create();
     }
 
     public static BodyHasher Create(bool sha256 = true)
@@ -242,48 +240,48 @@ internal class BodyHasher
         if (data == null || count == 0)
             return 0;
 
-        if (m_inBufferLen >= count)
+        if (m_inBufferFree >= count)
         {
             Buffer.BlockCopy(data, offset, m_inBuffer, m_inBufferCount, count);
 
             m_inBufferCount += count;
-            m_inBufferLen -= count;
+            m_inBufferFree -= count;
 
             return count;
         }
 
         if (m_inBufferCount > 0)
         {
-            byte b_del = m_inBuffer[m_inBufferCount - 1];
+            byte last_byte = m_inBuffer[m_inBufferCount - 1];
 
             m_hash.TransformBlock(m_inBuffer, 0, m_inBufferCount - 1, null, 0);
 
             m_inBufferCount = 0;
 
-            m_inBuffer[m_inBufferCount++] = b_del;
+            m_inBuffer[m_inBufferCount++] = last_byte;
 
-            m_inBufferLen = m_inBuffer.Length - m_inBufferCount;
+            m_inBufferFree = m_inBuffer.Length - m_inBufferCount;
         }
 
 
-        if (m_inBufferLen < count)
+        if (m_inBufferFree < count)
         {
             if (m_inBufferCount > 0)
             {
                 m_hash.TransformBlock(m_inBuffer, 0, m_inBufferCount, null, 0);
                 m_inBufferCount = 0;
-                m_inBufferLen = m_inBuffer.Length - m_inBufferCount;
+                m_inBufferFree = m_inBuffer.Length - m_inBufferCount;
             }
 
-            byte b_del = data[offset + count - 1];
+            byte last_byte = data[offset + count - 1];
 
             m_hash.TransformBlock(data, offset, count - 1, null, 0);
 
             m_inBufferCount = 0;
 
-            m_inBuffer[m_inBufferCount++] = b_del;
+            m_inBuffer[m_inBufferCount++] = last_byte;
 
-            m_inBufferLen = m_inBuffer.Length - m_inBufferCount;
+            m_inBufferFree = m_inBuffer.Length - m_inBufferCount;
 
             return count;
         }
@@ -291,7 +289,7 @@ internal class BodyHasher
         Buffer.BlockCopy(data, offset, m_inBuffer, m_inBufferCount, count);
 
         m_inBufferCount += count;
-        m_inBufferLen -= count;
+        m_inBufferFree -= count;
 
         return count;
     }
@@ -305,7 +303,7 @@ internal class BodyHasher
         m_hash.Dispose();
 
         m_inBufferCount = 0;
-        m_inBufferLen = m_inBuffer.Length;
+        m_inBufferFree = m_inBuffer.Length;
     }
 
     public void FinishWith(byte[] data, int offset, int count)
@@ -316,12 +314,12 @@ internal class BodyHasher
             return;
         }
 
-        if (m_inBufferLen >= count)
+        if (m_inBufferFree >= count)
         {
             Buffer.BlockCopy(data, offset, m_inBuffer, m_inBufferCount, count);
 
             m_inBufferCount += count;
-            m_inBufferLen -= count;
+            m_inBufferFree -= count;
 
             m_hash.TransformFinalBlock(m_inBuffer, 0, m_inBufferCount);
         }
@@ -338,10 +336,10 @@ internal class BodyHasher
         m_hash.Dispose();
 
         m_inBufferCount = 0;
-        m_inBufferLen = m_inBuffer.Length;
+        m_inBufferFree = m_inBuffer.Length;
     }
 
-    public byte[] ComputeHash2(byte[] data, int offset, int count)
+    public byte[] ComputeHash(byte[] data, int offset, int count)
     {
         if (m_useSHA256)
             return SHA256.Create().ComputeHash(data, offset, count);
