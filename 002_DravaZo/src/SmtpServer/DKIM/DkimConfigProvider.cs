@@ -12,16 +12,16 @@ internal static class DkimConfigProvider
 {
 	public static void Initialize()
 	{
-		SmtpSessionLogger l = ThreadLogManager.CurrentSession;
+		SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
 		try
 		{
-			l.LogInfo(string.Format("Checking dkim folder: {0}", AppPaths.DkimConfigFolder));
+			logger.LogInfo(string.Format("Checking dkim folder: {0}", AppPaths.DkimConfigFolder));
 			Directory.CreateDirectory(AppPaths.DkimConfigFolder);
 			foreach (string f in Directory.GetFiles(AppPaths.DkimConfigFolder, "*.json"))
 			{
 				try
 				{
-					l.LogInfo(string.Format("Loading {0} ...", f));
+					logger.LogInfo(string.Format("Loading {0} ...", f));
 					DkimConfig item = JsonConvert.DeserializeObject<DkimConfig>(File.ReadAllText(f));
 					lock (syncRoot)
 					{
@@ -30,14 +30,14 @@ internal static class DkimConfigProvider
 				}
 				catch (Exception e)
 				{
-					l.LogError(e);
+					logger.LogError(e);
 				}
 			}
-			l.LogInfo("DkimConfigProvider is initialized.");
+			logger.LogInfo("DkimConfigProvider is initialized.");
 		}
 		catch (Exception e)
 		{
-			l.LogError(e);
+			logger.LogError(e);
 		}
 	}
 

@@ -51,8 +51,8 @@ internal class DkimDispatcher
         thread.Start();
     }
 
-    private Queue<MailItem> _normalDomainMailItems = new Queue<MailItem>();
-    private Queue<MailItem> _nonNegativeDomainMailItems = new Queue<MailItem>();
+    private Queue<MailItem> _readyMailItems = new Queue<MailItem>();
+    private Queue<MailItem> _toSignMailItems = new Queue<MailItem>();
 
     public static void Submit(MailItem mailItem)
     {
@@ -61,17 +61,17 @@ internal class DkimDispatcher
             return;
         }
 
-        bool isNegative = string.IsNullOrEmpty(mailItem.DkimSignature) && DkimConfigProvider.ContainsDomain(mailItem.Sender.DomainPart);
+        bool needsSigning = string.IsNullOrEmpty(mailItem.DkimSignature) && DkimConfigProvider.ContainsDomain(mailItem.Sender.DomainPart);
 
         lock (_obj)
         {
-            if (isNegative)
+            if (needsSigning)
             {
-                Instance._nonNegativeDomainMailItems.Enqueue(mailItem);
+                Instance._toSignMailItems.Enqueue(mailItem);
             }
             else
             {
-                Instance._normalDomainMailItems.Enqueue(mailItem);
+                Instance._readyMailItems.Enqueue(mailItem);
             }
         }
     }
@@ -80,25 +80,25 @@ internal class DkimDispatcher
     {
         lock (_obj)
         {
-            return Instance._normalDomainMailItems.Count > 0 ? Instance._normalDomainMailItems.Dequeue() : null;
+            return Instance._readyMailItems.Count > 0 ? Instance._readyMailItems.Dequeue() : null;
         }
     }
 
     // local queue
-    private void giveUpDkim(MailItem item)
+    private void enqueueReady(MailItem item)
     {
         lock (_obj)
         {
-            _normalDomainMailItems.Enqueue(item);
+            _readyMailItems.Enqueue(item);
         }
     }
 
     // dequeue
-    private MailItem doDkim()
+    private MailItem dequeueToSign()
     {
         lock (_obj)
         {
-            return Instance._nonNegativeDomainMailItems.Count > 0 ? Instance._nonNegativeDomainMailItems.Dequeue() : null;
+            return Instance._toSignMailItems.Count > 0 ? Instance._toSignMailItems.Dequeue() : null;
         }
     }
 
@@ -109,7 +109,7 @@ internal class DkimDispatcher
         int length = 32 - _processes.Count;
         for (int i = 0; i < length; i++)
         {
-            MailItem item = doDkim();
+            MailItem item = dequeueToSign();
             if (item == null)
             {
                 break;
@@ -122,7 +122,7 @@ internal class DkimDispatcher
                 if (config == null) // cannot came here! already checked on submit
                 {
                     // enqueue this item
-                    giveUpDkim(item);
+                    enqueueReady(item);
 
                     // finish
                     return;
@@ -145,21 +145,21 @@ internal class DkimDispatcher
 
     private void dkimQueueServiceProcessChecker()
     {
-        List<SigningJob> noExecuted = new List<SigningJob>();
+        List<SigningJob> pending = new List<SigningJob>();
 
         for (int i = 0; i < _processes.Count; i++)
         {
             if (_processes[i].SigningTask.IsCompleted)
             {
-                giveUpDkim(_processes[i].Mail);
+                enqueueReady(_processes[i].Mail);
             }
             else
             {
-                noExecuted.Add(_processes[i]);
+                pending.Add(_processes[i]);
             }
         }
 
-        _processes = noExecuted;
+        _processes = pending;
     }
 
     private void dkimQueueServiceWaiter()
