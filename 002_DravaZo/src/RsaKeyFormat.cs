@@ -83,23 +83,23 @@ internal class RsaKeyFormat
             }
 
             var tmp = Encoding.UTF8.GetBytes(pem);
-            var base64 = Base64Encoder.Decode(tmp, 0, tmp.Length);
+            var derBytes = Base64Encoder.Decode(tmp, 0, tmp.Length);
 
             if (String.Compare(header, 0, "PRIVATE KEY", 0, "PRIVATE KEY".Length, true) == 0)
             {
-                return ParsePrivateKeyBlob(base64);
+                return ParsePrivateKeyBlob(derBytes);
             }
             if (String.Compare(header, 0, "RSA PRIVATE KEY", 0, "RSA PRIVATE KEY".Length, true) == 0)
             {
-                return ParseRsaPrivateKeyBlob(base64);
+                return ParseRsaPrivateKeyBlob(derBytes);
             }
             if (String.Compare(header, 0, "PUBLIC KEY", 0, "PUBLIC KEY".Length, true) == 0)
             {
-                return ParsePublicKeyBlob(base64);
+                return ParsePublicKeyBlob(derBytes);
             }
             if (String.Compare(header, 0, "RSA PUBLIC KEY", 0, "RSA PUBLIC KEY".Length, true) == 0)
             {
-                return ParseRsaPublicKeyBlob(base64);
+                return ParseRsaPublicKeyBlob(derBytes);
             }
             throw new InvalidDataException();
         }
@@ -139,17 +139,17 @@ internal class RsaKeyFormat
         throw new InvalidDataException();
     }
 
-    public static RsaKey ParsePrivateKeyBlob(byte[] x)
+    public static RsaKey ParsePrivateKeyBlob(byte[] der)
     {
         var seq = new AsnReader();
-        seq.Parse(x, 10);
+        seq.Parse(der, 10);
         
         if (seq.IntegerValues.Count < 10)
         {
             throw new InvalidDataException();
         }
         
-        var key = new RsaKey
+        return new RsaKey
         {
             Modulus = seq.IntegerValues[2],
             Exponent = seq.IntegerValues[3],
@@ -161,14 +161,12 @@ internal class RsaKeyFormat
             Coefficient = seq.IntegerValues[9],
             HasPrivateKey = true
         };
-
-        return key;
     }
 
-    public static RsaKey ParsePublicKeyBlob(byte[] x)
+    public static RsaKey ParsePublicKeyBlob(byte[] der)
     {
         var seq = new AsnReader();
-        seq.Parse(x, 2);
+        seq.Parse(der, 2);
         
         if (seq.IntegerValues.Count < 2)
         {
@@ -182,10 +180,10 @@ internal class RsaKeyFormat
         };
     }
 
-    public static RsaKey ParseRsaPrivateKeyBlob(byte[] x)
+    public static RsaKey ParseRsaPrivateKeyBlob(byte[] der)
     {
         var seq = new AsnReader();
-        seq.Parse(x, 9);
+        seq.Parse(der, 9);
         
         if (seq.IntegerValues.Count < 9)
         {
@@ -206,10 +204,10 @@ internal class RsaKeyFormat
         };
     }
 
-    public static RsaKey ParseRsaPublicKeyBlob(byte[] x)
+    public static RsaKey ParseRsaPublicKeyBlob(byte[] der)
     {
         var seq = new AsnReader();
-        seq.Parse(x, 2);
+        seq.Parse(der, 2);
         
         if (seq.IntegerValues.Count < 2)
         {
@@ -223,14 +221,14 @@ internal class RsaKeyFormat
         };
     }
 
-    public static unsafe RsaKey ParseCapiPrivateBlob(byte[] x)
+    public static unsafe RsaKey ParseCapiPrivateBlob(byte[] blob)
     {
-        if (x.Length < Marshal.SizeOf(typeof(CapiBlobHeader)) + Marshal.SizeOf(typeof(CapiRsaPubKey)))
+        if (blob.Length < Marshal.SizeOf(typeof(CapiBlobHeader)) + Marshal.SizeOf(typeof(CapiRsaPubKey)))
         {
             throw new InvalidDataException();
         }
 
-        fixed (byte* pinned = x)
+        fixed (byte* pinned = blob)
         {
             var ptr = pinned;
             var header = (CapiBlobHeader*) ptr;
@@ -249,7 +247,7 @@ internal class RsaKeyFormat
             }
 
             if ((long)(key->BitLength/8)*2 + (long)(key->BitLength/16)*5 + Marshal.SizeOf(typeof(CapiBlobHeader)) + 
-                Marshal.SizeOf(typeof(CapiRsaPubKey)) > x.Length)
+                Marshal.SizeOf(typeof(CapiRsaPubKey)) > blob.Length)
             {
                 throw new InvalidDataException();
             }
@@ -334,14 +332,14 @@ internal class RsaKeyFormat
         }
     }
 
-    public static unsafe RsaKey ParseCapiPublicBlob(byte[] x)
+    public static unsafe RsaKey ParseCapiPublicBlob(byte[] blob)
     {
-        if (x.Length < Marshal.SizeOf(typeof(CapiBlobHeader)) + Marshal.SizeOf(typeof(CapiRsaPubKey)))
+        if (blob.Length < Marshal.SizeOf(typeof(CapiBlobHeader)) + Marshal.SizeOf(typeof(CapiRsaPubKey)))
         {
             throw new InvalidDataException();
         }
 
-        fixed (byte* pinned = x)
+        fixed (byte* pinned = blob)
         {
             var ptr = pinned;
             var header = (CapiBlobHeader*) ptr;
@@ -360,7 +358,7 @@ internal class RsaKeyFormat
             }
 
             var length = key->BitLength / 8;
-            if (length + Marshal.SizeOf(typeof(CapiBlobHeader)) + Marshal.SizeOf(typeof(CapiRsaPubKey)) > x.Length)
+            if (length + Marshal.SizeOf(typeof(CapiBlobHeader)) + Marshal.SizeOf(typeof(CapiRsaPubKey)) > blob.Length)
             {
                 throw new InvalidDataException();
             }
@@ -426,7 +424,7 @@ internal class RsaKeyFormat
             AlgorithmId = 0xA400
         };
         
-        var key0 = new CapiRsaPubKey
+        var rsaPubKey = new CapiRsaPubKey
         {
             Magic = 0x32415352,
             BitLength = (uint) key.Modulus.Length * 8,
@@ -434,9 +432,9 @@ internal class RsaKeyFormat
         };
 
         var offset = 0;
-        var pubHeader = EncodePemKey(header);
+        var pubHeader = StructToBytes(header);
         offset += pubHeader.Length;
-        var pubKey = EncodePemKey(key0);
+        var pubKey = StructToBytes(rsaPubKey);
         offset += pubKey.Length;
         var pubModulus = new byte[key.Modulus.Length];
         Buffer.BlockCopy(key.Modulus, 0, pubModulus, 0, pubModulus.Length);
@@ -505,15 +503,15 @@ internal class RsaKeyFormat
             AlgorithmId = 0xA400
         };
         
-        var key0 = new CapiRsaPubKey
+        var rsaPubKey = new CapiRsaPubKey
         {
             Magic = 0x31415352,
             BitLength = (uint) key.Modulus.Length * 8,
             PublicExponent = RsaKeyFormat.ConvertByteArrayToUint32(key.Exponent)
         };
 
-        var pubHeader = EncodePemKey(header);
-        var pubKey = EncodePemKey(key0);
+        var pubHeader = StructToBytes(header);
+        var pubKey = StructToBytes(rsaPubKey);
         var pubModulus = new byte[key.Modulus.Length];
         Buffer.BlockCopy(key.Modulus, 0, pubModulus, 0, pubModulus.Length);
 
@@ -533,24 +531,24 @@ internal class RsaKeyFormat
         return bytes;
     }
 
-    private static UInt32 ConvertByteArrayToUint32(byte[] x)
+    private static UInt32 ConvertByteArrayToUint32(byte[] bytes)
     {
         var shift = 0;
         var result = 0;
         
         if (BitConverter.IsLittleEndian)
         {
-            for (var i = x.Length-1; i >= 0; --i)
+            for (var i = bytes.Length-1; i >= 0; --i)
             {
-                result += x[i] << shift;
+                result += bytes[i] << shift;
                 shift += 8;
             }
         }
         else
         {
-            for (var i = 0; i < 4 && i < x.Length; ++i)
+            for (var i = 0; i < 4 && i < bytes.Length; ++i)
             {
-                result += x[i] << shift;
+                result += bytes[i] << shift;
                 shift += 8;
             }
         }
@@ -558,11 +556,11 @@ internal class RsaKeyFormat
         return (uint) result;
     }
 
-    private static byte[] EncodePemKey(Object x)
+    private static byte[] StructToBytes(Object structure)
     {
-        var bytes = new byte[Marshal.SizeOf(x)];
+        var bytes = new byte[Marshal.SizeOf(structure)];
         var ptr = Marshal.AllocHGlobal(bytes.Length);
-        Marshal.StructureToPtr(x, ptr, true);
+        Marshal.StructureToPtr(structure, ptr, true);
         Marshal.Copy(ptr, bytes, 0, bytes.Length);
         Marshal.FreeHGlobal(ptr);
         
