@@ -8,7 +8,7 @@ internal class AsnReader {
     public void Parse(byte[] der, int nMaxObjects) {
         IntegerValues.Clear();
 
-        bool bflag = true;
+        bool bTrimLeadingZero = true;
         try {
             m_stream = new MemoryStream(der);
 
@@ -18,21 +18,21 @@ internal class AsnReader {
                 int nLength = DecodeLength();
 
                 switch (nType) {
-                    case 0x30: // Start of Sequence
+                    case (int)ContentKind.Sequence: // Start of Sequence
                     // do nothing;
                     break;
-                    case 0x04: // Octect String
+                    case (int)ContentKind.OctetString: // Octect String
                     // do nothing;
                     break;
-                    case 0x03: // Bit Streing
+                    case (int)ContentKind.BitString: // Bit Streing
                     m_stream.Seek(1, SeekOrigin.Current);
                     break;
-                    case 0x02: // Integer
+                    case (int)ContentKind.Integer: // Integer
                     byte[] bint = new byte[nLength];
                     m_stream.Read(bint, 0, bint.Length);
 
                     int nPos = nLength;
-                    if(bflag && nPos % 2 != 0 && bint[0] == 0) {
+                    if(bTrimLeadingZero && nPos % 2 != 0 && bint[0] == 0) {
                         --nPos;
 
                         // 去掉最左的字节

@@ -55,12 +55,12 @@ internal class AsnWriter {
     public static byte[] EncodePkcs8PrivateKey(RsaKey key) {
         byte[] algorithmIdentifier = EncodeAlgorithmIdentifier();
         byte[] rsaPrivateKey = EncodePrivateKey(key);
-        byte[] privateKey = EncodeTlv(ContentKind.Code4, rsaPrivateKey);
+        byte[] privateKey = EncodeTlv(ContentKind.OctetString, rsaPrivateKey);
 
-        byte[] arr = new byte[encDefaultIdentifier.Length + algorithmIdentifier.Length + privateKey.Length];
+        byte[] arr = new byte[VersionZero.Length + algorithmIdentifier.Length + privateKey.Length];
         int n = 0;
-        Buffer.BlockCopy(encDefaultIdentifier, 0, arr, n, encDefaultIdentifier.Length);
-        n += encDefaultIdentifier.Length;
+        Buffer.BlockCopy(VersionZero, 0, arr, n, VersionZero.Length);
+        n += VersionZero.Length;
 
         Buffer.BlockCopy(algorithmIdentifier, 0, arr, n, algorithmIdentifier.Length);
         n += algorithmIdentifier.Length;
@@ -73,12 +73,12 @@ internal class AsnWriter {
 
     // 算法标识: RSA OID + NULL
     private static byte[] EncodeAlgorithmIdentifier() {
-        byte[] arr = new byte[RsaEncryptionOid.Length + tstNull.Length];
+        byte[] arr = new byte[RsaEncryptionOid.Length + NullParameters.Length];
         int n = 0;
         Buffer.BlockCopy(RsaEncryptionOid, 0, arr, n, RsaEncryptionOid.Length);
         n += RsaEncryptionOid.Length;
 
-        Buffer.BlockCopy(tstNull, 0, arr, n, tstNull.Length);
+        Buffer.BlockCopy(NullParameters, 0, arr, n, NullParameters.Length);
 
         return EncodeTlv(ContentKind.Sequence, arr);
     }
@@ -101,7 +101,7 @@ internal class AsnWriter {
     // 编码私钥
     private static byte[] EncodePrivateKey(RsaKey key) {
         List<byte[]> lstData = new List<byte[]>();
-        lstData.Add(encDefaultIdentifier);
+        lstData.Add(VersionZero);
         lstData.Add(EncodeInteger(ContentKind.Integer, key.Modulus, true));
         lstData.Add(EncodeInteger(ContentKind.Integer, key.Exponent, true));
         lstData.Add(EncodeInteger(ContentKind.Integer, key.PrivateExponent, true));
@@ -157,8 +157,8 @@ internal class AsnWriter {
     }
 
     // 编码整数, 最高位为1时补零
-    private static byte[] EncodeInteger(ContentKind kind, byte[] value, bool blength) {
-        if (blength && value.Length != 0 && value[0] >= 128) {
+    private static byte[] EncodeInteger(ContentKind kind, byte[] value, bool bPadZero) {
+        if (bPadZero && value.Length != 0 && value[0] >= 128) {
             byte[] nval = new byte[value.Length + 1];
             nval[0] = 0;
 
@@ -206,7 +206,7 @@ internal class AsnWriter {
     }
 
     // INTEGER 0 (版本号)
-    public static readonly byte[] encDefaultIdentifier = {0x02, 0x01, 0x00};
+    public static readonly byte[] VersionZero = {0x02, 0x01, 0x00};
 
     // RSA identifier
     public static readonly byte[] RsaEncryptionOid = {
@@ -214,5 +214,5 @@ internal class AsnWriter {
     };
 
     // Primitive ASN.1 Object: NULL type, length 0
-    public static readonly byte[] tstNull = {0x05,0x00};
+    public static readonly byte[] NullParameters = {0x05,0x00};
 }
