@@ -36,31 +36,31 @@ class PickupController {
 
     public static PickupFolder[] GetFolders() {
         lock (m_syncObject) {
-            return Instance.StaticGetPickupList();
+            return Instance.GetPickupList();
         }
     }
 
     public static PickupFolder GetFolder(string name) {
         lock (m_syncObject) {
-            return Instance.StaticGetPickup(name);
+            return Instance.GetPickup(name);
         }
     }
 
     public static void AddFolder(PickupFolder pickup) {
         lock (m_syncObject) {
-            Instance.StaticCreatePickup(pickup);
+            Instance.CreatePickup(pickup);
         }
     }
 
     public static void UpdateFolder(PickupFolder pickup) {
         lock (m_syncObject) {
-            Instance.StaticUpdatePickup(pickup);
+            Instance.UpdatePickup(pickup);
         }
     }
 
     public static void RemoveFolder(string path) {
         lock (m_syncObject) {
-            Instance.StaticDeletePickup(path);
+            Instance.DeletePickup(path);
         }
     }
 
@@ -159,7 +159,7 @@ class PickupController {
     }
 
     // 停止监控
-    private void StaticDeletePickup(string folder) {
+    private void DeletePickup(string folder) {
         folder = Path.IsPathRooted(folder) ? folder : Path.Combine(AppPaths.BaseFolder, folder);
         if(m_pickupFolders.ContainsKey(folder)) {
             m_pickupFolders[folder].Stop();
@@ -171,7 +171,7 @@ class PickupController {
     }
 
     // 获取投递任务
-    private PickupFolder StaticGetPickup(string name) {
+    private PickupFolder GetPickup(string name) {
         name = Path.IsPathRooted(name) ? name : Path.Combine(AppPaths.BaseFolder, name);
         if(m_pickupFolders.ContainsKey(name)) {
             return m_pickupFolders[name].PickupFolder;
@@ -204,7 +204,7 @@ class PickupController {
         }
     }
 
-    private void StaticCreatePickup(PickupFolder pickup) {
+    private void CreatePickup(PickupFolder pickup) {
         CheckFolder(pickup);
         if (m_pickupFolders.ContainsKey(pickup.Path)) {
             throw new Exception(string.Format("Pickup folder:{0} has been existed!", pickup.Path));
@@ -215,7 +215,7 @@ class PickupController {
         SaveConfig();
     }
 
-    private void StaticUpdatePickup(PickupFolder pickup) {
+    private void UpdatePickup(PickupFolder pickup) {
         CheckFolder(pickup);
         if (!m_pickupFolders.ContainsKey(pickup.Path)) {
             throw new Exception(string.Format("Pickup folder:{0} does not exist!", pickup.Path));
@@ -227,7 +227,7 @@ class PickupController {
     }
 
     // 获取投递任务列表
-    private PickupFolder[] StaticGetPickupList() {
+    private PickupFolder[] GetPickupList() {
         List<PickupFolder> pickupFolders = new List<PickupFolder>();
         foreach (KeyValuePair<string, PickupFolderWatcher> item in m_pickupFolders) {
             pickupFolders.Add(item.Value.PickupFolder);

@@ -6,8 +6,8 @@ namespace DravaZo.Pickup {
         }
 
         public bool IsEnabled {
-            get { return m_remoteDelivery; }
-            set { m_remoteDelivery = value; }
+            get { return m_isEnabled; }
+            set { m_isEnabled = value; }
         }
 
         public int MaxHeaderSize {
@@ -42,7 +42,7 @@ namespace DravaZo.Pickup {
 
         private string m_path = string.Empty;
 
-        private bool m_remoteDelivery = true;
+        private bool m_isEnabled = true;
 
         private int m_maxHeaderSize = 64;
 
