@@ -65,11 +65,11 @@ internal sealed class PositionTrackingReadStream : Stream, ICloneableStream
     }
     #endregion
 
-    public PositionTrackingReadStream(Stream stream, bool expandable)
+    public PositionTrackingReadStream(Stream stream, bool ownsStream)
     {
         /// Let master stream take care of all actual stream operations.
         /// The cloning instances share master stream.
-        _sharedStream = new SharedStreamReader(stream, expandable);
+        _sharedStream = new SharedStreamReader(stream, ownsStream);
 
         /// Caputre the stream position first.
         _position = stream.Position;          

@@ -8,7 +8,7 @@ internal class DeliveryScheduler
     private readonly static object lockObj = new object();
     private static DeliveryScheduler _instance = null;
 
-    List<Task> tskLs = new List<Task>();
+    List<Task> tasks = new List<Task>();
 
     private static DeliveryScheduler Instance
     {
@@ -40,8 +40,8 @@ internal class DeliveryScheduler
 
     private void StartThread()
     {
-        var trd = new System.Threading.Thread(Run);
-        trd.Start();
+        var thread = new System.Threading.Thread(Run);
+        thread.Start();
     }
 
     private void Run()
@@ -51,7 +51,7 @@ internal class DeliveryScheduler
         while (true)
         {
             RemoveCompletedTasks();
-            if (tskLs.Count >= maxRunQueue)
+            if (tasks.Count >= maxRunQueue)
             {
                 System.Threading.Thread.Sleep(100);
                 continue;
@@ -61,49 +61,49 @@ internal class DeliveryScheduler
 
             if (result == null)
             {
-                if (tskLs.Count == 0)
+                if (tasks.Count == 0)
                     System.Threading.Thread.Sleep(100);
                 continue;
             }
 
             var task = ProcessDeliveryAsync(result);
-            tskLs.Add(task);
+            tasks.Add(task);
         }
     }
 
     private void RemoveCompletedTasks()
     {
-        var rls = new List<Task>();
-        bool isrls = false;
+        var pending = new List<Task>();
+        bool anyCompleted = false;
 
-        foreach (var task in tskLs)
+        foreach (var task in tasks)
         {
             if (task.IsCompleted == false)
-                rls.Add(task);
-            else isrls = true;
+                pending.Add(task);
+            else anyCompleted = true;
         }
 
-        if (isrls)
-            tskLs = rls;
+        if (anyCompleted)
+            tasks = pending;
     }
 
-    private async Task ProcessDeliveryAsync(DsnContext rcm)
+    private async Task ProcessDeliveryAsync(DsnContext context)
     {
-        if (rcm is null)
+        if (context is null)
             return;
         try
         {
 
-            switch (rcm.NotifyType)
+            switch (context.NotifyType)
             {
                 case DravaZo.Mime.DsnTypeRequested.Failure:
-                    await NotifyFailureAsync(rcm);
+                    await NotifyFailureAsync(context);
                     break;
                 case DravaZo.Mime.DsnTypeRequested.Success:
-                    await NotifySuccessAsync(rcm);
+                    await NotifySuccessAsync(context);
                     break;
                 case DravaZo.Mime.DsnTypeRequested.Delay:
-                    await NotifyDelayAsync(rcm);
+                    await NotifyDelayAsync(context);
                     break;
                 case DravaZo.Mime.DsnTypeRequested.Never:
                 default:
@@ -117,12 +117,12 @@ internal class DeliveryScheduler
         {
         }
 
-        if (rcm.NotifyType != DravaZo.Mime.DsnTypeRequested.Delay)
-            JournalService.JournalRecipient(rcm.RecipientResult.Recipient);
+        if (context.NotifyType != DravaZo.Mime.DsnTypeRequested.Delay)
+            JournalService.JournalRecipient(context.RecipientResult.Recipient);
         ThreadLogManager.RemoveThreadSession();
     }
 
-    private async Task NotifySuccessAsync(DsnContext rcm) { await DsnReportBuilder.SendSuccessReportAsync(rcm); }
-    private async Task NotifyDelayAsync(DsnContext rcm) { await DsnReportBuilder.SendDelayReportAsync(rcm); }
-    private async Task NotifyFailureAsync(DsnContext rcm) { await DsnReportBuilder.SendFailureReportAsync(rcm); }
+    private async Task NotifySuccessAsync(DsnContext context) { await DsnReportBuilder.SendSuccessReportAsync(context); }
+    private async Task NotifyDelayAsync(DsnContext context) { await DsnReportBuilder.SendDelayReportAsync(context); }
+    private async Task NotifyFailureAsync(DsnContext context) { await DsnReportBuilder.SendFailureReportAsync(context); }
 }

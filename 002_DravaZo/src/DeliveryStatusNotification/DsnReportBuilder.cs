@@ -214,14 +214,13 @@ internal class DsnReportBuilder
     private async Task WriteMultipartAsync(Stream output)
     {
 		string guidStr;
-		ByteBuffer sb1;
-		Guid guid = Guid.NewGuid();
-		guidStr = guid.ToString();
-		ByteBuffer sb = BuildMultipartHeader(guidStr);
-		output.Write(sb.Buffer, 0, sb.Length);
+		ByteBuffer closingBoundary;
+		guidStr = Guid.NewGuid().ToString();
+		ByteBuffer multipartHeader = BuildMultipartHeader(guidStr);
+		output.Write(multipartHeader.Buffer, 0, multipartHeader.Length);
 		await CopyMessageAsync(output);
-		sb1 = (ByteBuffer)string.Format("--{0}--\r\n", guidStr);
-		output.Write(sb1.Buffer, 0, sb1.Length);
+		closingBoundary = (ByteBuffer)string.Format("--{0}--\r\n", guidStr);
+		output.Write(closingBoundary.Buffer, 0, closingBoundary.Length);
     }
 
     private async Task CopyMessageAsync(Stream output)
