@@ -191,19 +191,19 @@ internal static class RoutingStrings
     {
         RoutingStrings.stringIDs = new Dictionary<uint, string>(14);
         RoutingStrings.stringResourceManager = new ResourceManager("Microsoft.Exchange.CtsResources.ExtStrings", typeof(RoutingStrings).GetTypeInfo().Assembly);
-        RoutingStrings.stringIDs.Add(541431420u, "InvalidEnhancedStatusCode");
-        RoutingStrings.stringIDs.Add(1383661548u, "EmptyIPAddressOrRoutingHostnameSpecified");
-        RoutingStrings.stringIDs.Add(2887112359u, "InvalidEventSubscriptionOperation");
-        RoutingStrings.stringIDs.Add(2460539290u, "InvalidStatusCode");
-        RoutingStrings.stringIDs.Add(3662889629u, "InsufficientSpace");
-        RoutingStrings.stringIDs.Add(3156354489u, "MustBeASCII");
-        RoutingStrings.stringIDs.Add(3403459873u, "InvalidDomain");
-        RoutingStrings.stringIDs.Add(577952778u, "EmptyHostname");
-        RoutingStrings.stringIDs.Add(1016050714u, "FactoryAndAgentTypeMismatch");
-        RoutingStrings.stringIDs.Add(3700515987u, "AlternateDeliveryHostNeeded");
-        RoutingStrings.stringIDs.Add(2442824315u, "RoutingAndAlternateDeliveryHostTypeMismatch");
-        RoutingStrings.stringIDs.Add(83528851u, "EnhancedStatusCodeBadFormat");
-        RoutingStrings.stringIDs.Add(273415111u, "InvalidAddress");
-        RoutingStrings.stringIDs.Add(316508728u, "InvalidStatusText");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.InvalidEnhancedStatusCode, "InvalidEnhancedStatusCode");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.EmptyIPAddressOrRoutingHostnameSpecified, "EmptyIPAddressOrRoutingHostnameSpecified");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.InvalidEventSubscriptionOperation, "InvalidEventSubscriptionOperation");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.InvalidStatusCode, "InvalidStatusCode");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.InsufficientSpace, "InsufficientSpace");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.MustBeASCII, "MustBeASCII");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.InvalidDomain, "InvalidDomain");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.EmptyHostname, "EmptyHostname");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.FactoryAndAgentTypeMismatch, "FactoryAndAgentTypeMismatch");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.AlternateDeliveryHostNeeded, "AlternateDeliveryHostNeeded");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.RoutingAndAlternateDeliveryHostTypeMismatch, "RoutingAndAlternateDeliveryHostTypeMismatch");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.EnhancedStatusCodeBadFormat, "EnhancedStatusCodeBadFormat");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.InvalidAddress, "InvalidAddress");
+        RoutingStrings.stringIDs.Add((uint)RoutingStringKey.InvalidStatusText, "InvalidStatusText");
     }
 }
