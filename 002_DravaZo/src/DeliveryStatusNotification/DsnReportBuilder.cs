@@ -231,9 +231,9 @@ internal class DsnReportBuilder
 			format = DsnFormatRequested.Headers;
 		}
 		bool headersOnly = format == DsnFormatRequested.Headers;
-		using (Stream annotateStream = context.OriginalMessage.GetMimeReadStream())
+		using (Stream mimeStream = context.OriginalMessage.GetMimeReadStream())
 		{
-			LineReader reader = new LineReader(annotateStream);
+			LineReader reader = new LineReader(mimeStream);
 			HeaderCollection headerCollection = await ReadHeadersAsync(reader);
 			if (headersOnly)
 			{

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 internal class DkimDispatcher
 {
     #region singleton
-    private static readonly object _obj = new object();
+    private static readonly object _syncRoot = new object();
 
     private static DkimDispatcher _instance = null;
 
@@ -17,7 +17,7 @@ internal class DkimDispatcher
         {
             if (_instance == null)
             {
-                lock (_obj)
+                lock (_syncRoot)
                 {
                     if (_instance == null)
                     {
@@ -63,7 +63,7 @@ internal class DkimDispatcher
 
         bool needsSigning = string.IsNullOrEmpty(mailItem.DkimSignature) && DkimConfigProvider.ContainsDomain(mailItem.Sender.DomainPart);
 
-        lock (_obj)
+        lock (_syncRoot)
         {
             if (needsSigning)
             {
@@ -78,7 +78,7 @@ internal class DkimDispatcher
 
     public static MailItem TakeReady()
     {
-        lock (_obj)
+        lock (_syncRoot)
         {
             return Instance._readyMailItems.Count > 0 ? Instance._readyMailItems.Dequeue() : null;
         }
@@ -87,7 +87,7 @@ internal class DkimDispatcher
     // local queue
     private void enqueueReady(MailItem item)
     {
-        lock (_obj)
+        lock (_syncRoot)
         {
             _readyMailItems.Enqueue(item);
         }
@@ -96,7 +96,7 @@ internal class DkimDispatcher
     // dequeue
     private MailItem dequeueToSign()
     {
-        lock (_obj)
+        lock (_syncRoot)
         {
             return Instance._toSignMailItems.Count > 0 ? Instance._toSignMailItems.Dequeue() : null;
         }
