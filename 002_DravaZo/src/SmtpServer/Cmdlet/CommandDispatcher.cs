@@ -359,28 +359,28 @@ class CommandDispatcher
                 response = ReceiveConnectorCommands.StopReceiveConnector(request);
                 break;
             case CommandType.GetReceiveConnectorStatistic:
-                response = ReceiveConnectorCommands.GetConnectorSettings(request);
+                response = ReceiveConnectorCommands.GetReceiveConnectorStatistic(request);
                 break;
             case CommandType.GetReceiveConnectorConnections:
-                response = ReceiveConnectorCommands.GetConnectorLimits(request);
+                response = ReceiveConnectorCommands.GetReceiveConnectorConnections(request);
                 break;
             case CommandType.ResetReceiveConnectorStatistic:
-                response = ReceiveConnectorCommands.ResetConnector(request);
+                response = ReceiveConnectorCommands.ResetReceiveConnectorStatistic(request);
                 break;
             case CommandType.AbortReceiveConnectorConnection:
-                response = ReceiveConnectorCommands.AllowRemoteAddress(request);
+                response = ReceiveConnectorCommands.AbortReceiveConnectorConnection(request);
                 break;
             case CommandType.AbortReceiveConnectorAllConnections:
-                response = ReceiveConnectorCommands.RestartConnector(request);
+                response = ReceiveConnectorCommands.AbortReceiveConnectorAllConnections(request);
                 break;
             case CommandType.GetReceiveConnectorIPMessageRate:
-                response = ReceiveConnectorCommands.GetConnectorBanners(request);
+                response = ReceiveConnectorCommands.GetReceiveConnectorIPMessageRate(request);
                 break;
             case CommandType.GetReceiveConnectorUserMessageRate:
-                response = ReceiveConnectorCommands.GetConnectorCertificates(request);
+                response = ReceiveConnectorCommands.GetReceiveConnectorUserMessageRate(request);
                 break;
             case CommandType.GetReceiveConnectorConversation:
-                response = ReceiveConnectorCommands.GetConnectorRelays(request);
+                response = ReceiveConnectorCommands.GetReceiveConnectorConversation(request);
                 break;
             default:
                 response = new CommandResponse

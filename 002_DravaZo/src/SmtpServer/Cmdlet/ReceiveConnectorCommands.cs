@@ -183,7 +183,7 @@ internal class ReceiveConnectorCommands
         }
     }
 
-    public static CommandResponse GetConnectorSettings(CommandRequest req)
+    public static CommandResponse GetReceiveConnectorStatistic(CommandRequest req)
     {
         try
         {
@@ -202,7 +202,7 @@ internal class ReceiveConnectorCommands
         }
     }
 
-    public static CommandResponse GetConnectorLimits(CommandRequest req)
+    public static CommandResponse GetReceiveConnectorConnections(CommandRequest req)
     {
         try
         {
@@ -221,7 +221,7 @@ internal class ReceiveConnectorCommands
         }
     }
 
-    public static CommandResponse GetConnectorBanners(CommandRequest req)
+    public static CommandResponse GetReceiveConnectorIPMessageRate(CommandRequest req)
     {
         try
         {
@@ -240,7 +240,7 @@ internal class ReceiveConnectorCommands
         }
     }
 
-    public static CommandResponse GetConnectorCertificates(CommandRequest req)
+    public static CommandResponse GetReceiveConnectorUserMessageRate(CommandRequest req)
     {
         try
         {
@@ -259,7 +259,7 @@ internal class ReceiveConnectorCommands
         }
     }
 
-    public static CommandResponse ResetConnector(CommandRequest req)
+    public static CommandResponse ResetReceiveConnectorStatistic(CommandRequest req)
     {
         try
         {
@@ -278,7 +278,7 @@ internal class ReceiveConnectorCommands
         }
     }
 
-    public static CommandResponse AllowRemoteAddress(CommandRequest req)
+    public static CommandResponse AbortReceiveConnectorConnection(CommandRequest req)
     {
         try
         {
@@ -300,7 +300,7 @@ internal class ReceiveConnectorCommands
         }
     }
 
-    public static CommandResponse RestartConnector(CommandRequest req)
+    public static CommandResponse AbortReceiveConnectorAllConnections(CommandRequest req)
     {
         try
         {
@@ -319,7 +319,7 @@ internal class ReceiveConnectorCommands
         }
     }
 
-    public static CommandResponse GetConnectorRelays(CommandRequest req)
+    public static CommandResponse GetReceiveConnectorConversation(CommandRequest req)
     {
         try
         {
