@@ -294,31 +294,31 @@ class CommandDispatcher
                 response = SendConnectorCommands.PauseSendConnector(request);
                 break;
             case CommandType.GetSendConnectorStatistic:
-                response = SendConnectorCommands.GetSendConnectorInfo(request);
+                response = SendConnectorCommands.GetSendConnectorStatistic(request);
                 break;
             case CommandType.ResetSendConnectorStatistic:
-                response = SendConnectorCommands.TestSendConnector(request);
+                response = SendConnectorCommands.ResetSendConnectorStatistic(request);
                 break;
             case CommandType.GetSendConnectorServerConnections:
-                response = SendConnectorCommands.GetSendConnectorRoutes(request);
+                response = SendConnectorCommands.GetSendConnectorServerConnections(request);
                 break;
             case CommandType.GetSendConnectorDomainConnections:
-                response = SendConnectorCommands.GetSendConnectorAddresses(request);
+                response = SendConnectorCommands.GetSendConnectorDomainConnections(request);
                 break;
             case CommandType.GetSendConnectorServerConnectionRate:
-                response = SendConnectorCommands.GetSendConnectorCredentials(request);
+                response = SendConnectorCommands.GetSendConnectorServerConnectionRate(request);
                 break;
             case CommandType.GetSendConnectorDomainConnectionRate:
-                response = SendConnectorCommands.GetSendConnectorCertificates(request);
+                response = SendConnectorCommands.GetSendConnectorDomainConnectionRate(request);
                 break;
             case CommandType.GetSendConnectorServerMessageRate:
-                response = SendConnectorCommands.GetSendConnectorLimits(request);
+                response = SendConnectorCommands.GetSendConnectorServerMessageRate(request);
                 break;
             case CommandType.GetSendConnectorDomainMessageRate:
-                response = SendConnectorCommands.GetSendConnectorOptions(request);
+                response = SendConnectorCommands.GetSendConnectorDomainMessageRate(request);
                 break;
             case CommandType.GetSendConnectorConversation:
-                response = SendConnectorCommands.GetSendConnectorStatistics(request);
+                response = SendConnectorCommands.GetSendConnectorConversation(request);
                 break;
             default:
                 response = new CommandResponse

@@ -300,7 +300,7 @@ class SendConnectorCommands
 
 
 
-    public static CommandResponse GetSendConnectorInfo(CommandRequest req)
+    public static CommandResponse GetSendConnectorStatistic(CommandRequest req)
     {
         try
         {
@@ -332,7 +332,7 @@ class SendConnectorCommands
     }
 
 
-    public static CommandResponse TestSendConnector(CommandRequest req)
+    public static CommandResponse ResetSendConnectorStatistic(CommandRequest req)
     {
         try
         {
@@ -364,7 +364,7 @@ class SendConnectorCommands
     }
 
 
-    public static CommandResponse GetSendConnectorRoutes(CommandRequest req)
+    public static CommandResponse GetSendConnectorServerConnections(CommandRequest req)
     {
         try
         {
@@ -396,7 +396,7 @@ class SendConnectorCommands
     }
 
 
-    public static CommandResponse GetSendConnectorAddresses(CommandRequest req)
+    public static CommandResponse GetSendConnectorDomainConnections(CommandRequest req)
     {
         try
         {
@@ -428,7 +428,7 @@ class SendConnectorCommands
     }
 
 
-    public static CommandResponse GetSendConnectorCredentials(CommandRequest req)
+    public static CommandResponse GetSendConnectorServerConnectionRate(CommandRequest req)
     {
         try
         {
@@ -459,7 +459,7 @@ class SendConnectorCommands
         }
     }
 
-    public static CommandResponse GetSendConnectorCertificates(CommandRequest req)
+    public static CommandResponse GetSendConnectorDomainConnectionRate(CommandRequest req)
     {
         try
         {
@@ -490,7 +490,7 @@ class SendConnectorCommands
         }
     }
 
-    public static CommandResponse GetSendConnectorLimits(CommandRequest req)
+    public static CommandResponse GetSendConnectorServerMessageRate(CommandRequest req)
     {
         try
         {
@@ -521,7 +521,7 @@ class SendConnectorCommands
         }
     }
 
-    public static CommandResponse GetSendConnectorOptions(CommandRequest req)
+    public static CommandResponse GetSendConnectorDomainMessageRate(CommandRequest req)
     {
         try
         {
@@ -554,7 +554,7 @@ class SendConnectorCommands
 
 
 
-    public static CommandResponse GetSendConnectorStatistics(CommandRequest req)
+    public static CommandResponse GetSendConnectorConversation(CommandRequest req)
     {
         try
         {
