@@ -148,7 +148,7 @@ class CommandDispatcher
                 response = QueueViewerCommands.GetItemCount(request);
                 break;
             case CommandType.GetQueueItemList:
-                response = QueueViewerCommands.GetQueueSummary(request);
+                response = QueueViewerCommands.GetItemList(request);
                 break;
             case CommandType.AbortMessage:
                 response = QueueViewerCommands.AbortMessages(request);

@@ -46,7 +46,7 @@ class QueueViewerCommands
         }
     }
 
-    public static CommandResponse GetQueueSummary(CommandRequest req)
+    public static CommandResponse GetItemList(CommandRequest req)
     {
         try
         {
