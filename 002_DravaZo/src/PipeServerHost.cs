@@ -12,7 +12,7 @@ internal class PipeServerHost
 
     private Thread m_thread;
 
-    public void Start2()
+    public void Start()
     {
         m_thread = new Thread(WatchWorkers);
         m_thread.Start();
@@ -20,12 +20,12 @@ internal class PipeServerHost
 
     private void WatchWorkers()
     {
-        Thread[] sa = new Thread[m_workerCount];
+        Thread[] workers = new Thread[m_workerCount];
 
         for (int i = 0; i < m_workerCount; i++)
         {
-            sa[i] = new Thread(ServeClient);
-            sa[i].Start();
+            workers[i] = new Thread(ServeClient);
+            workers[i].Start();
         }
 
         Thread.Sleep(200);
@@ -34,10 +34,10 @@ internal class PipeServerHost
         {
             for (int i = 0; i < m_workerCount; i++)
             {
-                if (sa[i].Join(50))
+                if (workers[i].Join(50))
                 {
-                    sa[i] = new Thread(ServeClient);
-                    sa[i].Start();
+                    workers[i] = new Thread(ServeClient);
+                    workers[i].Start();
                 }
             }
         }
@@ -62,8 +62,7 @@ internal class PipeServerHost
             using (pipeServer)
             {
                 pipeServer.WaitForConnection();
-                var source = new CommandDispatcher(new CommandChannel(pipeServer));
-                source.Run();
+                new CommandDispatcher(new CommandChannel(pipeServer)).Run();
             }
         }
         catch (Exception ex)

@@ -202,7 +202,7 @@ internal class ServerHost
 
         // management pipe server started
         PipeServerHost commander = new PipeServerHost();
-        commander.Start2();
+        commander.Start();
         logger.LogInfo("Server commander listener started successfully!");
 
         // prepare to process
