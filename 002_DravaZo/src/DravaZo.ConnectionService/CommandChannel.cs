@@ -20,7 +20,7 @@ class CommandChannel
         return CheckAuthentication(clientChallenge, serverResponse);
     }
 
-    public void SendPadding()
+    public void SendEmptyResponse()
     {
         ReadBytes(16);
         byte[] challenge = new byte[20];
