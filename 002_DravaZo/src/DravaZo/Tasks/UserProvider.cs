@@ -50,7 +50,7 @@ internal class UserProvider
     {
         try
         {
-            Instance.Initialize0();
+            Instance.Initialize();
         }
         catch (Exception ex)
         {
@@ -60,10 +60,10 @@ internal class UserProvider
 
     public static void Shutdown()
     {
-        Instance.FinalizeInitialize0();
+        Instance.CloseDatabase();
     }
 
-    private void FinalizeInitialize0()
+    private void CloseDatabase()
     {
         if (_dbConnection != null)
         {
@@ -72,7 +72,7 @@ internal class UserProvider
         }
     }
 
-    private void Initialize0()
+    private void Initialize()
     {
         var logger = ThreadLogManager.CurrentSession;
         logger.LogInfo(string.Format("Check user db folder: {0} ...", AppPaths.DbFolder));
@@ -96,7 +96,7 @@ internal class UserProvider
 
 
         logger.LogInfo("Initializing user tables ...");
-        Initialize1();
+        CreateTables();
 
 
         var threadSaveRate = new Thread(SaveRateTask);
@@ -105,7 +105,7 @@ internal class UserProvider
         logger.LogInfo("User provider is initialized.");
     }
 
-    private void Initialize1()
+    private void CreateTables()
     {
         var tables = new List<TableDefinition>();
 
@@ -143,9 +143,9 @@ internal class UserProvider
 
     private bool TableExists(string name)
     {
-        var tableName = "SELECT name FROM sqlite_master WHERE type = 'table' AND name = @Name;";
+        var sql = "SELECT name FROM sqlite_master WHERE type = 'table' AND name = @Name;";
         var result = false;
-        using (var command = new SQLiteCommand(tableName, _dbConnection))
+        using (var command = new SQLiteCommand(sql, _dbConnection))
         {
             command.Parameters.Add(new SQLiteParameter("@Name", name));
             using (var reader = command.ExecuteReader())
@@ -374,7 +374,7 @@ internal class UserProvider
         {
             try
             {
-                Instance.SaveLogon0(userItem);
+                Instance.SaveLogon(userItem);
                 return;
             }
             catch (Exception)
@@ -384,7 +384,7 @@ internal class UserProvider
         }
     }
 
-    private void SaveLogon0(UserConfig userItem)
+    private void SaveLogon(UserConfig userItem)
     {
         const string USER_RATE_SQL = "UPDATE Users SET LastLogon=@LastLogon WHERE User=@User";
         using (var dbCmd = new SQLiteCommand(USER_RATE_SQL, _dbConnection))
@@ -509,10 +509,8 @@ internal class UserProvider
     {
         lock (InstanceLocker)
         {
-            var newPwd = HmacToken.CreateToken(userItem.Password);
-            userItem.Password = newPwd;
-            var newUser = Instance.InsertUser(userItem);
-            return newUser;
+            userItem.Password = HmacToken.CreateToken(userItem.Password);
+            return Instance.InsertUser(userItem);
         }
     }
 
@@ -530,8 +528,7 @@ internal class UserProvider
         }
         else
         {
-            var newPwd = HmacToken.CreateToken(userItem.Password);
-            userItem.Password = newPwd;
+            userItem.Password = HmacToken.CreateToken(userItem.Password);
         }
 
         lock (InstanceLocker)
@@ -694,11 +691,11 @@ internal class UserProvider
     {
         lock (InstanceLocker)
         {
-            return Instance.GetUsersRateSnapshot0();
+            return Instance.GetUsersRateSnapshot();
         }
     }
 
-    private RateCounter[] GetUsersRateSnapshot0()
+    private RateCounter[] GetUsersRateSnapshot()
     {
         var total = 0;
         var result = new List<RateCounter>();
