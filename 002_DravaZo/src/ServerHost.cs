@@ -113,7 +113,7 @@ internal class ServerHost
         return name;
     }
 
-    private static void loadConfig()
+    private static void createFolders()
     {
         SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
 
@@ -160,7 +160,7 @@ internal class ServerHost
         SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
 
         logger.LogInfo("* Initialize config and log folder");
-        loadConfig();
+        createFolders();
 
         logger.LogInfo("* Initialize user database");
         UserProvider.TryInitialize();
