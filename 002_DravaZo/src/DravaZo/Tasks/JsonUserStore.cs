@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 internal class JsonUserStore
 {
-    readonly object _users = new object();
+    readonly object _syncRoot = new object();
     private SortedDictionary<string, UserConfig> _userDict =
         new SortedDictionary<string, UserConfig>(StringComparer.InvariantCultureIgnoreCase);
 
@@ -22,19 +22,19 @@ internal class JsonUserStore
 
         using (var fs = new FileStream(file, FileMode.Open, FileAccess.Read))
         {
-            var bufferLength = new byte[fs.Length];
-            fs.Read(bufferLength, 0, bufferLength.Length);
+            var buffer = new byte[fs.Length];
+            fs.Read(buffer, 0, buffer.Length);
             fs.Close();
-            var content = System.Text.Encoding.UTF8.GetString(bufferLength);
+            var content = System.Text.Encoding.UTF8.GetString(buffer);
             var list = JsonConvert.DeserializeObject<UserConfig[]>(content);
-            var u = new JsonUserStore();
+            var store = new JsonUserStore();
             foreach (var item in list)
             {
-                u.AddOrUpdate(item);
+                store.AddOrUpdate(item);
             }
 
-            u._userFile = file;
-            return u;
+            store._userFile = file;
+            return store;
         }
     }
 
@@ -69,7 +69,7 @@ internal class JsonUserStore
 
     public void AddOrUpdate(UserConfig item)
     {
-        lock (_users)
+        lock (_syncRoot)
         {
             _userDict[item.User] = item;
             SaveFile();
@@ -78,7 +78,7 @@ internal class JsonUserStore
 
     public void Remove(string user)
     {
-        lock (_users)
+        lock (_syncRoot)
         {
             _userDict.Remove(user);
             SaveFile();
@@ -87,7 +87,7 @@ internal class JsonUserStore
 
     public UserConfig Find(string user)
     {
-        lock (_users)
+        lock (_syncRoot)
         {
             return _userDict.ContainsKey(user) ? _userDict[user] : null;
         }
@@ -95,7 +95,7 @@ internal class JsonUserStore
 
     public UserConfig[] GetAll()
     {
-        lock (_users)
+        lock (_syncRoot)
         {
             return _userDict.Values.ToArray();
         }
@@ -103,7 +103,7 @@ internal class JsonUserStore
 
     public UserConfig[] GetPage(int start, int end)
     {
-        lock (_users)
+        lock (_syncRoot)
         {
             var result = new List<UserConfig>();
             var index = 0;
