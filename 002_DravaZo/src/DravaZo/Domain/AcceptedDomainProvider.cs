@@ -56,12 +56,12 @@ internal class AcceptedDomainProvider
 	/// </summary>
 	private void ProcCheck()
 	{
-		SmtpSessionLogger l = ThreadLogManager.CurrentSession;
-		l.LogInfo(string.Format("Checking accepted domain folder: {0}", AppPaths.DomainConfigFolder));
+		SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
+		logger.LogInfo(string.Format("Checking accepted domain folder: {0}", AppPaths.DomainConfigFolder));
 
 		if (!Directory.Exists(AppPaths.DomainConfigFolder))
 		{
-			l.LogInfo("Folder doesn't exist, create it ...");
+			logger.LogInfo("Folder doesn't exist, create it ...");
 			Directory.CreateDirectory(AppPaths.DomainConfigFolder);
 		}
 
@@ -71,15 +71,15 @@ internal class AcceptedDomainProvider
 		{
 			try
 			{
-				l.LogInfo(string.Format("Loading {0} ...", f));
+				logger.LogInfo(string.Format("Loading {0} ...", f));
 				AcceptedDomain item = this.ProcLoad(f);
-				l.LogDebug(JsonConvert.SerializeObject(item, Formatting.Indented));
+				logger.LogDebug(JsonConvert.SerializeObject(item, Formatting.Indented));
 				ProcValidate(item);
 				m_AcceptedDomains.Add(item.Domain, item);
 			}
 			catch (Exception e)
 			{
-				l.LogError(e);
+				logger.LogError(e);
 			}
 		}
 	}
