@@ -47,29 +47,29 @@ internal class WildcardMatcher
             {
                 char* patternEnd = pPattern + pattern.Length;
                 char* inputEnd = pInput + input.Length;
-                char* pattern2 = pPattern;
-                char* input2 = pInput;
-                char* matchedInput = input2;
+                char* patternPos = pPattern;
+                char* inputPos = pInput;
+                char* matchedInput = inputPos;
                 char* starOccurrence = null;
-                while (input2 < inputEnd)
+                while (inputPos < inputEnd)
                 {
-                    var isMatch = *pattern2 == '?' || PatternMatchesCharacter(*pattern2, *input2, caseSensitive);
+                    var isMatch = *patternPos == '?' || PatternMatchesCharacter(*patternPos, *inputPos, caseSensitive);
                     if (isMatch)
                     {
-                        input2++;
-                        pattern2++;
+                        inputPos++;
+                        patternPos++;
                         continue;
                     }
 
-                    if (*pattern2 == '*')
+                    if (*patternPos == '*')
                     {
-                        starOccurrence = pattern2++;
-                        matchedInput = input2;
+                        starOccurrence = patternPos++;
+                        matchedInput = inputPos;
                     }
                     else if (starOccurrence != null)
                     {
-                        pattern2 = starOccurrence + 1;
-                        input2 = ++matchedInput;
+                        patternPos = starOccurrence + 1;
+                        inputPos = ++matchedInput;
                     }
                     else
                     {
@@ -77,12 +77,12 @@ internal class WildcardMatcher
                     }
                 }
 
-                while (*pattern2 == '*')
+                while (*patternPos == '*')
                 {
-                    pattern2++;
+                    patternPos++;
                 }
 
-                return pattern2 == patternEnd;
+                return patternPos == patternEnd;
             }
         }
     }
