@@ -24,8 +24,7 @@ internal class HmacToken
 
     public static string CreateToken(string Password)
     {
-        HmacToken sc = new HmacToken(Password);
-        return sc.Serialize();
+        return new HmacToken(Password).Serialize();
     }
 
     public static bool VerifyToken(string hashedPassword, string Challenge)
@@ -48,8 +47,7 @@ internal class HmacToken
 
             Buffer.BlockCopy(data, index, hash, 0, hash.Length);
 
-            HmacToken sc = new HmacToken(Challenge, key);
-            return (sc.Hash.SequenceEqual(hash));
+            return new HmacToken(Challenge, key).Hash.SequenceEqual(hash);
         }
         catch
         {

@@ -34,16 +34,14 @@ class CommandChannel
 
     public CommandResponse ReadResponse()
     {
-        string response = ReadFrame();
-        return JsonConvert.DeserializeObject<CommandResponse>(response);
+        return JsonConvert.DeserializeObject<CommandResponse>(ReadFrame());
     }
 
     public CommandRequest ReadRequest()
     {
         try
         {
-            string command = ReadFrame();
-            return JsonConvert.DeserializeObject<CommandRequest>(command);
+            return JsonConvert.DeserializeObject<CommandRequest>(ReadFrame());
         }
         catch
         {
@@ -56,14 +54,12 @@ class CommandChannel
 
     public void WriteRequest(CommandRequest command)
     {
-        string commandText = JsonConvert.SerializeObject(command);
-        WriteString(commandText);
+        WriteString(JsonConvert.SerializeObject(command));
     }
 
     public void WriteResponse(CommandResponse response)
     {
-        string responseText = JsonConvert.SerializeObject(response);
-        WriteString(responseText);
+        WriteString(JsonConvert.SerializeObject(response));
     }
 
     public string ReadFrame()
