@@ -18,16 +18,16 @@ internal class OutboundConnectorManager
     //FIELDS
     private Dictionary<string, OutboundConnector> m_dictOutboundControllers = new Dictionary<string, OutboundConnector>(StringComparer.OrdinalIgnoreCase);
 
-    private static readonly object c_syncRoot_Glue_Outbound = new object();
+    private static readonly object c_syncRoot = new object();
     private static OutboundConnectorManager m_instance = null;
 
-    private static OutboundConnectorManager vOutboundGlue
+    private static OutboundConnectorManager Instance
     {
         get
         {
             if (m_instance == null)
             {
-                lock (c_syncRoot_Glue_Outbound)
+                lock (c_syncRoot)
                 {
                     if (m_instance == null)
                     {
@@ -46,7 +46,7 @@ internal class OutboundConnectorManager
         var logger = ThreadLogManager.CurrentSession;
         try
         {
-            OutboundConfig[] configs = vOutboundGlue.LoadAndStart();
+            OutboundConfig[] configs = Instance.LoadAndStart();
             logger.LogInfo("Loading address space ...");
             OutboundRouter.Configure(configs);
             logger.LogInfo("Outbound Controller is initialized.");
@@ -58,17 +58,17 @@ internal class OutboundConnectorManager
     }
     public static void ShutdownConnectors()
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            vOutboundGlue.StopAll();
+            Instance.StopAll();
         }
     }
     public static bool TrySubmitMail(string strOutboundGuid, MailItem mailItem)
     {
 
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.TryGetOutboundController(strOutboundGuid, mailItem);
+            return Instance.TryGetOutboundController(strOutboundGuid, mailItem);
         }
 
     }
@@ -243,16 +243,16 @@ internal class OutboundConnectorManager
     }
     public static OutboundConnectorStatus[] GetAllConnectorStatuses()
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.GetAllInternal();
+            return Instance.GetAllInternal();
         }
     }
     public static OutboundConnectorStatus GetConnectorStatus(string strConnectorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.GetInternal(strConnectorId);
+            return Instance.GetInternal(strConnectorId);
         }
     }
 
@@ -279,11 +279,11 @@ internal class OutboundConnectorManager
             OutboundConfig[] info;
             OutboundConnectorStatus status;
 
-            lock (c_syncRoot_Glue_Outbound)
+            lock (c_syncRoot)
             {
-                status = vOutboundGlue.AddInternal(config);
+                status = Instance.AddInternal(config);
 
-                info = vOutboundGlue.GetAllConfigInternal();
+                info = Instance.GetAllConfigInternal();
             }
 
             OutboundRouter.Configure(info);
@@ -311,10 +311,10 @@ internal class OutboundConnectorManager
         try
         {
 
-            lock (c_syncRoot_Glue_Outbound)
+            lock (c_syncRoot)
             {
-                status = vOutboundGlue.UpdateInternal(config);
-                info = vOutboundGlue.GetAllConfigInternal();
+                status = Instance.UpdateInternal(config);
+                info = Instance.GetAllConfigInternal();
             }
 
             OutboundRouter.Configure(info);
@@ -341,10 +341,10 @@ internal class OutboundConnectorManager
             OutboundConfig[] info;
 
 
-            lock (c_syncRoot_Glue_Outbound)
+            lock (c_syncRoot)
             {
-                vOutboundGlue.RemoveInternal(strConnectorId);
-                info = vOutboundGlue.GetAllConfigInternal();
+                Instance.RemoveInternal(strConnectorId);
+                info = Instance.GetAllConfigInternal();
             }
 
             OutboundRouter.Configure(info);
@@ -371,10 +371,10 @@ internal class OutboundConnectorManager
 
             OutboundConnectorStatus status;
 
-            lock (c_syncRoot_Glue_Outbound)
+            lock (c_syncRoot)
             {
-                status = vOutboundGlue.StartInternal(strConnectorId);
-                info = vOutboundGlue.GetAllConfigInternal();
+                status = Instance.StartInternal(strConnectorId);
+                info = Instance.GetAllConfigInternal();
             }
 
             OutboundRouter.Configure(info);
@@ -403,10 +403,10 @@ internal class OutboundConnectorManager
 
             OutboundConnectorStatus status;
 
-            lock (c_syncRoot_Glue_Outbound)
+            lock (c_syncRoot)
             {
-                status = vOutboundGlue.StopInternal(strConnectorId);
-                info = vOutboundGlue.GetAllConfigInternal();
+                status = Instance.StopInternal(strConnectorId);
+                info = Instance.GetAllConfigInternal();
             }
 
             OutboundRouter.Configure(info);
@@ -427,9 +427,9 @@ internal class OutboundConnectorManager
     // AUXILIARY
     public static string[] GetAddressSpace(string strSendConnectorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.GetOutboundController(strSendConnectorId).GetActiveConnections();
+            return Instance.GetOutboundController(strSendConnectorId).GetActiveConnections();
         }
             
     }
@@ -603,17 +603,17 @@ internal class OutboundConnectorManager
 
     public static OutboundConnectorStatus PauseConnector(string strConnectorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.PauseInternal(strConnectorId);
+            return Instance.PauseInternal(strConnectorId);
         }
     }
 
     public static OutboundConnectorStatus ResumeConnector(string strConnectorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.ResumeInternal(strConnectorId);
+            return Instance.ResumeInternal(strConnectorId);
         }
     }
 
@@ -654,16 +654,16 @@ internal class OutboundConnectorManager
     // STATISTICS
     public static OutStatistic GetStatistics(string strConnectorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.GetOutboundController(strConnectorId).Statistics;
+            return Instance.GetOutboundController(strConnectorId).Statistics;
         }
     }
     public static void ResetStatistics(string strConnectorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            vOutboundGlue.GetOutboundController(strConnectorId).Statistics.Reset();
+            Instance.GetOutboundController(strConnectorId).Statistics.Reset();
         }
     }
 
@@ -671,47 +671,47 @@ internal class OutboundConnectorManager
 
     public static CoConnection[] GetActiveConnections(string strConnetorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.GetOutboundController(strConnetorId).RateLimiter.GetServerConnections();
+            return Instance.GetOutboundController(strConnetorId).RateLimiter.GetServerConnections();
         }
 
     }
     public static CoConnection[] GetConnectionHistory(string strConnetorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.GetOutboundController(strConnetorId).RateLimiter.GetDomainConnections();
+            return Instance.GetOutboundController(strConnetorId).RateLimiter.GetDomainConnections();
         }
 
     }
     public static RateCounter[] GetMessageRateCounters(string strConnetorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.GetOutboundController(strConnetorId).RateLimiter.GetServerConnectionRates();
+            return Instance.GetOutboundController(strConnetorId).RateLimiter.GetServerConnectionRates();
         }
     }
     public static RateCounter[] GetConnectionRateCounters(string strConnetorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.GetOutboundController(strConnetorId).RateLimiter.GetDomainConnectionRates();
+            return Instance.GetOutboundController(strConnetorId).RateLimiter.GetDomainConnectionRates();
         }
     }
     public static RateCounter[] GetIdentityRateCounters(string strConnetorId)
     {
 
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.GetOutboundController(strConnetorId).RateLimiter.GetServerMessageRates();
+            return Instance.GetOutboundController(strConnetorId).RateLimiter.GetServerMessageRates();
         }
     }
     public static RateCounter[] GetSessionRateCounters(string strConnetorId)
     {
-        lock (c_syncRoot_Glue_Outbound)
+        lock (c_syncRoot)
         {
-            return vOutboundGlue.GetOutboundController(strConnetorId).RateLimiter.GetDomainMessageRates();
+            return Instance.GetOutboundController(strConnetorId).RateLimiter.GetDomainMessageRates();
         }
 
     }
@@ -719,7 +719,7 @@ internal class OutboundConnectorManager
     // AUTOTEST
     public static void RunLoadTest()
     {
-        vOutboundGlue.TestOutboundControllerInternal();
+        Instance.TestOutboundControllerInternal();
     }
     private void TestOutboundControllerInternal()
     {
