@@ -70,7 +70,7 @@ internal class OutboundConnector
         Initialize();
     }
 
-    public string[] GetActiveConnections()
+    public string[] GetConversation()
     {
         lock (taskLock)
         {

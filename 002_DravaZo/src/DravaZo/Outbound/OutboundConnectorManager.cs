@@ -68,11 +68,11 @@ internal class OutboundConnectorManager
 
         lock (c_syncRoot)
         {
-            return Instance.TryGetOutboundController(strOutboundGuid, mailItem);
+            return Instance.TrySubmitMailInternal(strOutboundGuid, mailItem);
         }
 
     }
-    private bool TryGetOutboundController(string strOutboundGuid, MailItem mailItem)
+    private bool TrySubmitMailInternal(string strOutboundGuid, MailItem mailItem)
     {
 
         if (m_dictOutboundControllers.ContainsKey(strOutboundGuid))
@@ -228,10 +228,10 @@ internal class OutboundConnectorManager
             using (StreamReader sr = File.OpenText(AppPaths.SendConnectorsFile))
             {
                 
-                OutboundConfig[] serverInfo = JsonConvert.DeserializeObject<OutboundConfig[]>(sr.ReadToEnd());
+                OutboundConfig[] configs = JsonConvert.DeserializeObject<OutboundConfig[]>(sr.ReadToEnd());
                 sr.Close();
 
-                return serverInfo;
+                return configs;
             }
         }
         catch (Exception ex)
@@ -425,11 +425,11 @@ internal class OutboundConnectorManager
     }
 
     // AUXILIARY
-    public static string[] GetAddressSpace(string strSendConnectorId)
+    public static string[] GetConversation(string strSendConnectorId)
     {
         lock (c_syncRoot)
         {
-            return Instance.GetOutboundController(strSendConnectorId).GetActiveConnections();
+            return Instance.GetOutboundController(strSendConnectorId).GetConversation();
         }
             
     }
@@ -669,7 +669,7 @@ internal class OutboundConnectorManager
 
 
 
-    public static CoConnection[] GetActiveConnections(string strConnetorId)
+    public static CoConnection[] GetServerConnections(string strConnetorId)
     {
         lock (c_syncRoot)
         {
@@ -677,7 +677,7 @@ internal class OutboundConnectorManager
         }
 
     }
-    public static CoConnection[] GetConnectionHistory(string strConnetorId)
+    public static CoConnection[] GetDomainConnections(string strConnetorId)
     {
         lock (c_syncRoot)
         {
@@ -685,21 +685,21 @@ internal class OutboundConnectorManager
         }
 
     }
-    public static RateCounter[] GetMessageRateCounters(string strConnetorId)
+    public static RateCounter[] GetServerConnectionRates(string strConnetorId)
     {
         lock (c_syncRoot)
         {
             return Instance.GetOutboundController(strConnetorId).RateLimiter.GetServerConnectionRates();
         }
     }
-    public static RateCounter[] GetConnectionRateCounters(string strConnetorId)
+    public static RateCounter[] GetDomainConnectionRates(string strConnetorId)
     {
         lock (c_syncRoot)
         {
             return Instance.GetOutboundController(strConnetorId).RateLimiter.GetDomainConnectionRates();
         }
     }
-    public static RateCounter[] GetIdentityRateCounters(string strConnetorId)
+    public static RateCounter[] GetServerMessageRates(string strConnetorId)
     {
 
         lock (c_syncRoot)
@@ -707,7 +707,7 @@ internal class OutboundConnectorManager
             return Instance.GetOutboundController(strConnetorId).RateLimiter.GetServerMessageRates();
         }
     }
-    public static RateCounter[] GetSessionRateCounters(string strConnetorId)
+    public static RateCounter[] GetDomainMessageRates(string strConnetorId)
     {
         lock (c_syncRoot)
         {

@@ -373,7 +373,7 @@ class SendConnectorCommands
                 throw new Exception("No send connector id specified!");
             }
 
-            var result = OutboundConnectorManager.GetActiveConnections(req.Parameters[0]);
+            var result = OutboundConnectorManager.GetServerConnections(req.Parameters[0]);
 
             string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
 
@@ -405,7 +405,7 @@ class SendConnectorCommands
                 throw new Exception("No send connector id specified!");
             }
 
-            var result = OutboundConnectorManager.GetConnectionHistory(req.Parameters[0]);
+            var result = OutboundConnectorManager.GetDomainConnections(req.Parameters[0]);
 
             string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
 
@@ -437,7 +437,7 @@ class SendConnectorCommands
                 throw new Exception("No send connector id specified!");
             }
 
-            var result = OutboundConnectorManager.GetMessageRateCounters(req.Parameters[0]);
+            var result = OutboundConnectorManager.GetServerConnectionRates(req.Parameters[0]);
 
             string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
 
@@ -468,7 +468,7 @@ class SendConnectorCommands
                 throw new Exception("No send connector id specified!");
             }
 
-            var result = OutboundConnectorManager.GetConnectionRateCounters(req.Parameters[0]);
+            var result = OutboundConnectorManager.GetDomainConnectionRates(req.Parameters[0]);
 
             string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
 
@@ -499,7 +499,7 @@ class SendConnectorCommands
                 throw new Exception("No send connector id specified!");
             }
 
-            var result = OutboundConnectorManager.GetIdentityRateCounters(req.Parameters[0]);
+            var result = OutboundConnectorManager.GetServerMessageRates(req.Parameters[0]);
 
             string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
 
@@ -530,7 +530,7 @@ class SendConnectorCommands
                 throw new Exception("No send connector id specified!");
             }
 
-            var result = OutboundConnectorManager.GetSessionRateCounters(req.Parameters[0]);
+            var result = OutboundConnectorManager.GetDomainMessageRates(req.Parameters[0]);
 
             string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
 
@@ -563,7 +563,7 @@ class SendConnectorCommands
                 throw new Exception("No send connector id specified!");
             }
 
-            var result = OutboundConnectorManager.GetAddressSpace(req.Parameters[0]);
+            var result = OutboundConnectorManager.GetConversation(req.Parameters[0]);
 
             string strResult = Newtonsoft.Json.JsonConvert.SerializeObject(result);
 
