@@ -436,9 +436,9 @@ internal class SmtpSession2
 					throw;
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				logger.LogError(ex2.Message);
+				logger.LogError(ex.Message);
 				if (i == servers.Length - 1)
 				{
 					AbortConnection();
@@ -572,12 +572,12 @@ internal class SmtpSession2
 	{
 		foreach (string item in lines)
 		{
-			int num = item.IndexOfAny("- ".ToCharArray());
-			if (num == -1)
+			int separator = item.IndexOfAny("- ".ToCharArray());
+			if (separator == -1)
 			{
 				continue;
 			}
-			string text = item.Substring(num + 1).Trim();
+			string text = item.Substring(separator + 1).Trim();
 			if (string.Compare(text, 0, "STARTTLS", 0, "STARTTLS".Length, ignoreCase: true) == 0)
 			{
 				supportsStartTls = true;
@@ -694,7 +694,7 @@ internal class SmtpSession2
 	private async Task WriteMessageAsync(MailItem mail)
 	{
 		logger.LogInfo("Create read stream from current message ...");
-		long num = 0L;
+		long bytesSent = 0L;
 		using (Stream mimeReadStream = mail.GetMimeReadStream())
 		{
 			LineReader reader = new LineReader(mimeReadStream);
@@ -704,7 +704,7 @@ internal class SmtpSession2
 				logger.LogInfo("Write Dkim signature to output buffer ...");
 				string signature = $"{mail.DkimSignature}\r\n";
 				await writer.WriteSegmentAsync((ByteBuffer)signature);
-				num += signature.Length;
+				bytesSent += signature.Length;
 			}
 			logger.LogInfo("Read message headers ...");
 			HeaderCollection headers = await ReadHeadersAsync(reader);
@@ -713,24 +713,24 @@ internal class SmtpSession2
 			ByteBuffer headerBuffer = headers.ToBuffer(true);
 			logger.LogInfo($"Send message headers, total {headerBuffer.Length:0,0} bytes");
 			await writer.WriteSegmentAsync(headerBuffer);
-			num += headerBuffer.Length;
+			bytesSent += headerBuffer.Length;
 			logger.LogInfo("Start to send message body ...");
-			bool flag = true;
+			bool endsWithLineBreak = true;
 			ByteBuffer line;
 			while ((line = reader.ReadLine()) != null)
 			{
-				num += line.Length;
+				bytesSent += line.Length;
 				if (line[0] == 46)
 				{
 					await writer.WriteToBufferAsync(new byte[1] { 46 }, 0, 1);
 				}
 				await writer.WriteToBufferAsync(line.Buffer, 0, line.Length);
-				flag = ByteBuffer.EndsWithLineBreak(line);
+				endsWithLineBreak = ByteBuffer.EndsWithLineBreak(line);
 			}
-			byte[] array = (flag ? new byte[3] { 46, 13, 10 } : new byte[5] { 13, 10, 46, 13, 10 });
-			await writer.WriteToBufferAsync(array, 0, array.Length);
+			byte[] terminator = (endsWithLineBreak ? new byte[3] { 46, 13, 10 } : new byte[5] { 13, 10, 46, 13, 10 });
+			await writer.WriteToBufferAsync(terminator, 0, terminator.Length);
 			await writer.FlushBufferAsync();
-			logger.LogInfo($"Total {num:0,0} bytes sent, waiting for acknowledgement from remote server ...");
+			logger.LogInfo($"Total {bytesSent:0,0} bytes sent, waiting for acknowledgement from remote server ...");
 			SmtpResponse response = new SmtpResponse(await ReadReplyAsync(), serverAddress);
 			foreach (RecipientSmtpResult result in sentResults.Values)
 			{
@@ -740,8 +740,8 @@ internal class SmtpSession2
 			{
 				response.ThrowException();
 			}
-			connector.Statistics.OnMessageSent(num, sentResults.Count);
-			TrafficStatistics.RecordMessage((int)Math.Max(1L, num / 1024L));
+			connector.Statistics.OnMessageSent(bytesSent, sentResults.Count);
+			TrafficStatistics.RecordMessage((int)Math.Max(1L, bytesSent / 1024L));
 		}
 	}
 
@@ -911,14 +911,12 @@ internal class SmtpSession2
 		SmtpResponse response = new SmtpResponse(await ReadReplyAsync(), serverAddress);
 		if (response.Code[0] != '2')
 		{
-			RecipientSmtpResult value = new RecipientSmtpResult(recipient, response, supportsDsn);
-			failedResults.Add(recipient.Address.ToString(), value);
+			failedResults.Add(recipient.Address.ToString(), new RecipientSmtpResult(recipient, response, supportsDsn));
 			return false;
 		}
 		if (!sentResults.ContainsKey(recipient.Address.ToString()))
 		{
-			RecipientSmtpResult value2 = new RecipientSmtpResult(recipient, response, supportsDsn);
-			sentResults.Add(recipient.Address.ToString(), value2);
+			sentResults.Add(recipient.Address.ToString(), new RecipientSmtpResult(recipient, response, supportsDsn));
 		}
 		return true;
 	}
@@ -992,8 +990,7 @@ internal class SmtpSession2
 
 	private ITextProcessor CreateAuthMechanism()
 	{
-		SmtpAuthType smtpAuthType = SelectAuthType();
-		switch (smtpAuthType)
+		switch (SelectAuthType())
 		{
 		case SmtpAuthType.AuthLogin:
 			return new LoginAuthMechanism();
@@ -1050,8 +1047,8 @@ internal class SmtpSession2
 	private void ParseReply(string[] lines, out string code, out string message)
 	{
 		string text = lines[lines.Length - 1];
-		int num = text.IndexOf(' ');
-		code = ((num == -1) ? text.Trim() : text.Substring(0, num).Trim());
+		int separator = text.IndexOf(' ');
+		code = ((separator == -1) ? text.Trim() : text.Substring(0, separator).Trim());
 		if (code.Length == 0)
 		{
 			code = "500";
@@ -1092,9 +1089,9 @@ internal class SmtpSession2
 			}
 			logger.LogInfo("Lookup MX record ...");
 			MxRecord[] records = MxResolver.QueryMx(mail.Recipients[0].Address.ToString(), outboundServer.UseExternalDns ? outboundServer.ExternalDns : null);
-			int num = ((records.Length > 1 && records[records.Length - 1].IsAlias) ? (records.Length - 1) : records.Length);
-			OutboundServer[] servers = new OutboundServer[num];
-			for (int i = 0; i < num; i++)
+			int count = ((records.Length > 1 && records[records.Length - 1].IsAlias) ? (records.Length - 1) : records.Length);
+			OutboundServer[] servers = new OutboundServer[count];
+			for (int i = 0; i < count; i++)
 			{
 				servers[i] = outboundServer.Clone() as OutboundServer;
 				servers[i].Server = records[i].Exchange;
