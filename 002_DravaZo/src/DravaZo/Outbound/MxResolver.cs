@@ -21,12 +21,12 @@ class MxResolver
 
         IntPtr pQueryResultsSet = IntPtr.Zero;
 
-        var ptrS = Marshal.StringToBSTR(strName);
-        int resultCode = DnsQuery(ptrS, DnsRecordType.Mx, DnsQueryOptions.Standard, pExtra, ref pQueryResultsSet, IntPtr.Zero);
+        var pName = Marshal.StringToBSTR(strName);
+        int resultCode = DnsQuery(pName, DnsRecordType.Mx, DnsQueryOptions.Standard, pExtra, ref pQueryResultsSet, IntPtr.Zero);
 
         if (pExtra != IntPtr.Zero)
             Marshal.FreeHGlobal(pExtra);
-        Marshal.FreeBSTR(ptrS);
+        Marshal.FreeBSTR(pName);
 
         if (resultCode == 9501)
             return new MxRecord[] { new MxRecord(strName, 0) };
@@ -87,41 +87,41 @@ class MxResolver
 
     private static MxRecord ReadRecord(IntPtr pCurrent, out IntPtr pNext)
     {
-        MxRecord rx = null;
+        MxRecord record = null;
         if (IntPtr.Size == Marshal.SizeOf(typeof(long)))
         {
-            DnsRecordHeader64 r1 = (DnsRecordHeader64)Marshal.PtrToStructure(pCurrent, typeof(DnsRecordHeader64));
-            if (r1.RecordType == 15)
+            DnsRecordHeader64 header = (DnsRecordHeader64)Marshal.PtrToStructure(pCurrent, typeof(DnsRecordHeader64));
+            if (header.RecordType == (short)DnsRecordType.Mx)
             {
-                DnsRecord64 mx1 = (DnsRecord64)Marshal.PtrToStructure(pCurrent, typeof(DnsRecord64));
-                rx = new MxRecord(Marshal.PtrToStringAuto(mx1.ExchangeName), mx1.Preference);
+                DnsRecord64 mx = (DnsRecord64)Marshal.PtrToStructure(pCurrent, typeof(DnsRecord64));
+                record = new MxRecord(Marshal.PtrToStringAuto(mx.ExchangeName), mx.Preference);
             }
-            else if (r1.RecordType == 5)
+            else if (header.RecordType == (short)DnsRecordType.CName)
             {
-                rx = new MxRecord(Marshal.PtrToStringAuto(((DnsRecord64)Marshal.PtrToStructure(pCurrent, typeof(DnsRecord64))).CanonicalName), 10000);
-                rx.IsAlias = true;
+                record = new MxRecord(Marshal.PtrToStringAuto(((DnsRecord64)Marshal.PtrToStructure(pCurrent, typeof(DnsRecord64))).CanonicalName), 10000);
+                record.IsAlias = true;
             }
-            pNext = r1.Next;
+            pNext = header.Next;
 
         }
         else
         {
-            DnsRecordHeader32 d1 = (DnsRecordHeader32)Marshal.PtrToStructure(pCurrent, typeof(DnsRecordHeader32));
+            DnsRecordHeader32 header = (DnsRecordHeader32)Marshal.PtrToStructure(pCurrent, typeof(DnsRecordHeader32));
 
-            if (d1.RecordType == 15)
+            if (header.RecordType == (short)DnsRecordType.Mx)
             {
-                DnsRecord32 mx1 = (DnsRecord32)Marshal.PtrToStructure(pCurrent, typeof(DnsRecord32));
-                rx = new MxRecord(Marshal.PtrToStringAuto(mx1.ExchangeName), mx1.Preference);
+                DnsRecord32 mx = (DnsRecord32)Marshal.PtrToStructure(pCurrent, typeof(DnsRecord32));
+                record = new MxRecord(Marshal.PtrToStringAuto(mx.ExchangeName), mx.Preference);
             }
-            else if (d1.RecordType == 5)
+            else if (header.RecordType == (short)DnsRecordType.CName)
             {
-                rx = new MxRecord(Marshal.PtrToStringAuto(((DnsRecord32)Marshal.PtrToStructure(pCurrent, typeof(DnsRecord32))).CanonicalName), 10000);
-                rx.IsAlias = true;
+                record = new MxRecord(Marshal.PtrToStringAuto(((DnsRecord32)Marshal.PtrToStructure(pCurrent, typeof(DnsRecord32))).CanonicalName), 10000);
+                record.IsAlias = true;
             }
 
-            pNext = d1.Next;
+            pNext = header.Next;
         }
-        return rx;
+        return record;
     }
 
     private static MxRecord[] ReadRecords(IntPtr pQueryResultsSet)
@@ -131,9 +131,9 @@ class MxResolver
         while (pCurrent != IntPtr.Zero)
         {
             IntPtr pNext;
-            MxRecord rx = ReadRecord(pCurrent, out pNext);
-            if (rx != null)
-                list.Add(rx);
+            MxRecord record = ReadRecord(pCurrent, out pNext);
+            if (record != null)
+                list.Add(record);
 
             pCurrent = pNext;
         }
