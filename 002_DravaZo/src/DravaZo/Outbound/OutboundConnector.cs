@@ -278,11 +278,11 @@ internal class OutboundConnector
 
         for (int i = 0; i < boundLocalAddresses.Length; i++)
         {
-            LabelSetting add = boundLocalAddresses[i];
-            if (!add.IsEnabled)
+            LabelSetting address = boundLocalAddresses[i];
+            if (!address.IsEnabled)
             {
-                add.IsEnabled = true;
-                return add.Label;
+                address.IsEnabled = true;
+                return address.Label;
             }
         }
 
@@ -527,9 +527,9 @@ internal class OutboundConnector
 
         JournalService.CompleteRecipients(delivered);
 
-        foreach (var item1 in client.RecipientResults)
+        foreach (var result in client.RecipientResults)
         {
-            this.DsnSuccess(item1, item);
+            this.DsnSuccess(result, item);
         }
     }
 }

@@ -347,8 +347,7 @@ class OutboundRouter
         //Update recipient status
         JournalService.CompleteRecipients(mailItem.Recipients.ToArray());
 
-        bool r = OutboundConnectorManager.TrySubmitMail(sendConnectorId, mailItem);
-        if (!r)
+        if (!OutboundConnectorManager.TrySubmitMail(sendConnectorId, mailItem))
         {
             //Failed to submit, return NDR immedately
             FailNoSendConnector(mailItem);
@@ -612,7 +611,7 @@ class OutboundRouter
             EnvelopeRecipientCollection targetRecipients = recipientGroups[domain];
 
             // Batch to fork a new MailItem when meet the Drop-Connector-RecipientsPerMessage
-            EnvelopeRecipientCollection recipients2 = new EnvelopeRecipientCollection();
+            EnvelopeRecipientCollection batch = new EnvelopeRecipientCollection();
             int recipientCount = 0;
             int dropPerMessage = 20;
 
@@ -620,27 +619,27 @@ class OutboundRouter
             {
                 log.LogDebug(string.Format("{0} categorized", targetRecipients[idx].Address.ToString()));
 
-                recipients2.Add(targetRecipients[idx]);
+                batch.Add(targetRecipients[idx]);
                 recipientCount++;
 
                 if (recipientCount >= dropPerMessage)
                 {
                     log.LogDebug(string.Format("Recipient reaches {0}, fork a new MailItem and submit existed to local ...", dropPerMessage));
 
-                    MailItem newMailItem = mailItem.Fork(recipients2);
+                    MailItem newMailItem = mailItem.Fork(batch);
 
                     this.CategorizeLocalDeliver(newMailItem);
 
                     recipientCount = 0;
-                    recipients2 = new EnvelopeRecipientCollection();
+                    batch = new EnvelopeRecipientCollection();
                 }
             }
 
-            if (recipients2.Count > 0)
+            if (batch.Count > 0)
             {
-                log.LogDebug(string.Format("Total {0} recipients, fork a new MailItem and submit to local ...", recipients2.Count));
+                log.LogDebug(string.Format("Total {0} recipients, fork a new MailItem and submit to local ...", batch.Count));
 
-                MailItem newMailItem = mailItem.Fork(recipients2);
+                MailItem newMailItem = mailItem.Fork(batch);
 
                 this.CategorizeLocalDeliver(newMailItem);
             }
