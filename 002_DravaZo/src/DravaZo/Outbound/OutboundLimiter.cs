@@ -28,7 +28,7 @@ internal class OutboundLimiter
     /// <summary>
     /// Time of the last connection or message activity
     /// </summary>
-    private DateTime _availableTime = DateTime.MinValue;
+    private DateTime _lastActivityTime = DateTime.MinValue;
 
     /// <summary>
     /// Start period of this Outbound connections manager
@@ -148,13 +148,13 @@ internal class OutboundLimiter
     {
         lock (_syncObject)
         {
-            return DetermineAvailable();
+            return DetermineIdle();
         }
     }
 
-    private bool DetermineAvailable()
+    private bool DetermineIdle()
     {
-        return (DateTime.UtcNow.Subtract(_availableTime).TotalSeconds > _checkupPeriod);
+        return (DateTime.UtcNow.Subtract(_lastActivityTime).TotalSeconds > _checkupPeriod);
     }
 
     /// <summary>
@@ -181,8 +181,8 @@ internal class OutboundLimiter
         lock (_syncObject)
         {
             DecrementOutbound(serverName, domainName);
-            DecrementConnectionCounter(serverName, domainName);
-            _availableTime = DateTime.UtcNow;
+            DecrementMessageRate(serverName, domainName);
+            _lastActivityTime = DateTime.UtcNow;
         }
     }
 
@@ -292,7 +292,7 @@ internal class OutboundLimiter
         lock (_syncObject)
         {
             IncrementOutbound(serverName, domainName);
-            _availableTime = DateTime.UtcNow;
+            _lastActivityTime = DateTime.UtcNow;
         }
     }
 
@@ -312,7 +312,7 @@ internal class OutboundLimiter
         lock (_syncObject)
         {
             DecrementOutbound(serverAdress, domainName);
-            _availableTime = DateTime.UtcNow;
+            _lastActivityTime = DateTime.UtcNow;
         }
     }
 
@@ -334,7 +334,7 @@ internal class OutboundLimiter
         lock (_syncObject)
         {
             DecrementOutboundConnection(serverName, domainName);
-            _availableTime = DateTime.UtcNow;
+            _lastActivityTime = DateTime.UtcNow;
         }
     }
 
@@ -355,7 +355,7 @@ internal class OutboundLimiter
         {
             DecrementOutbound(serverName, domainName);
             ChangeConnection(serverName, domainName);
-            _availableTime = DateTime.UtcNow;
+            _lastActivityTime = DateTime.UtcNow;
         }
     }
 
@@ -374,12 +374,12 @@ internal class OutboundLimiter
     /// <summary>
     /// Adds the message rate of the specified server and domain.
     /// </summary>
-    public void ReleaseMessage(string serverName, string domainName)
+    public void AddMessageRate(string serverName, string domainName)
     {
         lock (_syncObject)
         {
             IncrementMessageRate(serverName, domainName);
-            _availableTime = DateTime.UtcNow;
+            _lastActivityTime = DateTime.UtcNow;
         }
     }
 
@@ -407,7 +407,7 @@ internal class OutboundLimiter
                 _startPeriod = DateTime.UtcNow;
 
             _sentMessages++;
-            _availableTime = DateTime.UtcNow;
+            _lastActivityTime = DateTime.UtcNow;
         }
     }
 
@@ -416,7 +416,7 @@ internal class OutboundLimiter
     /// </summary>
     private void ChangeMessageRate(string serverName, string domainName)
     {
-        DecrementConnectionCounter(serverName, domainName);
+        DecrementMessageRate(serverName, domainName);
         _serverMessageRate.Record(serverName);
         _domainMessageRate.Record(domainName);
     }
@@ -428,8 +428,8 @@ internal class OutboundLimiter
     {
         lock (_syncObject)
         {
-            DecrementConnectionCounter(serverName, domainName);
-            _availableTime = DateTime.UtcNow;
+            DecrementMessageRate(serverName, domainName);
+            _lastActivityTime = DateTime.UtcNow;
         }
     }
 
@@ -437,7 +437,7 @@ internal class OutboundLimiter
     /// Decrements the message rates.
     /// </summary>
     /// <param name="serverName">Name of the server.</param>
-    private void DecrementConnectionCounter(string serverName, string domainName)
+    private void DecrementMessageRate(string serverName, string domainName)
     {
         _serverMessageRate.Decrement(serverName);
         _domainMessageRate.Decrement(domainName);
