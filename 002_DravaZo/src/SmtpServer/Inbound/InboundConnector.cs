@@ -316,7 +316,7 @@ internal class InboundConnector
         IsRunning = false;
     }
     /// <summary>
-    /// Pass the arguments to all active sessions.
+    /// Abort the active sessions from the IP address given as the first argument.
     /// </summary>
     public void AbortSessionsByIp(string[] arguments)
     {
@@ -329,7 +329,7 @@ internal class InboundConnector
         }
     }
     /// <summary>
-    /// Notify all active sessions.
+    /// Abort all active sessions.
     /// </summary>
     public void AbortAllSessions()
     {
@@ -342,7 +342,7 @@ internal class InboundConnector
         }
     }
     /// <summary>
-    /// Get the ids of all active sessions together with the completed ones.
+    /// Get the dialogs of all active sessions together with the completed ones.
     /// </summary>
     /// <returns></returns>
     public string[] GetDialogs()
