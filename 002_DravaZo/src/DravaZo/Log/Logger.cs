@@ -147,10 +147,10 @@ class SmtpSessionLogger
 
     public void LogBinaryData( byte[] buffer )
     {
-        LogBinaryHeader( 76 );
+        WriteSeparator( 76 );
         WriteData( buffer );
         WriteData( new byte[] { 13, 10 } );
-        LogBinaryHeader( 76 );
+        WriteSeparator( 76 );
     }
 
     public void LogError( Exception ex )
@@ -173,13 +173,13 @@ class SmtpSessionLogger
             JournalStore.UseLocalTime ? DateTimeExtenstions.Rfc822LocalNow() : DateTimeExtenstions.Rfc822UtcNow()
         );
         WriteData( header );
-        LogBinaryHeader( 76 );
+        WriteSeparator( 76 );
         wroteHeader = true;
     }
 
-    public void LogSeporator()
+    public void LogSeparator()
     {
-        LogBinaryHeader( 76 );
+        WriteSeparator( 76 );
     }
 
     public void LogLineBreak()
@@ -187,7 +187,7 @@ class SmtpSessionLogger
         WriteData( "\r\n" );
     }
 
-    void LogBinaryHeader( int length = 76 )
+    void WriteSeparator( int length = 76 )
     {
         var header = new string( '=', length );
         WriteData( header );
