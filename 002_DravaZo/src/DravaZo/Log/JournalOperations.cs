@@ -228,7 +228,7 @@ internal class JournalStore
             return;
         }
 
-        DateTime expirationTime = DateTime.UtcNow.AddHours((double)(-__config.ExpirationHours));
+        DateTime expirationTime = DateTime.UtcNow.AddHours(-__config.ExpirationHours);
         using (SQLiteCommand deleteExpirationsCommand = new SQLiteCommand(@"DELETE FROM MessageJournal WHERE UpdateTime < @UpdateTime", __dbConnection))
         {
             deleteExpirationsCommand.CommandType = CommandType.Text;
@@ -358,17 +358,17 @@ internal class JournalStore
 
     private JournalMessageStatus __BuildStatus(SQLiteDataReader reader)
     {
-        JournalMessageStatus statue = new JournalMessageStatus();
+        JournalMessageStatus status = new JournalMessageStatus();
 
-        statue.Status = (MessageStatus)reader.GetInt("Status");
-        statue.SendConnector = reader.GetString("SendConnector");
-        statue.RemoteServer = reader.GetString("RemoteServer");
-        statue.RemoteServerIP = reader.GetString("RemoteServerIP");
-        statue.ServerResponse = reader.GetString("ServerResponse");
-        statue.DeliveryAttempts = reader.GetLong("DeliveryAttempts");
-        statue.UpdateTime = reader.GetDateTime("UpdateTime");
+        status.Status = (MessageStatus)reader.GetInt("Status");
+        status.SendConnector = reader.GetString("SendConnector");
+        status.RemoteServer = reader.GetString("RemoteServer");
+        status.RemoteServerIP = reader.GetString("RemoteServerIP");
+        status.ServerResponse = reader.GetString("ServerResponse");
+        status.DeliveryAttempts = reader.GetLong("DeliveryAttempts");
+        status.UpdateTime = reader.GetDateTime("UpdateTime");
 
-        return statue;
+        return status;
     }
 
     private void __CloseDatabase()
@@ -567,7 +567,7 @@ internal class JournalStore
         }
     }
 
-    private void __AddDefaultStatus(EnvelopeRecipient recipientItem, SQLiteCommand queueAddCommand)
+    private void __AddRecipientStatus(EnvelopeRecipient recipientItem, SQLiteCommand queueAddCommand)
     {
         queueAddCommand.Parameters.Add(new SQLiteParameter("@SendConnector", recipientItem.SendConnector));
         queueAddCommand.Parameters.Add(new SQLiteParameter("@RemoteServer", recipientItem.RemoteServer));
@@ -651,7 +651,7 @@ internal class JournalStore
             queueAddCommand.CommandType = CommandType.Text;
 
             __AddMessage(messageItem, recipientItem, queueAddCommand);
-            __AddDefaultStatus(recipientItem, queueAddCommand);
+            __AddRecipientStatus(recipientItem, queueAddCommand);
 
             queueAddCommand.ExecuteNonQuery();
         }
