@@ -255,21 +255,21 @@ internal class JournalStore
             __AddFilterParameters(filter, itemsQueryCommand);
 
             // Build queue items
-            using (SQLiteDataReader queueReader = itemsQueryCommand.ExecuteReader())
+            using (SQLiteDataReader journalReader = itemsQueryCommand.ExecuteReader())
             {
-                while (queueReader.Read())
+                while (journalReader.Read())
                 {
                     JournalItem item = new JournalItem();
-                    item.Id = queueReader.GetLong("Id");
-                    item.Updated = queueReader.GetDateTime("UpdateTime");
-                    item.Message = __BuildMessage(queueReader);
+                    item.Id = journalReader.GetLong("Id");
+                    item.Updated = journalReader.GetDateTime("UpdateTime");
+                    item.Message = __BuildMessage(journalReader);
 
                     if (string.IsNullOrEmpty(item.Message.Notify))
                     {
                         item.Message.Notify = @"Not Specified";
                     }
 
-                    item.Status = __BuildStatus(queueReader);
+                    item.Status = __BuildStatus(journalReader);
 
                     resultList.Add(item);
                 }
@@ -320,11 +320,11 @@ internal class JournalStore
 
             __AddFilterParameters(filter, countQueryCommand);
 
-            using (SQLiteDataReader queueReader = countQueryCommand.ExecuteReader())
+            using (SQLiteDataReader journalReader = countQueryCommand.ExecuteReader())
             {
-                if (queueReader.Read())
+                if (journalReader.Read())
                 {
-                    return (long)queueReader[0];
+                    return (long)journalReader[0];
                 }
             }
         }
@@ -471,9 +471,9 @@ internal class JournalStore
         };
         foreach (string sql in indexCreateSqls)
         {
-            using (SQLiteCommand queueCommand = new SQLiteCommand(sql, __dbConnection))
+            using (SQLiteCommand indexCommand = new SQLiteCommand(sql, __dbConnection))
             {
-                queueCommand.ExecuteNonQuery();
+                indexCommand.ExecuteNonQuery();
             }
         }
     }
@@ -482,12 +482,12 @@ internal class JournalStore
     {
         string sql = @"SELECT name FROM sqlite_master WHERE type = 'table' AND name = @TableName;";
         bool bResult = false;
-        using (SQLiteCommand queueCheckCommand = new SQLiteCommand(sql, __dbConnection))
+        using (SQLiteCommand tableCheckCommand = new SQLiteCommand(sql, __dbConnection))
         {
-            queueCheckCommand.Parameters.Add(new SQLiteParameter("@TableName", tableName));
-            using (SQLiteDataReader queueTableCheckReader = queueCheckCommand.ExecuteReader())
+            tableCheckCommand.Parameters.Add(new SQLiteParameter("@TableName", tableName));
+            using (SQLiteDataReader tableCheckReader = tableCheckCommand.ExecuteReader())
             {
-                if (queueTableCheckReader.Read())
+                if (tableCheckReader.Read())
                 {
                     bResult = true;
                 }
@@ -508,40 +508,40 @@ internal class JournalStore
         }
     }
 
-    private void __AddMessage(MailItem messageItem, EnvelopeRecipient recipientItem, SQLiteCommand queueAddCommand)
+    private void __AddMessage(MailItem messageItem, EnvelopeRecipient recipientItem, SQLiteCommand journalAddCommand)
     {
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@MailId", messageItem.MailId));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@RecipientId", recipientItem.RecipientId));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@Sender", messageItem.ReturnPath.ToString()));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@HeaderFrom", messageItem.Sender != RoutingAddress.Empty ? messageItem.Sender.ToString() : "<>"));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@Recipient", recipientItem.Address.ToString()));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@Notify", DsnTypeConverter.ToString(recipientItem.RequestedDsn)));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@MessageId", messageItem.MessageId));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@HeloDomain", messageItem.OriginatingDomain));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@SourceIP", messageItem.OriginatingEndpoint.Address.ToString()));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@Authenticator", messageItem.Authenticator));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@Subject", messageItem.Subject));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@Header1", messageItem.Header1));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@Header2", messageItem.Header2));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@Header3", messageItem.Header3));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@Size", messageItem.Size));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@ReceivedTime", messageItem.ReceivedTime));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@MailId", messageItem.MailId));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@RecipientId", recipientItem.RecipientId));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@Sender", messageItem.ReturnPath.ToString()));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@HeaderFrom", messageItem.Sender != RoutingAddress.Empty ? messageItem.Sender.ToString() : "<>"));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@Recipient", recipientItem.Address.ToString()));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@Notify", DsnTypeConverter.ToString(recipientItem.RequestedDsn)));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@MessageId", messageItem.MessageId));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@HeloDomain", messageItem.OriginatingDomain));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@SourceIP", messageItem.OriginatingEndpoint.Address.ToString()));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@Authenticator", messageItem.Authenticator));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@Subject", messageItem.Subject));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@Header1", messageItem.Header1));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@Header2", messageItem.Header2));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@Header3", messageItem.Header3));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@Size", messageItem.Size));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@ReceivedTime", messageItem.ReceivedTime));
     }
 
-    private void __AddDefaultStatus(SQLiteCommand queueAddCommand)
+    private void __AddDefaultStatus(SQLiteCommand journalAddCommand)
     {
         JournalMessageStatus defaultStatus = new JournalMessageStatus();
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@Status", (int)defaultStatus.Status));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@SendConnector", @"Undetermined"));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@RemoteServer", defaultStatus.RemoteServer));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@RemoteServerIP", defaultStatus.RemoteServerIP));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@ServerResponse", defaultStatus.ServerResponse));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@DeliveryAttempts", defaultStatus.DeliveryAttempts));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@Status", (int)defaultStatus.Status));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@SendConnector", @"Undetermined"));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@RemoteServer", defaultStatus.RemoteServer));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@RemoteServerIP", defaultStatus.RemoteServerIP));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@ServerResponse", defaultStatus.ServerResponse));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@DeliveryAttempts", defaultStatus.DeliveryAttempts));
     }
 
     private void __Add(MailItem[] messageItems, EnvelopeRecipient[] recipientItems)
     {
-        string queueAddSql = @"INSERT INTO MessageJournal (Id, MailId, RecipientId, Sender, HeaderFrom, Recipient, Notify, MessageId, HeloDomain, SourceIP, Authenticator, Subject, Header1, Header2, Header3, Size, ReceivedTime, Status, DeliveryAttempts, SendConnector, RemoteServer, RemoteServerIP, ServerResponse, UpdateTime)VALUES(NULL, @MailId, @RecipientId, @Sender, @HeaderFrom, @Recipient, @Notify, @MessageId, @HeloDomain, @SourceIP, @Authenticator, @Subject, @Header1, @Header2, @Header3, @Size, @ReceivedTime, @Status, @DeliveryAttempts,@SendConnector, @RemoteServer, @RemoteServerIP, @ServerResponse, datetime('now'))";
+        string journalAddSql = @"INSERT INTO MessageJournal (Id, MailId, RecipientId, Sender, HeaderFrom, Recipient, Notify, MessageId, HeloDomain, SourceIP, Authenticator, Subject, Header1, Header2, Header3, Size, ReceivedTime, Status, DeliveryAttempts, SendConnector, RemoteServer, RemoteServerIP, ServerResponse, UpdateTime)VALUES(NULL, @MailId, @RecipientId, @Sender, @HeaderFrom, @Recipient, @Notify, @MessageId, @HeloDomain, @SourceIP, @Authenticator, @Subject, @Header1, @Header2, @Header3, @Size, @ReceivedTime, @Status, @DeliveryAttempts,@SendConnector, @RemoteServer, @RemoteServerIP, @ServerResponse, datetime('now'))";
 
         using (SQLiteTransaction tran = __dbConnection.BeginTransaction())
         {
@@ -552,14 +552,14 @@ internal class JournalStore
                 EnvelopeRecipient recipientItem = recipientItems[index];
 
                 // Open command
-                using (SQLiteCommand queueAddCommand = new SQLiteCommand(queueAddSql, __dbConnection))
+                using (SQLiteCommand journalAddCommand = new SQLiteCommand(journalAddSql, __dbConnection))
                 {
-                    queueAddCommand.CommandType = CommandType.Text;
+                    journalAddCommand.CommandType = CommandType.Text;
 
-                    __AddMessage(messageItem, recipientItem, queueAddCommand);
-                    __AddDefaultStatus(queueAddCommand);
+                    __AddMessage(messageItem, recipientItem, journalAddCommand);
+                    __AddDefaultStatus(journalAddCommand);
 
-                    queueAddCommand.ExecuteNonQuery();
+                    journalAddCommand.ExecuteNonQuery();
                 }
             }
 
@@ -567,26 +567,26 @@ internal class JournalStore
         }
     }
 
-    private void __AddRecipientStatus(EnvelopeRecipient recipientItem, SQLiteCommand queueAddCommand)
+    private void __AddRecipientStatus(EnvelopeRecipient recipientItem, SQLiteCommand journalAddCommand)
     {
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@SendConnector", recipientItem.SendConnector));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@RemoteServer", recipientItem.RemoteServer));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@RemoteServerIP", recipientItem.RemoteServerEndPoint != null ? recipientItem.RemoteServerEndPoint.ToString() : string.Empty));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@ServerResponse", recipientItem.ServerResponse));
-        queueAddCommand.Parameters.Add(new SQLiteParameter("@DeliveryAttempts", recipientItem.DeliveryAttempts));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@SendConnector", recipientItem.SendConnector));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@RemoteServer", recipientItem.RemoteServer));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@RemoteServerIP", recipientItem.RemoteServerEndPoint != null ? recipientItem.RemoteServerEndPoint.ToString() : string.Empty));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@ServerResponse", recipientItem.ServerResponse));
+        journalAddCommand.Parameters.Add(new SQLiteParameter("@DeliveryAttempts", recipientItem.DeliveryAttempts));
 
         switch (recipientItem.DeliveryStatus)
         {
             case RecipientDeliveryStatus.Dropped:
-                queueAddCommand.Parameters.Add(new SQLiteParameter("@Status", (int)MessageStatus.Dropped));
+                journalAddCommand.Parameters.Add(new SQLiteParameter("@Status", (int)MessageStatus.Dropped));
                 break;
             case RecipientDeliveryStatus.Delivered:
-                queueAddCommand.Parameters.Add(new SQLiteParameter("@Status", (int)MessageStatus.Delivered));
+                journalAddCommand.Parameters.Add(new SQLiteParameter("@Status", (int)MessageStatus.Delivered));
                 break;
             case RecipientDeliveryStatus.Expired:
             case RecipientDeliveryStatus.PermantFail:
             case RecipientDeliveryStatus.Aborted:
-                queueAddCommand.Parameters.Add(new SQLiteParameter("@Status", (int)MessageStatus.Failed));
+                journalAddCommand.Parameters.Add(new SQLiteParameter("@Status", (int)MessageStatus.Failed));
                 break;
         }
     }
@@ -643,17 +643,17 @@ internal class JournalStore
 
     private void __Add(MailItem messageItem, EnvelopeRecipient recipientItem)
     {
-        string queueAddSql = @"INSERT INTO MessageJournal (Id, MailId, RecipientId, Sender, HeaderFrom, Recipient, Notify, MessageId, HeloDomain, SourceIP, Authenticator, Subject, Header1, Header2, Header3, Size, ReceivedTime, Status, DeliveryAttempts, SendConnector, RemoteServer, RemoteServerIP, ServerResponse, UpdateTime)VALUES(NULL, @MailId, @RecipientId, @Sender, @HeaderFrom, @Recipient, @Notify, @MessageId, @HeloDomain, @SourceIP, @Authenticator, @Subject, @Header1, @Header2, @Header3, @Size, @ReceivedTime, @Status, @DeliveryAttempts,@SendConnector, @RemoteServer, @RemoteServerIP, @ServerResponse, datetime('now'))";
+        string journalAddSql = @"INSERT INTO MessageJournal (Id, MailId, RecipientId, Sender, HeaderFrom, Recipient, Notify, MessageId, HeloDomain, SourceIP, Authenticator, Subject, Header1, Header2, Header3, Size, ReceivedTime, Status, DeliveryAttempts, SendConnector, RemoteServer, RemoteServerIP, ServerResponse, UpdateTime)VALUES(NULL, @MailId, @RecipientId, @Sender, @HeaderFrom, @Recipient, @Notify, @MessageId, @HeloDomain, @SourceIP, @Authenticator, @Subject, @Header1, @Header2, @Header3, @Size, @ReceivedTime, @Status, @DeliveryAttempts,@SendConnector, @RemoteServer, @RemoteServerIP, @ServerResponse, datetime('now'))";
 
         // Save journal row
-        using (SQLiteCommand queueAddCommand = new SQLiteCommand(queueAddSql, __dbConnection))
+        using (SQLiteCommand journalAddCommand = new SQLiteCommand(journalAddSql, __dbConnection))
         {
-            queueAddCommand.CommandType = CommandType.Text;
+            journalAddCommand.CommandType = CommandType.Text;
 
-            __AddMessage(messageItem, recipientItem, queueAddCommand);
-            __AddRecipientStatus(recipientItem, queueAddCommand);
+            __AddMessage(messageItem, recipientItem, journalAddCommand);
+            __AddRecipientStatus(recipientItem, journalAddCommand);
 
-            queueAddCommand.ExecuteNonQuery();
+            journalAddCommand.ExecuteNonQuery();
         }
     }
 
