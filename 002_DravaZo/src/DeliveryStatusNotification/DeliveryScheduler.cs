@@ -118,7 +118,7 @@ internal class DeliveryScheduler
         }
 
         if (context.NotifyType != DravaZo.Mime.DsnTypeRequested.Delay)
-            JournalService.JournalRecipient(context.RecipientResult.Recipient);
+            JournalService.DeleteRecipient(context.RecipientResult.Recipient);
         ThreadLogManager.RemoveThreadSession();
     }
 

@@ -582,7 +582,7 @@ internal class QueueDatabase
             {
                 Instance.doRemoveMessageQueue(recipientIds);
             }
-            JournalService.DeleteRecipientIds(recipientIds);
+            JournalService.AbortRecipients(recipientIds);
         }
         /// <summary>
         /// Removing message queue
@@ -641,7 +641,7 @@ internal class QueueDatabase
                 recipientIds = Instance.doGetMessageRecipientIds(sAddressSpace);
                 Instance.doPurgeMessageQueue(sAddressSpace);
             }
-            JournalService.DeleteRecipientIds(recipientIds);
+            JournalService.AbortRecipients(recipientIds);
         }
         public static long[] GetRecipientIds(string sAddressSpace)
         {

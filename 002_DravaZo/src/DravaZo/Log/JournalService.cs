@@ -46,12 +46,12 @@ internal class JournalService
         DkimDispatcher.Submit(mailItem);
     }
 
-    public static void JournalRecipient(EnvelopeRecipient recipient)
+    public static void DeleteRecipient(EnvelopeRecipient recipient)
     {
         MailQueueDatabase.DeleteRecipient(recipient);
     }
 
-    public static void DeleteRecipientIds(long[] recipientIds)
+    public static void AbortRecipients(long[] recipientIds)
     {
         MailQueueDatabase.AbortRecipients(recipientIds);
     }

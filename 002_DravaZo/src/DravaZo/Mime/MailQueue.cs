@@ -82,7 +82,7 @@ class MailQueue
 
         foreach (EnvelopeRecipient recipient in abortedRecipients)
         {
-            JournalService.JournalRecipient(recipient);
+            JournalService.DeleteRecipient(recipient);
         }
     }
 

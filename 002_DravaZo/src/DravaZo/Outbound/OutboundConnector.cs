@@ -424,7 +424,7 @@ internal class OutboundConnector
             if (rcpt.DeliveryStatus == RecipientDeliveryStatus.Aborted)
             {
                 JournalService.CompleteRecipient(rcpt);
-                JournalService.JournalRecipient(rcpt);
+                JournalService.DeleteRecipient(rcpt);
                 continue;
             }
 
