@@ -52,7 +52,7 @@ internal class MailQueueDatabase
         try
         {
             Instance.CheckConnection();
-            Instance.LoadAllMessages();
+            Instance.LoadLastMailId();
         }
         catch (Exception exp)
         {
@@ -131,7 +131,7 @@ internal class MailQueueDatabase
            });
 
         for (var index = 0; index < tableDefList.Count; index++)//初始化表结构状态
-            FillTableSchemaStatus(tableDefList[index]);
+            CreateTableIfMissing(tableDefList[index]);
     }
 
     private bool IsTableExists(string tableName)
@@ -153,16 +153,16 @@ internal class MailQueueDatabase
     }
 
     //1.初始化所有表，不存在则创建
-    private void FillTableSchemaStatus(TableDefinition taleDef)
+    private void CreateTableIfMissing(TableDefinition tableDef)
     {
-        if (IsTableExists(taleDef.TableName))
+        if (IsTableExists(tableDef.TableName))
             return;
 
-        using (var cmd = new SQLiteCommand(taleDef.CreateSql, _connection))
+        using (var cmd = new SQLiteCommand(tableDef.CreateSql, _connection))
             cmd.ExecuteNonQuery();
     }
 
-    private void LoadAllMessages()
+    private void LoadLastMailId()
     {
         using (var cmd = new SQLiteCommand("SELECT MailId FROM MailItems ORDER BY MailId DESC LIMIT 1", _connection))
         {
@@ -193,8 +193,7 @@ internal class MailQueueDatabase
             {
                 while (reader.Read())
                 {
-                    MailItem item = QueryLoadMailItem(reader);
-                    mailList.Add(item);
+                    mailList.Add(QueryLoadMailItem(reader));
                 }
             }
         }
@@ -283,11 +282,11 @@ internal class MailQueueDatabase
     {
         lock (_lockerObj)
         {
-            Instance.RemoveDomainRecipientsDef(recipientIds);
+            Instance.AbortRecipientsDef(recipientIds);
         }
     }
 
-    private void RemoveDomainRecipientsDef(long[] recipientIds)
+    private void AbortRecipientsDef(long[] recipientIds)
     {
         foreach (var recipientId in recipientIds)
         {
@@ -336,7 +335,7 @@ internal class MailQueueDatabase
         using (var cmd = new SQLiteCommand(@"UPDATE MailRecipients Set DeliveryStatus=@DeliveryStatus, DeliveryAttempts=@DeliveryAttempts, LastAttemptTime=@LastAttemptTime, NextAttemptTime=@NextAttemptTime, RemoteServer=@RemoteServer, ServerResponse=@ServerResponse WHERE RecipientId=@RecipientId", _connection))
         {
             cmd.CommandType = CommandType.Text;
-            cmd.Parameters.Add(new SQLiteParameter("@DeliveryStatus", (object)recipient.DeliveryStatus));
+            cmd.Parameters.Add(new SQLiteParameter("@DeliveryStatus", recipient.DeliveryStatus));
             cmd.Parameters.Add(new SQLiteParameter("@DeliveryAttempts", recipient.DeliveryAttempts));
             cmd.Parameters.Add(new SQLiteParameter("@LastAttemptTime", recipient.LastAttemptTime));
             cmd.Parameters.Add(new SQLiteParameter("@NextAttemptTime", recipient.NextAttemptTime));
@@ -366,9 +365,7 @@ internal class MailQueueDatabase
             {
                 while (reader.Read())
                 {
-                    EnvelopeRecipient recipient = QueryLoadRecipientItem(reader);
-
-                    item.Recipients.Add(recipient);
+                    item.Recipients.Add(QueryLoadRecipientItem(reader));
                     count++;
                 }
             }
@@ -396,7 +393,7 @@ internal class MailQueueDatabase
 
     private MailItem QueryLoadMailItem(SQLiteDataReader reader)
     {
-        var message = new MailItem
+        return new MailItem
         {
             MailId = reader.GetLong("MailId"),
             LocalId = reader.GetString("LocalId"),
@@ -413,8 +410,6 @@ internal class MailQueueDatabase
             Size = reader.GetLong("Size"),
             ReceivedTime = reader.GetDateTime("ReceivedTime").ToUniversalTime(),
         };
-
-        return message;
     }
 
     private MailItem QueryFindCachedMailById(long mailId)
