@@ -54,14 +54,14 @@ internal class QueueDatabase
         }
         private void InitDatabase()
         {
-            SmtpSessionLogger facade = ThreadLogManager.CurrentSession;
-            facade.LogInfo("Create db queue viewer in memory ...");
+            SmtpSessionLogger logger = ThreadLogManager.CurrentSession;
+            logger.LogInfo("Create db queue viewer in memory ...");
             ConnectionString = string.Format("Data Source=:memory:; Version=3;");
             _conn = new SQLiteConnection(ConnectionString);
             _conn.Open();
-            facade.LogInfo("Initializing message tables ...");
+            logger.LogInfo("Initializing message tables ...");
             CreateTable();
-            facade.LogInfo("DB Queue Viewer is initialized.");
+            logger.LogInfo("DB Queue Viewer is initialized.");
         }
 
         private struct TableDefinition
@@ -93,12 +93,12 @@ internal class QueueDatabase
             for (int i = 0; i < table_sqls.Count; i++)
                 AddTable(table_sqls[i]);
             
-            string[] view_sqls = new[]
+            string[] index_sqls = new[]
             {
                 "CREATE INDEX IF NOT EXISTS idx_address_space_update_queue ON MessageQueue(AddressSpace, UpdateTime);",
                 "CREATE INDEX IF NOT EXISTS idx_address_space_update_status ON QueueStatus(AddressSpace);"
             };
-            foreach (string sql_index in view_sqls)
+            foreach (string sql_index in index_sqls)
             {
                 using (SQLiteCommand command = new SQLiteCommand(sql_index, this._conn))
                 {
@@ -162,22 +162,22 @@ internal class QueueDatabase
         /// Adds the delivery status values to an insert command
         /// </summary>
         /// <param name="insertCommand"></param>
-        /// <param name="jrn"></param>
-        private void InsertJournal(SQLiteCommand insertCommand, EnvelopeRecipient jrn)
+        /// <param name="recipient"></param>
+        private void InsertStatusParameters(SQLiteCommand insertCommand, EnvelopeRecipient recipient)
         {
             JournalMessageStatus jrn_status = new JournalMessageStatus();
             insertCommand.Parameters.Add(new SQLiteParameter("@Status", (int)jrn_status.Status));
             insertCommand.Parameters.Add(new SQLiteParameter("@CategorizedTime", jrn_status.CategorizedTime));
             insertCommand.Parameters.Add(new SQLiteParameter("@DeliveredTime", jrn_status.DeliveredTime));
             insertCommand.Parameters.Add(new SQLiteParameter("@FailedTime", jrn_status.FailedTime));
-            insertCommand.Parameters.Add(new SQLiteParameter("@SendConnector", jrn.SendConnector));
-            insertCommand.Parameters.Add(new SQLiteParameter("@RemoteServer", jrn.RemoteServer));
+            insertCommand.Parameters.Add(new SQLiteParameter("@SendConnector", recipient.SendConnector));
+            insertCommand.Parameters.Add(new SQLiteParameter("@RemoteServer", recipient.RemoteServer));
             insertCommand.Parameters.Add(new SQLiteParameter("@RemoteServerIP", jrn_status.RemoteServerIP));
-            insertCommand.Parameters.Add(new SQLiteParameter("@ServerResponse", jrn.ServerResponse));
-            insertCommand.Parameters.Add(new SQLiteParameter("@DeliveryAttempts", jrn.DeliveryAttempts));
-            insertCommand.Parameters.Add(new SQLiteParameter("@LastAttemptTime", jrn.LastAttemptTime));
-            insertCommand.Parameters.Add(new SQLiteParameter("@NextAttemptTime", jrn.NextAttemptTime));
-            insertCommand.Parameters.Add(new SQLiteParameter("@IsThrottled", jrn.IsThrottled));
+            insertCommand.Parameters.Add(new SQLiteParameter("@ServerResponse", recipient.ServerResponse));
+            insertCommand.Parameters.Add(new SQLiteParameter("@DeliveryAttempts", recipient.DeliveryAttempts));
+            insertCommand.Parameters.Add(new SQLiteParameter("@LastAttemptTime", recipient.LastAttemptTime));
+            insertCommand.Parameters.Add(new SQLiteParameter("@NextAttemptTime", recipient.NextAttemptTime));
+            insertCommand.Parameters.Add(new SQLiteParameter("@IsThrottled", recipient.IsThrottled));
 
         }
         /// <summary>
@@ -270,12 +270,11 @@ internal class QueueDatabase
                     {
                         cmdInsert.CommandType = System.Data.CommandType.Text;
                         this.InsertMessageParameters(item, recipient, cmdInsert);
-                        this.InsertJournal(cmdInsert, recipient);
+                        this.InsertStatusParameters(cmdInsert, recipient);
                         cmdInsert.ExecuteNonQuery();
                         this._enqueueCount++;
                     }
-                    string addressSpace = recipient.Address.DomainPart;
-                    this.UpdateAddressSpaceCounter(addressSpace);
+                    this.UpdateAddressSpaceCounter(recipient.Address.DomainPart);
                 }
                 trans.Commit();
             }
@@ -295,12 +294,11 @@ internal class QueueDatabase
                 {
                     cmdInsert.CommandType = System.Data.CommandType.Text;
                     this.InsertMessageParameters(item, recipient, cmdInsert);
-                    this.InsertJournal(cmdInsert, recipient);
+                    this.InsertStatusParameters(cmdInsert, recipient);
                     cmdInsert.ExecuteNonQuery();
                     this._enqueueCount++;
                 }
-                string addressSpace = recipient.Address.DomainPart;
-                this.UpdateAddressSpaceCounter(addressSpace);
+                this.UpdateAddressSpaceCounter(recipient.Address.DomainPart);
                 trans.Commit();
             }
         }
@@ -325,17 +323,17 @@ internal class QueueDatabase
             {
                 string sql = @"DELETE FROM MessageQueue WHERE RecipientId=@RecipientId";
                 bool dequeued = false;
-                using (SQLiteCommand cmdInsert = new SQLiteCommand(sql, this._conn))
+                using (SQLiteCommand cmdDelete = new SQLiteCommand(sql, this._conn))
                 {
-                    cmdInsert.CommandType = System.Data.CommandType.Text;
-                    cmdInsert.Parameters.Add(new SQLiteParameter("@RecipientId", item.RecipientId));
-                    dequeued = (cmdInsert.ExecuteNonQuery() > 0);
+                    cmdDelete.CommandType = System.Data.CommandType.Text;
+                    cmdDelete.Parameters.Add(new SQLiteParameter("@RecipientId", item.RecipientId));
+                    dequeued = (cmdDelete.ExecuteNonQuery() > 0);
                     if (dequeued)
                         this._enqueueCount--;
                 }
                 string addressSpace = item.Address.DomainPart;
                 if (dequeued)
-                    this.DeleteAddressSpaceCounter(addressSpace);
+                    this.DecreaseAddressSpaceCounter(addressSpace);
                 trans.Commit();
             }
         }
@@ -347,7 +345,7 @@ internal class QueueDatabase
         {
             Dequeue(res.Recipient);
         }
-        private void DeleteAddressSpaceCounter(string addressSpace)
+        private void DecreaseAddressSpaceCounter(string addressSpace)
         {
             if (string.IsNullOrEmpty(addressSpace))
                 return;
@@ -388,11 +386,11 @@ internal class QueueDatabase
                     return;
             }
             // insert record, if record is new
-            using (SQLiteCommand cmdUpdate = new SQLiteCommand(@"INSERT INTO QueueStatus (AddressSpace, MessageCount, UpdateTime) VALUES(@AddressSpace, 1, datetime('now')) ", this._conn))
+            using (SQLiteCommand cmdInsert = new SQLiteCommand(@"INSERT INTO QueueStatus (AddressSpace, MessageCount, UpdateTime) VALUES(@AddressSpace, 1, datetime('now')) ", this._conn))
             {
-                cmdUpdate.CommandType = System.Data.CommandType.Text;
-                cmdUpdate.Parameters.Add(new SQLiteParameter("@AddressSpace", addressSpace));
-                cmdUpdate.ExecuteNonQuery();
+                cmdInsert.CommandType = System.Data.CommandType.Text;
+                cmdInsert.Parameters.Add(new SQLiteParameter("@AddressSpace", addressSpace));
+                cmdInsert.ExecuteNonQuery();
             }
         }
         /// <summary>
@@ -599,11 +597,11 @@ internal class QueueDatabase
                 {
                     // get address space by recipientId
                     string addressSpace = string.Empty;
-                    using (SQLiteCommand cmdUpdate = new SQLiteCommand(sql_getAddress, this._conn))
+                    using (SQLiteCommand cmdSelect = new SQLiteCommand(sql_getAddress, this._conn))
                     {
-                        cmdUpdate.CommandType = System.Data.CommandType.Text;
-                        cmdUpdate.Parameters.Add(new SQLiteParameter("@RecipientId", recipientId));
-                        using (SQLiteDataReader rdr = cmdUpdate.ExecuteReader())
+                        cmdSelect.CommandType = System.Data.CommandType.Text;
+                        cmdSelect.Parameters.Add(new SQLiteParameter("@RecipientId", recipientId));
+                        using (SQLiteDataReader rdr = cmdSelect.ExecuteReader())
                         {
                             if (rdr.Read())
                                 addressSpace = rdr.GetString("AddressSpace");
@@ -611,18 +609,18 @@ internal class QueueDatabase
                     }
                     // delete recipient message from queue
                     bool dequeued = false;
-                    using (SQLiteCommand cmdUpdate = new SQLiteCommand(sql_delete, this._conn))
+                    using (SQLiteCommand cmdDelete = new SQLiteCommand(sql_delete, this._conn))
                     {
-                        cmdUpdate.CommandType = System.Data.CommandType.Text;
-                        cmdUpdate.Parameters.Add(new SQLiteParameter("@RecipientId", recipientId));
-                        if (cmdUpdate.ExecuteNonQuery() > 0)
+                        cmdDelete.CommandType = System.Data.CommandType.Text;
+                        cmdDelete.Parameters.Add(new SQLiteParameter("@RecipientId", recipientId));
+                        if (cmdDelete.ExecuteNonQuery() > 0)
                             dequeued = true;
                     }
                     // delete address space counter
                     if (dequeued)
                     {
                         this._enqueueCount--;
-                        DeleteAddressSpaceCounter(addressSpace);
+                        DecreaseAddressSpaceCounter(addressSpace);
                     }
                 }
 
@@ -660,19 +658,19 @@ internal class QueueDatabase
             string sql_queue = (string.Compare(sAddressSpace, "*") != 0) ? @"DELETE FROM QueueStatus WHERE AddressSpace=@AddressSpace" : @"DELETE FROM QueueStatus";
             using (SQLiteTransaction trans = this._conn.BeginTransaction())
             {
-                using (SQLiteCommand cmdUpdate = new SQLiteCommand(sql_message, this._conn))
+                using (SQLiteCommand cmdDelete = new SQLiteCommand(sql_message, this._conn))
                 {
-                    cmdUpdate.CommandType = System.Data.CommandType.Text;
+                    cmdDelete.CommandType = System.Data.CommandType.Text;
                     if (string.Compare(sAddressSpace, "*") != 0)
-                        cmdUpdate.Parameters.Add(new SQLiteParameter("@AddressSpace", sAddressSpace));
-                    this._enqueueCount -= cmdUpdate.ExecuteNonQuery();
+                        cmdDelete.Parameters.Add(new SQLiteParameter("@AddressSpace", sAddressSpace));
+                    this._enqueueCount -= cmdDelete.ExecuteNonQuery();
                 }
-                using (SQLiteCommand cmdUpdate = new SQLiteCommand(sql_queue, this._conn))
+                using (SQLiteCommand cmdDelete = new SQLiteCommand(sql_queue, this._conn))
                 {
-                    cmdUpdate.CommandType = System.Data.CommandType.Text;
+                    cmdDelete.CommandType = System.Data.CommandType.Text;
                     if (string.Compare(sAddressSpace, "*") != 0)
-                        cmdUpdate.Parameters.Add(new SQLiteParameter("@AddressSpace", sAddressSpace));
-                    cmdUpdate.ExecuteNonQuery();
+                        cmdDelete.Parameters.Add(new SQLiteParameter("@AddressSpace", sAddressSpace));
+                    cmdDelete.ExecuteNonQuery();
                 }
                 trans.Commit();
             }
@@ -685,8 +683,8 @@ internal class QueueDatabase
         private long[] doGetMessageRecipientIds(string sAddressSpace)
         {
             List<long> recipientIds = new List<long>();
-            string sql_insert = (string.Compare(sAddressSpace, "*") != 0) ? @"SELECT RecipientId FROM MessageQueue WHERE AddressSpace=@AddressSpace" : @"SELECT RecipientId FROM MessageQueue";
-            using (SQLiteCommand Command = new SQLiteCommand(sql_insert, this._conn))
+            string sql_select = (string.Compare(sAddressSpace, "*") != 0) ? @"SELECT RecipientId FROM MessageQueue WHERE AddressSpace=@AddressSpace" : @"SELECT RecipientId FROM MessageQueue";
+            using (SQLiteCommand Command = new SQLiteCommand(sql_select, this._conn))
             {
                 Command.CommandType = System.Data.CommandType.Text;
                 if (string.Compare(sAddressSpace, "*") != 0)
@@ -755,7 +753,7 @@ internal class QueueDatabase
         /// <returns></returns>
         private QueueStatus[] doGetQueueStatus(QueueFilter filter)
         {
-            List<QueueStatus> jrns = new List<QueueStatus>();
+            List<QueueStatus> statuses = new List<QueueStatus>();
             using (SQLiteCommand cmd = new SQLiteCommand(string.Format(@"SELECT AddressSpace, MessageCount, UpdateTime FROM QueueStatus {0} LIMIT {1}, {2}", filter.ToFilter(), filter.Start, filter.Count), this._conn))
             {
                 cmd.CommandType = System.Data.CommandType.Text;
@@ -769,11 +767,11 @@ internal class QueueDatabase
                         string sAddressSpace = rdr.GetString("AddressSpace");
                         long lMessageCount = rdr.GetLong("MessageCount");
                         DateTime updateTime = rdr.GetDateTime("UpdateTime");
-                        jrns.Add(new QueueStatus() { AddressSpace = sAddressSpace, Count = lMessageCount, Updated = updateTime });
+                        statuses.Add(new QueueStatus() { AddressSpace = sAddressSpace, Count = lMessageCount, Updated = updateTime });
                     }
                 }
             }
-            return jrns.ToArray();
+            return statuses.ToArray();
         }
         /// <summary>
         /// Gets journal of queued messages from start position and count of the filter
@@ -813,8 +811,7 @@ internal class QueueDatabase
         {
             if (!string.IsNullOrEmpty(filter.AddressSpace))
             {
-                string sSpace = filter.AddressSpace;
-                cmd.Parameters.Add(new SQLiteParameter("@AddressSpace", sSpace));
+                cmd.Parameters.Add(new SQLiteParameter("@AddressSpace", filter.AddressSpace));
             }
         }
 
