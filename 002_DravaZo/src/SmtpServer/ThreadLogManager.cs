@@ -166,10 +166,8 @@ internal class ThreadLogManager
             var now = DateTime.Now;
             StringBuilder builder = new StringBuilder();
             builder.Append(String.Format("\r\n#Log for id={0} updated\r\n", session.Index));
-            string text1 = String.Format("#Date: {0:0000}-{1:00}-{2:00} {3:00}:{4:00}:{5:00}.{6:000}\r\n\r\n", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond);
-            builder.Append(text1);
-            string text = new string('=', 76);
-            builder.Append(text);
+            builder.Append(String.Format("#Date: {0:0000}-{1:00}-{2:00} {3:00}:{4:00}:{5:00}.{6:000}\r\n\r\n", now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, now.Millisecond));
+            builder.Append(new string('=', 76));
             builder.Append("\r\n");
 
             byte[] bytes = Encoding.UTF8.GetBytes(builder.ToString());
