@@ -216,9 +216,9 @@ internal class ServerHost
 
         while (true)
         {
-            if (CommandOutbox.HasMessages())
+            if (CommandOutbox.TryTakeReport())
             {
-                Console.Write(CommandOutbox.TakeMessages());
+                Console.Write(CommandOutbox.GetReport());
             }
 
             if (TrafficStatistics.TryTakeReport())

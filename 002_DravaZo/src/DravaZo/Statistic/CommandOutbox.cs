@@ -59,7 +59,7 @@ internal class CommandOutbox
         }
     }
 
-    public static bool HasMessages()
+    public static bool TryTakeReport()
     {
         lock (_sync)
         {
@@ -73,7 +73,7 @@ internal class CommandOutbox
         }
     }
 
-    public static string TakeMessages()
+    public static string GetReport()
     {
         lock (_sync)
         {
