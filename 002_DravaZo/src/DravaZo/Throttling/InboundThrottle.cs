@@ -120,7 +120,7 @@ class InboundThrottle
                 return new AcceptableResult(false, true);
             }
 
-            MessageRate.BeginHold2(from);
+            MessageRate.BeginHold(from);
 
             return new AcceptableResult(false, false);
         }
@@ -129,14 +129,14 @@ class InboundThrottle
     {
         lock (_SyncObject)
         {
-            MessageRate.CommitHold2(from);
+            MessageRate.CommitHold(from);
         }
     }
     public void CountMessage(string from)
     {
         lock (_SyncObject)
         {
-            MessageRate.CancelHold2(from);
+            MessageRate.CancelHold(from);
         }
     }
 

@@ -268,14 +268,14 @@ class OutboundThrottle
     {
         _ServerThrottles.Policy.RecordConnection(ip);
         _DomainThrottles.Policy.RecordConnection(domain);
-        _ServerThrottles.GlobalThrottle.BeginHold2(ip);
-        _DomainThrottles.GlobalThrottle.BeginHold2(domain);
+        _ServerThrottles.GlobalThrottle.BeginHold(ip);
+        _DomainThrottles.GlobalThrottle.BeginHold(domain);
     }
 
     void CommitConnectionInternal(string ip, string domain)
     {
-        _ServerThrottles.GlobalThrottle.CommitHold2(ip);
-        _DomainThrottles.GlobalThrottle.CommitHold2(domain);
+        _ServerThrottles.GlobalThrottle.CommitHold(ip);
+        _DomainThrottles.GlobalThrottle.CommitHold(domain);
         _Whitelist.Remove(_useDns ? domain : ip);
     }
 
@@ -292,8 +292,8 @@ class OutboundThrottle
         {
             _Whitelist.Add(_useDns ? domain : ip);
         }
-        _ServerThrottles.GlobalThrottle.CancelHold2(ip);
-        _DomainThrottles.GlobalThrottle.CancelHold2(domain);
+        _ServerThrottles.GlobalThrottle.CancelHold(ip);
+        _DomainThrottles.GlobalThrottle.CancelHold(domain);
     }
 
     void CloseConnection(string ip, string domain)
@@ -304,20 +304,20 @@ class OutboundThrottle
 
     void HoldMessage(string ip, string domain)
     {
-        _ServerThrottles.ClientThrottle.BeginHold2(ip);
-        _DomainThrottles.ClientThrottle.BeginHold2(domain);
+        _ServerThrottles.ClientThrottle.BeginHold(ip);
+        _DomainThrottles.ClientThrottle.BeginHold(domain);
     }
 
     void CommitMessageInternal(string ip, string domain)
     {
-        _ServerThrottles.ClientThrottle.CommitHold2(ip);
-        _DomainThrottles.ClientThrottle.CommitHold2(domain);
+        _ServerThrottles.ClientThrottle.CommitHold(ip);
+        _DomainThrottles.ClientThrottle.CommitHold(domain);
     }
 
     void CancelMessage(string ip, string domain)
     {
-        _ServerThrottles.ClientThrottle.CancelHold2(ip);
-        _DomainThrottles.ClientThrottle.CancelHold2(domain);
+        _ServerThrottles.ClientThrottle.CancelHold(ip);
+        _DomainThrottles.ClientThrottle.CancelHold(domain);
     }
 
     void CancelMessages(string ip, string domain)

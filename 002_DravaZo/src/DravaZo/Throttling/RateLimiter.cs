@@ -179,25 +179,25 @@ internal class RateLimiter
 	/// and can be rolled back without affecting the counters.
 	/// </summary>
 	/// <param name="identifier">The identifier.</param>
-	public void BeginHold2(string identifier)
+	public void BeginHold(string identifier)
 	{
 		TotalCounter.BeginHold();
 		GetOrCreateCounter(identifier).BeginHold();
 	}
 	/// <summary>
-	/// Commits a transaction started with <see cref="BeginHold2(string)" />.
+	/// Commits a transaction started with <see cref="BeginHold(string)" />.
 	/// </summary>
 	/// <param name="identifier">The identifier.</param>
-	public void CommitHold2(string identifier)
+	public void CommitHold(string identifier)
 	{
 		TotalCounter.CommitHold();
 		GetOrCreateCounter(identifier).CommitHold();
 	}
 	/// <summary>
-	/// Rollbacks a transaction started with <see cref="BeginHold2(string)" />.
+	/// Rollbacks a transaction started with <see cref="BeginHold(string)" />.
 	/// </summary>
 	/// <param name="identifier">The identifier.</param>
-	public void CancelHold2(string identifier)
+	public void CancelHold(string identifier)
 	{
 		TotalCounter.CancelHold();
 		GetOrCreateCounter(identifier).CancelHold();
