@@ -181,7 +181,7 @@ internal partial class SmtpSession
         }
         if (authenticated && !connector.Gate.TryBeginUserHold(authenticatedUser))
         {
-            connector.Gate.CountMessage(ip);
+            connector.Gate.CancelMessageHold(ip);
             await SendResponseAsync("450 4.7.0 User message rate limit exceeded, try again later\r\n");
             return false;
         }
@@ -199,12 +199,12 @@ internal partial class SmtpSession
         string ip = connection.RemoteEndPoint.Address.ToString();
         if (stored)
         {
-            connector.Gate.ReleaseMessage(ip);
+            connector.Gate.CommitMessageHold(ip);
             if (userHeld) connector.Gate.CommitUserHold(authenticatedUser);
         }
         else
         {
-            connector.Gate.CountMessage(ip);
+            connector.Gate.CancelMessageHold(ip);
             if (userHeld) connector.Gate.CancelUserHold(authenticatedUser);
         }
         messageHeld = userHeld = false;

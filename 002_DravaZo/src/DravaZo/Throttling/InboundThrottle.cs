@@ -125,14 +125,14 @@ class InboundThrottle
             return new AcceptableResult(false, false);
         }
     }
-    public void ReleaseMessage(string from)
+    public void CommitMessageHold(string from)
     {
         lock (_SyncObject)
         {
             MessageRate.CommitHold(from);
         }
     }
-    public void CountMessage(string from)
+    public void CancelMessageHold(string from)
     {
         lock (_SyncObject)
         {

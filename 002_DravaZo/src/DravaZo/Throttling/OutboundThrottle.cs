@@ -377,7 +377,7 @@ class OutboundThrottle
         }
     }
 
-    public void ReleaseMessage(string ip, string domain)
+    public void CommitMessageHold(string ip, string domain)
     {
         lock (_SyncObject)
         {
@@ -387,7 +387,7 @@ class OutboundThrottle
         }
     }
 
-    public void CountMessage(string ip, string domain)
+    public void CancelMessageHold(string ip, string domain)
     {
         lock (_SyncObject)
         {
@@ -400,8 +400,8 @@ class OutboundThrottle
     public void ResetConnection(string ip, string domain) => ReleaseAll(ip, domain);
     public void CommitConnection(string ip, string domain) => ReleaseSession(ip, domain);
     public void CancelConnection(string ip, string domain) => ReleaseFailed(ip, domain);
-    public void CommitMessage(string ip, string domain) => ReleaseMessage(ip, domain);
-    public void RecordFailure(string ip, string domain) => CountMessage(ip, domain);
+    public void CommitMessage(string ip, string domain) => CommitMessageHold(ip, domain);
+    public void RecordFailure(string ip, string domain) => CancelMessageHold(ip, domain);
 
     #endregion
 
