@@ -8,11 +8,11 @@ internal class ClientThrottles
 	/// </summary>
 	public ConnectionThrottler Policy { get; set; }
 	/// <summary>
-	/// Gets or sets the global rate limiter.
+	/// Gets or sets the connection rate limiter.
 	/// </summary>
-	public RateLimiter GlobalThrottle { get; set; }
+	public RateLimiter ConnectionRate { get; set; }
 	/// <summary>
-	/// Gets or sets the per-client rate limiter.
+	/// Gets or sets the message rate limiter.
 	/// </summary>
-	public RateLimiter ClientThrottle { get; set; }
+	public RateLimiter MessageRate { get; set; }
 }

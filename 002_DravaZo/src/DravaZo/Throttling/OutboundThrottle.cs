@@ -90,11 +90,11 @@ class OutboundThrottle
             _config.Rate.MaxOutboundConnections,
             _config.Rate.MaxPerServerOutboundConnections);
 
-        _ServerThrottles.GlobalThrottle = new RateLimiter(
+        _ServerThrottles.ConnectionRate = new RateLimiter(
             _config.Rate.MaxConnectionRatePerMinute,
             _config.Rate.MaxPerServerConnectionRatePerMinute);
 
-        _ServerThrottles.ClientThrottle = new RateLimiter(
+        _ServerThrottles.MessageRate = new RateLimiter(
             _config.Rate.MessageRateLimit,
             _config.Rate.MaxPerServerMessageRate);
 
@@ -116,8 +116,8 @@ class OutboundThrottle
             list3.Add(new LimitSetting(item.Identity, item.MessageRateLimit));
         }
         _ServerThrottles.Policy.SetLimits(list.ToArray());
-        _ServerThrottles.GlobalThrottle.SetLimits(list2.ToArray());
-        _ServerThrottles.ClientThrottle.SetLimits(list3.ToArray());
+        _ServerThrottles.ConnectionRate.SetLimits(list2.ToArray());
+        _ServerThrottles.MessageRate.SetLimits(list3.ToArray());
     }
 
     private void ResetDomainLimit()
@@ -126,11 +126,11 @@ class OutboundThrottle
             _config.Rate.MaxOutboundConnections,
             _config.Rate.MaxPerDomainOutboundConnections);
 
-        _DomainThrottles.GlobalThrottle = new RateLimiter(
+        _DomainThrottles.ConnectionRate = new RateLimiter(
             _config.Rate.MaxConnectionRatePerMinute,
             _config.Rate.MaxPerDomainConnectionRatePerMinute);
 
-        _DomainThrottles.ClientThrottle = new RateLimiter(
+        _DomainThrottles.MessageRate = new RateLimiter(
            _config.Rate.MessageRateLimit,
            _config.Rate.MaxPerDomainMessageRate);
 
@@ -152,8 +152,8 @@ class OutboundThrottle
             list3.Add(new LimitSetting(item.Identity, item.MessageRateLimit));
         }
         _DomainThrottles.Policy.SetLimits(list.ToArray());
-        _DomainThrottles.GlobalThrottle.SetLimits(list2.ToArray());
-        _DomainThrottles.ClientThrottle.SetLimits(list3.ToArray());
+        _DomainThrottles.ConnectionRate.SetLimits(list2.ToArray());
+        _DomainThrottles.MessageRate.SetLimits(list3.ToArray());
     }
     #endregion
 
@@ -173,11 +173,11 @@ class OutboundThrottle
             }
 
             return _ServerThrottles.Policy.IsLimitReached(ip)
-                || _ServerThrottles.GlobalThrottle.IsBlocked(ip)
-                || _ServerThrottles.ClientThrottle.IsBlocked(ip);
+                || _ServerThrottles.ConnectionRate.IsBlocked(ip)
+                || _ServerThrottles.MessageRate.IsBlocked(ip);
         }
 
-        return _ServerThrottles.ClientThrottle.IsBlocked(ip);
+        return _ServerThrottles.MessageRate.IsBlocked(ip);
     }
 
     bool ReachDomainLimit(string domain, bool isConnection) // 连接和邮件数量
@@ -195,11 +195,11 @@ class OutboundThrottle
             }
 
             return _DomainThrottles.Policy.IsLimitReached(domain)
-                || _DomainThrottles.GlobalThrottle.IsBlocked(domain)
-                || _DomainThrottles.ClientThrottle.IsBlocked(domain);
+                || _DomainThrottles.ConnectionRate.IsBlocked(domain)
+                || _DomainThrottles.MessageRate.IsBlocked(domain);
         }
 
-        return _DomainThrottles.ClientThrottle.IsBlocked(domain);
+        return _DomainThrottles.MessageRate.IsBlocked(domain);
     }
     #endregion
 
@@ -268,14 +268,14 @@ class OutboundThrottle
     {
         _ServerThrottles.Policy.RecordConnection(ip);
         _DomainThrottles.Policy.RecordConnection(domain);
-        _ServerThrottles.GlobalThrottle.BeginHold(ip);
-        _DomainThrottles.GlobalThrottle.BeginHold(domain);
+        _ServerThrottles.ConnectionRate.BeginHold(ip);
+        _DomainThrottles.ConnectionRate.BeginHold(domain);
     }
 
     void CommitConnectionInternal(string ip, string domain)
     {
-        _ServerThrottles.GlobalThrottle.CommitHold(ip);
-        _DomainThrottles.GlobalThrottle.CommitHold(domain);
+        _ServerThrottles.ConnectionRate.CommitHold(ip);
+        _DomainThrottles.ConnectionRate.CommitHold(domain);
         _Whitelist.Remove(_useDns ? domain : ip);
     }
 
@@ -292,8 +292,8 @@ class OutboundThrottle
         {
             _Whitelist.Add(_useDns ? domain : ip);
         }
-        _ServerThrottles.GlobalThrottle.CancelHold(ip);
-        _DomainThrottles.GlobalThrottle.CancelHold(domain);
+        _ServerThrottles.ConnectionRate.CancelHold(ip);
+        _DomainThrottles.ConnectionRate.CancelHold(domain);
     }
 
     void CloseConnection(string ip, string domain)
@@ -304,20 +304,20 @@ class OutboundThrottle
 
     void HoldMessage(string ip, string domain)
     {
-        _ServerThrottles.ClientThrottle.BeginHold(ip);
-        _DomainThrottles.ClientThrottle.BeginHold(domain);
+        _ServerThrottles.MessageRate.BeginHold(ip);
+        _DomainThrottles.MessageRate.BeginHold(domain);
     }
 
     void CommitMessageInternal(string ip, string domain)
     {
-        _ServerThrottles.ClientThrottle.CommitHold(ip);
-        _DomainThrottles.ClientThrottle.CommitHold(domain);
+        _ServerThrottles.MessageRate.CommitHold(ip);
+        _DomainThrottles.MessageRate.CommitHold(domain);
     }
 
     void CancelMessage(string ip, string domain)
     {
-        _ServerThrottles.ClientThrottle.CancelHold(ip);
-        _DomainThrottles.ClientThrottle.CancelHold(domain);
+        _ServerThrottles.MessageRate.CancelHold(ip);
+        _DomainThrottles.MessageRate.CancelHold(domain);
     }
 
     void CancelMessages(string ip, string domain)
@@ -419,7 +419,7 @@ class OutboundThrottle
     {
         lock (_SyncObject)
         {
-            return ServerThrottles.GlobalThrottle.GetSnapshot();
+            return ServerThrottles.ConnectionRate.GetSnapshot();
         }
     }
 
@@ -427,7 +427,7 @@ class OutboundThrottle
     {
         lock (_SyncObject)
         {
-            return ServerThrottles.ClientThrottle.GetSnapshot();
+            return ServerThrottles.MessageRate.GetSnapshot();
         }
     }
 
@@ -443,7 +443,7 @@ class OutboundThrottle
     {
         lock (_SyncObject)
         {
-            return DomainThrottles.GlobalThrottle.GetSnapshot();
+            return DomainThrottles.ConnectionRate.GetSnapshot();
         }
     }
 
@@ -451,7 +451,7 @@ class OutboundThrottle
     {
         lock (_SyncObject)
         {
-            return DomainThrottles.ClientThrottle.GetSnapshot();
+            return DomainThrottles.MessageRate.GetSnapshot();
         }
     }
 
