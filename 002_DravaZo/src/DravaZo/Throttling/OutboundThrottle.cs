@@ -74,7 +74,7 @@ class OutboundThrottle
         {
             _config = config;
             Reset();
-            _Whitelist.Clear();
+            _FailedKeys.Clear();
         }
     }
 
@@ -167,7 +167,7 @@ class OutboundThrottle
 
         if (isConnection)
         {
-            if (ExsitToWhitelist(ip))
+            if (ReachFailedKeyLimit(ip))
             {
                 return true;
             }
@@ -189,7 +189,7 @@ class OutboundThrottle
 
         if (isConnection)
         {
-            if (ExsitToWhitelist(domain))
+            if (ReachFailedKeyLimit(domain))
             {
                 return true;
             }
@@ -203,27 +203,27 @@ class OutboundThrottle
     }
     #endregion
 
-    HashSet<string> _Whitelist = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    HashSet<string> _FailedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 
-    void AddToWhitelist(string ip, string domain)
+    void AddToFailedKeys(string ip, string domain)
     {
         var key = _useDns ? domain : ip;
-        if ( !_Whitelist.Contains(key) )
+        if ( !_FailedKeys.Contains(key) )
         {
-            _Whitelist.Add(key);
+            _FailedKeys.Add(key);
         }
     }
 
-    void RemoveFromWhitelist( string ip, string domain )
+    void RemoveFromFailedKeys( string ip, string domain )
     {
         var key = _useDns ? domain : ip;
-        _Whitelist.Remove(key);
+        _FailedKeys.Remove(key);
     }
 
-    bool ExsitToWhitelist( string key )
+    bool ReachFailedKeyLimit( string key )
     {
-        if ( _Whitelist.Contains( key ))
+        if ( _FailedKeys.Contains( key ))
         {
             var co = _useDns? _DomainThrottles.Policy.FindConnection(key) : _ServerThrottles.Policy.FindConnection(key);
             if (co == null)
@@ -276,7 +276,7 @@ class OutboundThrottle
     {
         _ServerThrottles.ConnectionRate.CommitHold(ip);
         _DomainThrottles.ConnectionRate.CommitHold(domain);
-        _Whitelist.Remove(_useDns ? domain : ip);
+        _FailedKeys.Remove(_useDns ? domain : ip);
     }
 
     void ReleaseAllInternal(string ip, string domain)
@@ -288,9 +288,9 @@ class OutboundThrottle
 
     void CancelConnectionInternal(string ip, string domain)
     {
-        if (!_Whitelist.Contains(_useDns ? domain : ip))
+        if (!_FailedKeys.Contains(_useDns ? domain : ip))
         {
-            _Whitelist.Add(_useDns ? domain : ip);
+            _FailedKeys.Add(_useDns ? domain : ip);
         }
         _ServerThrottles.ConnectionRate.CancelHold(ip);
         _DomainThrottles.ConnectionRate.CancelHold(domain);
@@ -353,7 +353,7 @@ class OutboundThrottle
         {
             LastActivity = DateTime.UtcNow;
             CommitConnectionInternal(ip, domain);
-            RemoveFromWhitelist(ip, domain);
+            RemoveFromFailedKeys(ip, domain);
         }
     }
 
@@ -364,7 +364,7 @@ class OutboundThrottle
             LastActivity = DateTime.UtcNow;
             CloseConnection(ip, domain);
             CancelConnectionInternal(ip, domain);
-            AddToWhitelist(ip, domain);
+            AddToFailedKeys(ip, domain);
         }
     }
 
@@ -383,7 +383,7 @@ class OutboundThrottle
         {
             LastActivity = DateTime.UtcNow;
             CommitMessageInternal(ip, domain);
-            RemoveFromWhitelist(ip, domain);
+            RemoveFromFailedKeys(ip, domain);
         }
     }
 
