@@ -5,7 +5,7 @@ class HourlyCounter
 	/// <summary>
 	/// hour boxes
 	/// </summary>
-	private int[] _hundredMillisecondsCounter;
+	private int[] _hourCounts;
 
 
 	private DateTime _lastTimeStamp = DateTime.MinValue;
@@ -19,15 +19,15 @@ class HourlyCounter
 		}
 
 		_lastTimeStamp = DateTime.Now;
-		_hundredMillisecondsCounter = new int[hours];
+		_hourCounts = new int[hours];
 	}
 
 
 	public void FillSampleData()
 	{
-		for (int i = 0; i < _hundredMillisecondsCounter.Length; i++)
+		for (int i = 0; i < _hourCounts.Length; i++)
 		{
-			_hundredMillisecondsCounter[i] = (i + 1) * 10;
+			_hourCounts[i] = (i + 1) * 10;
 		}
 
 		_lastTimeStamp = DateTime.Now.AddHours(-23);
@@ -40,10 +40,10 @@ class HourlyCounter
 
 	public void PrintHistory()
 	{
-		for (int i = 0; i < _hundredMillisecondsCounter.Length; i++)
+		for (int i = 0; i < _hourCounts.Length; i++)
 		{
 			DateTime time = _lastTimeStamp.AddHours(-i);
-			Console.WriteLine(string.Format("{0:00} {1}", time.Hour, _hundredMillisecondsCounter[i]));
+			Console.WriteLine(string.Format("{0:00} {1}", time.Hour, _hourCounts[i]));
 		}
 
 		Console.WriteLine(new string('=', 32));
@@ -55,7 +55,7 @@ class HourlyCounter
 		lock (_obj)
 		{
 			Shift();
-			_hundredMillisecondsCounter[0] += count;
+			_hourCounts[0] += count;
 		}
 	}
 
@@ -69,16 +69,16 @@ class HourlyCounter
 			return;
 		}
 
-		int[] shifted = new int[_hundredMillisecondsCounter.Length];
+		int[] shifted = new int[_hourCounts.Length];
 
-		if (_hundredMillisecondsCounter.Length > hoursPassed)
+		if (_hourCounts.Length > hoursPassed)
 		{
-			Array.Copy(_hundredMillisecondsCounter, 0, shifted, hoursPassed,
+			Array.Copy(_hourCounts, 0, shifted, hoursPassed,
 				shifted.Length - hoursPassed
 			);
 		}
 
-		_hundredMillisecondsCounter = shifted;
+		_hourCounts = shifted;
 		_lastTimeStamp = now;
 	}
 }

@@ -91,8 +91,7 @@ class InboundThrottle
         List<LimitSetting> list = new List<LimitSetting>();
         foreach (var item in _config.LimitRules)
         {
-            LimitSetting s = new LimitSetting(item.Identity, item.MaxConnection);
-            list.Add(s);
+            list.Add(new LimitSetting(item.Identity, item.MaxConnection));
         }
 
 

@@ -81,14 +81,14 @@ namespace DravaZo.Throttling
 
         public int Increase()
         {
-            return SetRate();
+            return IncrementRate();
         }
 
         public void Refresh()
         {
             SetDefault();
         }
-        private int SetRate()
+        private int IncrementRate()
         {
             SetDefault(); // 确保在一个时间段内
 

@@ -3,7 +3,7 @@ using System;
 
 class TimeBucketCounter
 {
-	private int _hundredMillisecondsCounter = 0;
+	private int _currentMinuteCount = 0;
 
 
 	private bool _utcFlag = false;
@@ -29,7 +29,7 @@ class TimeBucketCounter
 		Check();
 
 		// Increase all count
-		_hundredMillisecondsCounter += count;
+		_currentMinuteCount += count;
 	}
 
 
@@ -67,10 +67,10 @@ class TimeBucketCounter
 	private void SaveMinute()
 	{
 		// Save to minutes
-		_minutes[_lastTimeStamp.Minute] = _hundredMillisecondsCounter;
+		_minutes[_lastTimeStamp.Minute] = _currentMinuteCount;
 
 		// Reset
-		_hundredMillisecondsCounter = 0;
+		_currentMinuteCount = 0;
 	}
 
 
