@@ -236,7 +236,7 @@ internal class SmtpSession2
 		}
 		if (!messageCommitted)
 		{
-			connector.RateLimiter.RecordFailure(rateServer, rateDomain);
+			connector.RateLimiter.CancelMessageHold(rateServer, rateDomain);
 		}
 		CanReuseConnection = CanReuse();
 		sessionLog = Encoding.UTF8.GetString(logger.Result);
@@ -269,7 +269,7 @@ internal class SmtpSession2
 		}
 		if (!messageCommitted)
 		{
-			connector.RateLimiter.RecordFailure(rateServer, rateDomain);
+			connector.RateLimiter.CancelMessageHold(rateServer, rateDomain);
 		}
 		CanReuseConnection = CanReuse();
 		sessionLog = Encoding.UTF8.GetString(logger.Result);
@@ -405,7 +405,7 @@ internal class SmtpSession2
 	{
 		for (int i = 0; i < servers.Length; i++)
 		{
-			connector.RateLimiter.ResetConnection(rateServer, rateDomain);
+			connector.RateLimiter.ReleaseAll(rateServer, rateDomain);
 			connectionReleased = true;
 			upgradingTls = false;
 			try
@@ -414,7 +414,7 @@ internal class SmtpSession2
 				serverAddress = $"{outboundServer.Server}:{outboundServer.Port}";
 				logger.LogInfo($"Check throttling for {serverAddress} ...");
 				rateServer = outboundServer.Server;
-				if (!connector.RateLimiter.TryAcquireConnection(rateServer, rateDomain, true))
+				if (!connector.RateLimiter.TryAcquire(rateServer, rateDomain, true))
 				{
 					logger.LogInfo("Connection is out of limit, go to next ...");
 					throw new OutOfThrottlingException(rateServer, rateDomain);
@@ -423,7 +423,7 @@ internal class SmtpSession2
 				await OpenConnectionAsync(outboundServer);
 				logger.LogInfo("Server connected, commit connection in Rate Manager");
 				connectionReleased = false;
-				connector.RateLimiter.CommitConnection(rateServer, rateDomain);
+				connector.RateLimiter.ReleaseSession(rateServer, rateDomain);
 				connector.Statistics.Connected(rateServer);
 				TrafficStatistics.RecordConnectionOpened();
 				break;
@@ -450,7 +450,7 @@ internal class SmtpSession2
 
 	private void AbortConnection()
 	{
-		connector.RateLimiter.CancelConnection(rateServer, rateDomain);
+		connector.RateLimiter.ReleaseFailed(rateServer, rateDomain);
 		connectionReleased = true;
 	}
 
@@ -544,7 +544,7 @@ internal class SmtpSession2
 		await DataCommandAsync();
 		await WriteMessageAsync(mail);
 		logger.LogInfo("Commit message sent in Rate manager.");
-		connector.RateLimiter.CommitMessage(rateServer, rateDomain);
+		connector.RateLimiter.CommitMessageHold(rateServer, rateDomain);
 		messageCommitted = true;
 		sentCount++;
 		if (!CanReuse())
@@ -1115,7 +1115,7 @@ internal class SmtpSession2
 		}
 		catch (Exception)
 		{
-			connector.RateLimiter.CancelConnection(rateServer, rateDomain);
+			connector.RateLimiter.ReleaseFailed(rateServer, rateDomain);
 			throw;
 		}
 	}

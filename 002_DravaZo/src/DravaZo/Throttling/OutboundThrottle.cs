@@ -272,7 +272,7 @@ class OutboundThrottle
         _DomainThrottles.ConnectionRate.BeginHold(domain);
     }
 
-    void CommitConnectionInternal(string ip, string domain)
+    void CommitConnection(string ip, string domain)
     {
         _ServerThrottles.ConnectionRate.CommitHold(ip);
         _DomainThrottles.ConnectionRate.CommitHold(domain);
@@ -282,11 +282,11 @@ class OutboundThrottle
     void ReleaseAllInternal(string ip, string domain)
     {
         CloseConnection(ip, domain);
-        CancelConnectionInternal(ip, domain);
+        CancelConnection(ip, domain);
         CancelMessages(ip, domain);
     }
 
-    void CancelConnectionInternal(string ip, string domain)
+    void CancelConnection(string ip, string domain)
     {
         if (!_FailedKeys.Contains(_useDns ? domain : ip))
         {
@@ -308,7 +308,7 @@ class OutboundThrottle
         _DomainThrottles.MessageRate.BeginHold(domain);
     }
 
-    void CommitMessageInternal(string ip, string domain)
+    void CommitMessage(string ip, string domain)
     {
         _ServerThrottles.MessageRate.CommitHold(ip);
         _DomainThrottles.MessageRate.CommitHold(domain);
@@ -352,7 +352,7 @@ class OutboundThrottle
         lock (_SyncObject)
         {
             LastActivity = DateTime.UtcNow;
-            CommitConnectionInternal(ip, domain);
+            CommitConnection(ip, domain);
             RemoveFromFailedKeys(ip, domain);
         }
     }
@@ -363,7 +363,7 @@ class OutboundThrottle
         {
             LastActivity = DateTime.UtcNow;
             CloseConnection(ip, domain);
-            CancelConnectionInternal(ip, domain);
+            CancelConnection(ip, domain);
             AddToFailedKeys(ip, domain);
         }
     }
@@ -382,7 +382,7 @@ class OutboundThrottle
         lock (_SyncObject)
         {
             LastActivity = DateTime.UtcNow;
-            CommitMessageInternal(ip, domain);
+            CommitMessage(ip, domain);
             RemoveFromFailedKeys(ip, domain);
         }
     }
@@ -395,13 +395,6 @@ class OutboundThrottle
             CancelMessage(ip, domain);
         }
     }
-
-    public bool TryAcquireConnection(string ip, string domain, bool isConnection) => TryAcquire(ip, domain, isConnection);
-    public void ResetConnection(string ip, string domain) => ReleaseAll(ip, domain);
-    public void CommitConnection(string ip, string domain) => ReleaseSession(ip, domain);
-    public void CancelConnection(string ip, string domain) => ReleaseFailed(ip, domain);
-    public void CommitMessage(string ip, string domain) => CommitMessageHold(ip, domain);
-    public void RecordFailure(string ip, string domain) => CancelMessageHold(ip, domain);
 
     #endregion
 
