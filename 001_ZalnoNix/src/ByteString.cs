@@ -219,7 +219,7 @@ internal class ByteString
     /// </summary>
     /// <returns>A copy of the binary object with leading whitespace removed, or the
     /// original binary object if it has no leading whitespace.</returns>
-    public ByteString ResourceStrings()
+    public ByteString TrimStart()
     {
         return this.TrimHelper(TrimStartFlag);
     }
@@ -1066,31 +1066,14 @@ internal class ByteString
     public static readonly ByteString CrLf = new ByteString(new byte[] { 13, 10 });
 
     #region Server names
-    public int kmjz => Length;
     public int Size => Length;
-    public byte[] kmka => Bytes;
     public byte[] Buffer => Bytes;
-    public ByteString infh(int start) => Skip(start);
     public ByteString Substring(int start) => Skip(start);
-    public ByteString infi(int start, int length) => Substring(start, length);
-    public int inez(byte c, int startIndex, bool ignoreCase) => IndexOfByte(c, startIndex, ignoreCase);
-    public int inew(byte c) => IndexOfByte(c);
     public int IndexOf(char c) => IndexOfByte((byte)c);
-    public int inen(byte[] anyOf) => IndexOfAny(anyOf);
-    public ByteString ineb() => Trim();
-    public byte[] infj() => GetBytes();
     public byte[] ToArray() => CopyRange(0, Length);
     public ByteString Clone() => new ByteString(_data, 0, Length);
-    public void indi() => Clear();
-    public static ByteString inek(ByteString bv1, ByteString bv2) => Concat(bv1, bv2);
-    public static ByteString inem(ByteString bv1, byte[] bv2, int start, int count) => Concat(bv1, bv2, start, count);
-    public static int infd(ByteString strA, ByteString strB, bool ignoreCase) => Compare(strA, strB, ignoreCase);
-    public static int inff(ByteString strA, int indexA, ByteString strB, int indexB, int len, bool ignoreCase) => CompareRange(strA, indexA, strB, indexB, len, ignoreCase);
-    public static bool ineg(ByteString data) => IsLineBreak(data);
     public static bool IsBlankLine(ByteString data) => IsLineBreak(data);
-    public static bool inee(ByteString data) => IsNullOrEmpty(data);
     public static bool EndsWithLineBreak(ByteString data) => data.Length > 0 && data[data.Length - 1] == 10;
-    public static ByteString dypv => Empty;
     public static ByteString NewLineChars => CrLf;
     #endregion
 

@@ -455,7 +455,7 @@ internal partial class ProxyConnector
 		this.connection.Write(request, 0, request.Length);
 		List<ByteBuffer> headers = this.ReadHeaders();
 		string statusLine = headers[0].ToString();
-		int statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+		int statusCode = ProxyConnector.ParseStatusCode(headers[0].GetBytes());
 		if (statusCode == 200)
 		{
 			return;
@@ -485,14 +485,14 @@ internal partial class ProxyConnector
 		ByteBuffer connectionName = new ByteBuffer("Connection:", Encoding.UTF8);
 		foreach (ByteBuffer current in headers)
 		{
-			if (ByteBuffer.inff(current, 0, proxyConnectionName, 0, proxyConnectionName.kmjz, true) == 0)
+			if (ByteBuffer.CompareRange(current, 0, proxyConnectionName, 0, proxyConnectionName.Length, true) == 0)
 			{
-				if (ByteBuffer.infd(current.infh(proxyConnectionName.kmjz).ineb(), (ByteBuffer)"Close", true) == 0)
+				if (ByteBuffer.Compare(current.Skip(proxyConnectionName.Length).Trim(), (ByteBuffer)"Close", true) == 0)
 				{
 					return true;
 				}
 			}
-			else if (ByteBuffer.inff(current, 0, connectionName, 0, connectionName.kmjz, true) == 0 && ByteBuffer.infd(current.infh(connectionName.kmjz).ineb(), (ByteBuffer)"Close", true) == 0)
+			else if (ByteBuffer.CompareRange(current, 0, connectionName, 0, connectionName.Length, true) == 0 && ByteBuffer.Compare(current.Skip(connectionName.Length).Trim(), (ByteBuffer)"Close", true) == 0)
 			{
 				return true;
 			}
@@ -525,7 +525,7 @@ internal partial class ProxyConnector
 		this.connection.Write(request, 0, request.Length);
 		List<ByteBuffer> headers = this.ReadHeaders();
 		string statusLine = headers[0].ToString();
-		int statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+		int statusCode = ProxyConnector.ParseStatusCode(headers[0].GetBytes());
 		if (statusCode != 200)
 		{
 			throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
@@ -536,18 +536,18 @@ internal partial class ProxyConnector
 		ByteBuffer authenticateName = new ByteBuffer("Proxy-Authenticate:", Encoding.UTF8);
 		foreach (ByteBuffer current in headers)
 		{
-			if (ByteBuffer.inff(current, 0, authenticateName, 0, authenticateName.kmjz, true) == 0)
+			if (ByteBuffer.CompareRange(current, 0, authenticateName, 0, authenticateName.Length, true) == 0)
 			{
-				ByteBuffer challenge = current.infh(authenticateName.kmjz).ineb();
-				int separator = challenge.inew(32);
+				ByteBuffer challenge = current.Skip(authenticateName.Length).Trim();
+				int separator = challenge.IndexOfByte(32);
 				if (separator != -1)
 				{
-					challenge = challenge.infh(separator + 1);
+					challenge = challenge.Skip(separator + 1);
 				}
 				return challenge;
 			}
 		}
-		return ByteBuffer.dypv;
+		return ByteBuffer.Empty;
 	}
 	private void AuthenticateNtlm(OutboundServer server)
 	{
@@ -561,7 +561,7 @@ internal partial class ProxyConnector
 			this.connection.Write(request, 0, request.Length);
 			List<ByteBuffer> headers = this.ReadHeaders();
 			string statusLine = headers[0].ToString();
-			int statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+			int statusCode = ProxyConnector.ParseStatusCode(headers[0].GetBytes());
 			if (statusCode == 200)
 			{
 				return;
@@ -571,17 +571,17 @@ internal partial class ProxyConnector
 				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
 			ByteBuffer challenge = this.GetNtlmChallenge(headers);
-			if (ByteBuffer.inee(challenge))
+			if (ByteBuffer.IsNullOrEmpty(challenge))
 			{
 				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
-			token = sspi.Authenticate(Base64Encoder.Decode(challenge.infj(), 0, challenge.kmjz));
+			token = sspi.Authenticate(Base64Encoder.Decode(challenge.GetBytes(), 0, challenge.Length));
 			header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.Encode(token, 0, token.Length, false, 76).ToString());
 			request = this.BuildHttpConnectRequest(server, header);
 			this.connection.Write(request, 0, request.Length);
 			headers = this.ReadHeaders();
 			statusLine = headers[0].ToString();
-			statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+			statusCode = ProxyConnector.ParseStatusCode(headers[0].GetBytes());
 			if (statusCode != 200)
 			{
 				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
@@ -601,9 +601,9 @@ internal partial class ProxyConnector
 		ByteBuffer authenticateName = new ByteBuffer("Proxy-Authenticate:", Encoding.UTF8);
 		foreach (ByteBuffer current in headers)
 		{
-			if (ByteBuffer.inff(current, 0, authenticateName, 0, authenticateName.kmjz, true) == 0)
+			if (ByteBuffer.CompareRange(current, 0, authenticateName, 0, authenticateName.Length, true) == 0)
 			{
-				schemes += current.infh(authenticateName.kmjz).ineb().ToString().ToUpper();
+				schemes += current.Skip(authenticateName.Length).Trim().ToString().ToUpper();
 				schemes += " ";
 			}
 		}
@@ -613,7 +613,7 @@ internal partial class ProxyConnector
 	{
 		int result = 500;
 		ByteBuffer buffer = (ByteBuffer)statusLine;
-		int separator = buffer.inen(new byte[]
+		int separator = buffer.IndexOfAny(new byte[]
 		{
 			32,
 			9
@@ -624,13 +624,13 @@ internal partial class ProxyConnector
 		}
 		else
 		{
-			buffer = buffer.infh(separator + 1).ineb();
-			separator = buffer.inen(new byte[]
+			buffer = buffer.Skip(separator + 1).Trim();
+			separator = buffer.IndexOfAny(new byte[]
 			{
 				32,
 				9
 			});
-			string codeText = (separator != -1) ? buffer.infi(0, separator).ToString() : buffer.ToString();
+			string codeText = (separator != -1) ? buffer.Substring(0, separator).ToString() : buffer.ToString();
 			if (!int.TryParse(codeText, out result))
 			{
 				result = 500;
@@ -646,11 +646,11 @@ internal partial class ProxyConnector
 		while (true)
 		{
 			ByteBuffer line = this.connection.ReadLine();
-			if (ByteBuffer.ineg(line))
+			if (ByteBuffer.IsLineBreak(line))
 			{
 				break;
 			}
-			if (ByteBuffer.inff(line, 0, contentLengthName, 0, contentLengthName.kmjz, true) == 0 && !int.TryParse(line.infh(contentLengthName.kmjz).ineb().ToString(), out contentLength))
+			if (ByteBuffer.CompareRange(line, 0, contentLengthName, 0, contentLengthName.Length, true) == 0 && !int.TryParse(line.Skip(contentLengthName.Length).Trim().ToString(), out contentLength))
 			{
 				contentLength = 0;
 			}
@@ -949,7 +949,7 @@ internal partial class ProxyConnector
 		await this.connection.WriteAsync(request, 0, request.Length);
 		List<ByteBuffer> headers = await this.ReadHeadersAsync();
 		string statusLine = headers[0].ToString();
-		int statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+		int statusCode = ProxyConnector.ParseStatusCode(headers[0].GetBytes());
 		if (statusCode == 200)
 		{
 			return;
@@ -981,11 +981,11 @@ internal partial class ProxyConnector
 		while (true)
 		{
 			ByteBuffer line = await this.connection.ReadLineAsync();
-			if (ByteBuffer.ineg(line))
+			if (ByteBuffer.IsLineBreak(line))
 			{
 				break;
 			}
-			if (ByteBuffer.inff(line, 0, contentLengthName, 0, contentLengthName.kmjz, true) == 0 && !int.TryParse(line.infh(contentLengthName.kmjz).ineb().ToString(), out contentLength))
+			if (ByteBuffer.CompareRange(line, 0, contentLengthName, 0, contentLengthName.Length, true) == 0 && !int.TryParse(line.Skip(contentLengthName.Length).Trim().ToString(), out contentLength))
 			{
 				contentLength = 0;
 			}
@@ -1013,7 +1013,7 @@ internal partial class ProxyConnector
 			await this.connection.WriteAsync(request, 0, request.Length);
 			List<ByteBuffer> headers = await this.ReadHeadersAsync();
 			string statusLine = headers[0].ToString();
-			int statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+			int statusCode = ProxyConnector.ParseStatusCode(headers[0].GetBytes());
 			if (statusCode == 200)
 			{
 				return;
@@ -1023,17 +1023,17 @@ internal partial class ProxyConnector
 				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
 			ByteBuffer challenge = this.GetNtlmChallenge(headers);
-			if (ByteBuffer.inee(challenge))
+			if (ByteBuffer.IsNullOrEmpty(challenge))
 			{
 				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);
 			}
-			token = sspi.Authenticate(Base64Encoder.Decode(challenge.infj(), 0, challenge.kmjz));
+			token = sspi.Authenticate(Base64Encoder.Decode(challenge.GetBytes(), 0, challenge.Length));
 			header = string.Format("Proxy-Authorization: NTLM {0}\r\n", Base64Encoder.Encode(token, 0, token.Length, false, 76).ToString());
 			request = this.BuildHttpConnectRequest(server, header);
 			await this.connection.WriteAsync(request, 0, request.Length);
 			headers = await this.ReadHeadersAsync();
 			statusLine = headers[0].ToString();
-			statusCode = ProxyConnector.ParseStatusCode(headers[0].infj());
+			statusCode = ProxyConnector.ParseStatusCode(headers[0].GetBytes());
 			if (statusCode != 200)
 			{
 				throw new ProxyServerException(statusCode, statusLine.Trim(";,.!\r\n \t".ToCharArray()), this.outboundServer.Proxy.Server, this.outboundServer.Server);

@@ -204,11 +204,11 @@ internal class TcpConnection
 		var parser = new HeaderParser();
 		for (;;)
 		{
-			var newLineIndex = lineBuffer.inew(10);
+			var newLineIndex = lineBuffer.IndexOfByte(10);
 			if (newLineIndex != -1)
 			{
-				parser.uluu(lineBuffer.infi(0, newLineIndex + 1));
-				lineBuffer = lineBuffer.infh(newLineIndex + 1); // keep the remaining.
+				parser.uluu(lineBuffer.Substring(0, newLineIndex + 1));
+				lineBuffer = lineBuffer.Skip(newLineIndex + 1); // keep the remaining.
 
 				return parser.uluz();
 			}
@@ -233,11 +233,11 @@ internal class TcpConnection
 		var parser = new HeaderParser();
 		for (;;)
 		{
-			var newLineIndex = lineBuffer.inew(10);
+			var newLineIndex = lineBuffer.IndexOfByte(10);
 			if (newLineIndex != -1)
 			{
-				parser.uluu(lineBuffer.infi(0, newLineIndex + 1));
-				lineBuffer = lineBuffer.infh(newLineIndex + 1); // keep the remaining.
+				parser.uluu(lineBuffer.Substring(0, newLineIndex + 1));
+				lineBuffer = lineBuffer.Skip(newLineIndex + 1); // keep the remaining.
 
 				return parser.uluz();
 			}
@@ -262,11 +262,11 @@ internal class TcpConnection
 		var parser = new HeaderParser();
 		for (;;)
 		{
-			var newLineIndex = lineBuffer.inew(10);
+			var newLineIndex = lineBuffer.IndexOfByte(10);
 			if (newLineIndex != -1)
 			{
-				parser.uluu(lineBuffer.infi(0, newLineIndex + 1));
-				lineBuffer = lineBuffer.infh(newLineIndex + 1); // keep the remaining.
+				parser.uluu(lineBuffer.Substring(0, newLineIndex + 1));
+				lineBuffer = lineBuffer.Skip(newLineIndex + 1); // keep the remaining.
 
 				return parser.uluz();
 			}
@@ -292,11 +292,11 @@ internal class TcpConnection
 		var parser = new HeaderParser();
 		for (;;)
 		{
-			var newLineIndex = lineBuffer.inew(10);
+			var newLineIndex = lineBuffer.IndexOfByte(10);
 			if (newLineIndex != -1)
 			{
-				parser.uluu(lineBuffer.infi(0, newLineIndex + 1));
-				lineBuffer = lineBuffer.infh(newLineIndex + 1); // keep the remaining.
+				parser.uluu(lineBuffer.Substring(0, newLineIndex + 1));
+				lineBuffer = lineBuffer.Skip(newLineIndex + 1); // keep the remaining.
 
 				return parser.uluz();
 			}
@@ -314,10 +314,10 @@ internal class TcpConnection
 
     public void FlushReadBuffer()
     {
-        if (lineBuffer.kmjz == 0) return;
+        if (lineBuffer.Length == 0) return;
 
-        pendingBuffer = ByteBuffer.inek(lineBuffer, pendingBuffer);
-        lineBuffer.indi();
+        pendingBuffer = ByteBuffer.Concat(lineBuffer, pendingBuffer);
+        lineBuffer.Clear();
     }
 
     public int Read(byte[] buffer, int offset, int count)
@@ -359,11 +359,11 @@ internal class TcpConnection
     private int ReadFromPending(byte[] buffer, int offset, int count)
 	{
 		// Read from the pending buffer filled by FlushReadBuffer().
-		if (pendingBuffer.kmjz == 0) return 0;
+		if (pendingBuffer.Length == 0) return 0;
 
-        var copyCount = pendingBuffer.kmjz < count ? pendingBuffer.kmjz : count;
-		Buffer.BlockCopy(pendingBuffer.kmka, 0, buffer, offset, copyCount);
-		pendingBuffer = pendingBuffer.infh(copyCount); // get rest of the buffer
+        var copyCount = pendingBuffer.Length < count ? pendingBuffer.Length : count;
+		Buffer.BlockCopy(pendingBuffer.Bytes, 0, buffer, offset, copyCount);
+		pendingBuffer = pendingBuffer.Skip(copyCount); // get rest of the buffer
 		return copyCount;
 	}
 

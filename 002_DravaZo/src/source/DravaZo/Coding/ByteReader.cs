@@ -34,7 +34,7 @@ internal class LineReader {
     }
     public byte[] ReadRemaining(int addMinBufferLenth) {
         ByteBuffer tmp = TakeBuffered();
-        int buffered = tmp == null ? 0 : tmp.kmjz;
+        int buffered = tmp == null ? 0 : tmp.Length;
 
         int streamReamin = (int)(stream.Length - stream.Position);
 
@@ -42,7 +42,7 @@ internal class LineReader {
 
         int offset = 0;
         if (tmp != null) {
-            System.Buffer.BlockCopy(tmp.kmka, 0, ret, offset, tmp.kmjz);
+            System.Buffer.BlockCopy(tmp.Bytes, 0, ret, offset, tmp.Length);
         }
         offset += buffered;
 
@@ -53,7 +53,7 @@ internal class LineReader {
     }
     public async Task<byte[]> ReadRemainingAsync(int addMinBufferLenth) {
         ByteBuffer tmp = TakeBuffered();
-        int buffered = tmp == null ? 0 : tmp.kmjz;
+        int buffered = tmp == null ? 0 : tmp.Length;
 
         int streamReamin = (int)(stream.Length - stream.Position);
 
@@ -61,7 +61,7 @@ internal class LineReader {
 
         int offset = 0;
         if (tmp != null) {
-            System.Buffer.BlockCopy(tmp.kmka, 0, ret, offset, tmp.kmjz);
+            System.Buffer.BlockCopy(tmp.Bytes, 0, ret, offset, tmp.Length);
         }
         offset += buffered;
 
@@ -82,7 +82,7 @@ internal class LineReader {
             byte[] buf = new byte[bufferSize];
             int read = stream.Read(buf, 0, buf.Length);
             if (read > 0) {
-                buffer = ByteBuffer.inem(buffer, buf, 0, read);
+                buffer = ByteBuffer.Concat(buffer, buf, 0, read);
             }
 
             find = TakeLine();
@@ -94,28 +94,28 @@ internal class LineReader {
         return TakeBuffered();
     }
     private ByteBuffer TakeBuffered() {
-        if (bufferOffset < buffer.kmjz) {
+        if (bufferOffset < buffer.Length) {
             int offset = bufferOffset;
-            bufferOffset = buffer.kmjz;
-            return buffer.infh(offset);
+            bufferOffset = buffer.Length;
+            return buffer.Skip(offset);
         }
         return null;
     }
     private ByteBuffer TakeLine() {
         int offset = bufferOffset;
-        int index = buffer.inez(10, offset, true);
+        int index = buffer.IndexOfByte(10, offset, true);
         if (index == -1)
             return null;
 
         bufferOffset = index + 1;
-        return buffer.infi(offset, bufferOffset - offset);
+        return buffer.Substring(offset, bufferOffset - offset);
     }
     /// <summary>
     /// Is end of byte stream
     /// </summary>
     /// <returns></returns>
     public bool AtEnd() {
-        if (bufferOffset < buffer.kmjz)
+        if (bufferOffset < buffer.Length)
             return false;
         if (streamEnd == true)
             return true;
@@ -133,7 +133,7 @@ internal class LineReader {
             byte[] buf = new byte[bufferSize];
             int read = await stream.ReadAsync(buf, 0, buf.Length);
             if (read > 0) {
-                buffer = ByteBuffer.inem(buffer, buf, 0, read);
+                buffer = ByteBuffer.Concat(buffer, buf, 0, read);
             }
 
             find = TakeLine();
