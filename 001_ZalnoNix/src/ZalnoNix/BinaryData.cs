@@ -129,15 +129,9 @@ class ByteWriter
     }
 
     #region Server names
-    public void uluu(ByteString binary) => Write(binary);
     public void Append(ByteString binary) => Write(binary);
-    public ByteString uluy() => ToByteString();
     public ByteString Build() => ToByteString();
     public ByteString ToBuffer() => ToByteString();
-    public ByteString uluz() => TakeByteString();
-    public void ulvc() => Reset();
     public void Clear() => Reset();
-    public int rugj => Length;
-    public int LineCount => Length;
     #endregion
 }

@@ -366,13 +366,13 @@ class PickupFolderWatcher
             }
 
             //Folded header line
-            if (parser.LineCount > 0 && (line[0] == ' ' || line[0] == '\t'))
+            if (parser.Length > 0 && (line[0] == ' ' || line[0] == '\t'))
             {
                 parser.Append(line);
                 continue;
             }
 
-            if (parser.LineCount > 0)
+            if (parser.Length > 0)
             {
                 headers.Add(new HeaderField(parser.Build()));
                 parser.Reset();
@@ -381,7 +381,7 @@ class PickupFolderWatcher
             parser.Append(line);
         }
 
-        if (parser.LineCount > 0)
+        if (parser.Length > 0)
         {
             headers.Add(new HeaderField(parser.Build()));
         }

@@ -207,16 +207,16 @@ internal class TcpConnection
 			var newLineIndex = lineBuffer.IndexOfByte(10);
 			if (newLineIndex != -1)
 			{
-				parser.uluu(lineBuffer.Substring(0, newLineIndex + 1));
+				parser.Write(lineBuffer.Substring(0, newLineIndex + 1));
 				lineBuffer = lineBuffer.Skip(newLineIndex + 1); // keep the remaining.
 
-				return parser.uluz();
+				return parser.TakeByteString();
 			}
 
 			// incomplete readline
-			parser.uluu(lineBuffer);
+			parser.Write(lineBuffer);
 			
-			if (remaining == 0) return parser.uluz();
+			if (remaining == 0) return parser.TakeByteString();
 			
 			// Read pending content UNTIL new-line chars appear.
 			var chunk = new byte[remaining + 1];
@@ -236,14 +236,14 @@ internal class TcpConnection
 			var newLineIndex = lineBuffer.IndexOfByte(10);
 			if (newLineIndex != -1)
 			{
-				parser.uluu(lineBuffer.Substring(0, newLineIndex + 1));
+				parser.Write(lineBuffer.Substring(0, newLineIndex + 1));
 				lineBuffer = lineBuffer.Skip(newLineIndex + 1); // keep the remaining.
 
-				return parser.uluz();
+				return parser.TakeByteString();
 			}
 
 			// incomplete readline
-			parser.uluu(lineBuffer);
+			parser.Write(lineBuffer);
 			
 			// Read pending content UNTIL new-line chars appear.
 			var chunk = new byte[bufferSize + 1];
@@ -265,16 +265,16 @@ internal class TcpConnection
 			var newLineIndex = lineBuffer.IndexOfByte(10);
 			if (newLineIndex != -1)
 			{
-				parser.uluu(lineBuffer.Substring(0, newLineIndex + 1));
+				parser.Write(lineBuffer.Substring(0, newLineIndex + 1));
 				lineBuffer = lineBuffer.Skip(newLineIndex + 1); // keep the remaining.
 
-				return parser.uluz();
+				return parser.TakeByteString();
 			}
 
 			// incomplete readline
-			parser.uluu(lineBuffer);
+			parser.Write(lineBuffer);
 			
-			if (remaining == 0) return parser.uluz();
+			if (remaining == 0) return parser.TakeByteString();
 			
 			// Read pending content UNTIL new-line chars appear.
 			var chunk = new byte[remaining + 1];
@@ -295,14 +295,14 @@ internal class TcpConnection
 			var newLineIndex = lineBuffer.IndexOfByte(10);
 			if (newLineIndex != -1)
 			{
-				parser.uluu(lineBuffer.Substring(0, newLineIndex + 1));
+				parser.Write(lineBuffer.Substring(0, newLineIndex + 1));
 				lineBuffer = lineBuffer.Skip(newLineIndex + 1); // keep the remaining.
 
-				return parser.uluz();
+				return parser.TakeByteString();
 			}
 
 			// incomplete readline
-			parser.uluu(lineBuffer);
+			parser.Write(lineBuffer);
 			
 			// Read pending content UNTIL new-line chars appear.
 			var chunk = new byte[bufferSize + 1];
