@@ -22,9 +22,9 @@ class CommandChannel
         io.Write(random, 0, random.Length);
         io.Flush();
 
-        var bansourceRaw = RecvBuffer(20);
+        var clientMac = RecvBuffer(20);
 
-        return ValidateClient(random, bansourceRaw);
+        return ValidateClient(random, clientMac);
     }
 
     public void SendEmptyResponse()
@@ -49,8 +49,7 @@ class CommandChannel
     {
         try
         {
-            var resp = JsonConvert.DeserializeObject<CommandRequest>(ReadMessage());
-            return resp;
+            return JsonConvert.DeserializeObject<CommandRequest>(ReadMessage());
         }
         catch
         {
@@ -86,14 +85,14 @@ class CommandChannel
 
     private void SendString(string request)
     {
-        var ud8 = Encoding.UTF8.GetBytes(request);
-        var preamble = BitConverter.GetBytes(ud8.Length);
+        var utf8 = Encoding.UTF8.GetBytes(request);
+        var preamble = BitConverter.GetBytes(utf8.Length);
         if(BitConverter.IsLittleEndian)
         {
             Array.Reverse(preamble);
         }
         io.Write(preamble, 0, preamble.Length);
-        io.Write(ud8, 0, ud8.Length);
+        io.Write(utf8, 0, utf8.Length);
         io.Flush();
 
     }
@@ -206,7 +205,7 @@ class BufferedStreamWriter
         _bufferedWriteBytes = 0;
     }
 
-    public void Close2()
+    public void Close()
     {
         if(!_leaveOpen)
         {
