@@ -81,9 +81,7 @@ internal class BerReader
         byte[] longint = new byte[4];
         stream.Read(longint, 4 - count, count);
 
-        b = GetInt32(longint);
-
-        return b;
+        return GetInt32(longint);
     }
 
     private int GetInt32(byte[] bytes)
@@ -121,7 +119,7 @@ internal class RsaKeyEncoder
 
     public static byte[] ExportPublicKeyInfo(KeyParameters parameters)
     {
-        var keyMsgCount = GetPkcs8MsgCount();
+        var algorithmIdentifier = GetAlgorithmIdentifier();
         var publicKey = DerEncodePublicOnlyKeyParameters(parameters);
 
         var data = new byte[publicKey.Length + 1];
@@ -131,11 +129,11 @@ internal class RsaKeyEncoder
 
         var bitString = GetDer(Asn1Tag.BitString, data);
 
-        byte[] data2 = new byte[keyMsgCount.Length + bitString.Length];
+        byte[] data2 = new byte[algorithmIdentifier.Length + bitString.Length];
 
         var pos = 0;
-        Buffer.BlockCopy(keyMsgCount, 0, data2, pos, keyMsgCount.Length);
-        pos += keyMsgCount.Length;
+        Buffer.BlockCopy(algorithmIdentifier, 0, data2, pos, algorithmIdentifier.Length);
+        pos += algorithmIdentifier.Length;
 
         Buffer.BlockCopy(bitString, 0, data2, pos, bitString.Length);
 
@@ -144,23 +142,23 @@ internal class RsaKeyEncoder
 
     public static byte[] ExportPkcs8PrivateKey(KeyParameters parameters)
     {
-        var keyMsgCount = GetPkcs8MsgCount();
+        var algorithmIdentifier = GetAlgorithmIdentifier();
         var privateKey = DerEncodePrivateKeyParameters(parameters);
         var octetString = GetDer(Asn1Tag.OctetString, privateKey);
 
-        var data2 = new byte[VersionZero.Length + keyMsgCount.Length + octetString.Length];
+        var data2 = new byte[VersionZero.Length + algorithmIdentifier.Length + octetString.Length];
         var pos = 0;
         Buffer.BlockCopy(VersionZero, 0, data2, pos, VersionZero.Length);
         pos += VersionZero.Length;
-        Buffer.BlockCopy(keyMsgCount, 0, data2, pos, keyMsgCount.Length);
-        pos += keyMsgCount.Length;
+        Buffer.BlockCopy(algorithmIdentifier, 0, data2, pos, algorithmIdentifier.Length);
+        pos += algorithmIdentifier.Length;
         Buffer.BlockCopy(octetString, 0, data2, pos, octetString.Length);
         pos += octetString.Length;
 
         return GetDer(Asn1Tag.Sequence, data2);
     }
 
-    private static byte[] GetPkcs8MsgCount()
+    private static byte[] GetAlgorithmIdentifier()
     {
         var tmp = new byte[RsaEncryptionOid.Length + NullParameters.Length];
         int pos = 0;

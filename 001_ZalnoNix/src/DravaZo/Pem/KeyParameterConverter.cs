@@ -59,17 +59,13 @@ namespace DravaZo.Pem
                 var buffer = Encoding.UTF8.GetBytes(str);
                 var value = Base64Encoder.Decode(buffer, 0, buffer.Length);
                 if (string.Compare(type, 0, "PRIVATE KEY", 0, "PRIVATE KEY".Length, true) == 0) {
-                    var p = FromPkcs8PrivateKey(value);
-                    return p;
+                    return FromPkcs8PrivateKey(value);
                 } else if (string.Compare(type, 0, "RSA PRIVATE KEY", 0, "RSA PRIVATE KEY".Length, true) == 0) {
-                    var p = FromPkcs1PrivateKey(value);
-                    return p;
+                    return FromPkcs1PrivateKey(value);
                 } else if (string.Compare(type, 0, "PUBLIC KEY", 0, "PUBLIC KEY".Length, true) == 0) {
-                    var p = FromPkcs8PublicKey(value);
-                    return p;
+                    return FromPkcs8PublicKey(value);
                 } else if (string.Compare(type, 0, "RSA PUBLIC KEY", 0, "RSA PUBLIC KEY".Length, true) == 0) {
-                    var p = FromPkcs1PublicKey(value);
-                    return p;
+                    return FromPkcs1PublicKey(value);
                 } else {
                     throw new InvalidDataException();
                 }
@@ -78,17 +74,13 @@ namespace DravaZo.Pem
                 var value = Base64Encoder.Decode(buffer, 0, buffer.Length);
                 var len = value.Length;
                 if (len >= 604 && len <= 611 || len >= 1187 && len <= 1194 || len >= 2344 && len <= 2351) {
-                    var p = FromPkcs1PrivateKey(value);
-                    return p;
+                    return FromPkcs1PrivateKey(value);
                 } else if (len >= 139 && len <= 140 || len >= 269 && len <= 270 || len >= 525 && len <= 526) {
-                    var p = FromPkcs1PublicKey(value);
-                    return p;
+                    return FromPkcs1PublicKey(value);
                 } else if (len >= 630 && len <= 637 || len >= 1213 && len <= 1220 || len >= 2370 && len <= 2377) {
-                    var p = FromPkcs8PrivateKey(value);
-                    return p;
+                    return FromPkcs8PrivateKey(value);
                 } else if (len >= 161 && len <= 162 || len >= 293 && len <= 294 || len >= 549 && len <= 550) {
-                    var p = FromPkcs8PublicKey(value);
-                    return p;
+                    return FromPkcs8PublicKey(value);
                 } else {
                     throw new InvalidDataException();
                 }
@@ -103,7 +95,7 @@ namespace DravaZo.Pem
                 throw new InvalidDataException();
             }
 
-            var parameters = new KeyParameters()
+            return new KeyParameters()
             {
                 Modulus = tlv.Elements[2],
                 Exponent = tlv.Elements[3],
@@ -115,7 +107,6 @@ namespace DravaZo.Pem
                 InverseQ = tlv.Elements[9],
                 HasPrivateKey = true
             };
-            return parameters;
         }
 
         public static KeyParameters FromPkcs8PublicKey(byte[] input)
@@ -126,12 +117,11 @@ namespace DravaZo.Pem
                 throw new InvalidDataException();
             }
 
-            var parameters = new KeyParameters()
+            return new KeyParameters()
             {
                 Modulus = tlv.Elements[0],
                 Exponent = tlv.Elements[1],
             };
-            return parameters;
         }
 
         public static KeyParameters FromPkcs1PrivateKey(byte[] input)
@@ -142,7 +132,7 @@ namespace DravaZo.Pem
                 throw new InvalidDataException();
             }
 
-            var parameters = new KeyParameters()
+            return new KeyParameters()
             {
                 Modulus = tlv.Elements[1],
                 Exponent = tlv.Elements[2],
@@ -154,7 +144,6 @@ namespace DravaZo.Pem
                 InverseQ = tlv.Elements[8],
                 HasPrivateKey = true
             };
-            return parameters;
         }
 
         public static KeyParameters FromPkcs1PublicKey(byte[] input)
@@ -165,12 +154,11 @@ namespace DravaZo.Pem
                 throw new InvalidDataException();
             }
 
-            var parameters = new KeyParameters()
+            return new KeyParameters()
             {
                 Modulus = tlv.Elements[0],
                 Exponent = tlv.Elements[1],
             };
-            return parameters;
         }
 
         public static KeyParameters FromPrivateKeyBlob(byte[] input)
@@ -265,7 +253,7 @@ namespace DravaZo.Pem
                         Array.Reverse(crt);
                     }
 
-                    var parameters = new KeyParameters()
+                    return new KeyParameters()
                     {
                         Modulus = modulus,
                         Exponent = exponent,
@@ -277,7 +265,6 @@ namespace DravaZo.Pem
                         InverseQ = crt,
                         HasPrivateKey = true
                     };
-                    return parameters;
                 }
             }
         }
@@ -329,12 +316,11 @@ namespace DravaZo.Pem
                         Array.Reverse(modulus);
                     }
 
-                    var parameters = new KeyParameters()
+                    return new KeyParameters()
                     {
                         Modulus = modulus,
                         Exponent = exponent,
                     };
-                    return parameters;
                 }
             }
         }

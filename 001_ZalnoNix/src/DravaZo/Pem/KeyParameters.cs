@@ -124,7 +124,7 @@ namespace DravaZo.Pem
         public static KeyParameters Generate(int keySize)
         {
             var value = new RSACryptoServiceProvider(keySize).ExportParameters(true);
-            var parameters = new KeyParameters()
+            return new KeyParameters()
             {
                 Modulus = value.Modulus,
                 Exponent = value.Exponent,
@@ -136,7 +136,6 @@ namespace DravaZo.Pem
                 InverseQ = value.InverseQ,
                 HasPrivateKey = true
             };
-            return parameters;
         }
     }
 }
