@@ -9,17 +9,17 @@ namespace DravaZo.User
 {
     public class UserCollection : IEnumerable<UserConfig>
     {
-        ServerConnection cs = null;
+        ServerConnection connection = null;
         List<UserConfig> collections = new List<UserConfig>();
 
         public UserCollection(ServerConnection connection)
         {
-            this.cs = connection;
+            this.connection = connection;
         }
 
         public void ExecuteQuery(string filter, int offset, int count)
         {
-            GetUser(filter, offset, count);
+            GetUsers(filter, offset, count);
         }
          
         public int GetCount(string filter)
@@ -30,29 +30,25 @@ namespace DravaZo.User
                 Parameters = new string[] { filter }
             };
 
-            cs.Send(request);
+            connection.Send(request);
 
-            return int.Parse(cs.ReadResponse().ResponseBody);
+            return int.Parse(connection.ReadResponse().ResponseBody);
         }
 
-        void GetUser(string filter, int skip, int take)
+        void GetUsers(string filter, int skip, int take)
         {
-            int top = take;
-
             CommandRequest request = new CommandRequest()
             {
                 Command = CommandType.GetUserList,
-                Parameters = new string[] { filter,  skip.ToString(), top.ToString() }
+                Parameters = new string[] { filter,  skip.ToString(), take.ToString() }
             };
 
-            cs.Send(request);
-            var rs = cs.ReadResponse().ResponseBody;
-            UserConfig[] users = JsonConvert.DeserializeObject<UserConfig[]>(rs);
+            connection.Send(request);
+            UserConfig[] users = JsonConvert.DeserializeObject<UserConfig[]>(connection.ReadResponse().ResponseBody);
             collections.Clear();
             for (int i = 0; i < users.Length; i++)
             {
-                UserConfig user = users[i];
-                collections.Add(user);
+                collections.Add(users[i]);
             }
         }
 
@@ -64,8 +60,8 @@ namespace DravaZo.User
                 Parameters = new string[] { username, password }
             };
 
-            cs.Send(request);
-            cs.ReadResponse();
+            connection.Send(request);
+            connection.ReadResponse();
         }
 
         public UserConfig Get(string user)
@@ -80,9 +76,8 @@ namespace DravaZo.User
                 Parameters = new string[] { user }
             };
 
-            cs.Send(request);
-            var rs = cs.ReadResponse().ResponseBody;
-            return JsonConvert.DeserializeObject<UserConfig>(rs);
+            connection.Send(request);
+            return JsonConvert.DeserializeObject<UserConfig>(connection.ReadResponse().ResponseBody);
         }
 
         public void Delete(UserConfig user)
@@ -98,8 +93,8 @@ namespace DravaZo.User
                 Parameters = new string[] { user }
             };
 
-            cs.Send(request);
-            cs.ReadResponse();
+            connection.Send(request);
+            connection.ReadResponse();
             RemoveOnLocal(user);
         }
 
@@ -111,9 +106,8 @@ namespace DravaZo.User
                 Parameters = new string[] { JsonConvert.SerializeObject(user) }
             };
 
-            cs.Send(request);
-            var rs = cs.ReadResponse().ResponseBody;
-            return JsonConvert.DeserializeObject<UserConfig>(rs);
+            connection.Send(request);
+            return JsonConvert.DeserializeObject<UserConfig>(connection.ReadResponse().ResponseBody);
         }
 
         public UserConfig Set(UserConfig user)
@@ -124,9 +118,8 @@ namespace DravaZo.User
                 Parameters = new string[] { JsonConvert.SerializeObject(user) }
             };
 
-            cs.Send(request);
-            var rs = cs.ReadResponse().ResponseBody;
-            return JsonConvert.DeserializeObject<UserConfig>(rs);
+            connection.Send(request);
+            return JsonConvert.DeserializeObject<UserConfig>(connection.ReadResponse().ResponseBody);
         }
 
         int GetLocalIndex(string user)
@@ -154,12 +147,12 @@ namespace DravaZo.User
         
         public IEnumerator<UserConfig> GetEnumerator()
         {
-            return (IEnumerator<UserConfig>)collections.GetEnumerator();
+            return collections.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (System.Collections.IEnumerator)collections.GetEnumerator();
+            return collections.GetEnumerator();
         }
         public int Count
         {
