@@ -51,8 +51,7 @@ namespace DravaZo.Outbound
             request.Command = Cmdlet.CommandType.GetSendConnectorStatistic;
             request.Parameters = new string[] { connectorId };
             this.connection.Send(request);
-            var statistic = JsonConvert.DeserializeObject<OutStatistic>(this.connection.ReadResponse().ResponseBody);
-            return statistic;
+            return JsonConvert.DeserializeObject<OutStatistic>(this.connection.ReadResponse().ResponseBody);
         }
 
         /// <summary>
@@ -77,8 +76,7 @@ namespace DravaZo.Outbound
             request.Command = Cmdlet.CommandType.GetSendConnectorServerConnections;
             request.Parameters = new string[] { connectorId };
             this.connection.Send(request);
-            CoConnection[] result = JsonConvert.DeserializeObject<CoConnection[]>(this.connection.ReadResponse().ResponseBody);
-            return result;
+            return JsonConvert.DeserializeObject<CoConnection[]>(this.connection.ReadResponse().ResponseBody);
         }
 
         /// <summary>
@@ -91,8 +89,7 @@ namespace DravaZo.Outbound
             request.Command = Cmdlet.CommandType.GetSendConnectorDomainConnections;
             request.Parameters = new string[] { connectorId };
             this.connection.Send(request);
-            CoConnection[] result = JsonConvert.DeserializeObject<CoConnection[]>(this.connection.ReadResponse().ResponseBody);
-            return result;
+            return JsonConvert.DeserializeObject<CoConnection[]>(this.connection.ReadResponse().ResponseBody);
         }
 
         /// <summary>
@@ -105,8 +102,7 @@ namespace DravaZo.Outbound
             request.Command = Cmdlet.CommandType.GetSendConnectorServerConnectionRate;
             request.Parameters = new string[] { connectorId };
             this.connection.Send(request);
-            RateCounter[] result = JsonConvert.DeserializeObject<RateCounter[]>(this.connection.ReadResponse().ResponseBody);
-            return result;
+            return JsonConvert.DeserializeObject<RateCounter[]>(this.connection.ReadResponse().ResponseBody);
         }
 
         /// <summary>
@@ -119,8 +115,7 @@ namespace DravaZo.Outbound
             request.Command = Cmdlet.CommandType.GetSendConnectorDomainConnectionRate;
             request.Parameters = new string[] { connectorId };
             this.connection.Send(request);
-            RateCounter[] result = JsonConvert.DeserializeObject<RateCounter[]>(this.connection.ReadResponse().ResponseBody);
-            return result;
+            return JsonConvert.DeserializeObject<RateCounter[]>(this.connection.ReadResponse().ResponseBody);
         }
 
         /// <summary>
@@ -133,8 +128,7 @@ namespace DravaZo.Outbound
             request.Command = Cmdlet.CommandType.GetSendConnectorServerMessageRate;
             request.Parameters = new string[] { connectorId };
             this.connection.Send(request);
-            RateCounter[] result = JsonConvert.DeserializeObject<RateCounter[]>(this.connection.ReadResponse().ResponseBody);
-            return result;
+            return JsonConvert.DeserializeObject<RateCounter[]>(this.connection.ReadResponse().ResponseBody);
         }
 
         /// <summary>
@@ -147,8 +141,7 @@ namespace DravaZo.Outbound
             request.Command = Cmdlet.CommandType.GetSendConnectorDomainMessageRate;
             request.Parameters = new string[] { connectorId };
             this.connection.Send(request);
-            RateCounter[] result = JsonConvert.DeserializeObject<RateCounter[]>(this.connection.ReadResponse().ResponseBody);
-            return result;
+            return JsonConvert.DeserializeObject<RateCounter[]>(this.connection.ReadResponse().ResponseBody);
         }
 
         /// <summary>
@@ -161,8 +154,7 @@ namespace DravaZo.Outbound
             request.Command = Cmdlet.CommandType.GetSendConnectorConversation;
             request.Parameters = new string[] { connectorId };
             this.connection.Send(request);
-            string[] result = JsonConvert.DeserializeObject<string[]>(this.connection.ReadResponse().ResponseBody);
-            return result;
+            return JsonConvert.DeserializeObject<string[]>(this.connection.ReadResponse().ResponseBody);
         }
 
         private SendConnector GetConnector(string connectorId) {

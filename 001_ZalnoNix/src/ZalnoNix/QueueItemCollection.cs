@@ -40,8 +40,7 @@ namespace ZalnoNix.Log
             CommandRequest request = new CommandRequest() { Command = CommandType.GetQueueItemCount, Parameters = parameters };
             _connection.Send(request);
 
-            string pparameters = _connection.ReadResponse().ResponseBody;
-            return int.Parse(pparameters);
+            return int.Parse(_connection.ReadResponse().ResponseBody);
         }
 
         private void Fetch(QueueFilter filter)

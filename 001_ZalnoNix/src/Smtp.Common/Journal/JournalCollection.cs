@@ -34,9 +34,8 @@ namespace DravaZo.Log{
             if(filter.Count <= 0){
                 return;
             }
-            string sf = JsonConvert.SerializeObject(filter);
             string[] parameters = new string[] { 
-                sf
+                JsonConvert.SerializeObject(filter)
             };
             CommandRequest request = new CommandRequest {
                 Command = CommandType.GetJournalList,
@@ -60,9 +59,8 @@ namespace DravaZo.Log{
             return JsonConvert.DeserializeObject<JournalConfig>(response);
         }
         public void SetConfig(JournalConfig config){
-            string at = JsonConvert.SerializeObject(config);
             string[] parameters = new string[] {
-                at
+                JsonConvert.SerializeObject(config)
             };
             CommandRequest request = new CommandRequest {
                 Command = CommandType.SetJournalConfig,

@@ -76,18 +76,18 @@ namespace DravaZo.Pickup
         {
             if (!m_IsFilled)
             {
-                return GetByName(path);
+                return GetByPath(path);
             }
 
             return m_Items.Find(a => string.Compare(a.Path, path, true) == 0);
         }
 
-        private PickupFolder GetByName(string name)
+        private PickupFolder GetByPath(string path)
         {
             var req = new CommandRequest
                           {
                               Command = CommandType.GetPickupFolder,
-                              Parameters = new[] {name},
+                              Parameters = new[] {path},
                           };
             m_Connection.Send(req);
             PickupFolder[] folders = JsonConvert.DeserializeObject<PickupFolder[]>(m_Connection.ReadResponse().ResponseBody);

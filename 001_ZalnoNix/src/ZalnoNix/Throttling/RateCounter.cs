@@ -93,8 +93,7 @@ namespace DravaZo.Throttling
 
         public int Increase()
         {
-            int rs = Commit();
-            return rs;
+            return Commit();
         }
 
         public void Refresh()

@@ -46,9 +46,7 @@ namespace DravaZo.Domain
 			CommandRequest request = new CommandRequest { Command = CommandType.GetDefaultDropFolder, Parameters = new string[] { } };
 
 			this._connection.Send(request);
-			string strResponseBody = this._connection.ReadResponse().ResponseBody;
-
-			return strResponseBody;
+			return this._connection.ReadResponse().ResponseBody;
 		}
 
 
@@ -136,11 +134,11 @@ namespace DravaZo.Domain
 
 		#region Inner Methods
 
-		private int _Find(string id)
+		private int _Find(string domain)
 		{
 			for (int i = 0; i < this._accepetedDomains.Count; i++)
 			{
-				if (string.Compare(this._accepetedDomains[i].Domain, id, true) == 0)
+				if (string.Compare(this._accepetedDomains[i].Domain, domain, true) == 0)
 				{
 					return i;
 				}

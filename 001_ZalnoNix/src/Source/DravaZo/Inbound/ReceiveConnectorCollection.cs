@@ -224,10 +224,10 @@ namespace DravaZo.Inbound
 			this._connection.Send(request);
 
 			string strResponseBody = this._connection.ReadResponse().ResponseBody;
-			InboundConnectorStatus[] statuss = JsonConvert.DeserializeObject<InboundConnectorStatus[]>(strResponseBody);
+			InboundConnectorStatus[] statuses = JsonConvert.DeserializeObject<InboundConnectorStatus[]>(strResponseBody);
 
 			this._inboundConnectors.Clear();
-			foreach (InboundConnectorStatus status in statuss)
+			foreach (InboundConnectorStatus status in statuses)
 			{
 				ReceiveConnector connector = ReceiveConnector.CreateFromStatus(this._connection, status);
 				this._inboundConnectors.Add(connector);
