@@ -616,8 +616,8 @@ internal class ByteString
 
         for (int i = startIndex; i < startIndex + count; i++) {
             byte d = this[i];
-            for (int ofND = 0; ofND < anyOf.Length; ofND++) {
-                if (anyOf[ofND] == d) {
+            for (int j = 0; j < anyOf.Length; j++) {
+                if (anyOf[j] == d) {
                     return i;
                 }
             }

@@ -7,7 +7,7 @@ using Asn1Tag = ContentKind;
 
 internal class BerReader
 {
-    public void Parse(byte[] data, int oidCount)
+    public void Parse(byte[] data, int integerCount)
     {
         Elements.Clear();
 
@@ -17,9 +17,9 @@ internal class BerReader
         {
             stream = new MemoryStream(data);
 
-            int oidpos = 0;
+            int integersRead = 0;
 
-            while (oidpos < oidCount && stream.Position < stream.Length)
+            while (integersRead < integerCount && stream.Position < stream.Length)
             {
                 int type = stream.ReadByte();
                 int derLength = GetLength();
@@ -49,7 +49,7 @@ internal class BerReader
                         }
 
                         Elements.Add(bytes);
-                        oidpos++;
+                        integersRead++;
                         break;
 
                     default:

@@ -12,18 +12,18 @@ namespace DravaZo.Log{
         public int Start { get { return start; } set { start = value; } }
         public int Count { get { return count; } set { count = value; } }
         public string ToFilter(){
-            List<string> v = new List<string>();
+            List<string> conditions = new List<string>();
             if(!string.IsNullOrEmpty(AddressSpace)){
-                v.Add(string.Format("([ADDRSPACE] = '{0}')", AddressSpace.Replace("'", "''")));
+                conditions.Add(string.Format("([ADDRSPACE] = '{0}')", AddressSpace.Replace("'", "''")));
             }
 
-            if(v.Count == 0){return string.Empty;}
+            if(conditions.Count == 0){return string.Empty;}
 
             StringBuilder sb = new StringBuilder();
             sb.Append(" WHERE ");
-            for(int i = 0; i < v.Count; i++){
-                sb.Append(v[i]);
-                if(i < v.Count - 1){
+            for(int i = 0; i < conditions.Count; i++){
+                sb.Append(conditions[i]);
+                if(i < conditions.Count - 1){
                     sb.Append(" AND ");
                 }
             }
