@@ -1065,16 +1065,11 @@ internal class ByteString
     /// </summary>
     public static readonly ByteString CrLf = new ByteString(new byte[] { 13, 10 });
 
-    #region Server names
-    public int Size => Length;
-    public byte[] Buffer => Bytes;
-    public ByteString Substring(int start) => Skip(start);
+    #region Helpers
     public int IndexOf(char c) => IndexOfByte((byte)c);
     public byte[] ToArray() => CopyRange(0, Length);
     public ByteString Clone() => new ByteString(_data, 0, Length);
-    public static bool IsBlankLine(ByteString data) => IsLineBreak(data);
     public static bool EndsWithLineBreak(ByteString data) => data.Length > 0 && data[data.Length - 1] == 10;
-    public static ByteString NewLineChars => CrLf;
     #endregion
 
     #region Private data members

@@ -39,7 +39,7 @@ class MailBenchmark
     {
         var mailItem = new MailItem
                        {
-                           Id = id,
+                           MailId = id,
                            MessageId = Guid.NewGuid().ToString(),
                            ReceivedTime = DateTime.UtcNow,
                            Size = 3686400L,

@@ -56,6 +56,6 @@ public class MessageParsingTests
 
         item.Headers.Remove((ByteBuffer)"Bcc");
         item.Headers.Set((ByteBuffer)"Subject", (ByteBuffer)"Changed");
-        Assert.Equal("Received: from a\r\n\tby b; Thu, 10 Dec 2026 10:00:00 +0000\r\nSubject: Changed\r\nTo: x@y.test\n", item.Headers.ToByteBuffer().ToString());
+        Assert.Equal("Received: from a\r\n\tby b; Thu, 10 Dec 2026 10:00:00 +0000\r\nSubject: Changed\r\nTo: x@y.test\n", item.Headers.ToBuffer(false).ToString());
     }
 }

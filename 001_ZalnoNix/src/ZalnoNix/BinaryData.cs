@@ -127,11 +127,4 @@ class ByteWriter
         _data.Seek(0,SeekOrigin.Begin);
         _data.SetLength(0);
     }
-
-    #region Server names
-    public void Append(ByteString binary) => Write(binary);
-    public ByteString Build() => ToByteString();
-    public ByteString ToBuffer() => ToByteString();
-    public void Clear() => Reset();
-    #endregion
 }

@@ -72,35 +72,35 @@ internal class DsnReportBuilder
     {
 		HeaderParser builder = new HeaderParser();
 		messageId = Guid.NewGuid().ToString();
-		builder.Append((ByteBuffer)string.Format("Message-ID: <{0}>\r\n", messageId));
+		builder.Write((ByteBuffer)string.Format("Message-ID: <{0}>\r\n", messageId));
 		MimeAddress mimeAddress = MimeAddress.Parse(context.SenderAddress);
-		builder.Append((ByteBuffer)string.Format("From: {0}\r\n", mimeAddress.ToString()));
+		builder.Write((ByteBuffer)string.Format("From: {0}\r\n", mimeAddress.ToString()));
 		senderAddress = string.Format("<{0}>", mimeAddress.Address);
-		builder.Append((ByteBuffer)string.Format("To: {0}\r\n", context.OriginalMessage.ReturnPath.ToString()));
+		builder.Write((ByteBuffer)string.Format("To: {0}\r\n", context.OriginalMessage.ReturnPath.ToString()));
 
 		string recipientAddress = context.RecipientResult.Recipient.Address.ToString();
 		if (typeRequested == DsnTypeRequested.Success)
 		{
 			if (context.RecipientResult.IsServerSupportDsn)
 			{
-				builder.Append((ByteBuffer)string.Format("Subject: Delivery Notification (success) for {0}\r\n", recipientAddress));
+				builder.Write((ByteBuffer)string.Format("Subject: Delivery Notification (success) for {0}\r\n", recipientAddress));
 			}
 			else
 			{
-				builder.Append((ByteBuffer)string.Format("Subject: Delivery Notification (relayed) for {0}\r\n", recipientAddress));
+				builder.Write((ByteBuffer)string.Format("Subject: Delivery Notification (relayed) for {0}\r\n", recipientAddress));
 			}
 		}
 		else if (typeRequested == DsnTypeRequested.Delay)
 		{
-			builder.Append((ByteBuffer)string.Format("Subject: Delivery Notification (delay) for {0}\r\n", recipientAddress));
+			builder.Write((ByteBuffer)string.Format("Subject: Delivery Notification (delay) for {0}\r\n", recipientAddress));
 		}
 		else
 		{
-			builder.Append((ByteBuffer)string.Format("Subject: Delivery Notification (failure) for {0}\r\n", recipientAddress));
+			builder.Write((ByteBuffer)string.Format("Subject: Delivery Notification (failure) for {0}\r\n", recipientAddress));
 		}
 
-		builder.Append((ByteBuffer)string.Format("Date: {0}\r\n", DateTimeExtenstions.Rfc822UtcNow()));
-		headers = builder.ToBuffer();
+		builder.Write((ByteBuffer)string.Format("Date: {0}\r\n", DateTimeExtenstions.Rfc822UtcNow()));
+		headers = builder.ToByteString();
     }
 
     private void BuildTextPart(DsnTypeRequested typeRequested)
@@ -191,24 +191,24 @@ internal class DsnReportBuilder
     private ByteBuffer BuildMultipartHeader(string boundary)
     {
 		HeaderParser builder = new HeaderParser();
-		builder.Append(headers.Clone());
-		builder.Append((ByteBuffer)string.Format("Content-Type: multipart/report; report-type=delivery-status;\r\n    boundary={0}\r\n", boundary));
-		builder.Append((ByteBuffer)"Mime-Version: 1.0\r\n");
-		builder.Append((ByteBuffer)"\r\n");
-		builder.Append((ByteBuffer)string.Format("--{0}\r\n", boundary));
-		builder.Append((ByteBuffer)"Content-Type: text/plain; charset=utf-8;\r\n");
-		builder.Append((ByteBuffer)"Content-Transfer-Encoding: base64\r\n");
-		builder.Append((ByteBuffer)"\r\n");
-		builder.Append(textPart.Clone());
-		builder.Append((ByteBuffer)"\r\n");
-		builder.Append((ByteBuffer)string.Format("--{0}\r\n", boundary));
-		builder.Append((ByteBuffer)"Content-Type: message/delivery-status\r\n");
-		builder.Append((ByteBuffer)"\r\n");
-		builder.Append(deliveryStatus.Clone());
-		builder.Append((ByteBuffer)"\r\n\r\n");
-		builder.Append((ByteBuffer)string.Format("--{0}\r\n", boundary));
-		builder.Append((ByteBuffer)"Content-Type: message/rfc822\r\n\r\n");
-		return builder.ToBuffer();
+		builder.Write(headers.Clone());
+		builder.Write((ByteBuffer)string.Format("Content-Type: multipart/report; report-type=delivery-status;\r\n    boundary={0}\r\n", boundary));
+		builder.Write((ByteBuffer)"Mime-Version: 1.0\r\n");
+		builder.Write((ByteBuffer)"\r\n");
+		builder.Write((ByteBuffer)string.Format("--{0}\r\n", boundary));
+		builder.Write((ByteBuffer)"Content-Type: text/plain; charset=utf-8;\r\n");
+		builder.Write((ByteBuffer)"Content-Transfer-Encoding: base64\r\n");
+		builder.Write((ByteBuffer)"\r\n");
+		builder.Write(textPart.Clone());
+		builder.Write((ByteBuffer)"\r\n");
+		builder.Write((ByteBuffer)string.Format("--{0}\r\n", boundary));
+		builder.Write((ByteBuffer)"Content-Type: message/delivery-status\r\n");
+		builder.Write((ByteBuffer)"\r\n");
+		builder.Write(deliveryStatus.Clone());
+		builder.Write((ByteBuffer)"\r\n\r\n");
+		builder.Write((ByteBuffer)string.Format("--{0}\r\n", boundary));
+		builder.Write((ByteBuffer)"Content-Type: message/rfc822\r\n\r\n");
+		return builder.ToByteString();
     }
 
     private async Task WriteMultipartAsync(Stream output)
@@ -217,10 +217,10 @@ internal class DsnReportBuilder
 		ByteBuffer closingBoundary;
 		guidStr = Guid.NewGuid().ToString();
 		ByteBuffer multipartHeader = BuildMultipartHeader(guidStr);
-		output.Write(multipartHeader.Buffer, 0, multipartHeader.Length);
+		output.Write(multipartHeader.Bytes, 0, multipartHeader.Length);
 		await CopyMessageAsync(output);
 		closingBoundary = (ByteBuffer)string.Format("--{0}--\r\n", guidStr);
-		output.Write(closingBoundary.Buffer, 0, closingBoundary.Length);
+		output.Write(closingBoundary.Bytes, 0, closingBoundary.Length);
     }
 
     private async Task CopyMessageAsync(Stream output)
@@ -240,7 +240,7 @@ internal class DsnReportBuilder
 				headerCollection.Remove((ByteBuffer)"Content-Type");
 			}
 			ByteBuffer buffer = headerCollection.ToBuffer(true);
-			await output.WriteAsync(buffer.Buffer, 0, buffer.Length);
+			await output.WriteAsync(buffer.Bytes, 0, buffer.Length);
 			if (headersOnly)
 			{
 				return;
@@ -266,19 +266,19 @@ internal class DsnReportBuilder
 			}
 			if (builder.Length > 0 && (line[0] == 32 || line[0] == 9))
 			{
-				builder.Append(line);
+				builder.Write(line);
 				continue;
 			}
 			if (builder.Length > 0)
 			{
-				headerCollection.Add(new HeaderField(builder.ToBuffer()));
-				builder.Clear();
+				headerCollection.Add(new HeaderField(builder.ToByteString()));
+				builder.Reset();
 			}
-			builder.Append(line);
+			builder.Write(line);
 		}
 		if (builder.Length > 0)
 		{
-			headerCollection.Add(new HeaderField(builder.ToBuffer()));
+			headerCollection.Add(new HeaderField(builder.ToByteString()));
 		}
         return headerCollection;
     }

@@ -69,7 +69,7 @@ internal partial class SmtpSession
                 }
                 if (!ByteBuffer.EndsWithCrLf(line))
                 {
-                    line = line.TrimEnd(ByteBuffer.NewLineChars);
+                    line = line.TrimEnd(ByteBuffer.CrLf);
                     line += (ByteBuffer)"\r\n";
                 }
                 writer.WriteSegment(line);

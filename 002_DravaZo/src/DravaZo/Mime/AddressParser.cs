@@ -30,7 +30,6 @@ namespace DravaZo.Mime
             return true;
         }
 
-        public static bool ParseMailFrom(string argument, out RoutingAddress returnPath, out string envelopeId, out DsnFormatRequested format) => TryParseMailFrom(argument, out returnPath, out envelopeId, out format);
 
         public static bool TryParseRcptTo(string argument, out EnvelopeRecipient recipient)
         {
@@ -48,7 +47,6 @@ namespace DravaZo.Mime
             return true;
         }
 
-        public static bool ParseRecipient(string argument, out EnvelopeRecipient recipient) => TryParseRcptTo(argument, out recipient);
 
         private static bool Split(string argument, out string address, out Dictionary<string, string> parameters)
         {

@@ -9,7 +9,6 @@ namespace DravaZo.Mime
     class MailItem
     {
         public long MailId { get; set; }
-        public long Id { get => MailId; set => MailId = value; }
         public string LocalId { get; set; } = Guid.NewGuid().ToString("N");
         public EnvelopeRecipientCollection Recipients { get; set; } = new EnvelopeRecipientCollection();
         public RoutingAddress ReturnPath { get; set; } = RoutingAddress.Empty;

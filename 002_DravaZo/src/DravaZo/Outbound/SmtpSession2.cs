@@ -668,25 +668,25 @@ internal class SmtpSession2
 		ByteBuffer line;
 		while ((line = await reader.ReadLineAsync()) != null)
 		{
-			if (ByteBuffer.IsBlankLine(line))
+			if (ByteBuffer.IsLineBreak(line))
 			{
 				break;
 			}
 			if (parser.Length > 0 && (line[0] == 32 || line[0] == 9))
 			{
-				parser.Append(line);
+				parser.Write(line);
 				continue;
 			}
 			if (parser.Length > 0)
 			{
-				headers.Add(new HeaderField(parser.ToBuffer()));
-				parser.Clear();
+				headers.Add(new HeaderField(parser.ToByteString()));
+				parser.Reset();
 			}
-			parser.Append(line);
+			parser.Write(line);
 		}
 		if (parser.Length > 0)
 		{
-			headers.Add(new HeaderField(parser.ToBuffer()));
+			headers.Add(new HeaderField(parser.ToByteString()));
 		}
 		return headers;
 	}
@@ -724,7 +724,7 @@ internal class SmtpSession2
 				{
 					await writer.WriteToBufferAsync(new byte[1] { 46 }, 0, 1);
 				}
-				await writer.WriteToBufferAsync(line.Buffer, 0, line.Length);
+				await writer.WriteToBufferAsync(line.Bytes, 0, line.Length);
 				endsWithLineBreak = ByteBuffer.EndsWithLineBreak(line);
 			}
 			byte[] terminator = (endsWithLineBreak ? new byte[3] { 46, 13, 10 } : new byte[5] { 13, 10, 46, 13, 10 });

@@ -188,7 +188,7 @@ class PickupFolderWatcher
         RoutingAddress returnPath;
         string envelopeId;
         DsnFormatRequested dsnFormat;
-        if (!AddressParser.ParseMailFrom(sender.ToString(), out returnPath, out envelopeId, out dsnFormat))
+        if (!AddressParser.TryParseMailFrom(sender.ToString(), out returnPath, out envelopeId, out dsnFormat))
         {
             throw new Exception("Failed to parse sender address!");
         }
@@ -201,7 +201,7 @@ class PickupFolderWatcher
         foreach (ByteBuffer recipientAddress in this.GetRecipientAddresses(headers))
         {
             EnvelopeRecipient recipient;
-            if (AddressParser.ParseRecipient(recipientAddress.ToString(), out recipient))
+            if (AddressParser.TryParseRcptTo(recipientAddress.ToString(), out recipient))
             {
                 mailItem.Recipients.Add(recipient);
             }
@@ -243,8 +243,8 @@ class PickupFolderWatcher
         //Write headers and body
         BufferedWriter writer = new BufferedWriter(mailItem.CreateWriteStream(), true);
 
-        ByteBuffer headerBytes = headers.ToByteBuffer();
-        writer.WriteToBuffer(headerBytes.Buffer, 0, headerBytes.Length);
+        ByteBuffer headerBytes = headers.ToBuffer(false);
+        writer.WriteToBuffer(headerBytes.Bytes, 0, headerBytes.Length);
         writer.WriteSegment((ByteBuffer)"\r\n");
 
         ByteBuffer line;
@@ -252,7 +252,7 @@ class PickupFolderWatcher
         {
             if (!ByteBuffer.EndsWithCrLf(line))
             {
-                line = line.TrimEnd(ByteBuffer.NewLineChars);
+                line = line.TrimEnd(ByteBuffer.CrLf);
                 line += (ByteBuffer)"\r\n";
             }
 
@@ -314,7 +314,7 @@ class PickupFolderWatcher
         index = value.IndexOf('>');
         if (index == -1)
         {
-            return value.Substring(start).Trim();
+            return value.Skip(start).Trim();
         }
 
         return value.Substring(start, index - start).Trim();
@@ -355,35 +355,35 @@ class PickupFolderWatcher
         ByteBuffer line;
         while ((line = reader.ReadLine()) != null)
         {
-            if (ByteBuffer.IsBlankLine(line))
+            if (ByteBuffer.IsLineBreak(line))
             {
                 break;
             }
 
             if (!ByteBuffer.EndsWithCrLf(line))
             {
-                line = line.TrimEnd(ByteBuffer.NewLineChars) + (ByteBuffer)"\r\n";
+                line = line.TrimEnd(ByteBuffer.CrLf) + (ByteBuffer)"\r\n";
             }
 
             //Folded header line
             if (parser.Length > 0 && (line[0] == ' ' || line[0] == '\t'))
             {
-                parser.Append(line);
+                parser.Write(line);
                 continue;
             }
 
             if (parser.Length > 0)
             {
-                headers.Add(new HeaderField(parser.Build()));
+                headers.Add(new HeaderField(parser.ToByteString()));
                 parser.Reset();
             }
 
-            parser.Append(line);
+            parser.Write(line);
         }
 
         if (parser.Length > 0)
         {
-            headers.Add(new HeaderField(parser.Build()));
+            headers.Add(new HeaderField(parser.ToByteString()));
         }
 
         return true;

@@ -49,7 +49,7 @@ internal static class DkimSigner
         bool relaxed = !signature.Canonicalization.StartsWith("simple");
         List<string> fields = new List<string>();
 
-        foreach (string l in headers.ToByteBuffer().Decode(Encoding.Latin1).Split('\n'))
+        foreach (string l in headers.ToBuffer(false).Decode(Encoding.Latin1).Split('\n'))
         {
             string text = l.TrimEnd('\r');
             if (text.Length == 0)

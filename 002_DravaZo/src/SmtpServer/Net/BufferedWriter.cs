@@ -24,12 +24,12 @@ class BufferedWriter
     
     public void WriteSegment(ByteBuffer entry) 
     {
-        WriteToBuffer(entry.Buffer, 0, entry.Size);
+        WriteToBuffer(entry.Bytes, 0, entry.Length);
     }
 
     public async Task WriteSegmentAsync(ByteBuffer entry) 
     {
-        await WriteToBufferAsync(entry.Buffer, 0, entry.Size);
+        await WriteToBufferAsync(entry.Bytes, 0, entry.Length);
     }
 
     public void WriteToBuffer(byte[] buffer, int offset, int size) 

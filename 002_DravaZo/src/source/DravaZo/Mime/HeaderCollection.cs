@@ -43,7 +43,5 @@ namespace DravaZo.Mime {
                 writer.Write(ByteBuffer.CrLf);
             return writer.ToByteString();
         }
-
-        public ByteBuffer ToByteBuffer() => ToBuffer(false);
     }
 }
