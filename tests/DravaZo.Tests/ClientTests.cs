@@ -38,10 +38,11 @@ public class ClientTests
         domains.Create(new AcceptedDomain { Domain = "client.test", IsEnabled = true });
         Assert.True(domains.Get("client.test").IsEnabled);
 
-        domains.Set(new AcceptedDomain { Domain = "client.test", IsEnabled = false, Users = new[] { "bob" }, DropFolder = drop });
+        domains.Set(new AcceptedDomain { Domain = "client.test", IsEnabled = false, Users = new[] { "bob" }, RemoteUsers = new[] { "carol" }, RejectUsers = new[] { "mallory" }, DropFolder = drop });
         var stored = domains.Get("client.test");
         Assert.False(stored.IsEnabled);
         Assert.Equal(new[] { "bob" }, stored.Users);
+        Assert.Equal(new[] { "mallory" }, stored.RejectedUsers);
         Assert.Equal(drop, stored.DropFolder);
 
         Assert.Equal(1, new AcceptedDomainCollection(connection).ExecuteQuery());
@@ -57,6 +58,8 @@ public class ClientTests
         var users = new UserCollection(connection);
         users.Create(new UserConfig { User = "alice", Password = "secret1", IsEnabled = true });
         users.Create(new UserConfig { User = "bob", Password = "secret2", IsEnabled = true });
+        // two threads on one connection each get the answer to their own request
+        System.Threading.Tasks.Parallel.For(0, 200, i => Assert.Equal(i % 2 == 0 ? "alice" : "bob", users.Get(i % 2 == 0 ? "alice" : "bob").User));
         Assert.Equal("User alice has been existed!", Assert.Throws<Exception>(() => users.Create(new UserConfig { User = "alice", Password = "x" })).Message);
 
         var alice = users.Get("alice");

@@ -140,11 +140,16 @@ public class InboundTests
         Assert.StartsWith("450", first.Send("MAIL FROM:<a@remote.test>"));
         Assert.Contains(connectors.GetConnections("main"), c => c.Identifier == "127.0.0.1" && c.Connections == 1);
 
+        // a reset keeps the count of the connection still open
+        connectors.ResetStatistic("main");
         connectors.AbortConnection("main", "127.0.0.1");
         Assert.Null(first.ReadReply());
         ServerProcess.WaitFor(() => connectors.GetStatistic("main").ConConnections == 0);
         using (var third = new SmtpTestClient(port))
+        {
             Assert.StartsWith("220", third.Banner);
+            Assert.Equal(1, connectors.GetStatistic("main").ConConnections);
+        }
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO.Pipes;
+using System.Threading;
 using DravaZo;
 using DravaZo.Cmdlet;
 
@@ -92,7 +93,9 @@ namespace ZalnoNix
             if (!Connected)
                 return false;
 
-            return PingCore();
+            lock (_sync) {
+                return PingCore();
+            }
         }
 
         private bool PingCore()
@@ -111,24 +114,35 @@ namespace ZalnoNix
             }
         }
 
+        /// <summary>
+        /// Sends a request; the connection stays locked until ReadResponse has read its answer
+        /// </summary>
         internal void Send(CommandRequest request)
         {
-            lock (_sync) {
+            Monitor.Enter(_sync);
+            try {
                 ReconnectIfNeeded();
 
                 _pipeReader.WriteRequest(request);
+            }
+            catch {
+                Monitor.Exit(_sync);
+                throw;
             }
         }
 
         internal CommandResponse ReadResponse()
         {
-            lock (_sync) {
+            try {
                 CommandResponse resp = _pipeReader.ReadResponse();
 
                 if (!resp.Success)
                     throw new Exception(resp.ResponseBody);
 
                 return resp;
+            }
+            finally {
+                Monitor.Exit(_sync);
             }
         }
     }

@@ -280,7 +280,7 @@ class BufferedLineReader
 
     public ByteString ReadLine()
     {
-        if (_readBufferPos >= _stream.Length && _eof)
+        if (_readBufferPos >= _readLine.Length && _eof)
         {
             return null;
         }

@@ -92,7 +92,7 @@ internal class BerReader
         }
         else
         {
-            return bytes[0] + (bytes[1] << 8) + (bytes[2] << 16) + (bytes[3] << 24);
+            return bytes[3] + (bytes[2] << 8) + (bytes[1] << 16) + (bytes[0] << 24);
         }
     }
 
@@ -283,10 +283,10 @@ internal class RsaKeyEncoder
         }
         else
         {
-            bytes[0] = (byte)(length & 0x000000ff);
-            bytes[1] = (byte)((length & 0x0000ff00) >> 8);
-            bytes[2] = (byte)((length & 0x00ff0000) >> 16);
-            bytes[3] = (byte)((length & 0xff000000) >> 24);
+            bytes[3] = (byte)(length & 0x000000ff);
+            bytes[2] = (byte)((length & 0x0000ff00) >> 8);
+            bytes[1] = (byte)((length & 0x00ff0000) >> 16);
+            bytes[0] = (byte)((length & 0xff000000) >> 24);
         }
 
         for (var i = 0; i < 4; i++)

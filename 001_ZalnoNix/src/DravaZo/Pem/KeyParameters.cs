@@ -123,7 +123,8 @@ namespace DravaZo.Pem
 
         public static KeyParameters Generate(int keySize)
         {
-            var value = new RSACryptoServiceProvider(keySize).ExportParameters(true);
+            using var provider = new RSACryptoServiceProvider(keySize);
+            var value = provider.ExportParameters(true);
             return new KeyParameters()
             {
                 Modulus = value.Modulus,

@@ -116,7 +116,6 @@ namespace DravaZo.Statistic
             lock (m_LockHelper)
             {
                 this.TotalConnections = 0;
-                this.ConConnections = 0;
                 this.MaxConConnections = 0;
                 this.MessageReceived = 0;
                 this.RecipientReceived = 0;

@@ -46,7 +46,6 @@ namespace DravaZo.Statistic
             lock (lockObject)
             {
                 TotalConnections = 0;
-                ConConnections = 0;
                 MaxConConnections = 0;
                 MessageReceived = 0;
                 RecipientReceived = 0;

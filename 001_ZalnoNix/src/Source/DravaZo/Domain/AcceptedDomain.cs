@@ -126,7 +126,7 @@ namespace DravaZo.Domain
 		[JsonIgnore]
 		public string[] RejectedUsers
 		{
-			get { return this.mstrRemoteUsers; }
+			get { return this.mstrRejectUsers; }
 		}
 
 		#endregion
