@@ -78,7 +78,7 @@ internal class AsnReader {
             return arrData[3] + (arrData[2] << 8) + (arrData[1] << 16) + (arrData[0] << 24);
         }
         else {
-            return arrData[0] + (arrData[1] << 8) + (arrData[2] << 16) + (arrData[3] << 24);
+            return arrData[3] + (arrData[2] << 8) + (arrData[1] << 16) + (arrData[0] << 24);
         }
     }
 

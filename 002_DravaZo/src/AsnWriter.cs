@@ -190,10 +190,10 @@ internal class AsnWriter {
             arr[0x00] = (byte)((val & 0xFF000000) >> 24);
         }
         else {
-            arr[0x00] = (byte)(val & 0xFF);
-            arr[0x01] = (byte)((val & 0xFF00) >> 8);
-            arr[0x02] = (byte)((val & 0xFF0000) >> 16);
-            arr[0x03] = (byte)((val & 0xFF000000) >> 24);
+            arr[0x03] = (byte)(val & 0xFF);
+            arr[0x02] = (byte)((val & 0xFF00) >> 8);
+            arr[0x01] = (byte)((val & 0xFF0000) >> 16);
+            arr[0x00] = (byte)((val & 0xFF000000) >> 24);
         }
 
         for(int ix = 0; ix < 4; ix++) {

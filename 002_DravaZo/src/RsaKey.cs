@@ -68,7 +68,7 @@ internal class RsaKey
     /// <param name="size">Key Size.</param>
     public static RsaKey GenerateKey(int size)
     {
-        var csp = new RSACryptoServiceProvider(size);
+        using var csp = new RSACryptoServiceProvider(size);
         var p = csp.ExportParameters(true);
 
         return new RsaKey

@@ -69,7 +69,7 @@ internal class ServerHost
             }
             else
             {
-                sb.Append(c <= 255 ? Convert.ToByte(c).ToString("x2") : Convert.ToInt16(c).ToString("x4"));
+                sb.Append(c <= 255 ? Convert.ToByte(c).ToString("x2") : ((int)c).ToString("x4"));
             }
         }
 

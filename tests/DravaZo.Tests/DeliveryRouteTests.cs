@@ -10,6 +10,8 @@ using Xunit;
 using OutboundConfig = ZalnoNix::DravaZo.Outbound.OutboundConfig;
 using OutboundRateLimit = ZalnoNix::DravaZo.Outbound.OutboundRateLimit;
 using OutboundServer = ZalnoNix::DravaZo.Outbound.OutboundServer;
+using QueueFilter = ZalnoNix::DravaZo.Log.QueueFilter;
+using QueueItemCollection = ZalnoNix::ZalnoNix.Log.QueueItemCollection;
 using ProxyProtocol = ZalnoNix::DravaZo.Outbound.ProxyProtocol;
 using ProxyServer = ZalnoNix::DravaZo.Outbound.ProxyServer;
 using SendConnectorCollection = ZalnoNix::DravaZo.Outbound.SendConnectorCollection;
@@ -26,7 +28,7 @@ public class DeliveryRouteTests
         using var dns = new HelperProcess("dnsmasq", "--keep-in-foreground --conf-file=/dev/null --no-resolv --no-hosts --pid-file --port=53 --listen-address=127.0.0.1 --bind-interfaces --local=/test/ --mx-host=mx.test,localhost,10", 53);
         using var sink = new SmtpSink(25);
         using var server = StartServer(out var connection);
-        new SendConnectorCollection(connection).Create(new OutboundConfig { Name = "mx", AddressSpace = new[] { "mx.test", "nowhere.test" }, Server = new OutboundServer { UseDnsMx = true, UseExternalDns = true, ExternalDns = "127.0.0.1" } });
+        new SendConnectorCollection(connection).Create(new OutboundConfig { Name = "mx", AddressSpace = new[] { "mx.test", "nowhere.test", "refused.invalid" }, Server = new OutboundServer { UseDnsMx = true, UseExternalDns = true, ExternalDns = "127.0.0.1" } });
 
         Pickup(server, "alice@mx.test", "bob@mx.test");
         ServerProcess.WaitFor(() => sink.Messages.Any(m => m.To.Contains("bob@mx.test")));
@@ -37,6 +39,11 @@ public class DeliveryRouteTests
         Assert.Equal("", bounce.From);
         Assert.Contains("bob@nowhere.test", bounce.Data);
         Assert.Contains("5.1.10", bounce.Data);
+
+        // the DNS server refuses names outside .test: a passing failure, the mail waits in the queue
+        Pickup(server, "alice@mx.test", "bob@refused.invalid");
+        var queue = new QueueItemCollection(connection);
+        ServerProcess.WaitFor(() => { queue.ExecuteQuery(new QueueFilter { Count = 10 }); return queue.Any(i => i.Status.ServerResponse.StartsWith("451 4.4.316")); });
     }
 
     [Fact]

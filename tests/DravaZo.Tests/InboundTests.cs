@@ -25,7 +25,7 @@ public class InboundTests
             Id = "listed",
             Addresses = new[] { new { Address = "127.0.0.1", Port = listedPort } },
             ConnectionIPAddress = new { Control = 1, IPAddressList = new[] { "", "127.0.0.0/8" } },
-            RelayIPAddress = new { Control = 0, IPAddressList = new[] { "10.0.0.0/8" } },
+            RelayIPAddress = new { Control = 0, IPAddressList = new[] { "10.0.0.0/8", "10.1.0.0/-1" } },
         });
         server.Start();
         var admin = server.Connect();

@@ -132,6 +132,7 @@ public class OutboundTests
         Assert.Single(sink.Messages, m => m.To.SequenceEqual(new[] { "later@dest.test" }) && m.From == "alice@src.test");
         var reports = sink.Messages.Where(m => m.From == "" && m.To.SequenceEqual(new[] { "alice@src.test" })).Select(m => m.Data).ToArray();
         Assert.Equal(3, reports.Length);
+        Assert.All(reports, r => Assert.Contains("Reporting-MTA: dns; ", r));
         Assert.Contains(reports, r => r.Contains("Final-Recipient: rfc822;bad@dest.test") && r.Contains("Diagnostic-Code: smtp; 550 5.1.1 no such user here"));
         Assert.Contains(reports, r => r.Contains("Final-Recipient: rfc822;slow@expire.test") && r.Contains("Diagnostic-Code: smtp; 451 4.7.1 try again later"));
         Assert.Contains(reports, r => r.Contains("Final-Recipient: rfc822;u@nowhere.test") && r.Contains("no available send connector found"));

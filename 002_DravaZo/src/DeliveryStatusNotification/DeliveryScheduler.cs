@@ -113,8 +113,9 @@ internal class DeliveryScheduler
 
 
         }
-        catch (System.Exception)
+        catch (System.Exception ex)
         {
+            ThreadLogManager.CurrentSession.LogError(ex);
         }
 
         if (context.NotifyType != DravaZo.Mime.DsnTypeRequested.Delay)

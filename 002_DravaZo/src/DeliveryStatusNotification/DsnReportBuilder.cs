@@ -161,7 +161,7 @@ internal class DsnReportBuilder
     private void BuildDeliveryStatus(DsnTypeRequested typeRequested)
     {
 		StringBuilder stringBuilder = new StringBuilder();
-		stringBuilder.Append(string.Format("Reporting-MTA: {0}\r\n", context.RecipientResult.Recipient.RemoteServer));
+		stringBuilder.Append(string.Format("Reporting-MTA: dns; {0}\r\n", ServerHost.HostName));
 		if (!string.IsNullOrEmpty(context.OriginalMessage.EnvelopeId))
 		{
 			stringBuilder.Append(string.Format("Original-Envelope-ID: {0}\r\n", context.OriginalMessage.EnvelopeId));

@@ -81,8 +81,10 @@ internal partial class SmtpSession
 
                 while (await ProcessCommandsAsync()) ;
             }
-            catch
+            catch (Exception ex)
             {
+                ThreadLogManager.CurrentSession.LogError(ex);
+                ThreadLogManager.RemoveThreadSession();
             }
         }
         finally

@@ -35,7 +35,7 @@ internal class IpNetwork
 			if (!IPAddress.TryParse(splitted[0], out IPAddress ip))
 				return;
 			m_Bytes = ip.GetAddressBytes();
-			if (!int.TryParse(splitted[1], out m_Prefix))
+			if (!int.TryParse(splitted[1], out m_Prefix) || m_Prefix < 0)
 			{
 				m_Prefix = m_Bytes.Length * 8;
 			}

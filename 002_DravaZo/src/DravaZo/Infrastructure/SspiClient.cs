@@ -177,10 +177,10 @@ internal sealed class SspiClient
 			// check for completion
 			if (status == (int)SspiNative.CompleteNeededCode || status == (int)SspiNative.CompleteAndContinueCode)
 			{
-				status = SspiNative.CompleteAuthToken(ref m_ContextHandle, outSecurityBufferDescriptorPointer);
-				if (status < 0)
+				int completeStatus = SspiNative.CompleteAuthToken(ref m_ContextHandle, outSecurityBufferDescriptorPointer);
+				if (completeStatus < 0)
 				{
-					throw new Win32Exception(status);
+					throw new Win32Exception(completeStatus);
 				}
 			}
 

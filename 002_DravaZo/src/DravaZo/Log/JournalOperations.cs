@@ -138,7 +138,10 @@ internal class JournalStore
 
     public static void Shutdown()
     {
-        Instance.__CloseDatabase();
+        lock (LockObject)
+        {
+            Instance.__CloseDatabase();
+        }
     }
 
     public static long CountEntries(JournalFilter filter)

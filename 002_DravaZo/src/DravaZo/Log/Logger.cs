@@ -230,6 +230,8 @@ class SmtpSessionLogger
 
     void WriteData( byte[] buffer )
     {
+        if( !enabled )
+            return;
         stream.Write( buffer, 0, buffer.Length );
         if( ConsoleLogEnabled )
             Console.Write( Encoding.UTF8.GetString( buffer ) );

@@ -60,7 +60,9 @@ namespace DravaZo.Outbound
 
             this.IsPermanent = (code == DNS_ERROR_INVALID_NAME
                 || (code > 9000
-                && code < 10000));
+                && code < 10000
+                && code != DNS_ERROR_RCODE_SERVER_FAILURE
+                && code != DNS_ERROR_RCODE_REFUSED));
         }
         #endregion
 

@@ -142,7 +142,7 @@ internal class OutboundConnectorManager
         }
 
 
-        return configsToLoad;
+        return GetAllConfigInternal();
     }
     private void StopAll()
     {
@@ -180,7 +180,7 @@ internal class OutboundConnectorManager
 
 
         }
-        catch (Exception ex) { Console.WriteLine(ex.Message); }
+        catch (Exception ex) { Console.WriteLine(ex.Message); throw; }
 
 
     }

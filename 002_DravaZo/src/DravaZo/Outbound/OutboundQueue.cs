@@ -170,6 +170,7 @@ internal class OutboundQueue
             queue.Clear();
         }
         _domainQueues.Clear();
+        _domainRing.Clear();
     }
 
     public void ReleaseAll()

@@ -256,6 +256,7 @@ class PickupController {
         }
         catch (Exception ex) {
             Console.WriteLine(ex.Message);
+            throw;
         }
     }
 

@@ -242,25 +242,30 @@ class PickupFolderWatcher
 
         //Write headers and body
         BufferedWriter writer = new BufferedWriter(mailItem.CreateWriteStream(), true);
-
-        ByteBuffer headerBytes = headers.ToBuffer(false);
-        writer.WriteToBuffer(headerBytes.Bytes, 0, headerBytes.Length);
-        writer.WriteSegment((ByteBuffer)"\r\n");
-
-        ByteBuffer line;
-        while ((line = reader.ReadLine()) != null)
+        try
         {
-            if (!ByteBuffer.EndsWithCrLf(line))
+            ByteBuffer headerBytes = headers.ToBuffer(false);
+            writer.WriteToBuffer(headerBytes.Bytes, 0, headerBytes.Length);
+            writer.WriteSegment((ByteBuffer)"\r\n");
+
+            ByteBuffer line;
+            while ((line = reader.ReadLine()) != null)
             {
-                line = line.TrimEnd(ByteBuffer.CrLf);
-                line += (ByteBuffer)"\r\n";
+                if (!ByteBuffer.EndsWithCrLf(line))
+                {
+                    line = line.TrimEnd(ByteBuffer.CrLf);
+                    line += (ByteBuffer)"\r\n";
+                }
+
+                writer.WriteSegment(line);
             }
 
-            writer.WriteSegment(line);
+            writer.FlushBuffer();
         }
-
-        writer.FlushBuffer();
-        writer.CloseStream();
+        finally
+        {
+            writer.CloseStream();
+        }
 
         JournalService.JournalMessage(mailItem);
     }

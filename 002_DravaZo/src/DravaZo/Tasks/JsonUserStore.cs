@@ -115,7 +115,7 @@ internal class JsonUserStore
                     continue;
                 }
 
-                if (found > end)
+                if (found >= end)
                 {
                     break;
                 }

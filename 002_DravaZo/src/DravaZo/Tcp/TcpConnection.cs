@@ -402,7 +402,7 @@ internal class TcpConnection
 
                 return readCount;
 			}
-			catch (TimeoutException)
+			catch (Exception) when (cancellation.IsCancellationRequested)
 			{
 				throw new SocketException((int)SocketError.TimedOut);
 			}

@@ -73,6 +73,7 @@ class OutboundThrottle
         lock (_SyncObject)
         {
             _config = config;
+            _useDns = config.Server.UseDnsMx;
             Reset();
             _FailedKeys.Clear();
         }

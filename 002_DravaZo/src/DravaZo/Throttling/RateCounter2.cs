@@ -57,6 +57,7 @@ internal class RateCounter2
     public RateCounter2(int connectionSeconds)
     {
         _connectionSeconds = (connectionSeconds <= 0) ? (30) : connectionSeconds;
+        _totalConnections = new SlidingWindowCounter(_connectionSeconds);
     }
 
     /// <summary>

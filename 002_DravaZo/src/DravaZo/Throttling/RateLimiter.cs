@@ -118,10 +118,7 @@ internal class RateLimiter
 	private void UpdateLimitsInternal(LimitSetting[] limitSettings)
 	{
 		m_MaxRates.Clear();
-		if (limitSettings == null || limitSettings.Length == 0) {
-			return;
-		}
-		foreach (LimitSetting limitSetting in limitSettings) {
+		foreach (LimitSetting limitSetting in limitSettings ?? new LimitSetting[0]) {
 			m_MaxRates[limitSetting.Identifier] = limitSetting.MaxValue;
 		}
 		// NOTE: Also update the limit for existing counters; if no new counter is created for certain users:
@@ -129,10 +126,8 @@ internal class RateLimiter
 		//          The first configuration loaded creates a counter for username "user1", using a limit of 2 messages.
 		//          These limits are updated later: If user1 no longer has a specific limit, but the global limit is 10,
 		//          the counter still maintains the limit of 2, because it is never recreated: for this reason we update values here.
-		foreach (LimitSetting limitSetting in limitSettings) {
-			if (m_RateCounters.ContainsKey(limitSetting.Identifier)) {
-				m_RateCounters[limitSetting.Identifier].MaxRate = limitSetting.MaxValue;
-			}
+		foreach (string identifier in m_RateCounters.Keys) {
+			m_RateCounters[identifier].MaxRate = GetMaxRate(identifier);
 		}
 	}
 	private int GetMaxRate(string identifier)

@@ -126,9 +126,10 @@ internal class DkimSigner2
 
     private static string SignData(DkimHashAlgorithm hashAlgorithm, string privateKey, byte[] data, int offset, int count)
     {
-        RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+        using RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+        using HashAlgorithm hash = hashAlgorithm == DkimHashAlgorithm.Sha256 ? SHA256.Create() : SHA1.Create();
         rsa.ImportParameters(ParsePrivateKey(privateKey));
-        return Convert.ToBase64String(hashAlgorithm == DkimHashAlgorithm.Sha256 ? rsa.SignData(data, offset, count, SHA256.Create()) : rsa.SignData(data, offset, count, SHA1.Create()));
+        return Convert.ToBase64String(rsa.SignData(data, offset, count, hash));
     }
 
     private static async Task<HeaderCollection> ReadHeadersAsync(LineReader reader)
