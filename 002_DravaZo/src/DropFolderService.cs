@@ -216,7 +216,7 @@ internal class DropFolderService
     /// <returns></returns>
     bool IsReportTypePresent(DsnTypeRequested recipientDsn, DsnTypeRequested reportType)
     {
-        var rec = recipientDsn == default(DsnTypeRequested) ? DsnTypeRequested.Failure : recipientDsn;
+        var rec = recipientDsn == default(DsnTypeRequested) ? dropConfig.DefaultReports : recipientDsn;
         return (rec & reportType) == reportType;
     }
 
@@ -234,7 +234,7 @@ internal class DropFolderService
             dsn = DsnTypeRequested.Never;
         }
 
-        var dsnFormat = DsnFormatRequested.Headers;
+        var dsnFormat = dropConfig.DefaultDsnFormat;
         if (message.DsnFormat != DsnFormatRequested.NotSpecified)
         {
             dsnFormat = message.DsnFormat;

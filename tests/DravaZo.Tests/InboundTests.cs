@@ -74,6 +74,13 @@ public class InboundTests
         Assert.Equal(1, statistic.MessageReceived);
         Assert.Contains(connectors.GetConversation("main"), line => line.Contains("RCPT TO:<bob@example.com>"));
         Assert.Contains(connectors.GetIPMessageRate("main"), rate => rate.Identifier == "127.0.0.1" && rate.Rate == 1);
+
+        // the conversation keeps the last 64 sessions, however often it is read
+        for (int i = 0; i < 64; i++)
+            using (var smtp = new SmtpTestClient(port))
+                smtp.Send("QUIT");
+        ServerProcess.WaitFor(() => connectors.GetConversation("main").Length == 66);
+        Assert.Equal(66, connectors.GetConversation("main").Length);
     }
 
     [Fact]

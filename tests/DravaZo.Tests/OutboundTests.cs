@@ -65,16 +65,19 @@ public class OutboundTests
         Directory.CreateDirectory(two);
         WriteConfig(server, "Domain/d.one.test.json", new { Domain = "one.test", Users = new[] { "bob" }, DropFolder = one });
         WriteConfig(server, "Domain/d.two.test.json", new { Domain = "two.test", AcceptOthers = true, DropFolder = two });
+        // success is reported for recipients that did not ask for notices
+        WriteConfig(server, "Outbound/DropConnectors.json", new { DefaultReports = 3 });
         server.Start();
 
         Inject(server, "alice@src.test", "bob@one.test", "carol@two.test", "mallory@one.test");
 
-        ServerProcess.WaitFor(() => Directory.GetFiles(one).Length == 1 && Directory.GetFiles(two).Length == 1 && sink.Messages.Count == 1);
+        ServerProcess.WaitFor(() => Directory.GetFiles(one).Length == 1 && Directory.GetFiles(two).Length == 1 && sink.Messages.Count == 3);
+        Assert.Contains(sink.Messages, m => m.From == "" && m.Data.Contains("Final-Recipient: rfc822;bob@one.test") && m.Data.Contains("Action: delivered"));
         string dropped = File.ReadAllText(Directory.GetFiles(one).Single());
         Assert.StartsWith("X-Sender: <alice@src.test>\r\nX-Receiver: <bob@one.test>\r\n", dropped);
         Assert.Contains("Subject: to bob@one.test", dropped);
         Assert.Contains("X-Receiver: <carol@two.test>", File.ReadAllText(Directory.GetFiles(two).Single()));
-        Assert.Equal(new[] { "mallory@one.test" }, sink.Messages.Single().To);
+        Assert.Equal(new[] { "mallory@one.test" }, sink.Messages.Single(m => m.From != "").To);
         Assert.Equal(MessageStatus.Dropped, WaitForJournal(server, "carol@two.test").Status.Status);
     }
 

@@ -239,6 +239,9 @@ internal class MailQueueDatabase
             trans.Commit();
         }
 
+        _cachedMailDict.Remove(item.MailId);
+        foreach (var recipient in item.Recipients)
+            _cachedRecipientDict.Remove(recipient.RecipientId);
         DeleteMailFile(item);
     }
 

@@ -67,7 +67,7 @@ internal class SessionTranscript
 
     private void TrimEntries()
     {
-        while (_entries.Count > 0 && _entries.Count >= MaxEntries)
+        while (_entries.Count > 0 && _entries.Count > MaxEntries)
         {
             _entries.Dequeue();
         }

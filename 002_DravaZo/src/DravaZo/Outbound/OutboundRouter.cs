@@ -303,6 +303,7 @@ class OutboundRouter
 
                 if (!filterDuplicateSet.Contains(subItem))
                 {
+                    filterDuplicateSet.Add(subItem);
                     if (!TryMatchItems.ContainsKey(subItem))
                     {
                         TryMatchItems.Add(subItem, new List<ConnectorEntry>());

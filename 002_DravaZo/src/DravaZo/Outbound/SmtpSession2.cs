@@ -176,6 +176,7 @@ internal class SmtpSession2
 			}
 			logger = LogSessionRegistry.CreateSession("SmtpOutbound", LogLevel.OnlyError);
 			logger.WriteToFile = false;
+			sessionLog = string.Empty;
 		}
 	}
 

@@ -26,7 +26,7 @@ internal class JsonUserStore
             fs.Read(buffer, 0, buffer.Length);
             fs.Close();
             var content = System.Text.Encoding.UTF8.GetString(buffer);
-            var list = JsonConvert.DeserializeObject<UserConfig[]>(content);
+            var list = JsonConvert.DeserializeObject<UserConfig[]>(content) ?? new UserConfig[0];
             var store = new JsonUserStore();
             foreach (var item in list)
             {

@@ -655,7 +655,14 @@ internal class UserProvider
             {
                 lock (InstanceLocker)
                 {
-                    SaveRate();
+                    try
+                    {
+                        SaveRate();
+                    }
+                    catch (Exception ex)
+                    {
+                        ThreadLogManager.CurrentSession.LogError(ex);
+                    }
                 }
 
                 lastTime = DateTime.UtcNow;

@@ -390,7 +390,7 @@ internal class TcpConnection
         CancellationTokenSource cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(timeout));
         try
 		{
-            cancellation.Token.Register(CloseStream);
+            cancellation.Token.Register(() => { if (reading) CloseStream(); });
             try
             {
                 var readCount = await stream.ReadAsync(buffer, offset, count, cancellation.Token).ConfigureAwait(false);

@@ -80,7 +80,7 @@ class TimeBucketCounter
 
 		now = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
 
-		if (now.Subtract(_lastTimeStamp).Minutes == 0)
+		if (now.Subtract(_lastTimeStamp).TotalMinutes == 0)
 		{
 			return;
 		}

@@ -74,7 +74,7 @@ internal class DkimSigner2
         if (!has_message_id)
             return signedHeaders;
 
-        if (sb[sb.Length - 1] == ':')
+        if (sb.Length > 0 && sb[sb.Length - 1] == ':')
             return sb.ToString(0, sb.Length - 1);
         return sb.ToString();
     }

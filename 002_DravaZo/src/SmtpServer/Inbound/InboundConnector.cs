@@ -408,9 +408,11 @@ internal class InboundConnector
                 if (result != WaitHandle.WaitTimeout)
                 {
                     ListenerEntry state = Listeners[result];
-                    Socket socket = state._Listener.EndAcceptSocket(results[result]);
+                    Socket socket = null;
+                    try { socket = state._Listener.EndAcceptSocket(results[result]); }
+                    catch (SocketException) { }
                     /// Process the connection on another asynchronous thread
-                    Task.Run(async delegate
+                    if (socket != null) Task.Run(async delegate
                     {
                         SmtpSession inbound = new SmtpSession(socket, state._UseSSL, this);
                         this.AddConnection(inbound);
